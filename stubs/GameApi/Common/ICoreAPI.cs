@@ -1,0 +1,14 @@
+// Stand-in for the host game's API, written from the parts' calls.
+namespace Vintagestory.API.Common
+{
+    public interface ICoreAPI
+    {
+        EnumAppSide Side { get; }
+        ILogger Logger { get; }
+        IModLoader ModLoader { get; }
+        IWorldAccessor World { get; }
+        string DataBasePath { get; }
+        T LoadModConfig<T>(string filename);
+        void StoreModConfig<T>(T config, string filename);
+    }
+}

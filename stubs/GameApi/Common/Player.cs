@@ -1,0 +1,10 @@
+// Stand-in for the host game's API, written from the parts' calls.
+namespace Vintagestory.API.Common
+{
+    public interface IPlayer
+    {
+        string PlayerName { get; }
+        string PlayerUID { get; }
+        EntityPlayer Entity { get; }
+    }
+}

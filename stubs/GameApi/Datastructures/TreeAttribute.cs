@@ -1,0 +1,40 @@
+// Stand-in for the host game's API, written from the parts' calls.
+namespace Vintagestory.API.Datastructures
+{
+    public interface ITreeAttribute
+    {
+        bool HasAttribute(string key);
+        void RemoveAttribute(string key);
+        int GetInt(string key, int defaultValue = 0);
+        void SetInt(string key, int value);
+        float GetFloat(string key, float defaultValue = 0);
+        void SetFloat(string key, float value);
+        bool GetBool(string key, bool defaultValue = false);
+        void SetBool(string key, bool value);
+        ITreeAttribute Clone();
+    }
+
+    /// <summary>Keyed values of any type, with typed getters that fall back to a default.</summary>
+    public class TreeAttribute : ITreeAttribute
+    {
+        protected readonly Dictionary<string, object> values = new();
+
+        private T Get<T>(string key, T defaultValue) => values.TryGetValue(key, out object v) && v is T t ? t : defaultValue;
+
+        public bool HasAttribute(string key) => values.ContainsKey(key);
+        public void RemoveAttribute(string key) => values.Remove(key);
+        public int GetInt(string key, int defaultValue = 0) => Get(key, defaultValue);
+        public void SetInt(string key, int value) => values[key] = value;
+        public float GetFloat(string key, float defaultValue = 0) => Get(key, defaultValue);
+        public void SetFloat(string key, float value) => values[key] = value;
+        public bool GetBool(string key, bool defaultValue = false) => Get(key, defaultValue);
+        public void SetBool(string key, bool value) => values[key] = value;
+
+        public ITreeAttribute Clone()
+        {
+            var copy = new TreeAttribute();
+            foreach (var pair in values) copy.values[pair.Key] = pair.Value is ITreeAttribute tree ? tree.Clone() : pair.Value;
+            return copy;
+        }
+    }
+}

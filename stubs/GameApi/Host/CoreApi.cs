@@ -1,0 +1,85 @@
+// Stand-in for the host game's engine: the API object each side hands to the mod systems.
+using Newtonsoft.Json;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Server;
+
+namespace GameApi.Host
+{
+    public abstract class CoreApi : ICoreAPI
+    {
+        public EnumAppSide Side { get; }
+        public ILogger Logger { get; }
+        public ModLoader ModLoader { get; }
+        IModLoader ICoreAPI.ModLoader => ModLoader;
+        public World World { get; }
+        IWorldAccessor ICoreAPI.World => World;
+        public string DataBasePath { get; }
+        public GameHost Host { get; }
+
+        protected CoreApi(GameHost host, EnumAppSide side)
+        {
+            Host = host;
+            Side = side;
+            DataBasePath = host.DataPath;
+            Logger = new Logger(side.ToString());
+            ModLoader = new ModLoader(this);
+            World = new World(this);
+        }
+
+        private string ConfigPath(string filename) => Path.Combine(DataBasePath, "ModConfig", filename);
+
+        /// <summary>Reads a JSON file from the ModConfig folder; a missing file gives the default (null).</summary>
+        public T LoadModConfig<T>(string filename)
+        {
+            string path = ConfigPath(filename);
+            return File.Exists(path) ? JsonConvert.DeserializeObject<T>(File.ReadAllText(path)) : default;
+        }
+
+        public void StoreModConfig<T>(T config, string filename)
+        {
+            string path = ConfigPath(filename);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, JsonConvert.SerializeObject(config, Formatting.Indented));
+        }
+    }
+
+    public class ServerApi : CoreApi, ICoreServerAPI
+    {
+        public ServerApi(GameHost host) : base(host, EnumAppSide.Server) { }
+    }
+
+    public class ClientApi : CoreApi, ICoreClientAPI
+    {
+        public ClientApi(GameHost host) : base(host, EnumAppSide.Client) { }
+    }
+
+    public class World : IWorldAccessor
+    {
+        public CoreApi Api { get; }
+        ICoreAPI IWorldAccessor.Api => Api;
+        public EnumAppSide Side => Api.Side;
+        public ILogger Logger => Api.Logger;
+        public IBlockAccessor BlockAccessor { get; } = new BlockAccessor();
+        public List<GridRecipe> GridRecipes { get; } = new();
+        public long ElapsedMilliseconds { get; set; }
+        public List<IPlayer> Players { get; } = new();
+        public IPlayer[] AllOnlinePlayers => Players.ToArray();
+
+        public World(CoreApi api) { Api = api; }
+    }
+
+    public class BlockAccessor : IBlockAccessor
+    {
+        public int MapSizeX => 1024000;
+        public int MapSizeY => 256;
+        public int MapSizeZ => 1024000;
+    }
+
+    public class ServerPlayer : IServerPlayer
+    {
+        public string PlayerName { get; init; }
+        public string PlayerUID { get; init; }
+        public EntityPlayer Entity { get; init; }
+    }
+}
