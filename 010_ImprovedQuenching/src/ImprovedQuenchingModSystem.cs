@@ -12,8 +12,8 @@ public class ImprovedQuenchingModSystem : ModSystem
         // Initialize Harmony and apply all annotated patches in the assembly
         var harmony = new Harmony("improvedquenching");
         // PatchAll scans this assembly, so every class carrying HarmonyPatch attributes here is
-        // applied at startup.
-        harmony.PatchAll();
+        // applied at startup, once per process even when both sides start in it.
+        if (!Harmony.HasAnyPatches("improvedquenching")) harmony.PatchAll();
 
         api.Logger.Event("[ImprovedQuenching] Mod started and patches applied.");
     }

@@ -17,12 +17,12 @@ namespace XSkills.Compatibility
     {
 
         /// <summary>
-        /// Runs last so that the scaling applies on top of any dt that earlier postfixes already
-        /// changed.
+        /// Runs last so that the scaling applies on top of any dt that earlier prefixes already
+        /// changed, before the original method uses it.
         /// </summary>
         [HarmonyPriority(Priority.Last)]
-        //Postfix for getting broken
-        public static void Postfix(IPlayer player, ItemSlot itemslot, ref float dt)
+        //Prefix for getting broken
+        public static void Prefix(IPlayer player, ItemSlot itemslot, ref float dt)
         {
             // A zero or negative dt is left as it is, so it never gets scaled.
             if (player?.Entity == null || dt <= 0) return;

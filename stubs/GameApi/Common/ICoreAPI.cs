@@ -7,6 +7,7 @@ namespace Vintagestory.API.Common
         ILogger Logger { get; }
         IModLoader ModLoader { get; }
         IWorldAccessor World { get; }
+        IEventAPI Event { get; }
         string DataBasePath { get; }
         T LoadModConfig<T>(string filename);
         void StoreModConfig<T>(T config, string filename);

@@ -18,11 +18,16 @@ namespace Vintagestory.API.Common
         public int MaxStackSize = 64;
     }
 
-    public class Item : CollectibleObject { }
+    public class Item : CollectibleObject
+    {
+        public EnumTool? Tool;
+    }
 
     public class ItemStack
     {
         public CollectibleObject Collectible;
+        public Item Item => Collectible as Item;
+        public Block Block => Collectible as Block;
         public int StackSize;
         public ITreeAttribute Attributes { get; set; } = new TreeAttribute();
 

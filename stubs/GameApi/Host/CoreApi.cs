@@ -14,6 +14,8 @@ namespace GameApi.Host
         IModLoader ICoreAPI.ModLoader => ModLoader;
         public World World { get; }
         IWorldAccessor ICoreAPI.World => World;
+        public EventApi Event { get; }
+        IEventAPI ICoreAPI.Event => Event;
         public string DataBasePath { get; }
         public GameHost Host { get; }
 
@@ -25,6 +27,7 @@ namespace GameApi.Host
             Logger = new Logger(side.ToString());
             ModLoader = new ModLoader(this);
             World = new World(this);
+            Event = new EventApi(World);
         }
 
         private string ConfigPath(string filename) => Path.Combine(DataBasePath, "ModConfig", filename);
@@ -47,6 +50,7 @@ namespace GameApi.Host
     public class ServerApi : CoreApi, ICoreServerAPI
     {
         public ServerApi(GameHost host) : base(host, EnumAppSide.Server) { }
+        IServerEventAPI ICoreServerAPI.Event => Event;
     }
 
     public class ClientApi : CoreApi, ICoreClientAPI

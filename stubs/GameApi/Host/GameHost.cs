@@ -1,5 +1,6 @@
 // Stand-in for the host game's engine: one process holding the server and the client, as in a single-player game.
 using Vintagestory.API.Common;
+using Vintagestory.API.Server;
 using Vintagestory.GameContent;
 
 namespace GameApi.Host
@@ -48,6 +49,7 @@ namespace GameApi.Host
             Player = new ServerPlayer { PlayerName = name, PlayerUID = name + "-uid", Entity = entity };
             entity.Player = Player;
             Server.World.Players.Add(Player);
+            Server.Event.FirePlayerJoin(Player);
             return Player;
         }
 
@@ -57,11 +59,12 @@ namespace GameApi.Host
             return "Unknown command: " + line;
         }
 
-        /// <summary>Lets game time pass: entities tick on the server.</summary>
+        /// <summary>Lets game time pass: entities tick on the server, then due tick listeners and callbacks run on each side.</summary>
         public void Advance(float seconds)
         {
             foreach (CoreApi api in Sides) api.World.ElapsedMilliseconds += (long)(seconds * 1000);
             foreach (IPlayer player in Server.World.Players) player.Entity.OnGameTick(seconds);
+            foreach (CoreApi api in Sides) api.Event.RunDue();
         }
 
         public void Dispose()

@@ -5,5 +5,8 @@ namespace Vintagestory.API.Server
 {
     public interface IServerPlayer : IPlayer { }
 
-    public interface ICoreServerAPI : ICoreAPI { }
+    public interface ICoreServerAPI : ICoreAPI
+    {
+        new IServerEventAPI Event { get; }
+    }
 }

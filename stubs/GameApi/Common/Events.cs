@@ -1,0 +1,23 @@
+// Stand-in for the host game's API, written from the parts' calls.
+namespace Vintagestory.API.Common
+{
+    public interface IEventAPI
+    {
+        long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0);
+        void UnregisterGameTickListener(long listenerId);
+        long RegisterCallback(Action<float> onTimePassed, int millisecondDelay);
+        void UnregisterCallback(long listenerId);
+    }
+}
+
+namespace Vintagestory.API.Server
+{
+    using Vintagestory.API.Common;
+
+    public delegate void PlayerDelegate(IServerPlayer byPlayer);
+
+    public interface IServerEventAPI : IEventAPI
+    {
+        event PlayerDelegate PlayerJoin;
+    }
+}

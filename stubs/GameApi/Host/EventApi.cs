@@ -1,0 +1,56 @@
+// Stand-in for the host game's engine: tick listeners, callbacks and the events each side fires.
+using Vintagestory.API.Common;
+using Vintagestory.API.Server;
+
+namespace GameApi.Host
+{
+    public class EventApi : IServerEventAPI
+    {
+        private class Timer
+        {
+            public Action<float> Handler;
+            public long Interval;
+            public long NextAt;
+            public long LastAt;
+            public bool Repeat;
+        }
+
+        private readonly World world;
+        private readonly Dictionary<long, Timer> timers = new();
+        private long nextId = 1;
+
+        public EventApi(World world) { this.world = world; }
+
+        public event PlayerDelegate PlayerJoin;
+
+        public void FirePlayerJoin(IServerPlayer player) => PlayerJoin?.Invoke(player);
+
+        private long Add(Action<float> handler, long interval, long delay, bool repeat)
+        {
+            long now = world.ElapsedMilliseconds;
+            timers[nextId] = new Timer { Handler = handler, Interval = interval, NextAt = now + delay, LastAt = now, Repeat = repeat };
+            return nextId++;
+        }
+
+        public long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0) =>
+            Add(onGameTick, millisecondInterval, millisecondInterval + initialDelayOffsetMs, true);
+        public void UnregisterGameTickListener(long listenerId) => timers.Remove(listenerId);
+        public long RegisterCallback(Action<float> onTimePassed, int millisecondDelay) => Add(onTimePassed, 0, millisecondDelay, false);
+        public void UnregisterCallback(long listenerId) => timers.Remove(listenerId);
+
+        /// <summary>Runs every listener and callback that is due by now, each with the seconds since it last ran.</summary>
+        public void RunDue()
+        {
+            long now = world.ElapsedMilliseconds;
+            foreach (var (id, timer) in timers.OrderBy(t => t.Value.NextAt).ToArray())
+            {
+                if (timer.NextAt > now || !timers.ContainsKey(id)) continue;
+                float dt = (now - timer.LastAt) / 1000f;
+                timer.LastAt = now;
+                if (timer.Repeat) timer.NextAt = now + Math.Max(1, timer.Interval);
+                else timers.Remove(id);
+                timer.Handler(dt);
+            }
+        }
+    }
+}
