@@ -179,3 +179,43 @@ namespace GrindingWheelRework
         }
     }
 }
+
+namespace GrindingWheelRework
+{
+    /// <summary>
+    /// The settings file's root: the buff rules and the item rules.
+    /// </summary>
+    public sealed class GrindingWheelReworkConfig
+    {
+        public GrindingWheelBuffConfig Buffs;
+        public GrindingWheelItemConfig Items;
+
+        public static GrindingWheelReworkConfig CreateDefault()
+        {
+            var config = new GrindingWheelReworkConfig();
+            config.Normalize();
+            return config;
+        }
+
+        public void Normalize()
+        {
+            Buffs ??= new GrindingWheelBuffConfig();
+            Items ??= new GrindingWheelItemConfig();
+            Buffs.Normalize();
+            Items.Normalize();
+        }
+
+        /// <summary>
+        /// A missing list becomes the defaults; blank entries are dropped and the rest trimmed.
+        /// </summary>
+        internal static List<string> NormalizeList(List<string> value, List<string> defaults)
+        {
+            if (value == null)
+            {
+                return defaults;
+            }
+
+            return value.Where(pattern => !string.IsNullOrWhiteSpace(pattern)).Select(pattern => pattern.Trim()).ToList();
+        }
+    }
+}

@@ -1,10 +1,17 @@
 // Stand-in for the host game's API, written from the parts' calls.
 namespace Vintagestory.API.Common
 {
+    public interface IPlayerInventoryManager
+    {
+        ItemSlot ActiveHotbarSlot { get; }
+    }
+
     public interface IPlayer
     {
         string PlayerName { get; }
         string PlayerUID { get; }
         EntityPlayer Entity { get; }
+        IPlayerInventoryManager InventoryManager { get; }
+        BlockSelection CurrentBlockSelection { get; }
     }
 }

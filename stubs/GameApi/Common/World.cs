@@ -1,5 +1,5 @@
 // Stand-in for the host game's API, written from the parts' calls.
-using Vintagestory.API.Common.Entities;
+using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common
 {
@@ -12,6 +12,10 @@ namespace Vintagestory.API.Common
         List<GridRecipe> GridRecipes { get; }
         long ElapsedMilliseconds { get; }
         IPlayer[] AllOnlinePlayers { get; }
+        IList<Block> Blocks { get; }
+        IList<Item> Items { get; }
+        Block GetBlock(AssetLocation code);
+        Item GetItem(AssetLocation code);
     }
 
     public interface IBlockAccessor
@@ -19,6 +23,10 @@ namespace Vintagestory.API.Common
         int MapSizeX { get; }
         int MapSizeY { get; }
         int MapSizeZ { get; }
+        Block GetBlock(BlockPos pos);
+        void SetBlock(int blockId, BlockPos pos);
+        BlockEntity GetBlockEntity(BlockPos pos);
+        T GetBlockEntity<T>(BlockPos pos) where T : BlockEntity;
     }
 
     public class CraftingRecipeIngredient

@@ -11,6 +11,13 @@ namespace Vintagestory.API.Datastructures
         void SetFloat(string key, float value);
         bool GetBool(string key, bool defaultValue = false);
         void SetBool(string key, bool value);
+        double GetDouble(string key, double defaultValue = 0);
+        void SetDouble(string key, double value);
+        string GetString(string key, string defaultValue = null);
+        void SetString(string key, string value);
+        ITreeAttribute GetTreeAttribute(string key);
+        ITreeAttribute GetOrAddTreeAttribute(string key);
+        IEnumerable<string> Keys { get; }
         ITreeAttribute Clone();
     }
 
@@ -29,6 +36,13 @@ namespace Vintagestory.API.Datastructures
         public void SetFloat(string key, float value) => values[key] = value;
         public bool GetBool(string key, bool defaultValue = false) => Get(key, defaultValue);
         public void SetBool(string key, bool value) => values[key] = value;
+        public double GetDouble(string key, double defaultValue = 0) => Get(key, defaultValue);
+        public void SetDouble(string key, double value) => values[key] = value;
+        public string GetString(string key, string defaultValue = null) => Get(key, defaultValue);
+        public void SetString(string key, string value) => values[key] = value;
+        public ITreeAttribute GetTreeAttribute(string key) => Get<ITreeAttribute>(key, null);
+        public ITreeAttribute GetOrAddTreeAttribute(string key) => GetTreeAttribute(key) ?? (ITreeAttribute)(values[key] = new TreeAttribute());
+        public IEnumerable<string> Keys => values.Keys;
 
         public ITreeAttribute Clone()
         {

@@ -58,26 +58,9 @@ namespace GameApi.Host
         public ClientApi(GameHost host) : base(host, EnumAppSide.Client) { }
     }
 
-    public class World : IWorldAccessor
+    public class InventoryManager : IPlayerInventoryManager
     {
-        public CoreApi Api { get; }
-        ICoreAPI IWorldAccessor.Api => Api;
-        public EnumAppSide Side => Api.Side;
-        public ILogger Logger => Api.Logger;
-        public IBlockAccessor BlockAccessor { get; } = new BlockAccessor();
-        public List<GridRecipe> GridRecipes { get; } = new();
-        public long ElapsedMilliseconds { get; set; }
-        public List<IPlayer> Players { get; } = new();
-        public IPlayer[] AllOnlinePlayers => Players.ToArray();
-
-        public World(CoreApi api) { Api = api; }
-    }
-
-    public class BlockAccessor : IBlockAccessor
-    {
-        public int MapSizeX => 1024000;
-        public int MapSizeY => 256;
-        public int MapSizeZ => 1024000;
+        public ItemSlot ActiveHotbarSlot { get; set; } = new ItemSlot();
     }
 
     public class ServerPlayer : IServerPlayer
@@ -85,5 +68,8 @@ namespace GameApi.Host
         public string PlayerName { get; init; }
         public string PlayerUID { get; init; }
         public EntityPlayer Entity { get; init; }
+        public InventoryManager InventoryManager { get; } = new();
+        IPlayerInventoryManager IPlayer.InventoryManager => InventoryManager;
+        public BlockSelection CurrentBlockSelection { get; set; }
     }
 }

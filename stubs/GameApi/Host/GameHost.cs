@@ -15,6 +15,7 @@ namespace GameApi.Host
         public ServerApi Server { get; private set; }
         public ClientApi Client { get; private set; }
         public ServerPlayer Player { get; private set; }
+        public ClassRegistry Classes { get; } = new();
 
         /// <summary>Called on each side while its assets load, before AssetsLoaded: the place to give the world its content.</summary>
         public event Action<CoreApi> AssetsLoading;
@@ -23,6 +24,8 @@ namespace GameApi.Host
         {
             ModsPath = modsPath;
             DataPath = dataPath;
+            Classes.Blocks["BlockGrindingWheel"] = typeof(BlockGrindingWheel);
+            Classes.BlockEntities["GrindingWheel"] = typeof(BlockEntityGrindingWheel);
         }
 
         public IEnumerable<CoreApi> Sides => new CoreApi[] { Server, Client };

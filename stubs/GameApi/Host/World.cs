@@ -1,0 +1,90 @@
+// Stand-in for the host game's engine: one side's world, its registered blocks and items, and its blocks in place.
+using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
+
+namespace GameApi.Host
+{
+    public class World : IWorldAccessor
+    {
+        public CoreApi Api { get; }
+        ICoreAPI IWorldAccessor.Api => Api;
+        public EnumAppSide Side => Api.Side;
+        public ILogger Logger => Api.Logger;
+        public BlockAccessor BlockAccessor { get; }
+        IBlockAccessor IWorldAccessor.BlockAccessor => BlockAccessor;
+        public List<GridRecipe> GridRecipes { get; } = new();
+        public long ElapsedMilliseconds { get; set; }
+        public List<IPlayer> Players { get; } = new();
+        public IPlayer[] AllOnlinePlayers => Players.ToArray();
+        public IList<Block> Blocks { get; } = new List<Block>();
+        public IList<Item> Items { get; } = new List<Item>();
+
+        public World(CoreApi api)
+        {
+            Api = api;
+            BlockAccessor = new BlockAccessor(this);
+            Register(new Block { Code = new AssetLocation("air") });
+        }
+
+        /// <summary>Gives a block or item its id in this world and loads it, as the engine does with the assets.</summary>
+        public T Register<T>(T collectible) where T : CollectibleObject
+        {
+            if (collectible is Block block) { block.Id = Blocks.Count; Blocks.Add(block); }
+            else { collectible.Id = Items.Count + 1; Items.Add(collectible as Item); }
+            collectible.OnLoaded(Api);
+            return collectible;
+        }
+
+        public Block GetBlock(AssetLocation code) => Blocks.FirstOrDefault(b => b.Code == code);
+        public Item GetItem(AssetLocation code) => Items.FirstOrDefault(i => i.Code == code);
+    }
+
+    /// <summary>The blocks placed in a world, with their block entities, kept in memory.</summary>
+    public class BlockAccessor : IBlockAccessor
+    {
+        private readonly World world;
+        private readonly Dictionary<BlockPos, int> blocks = new();
+        private readonly Dictionary<BlockPos, BlockEntity> blockEntities = new();
+
+        public BlockAccessor(World world) { this.world = world; }
+
+        public int MapSizeX => 1024000;
+        public int MapSizeY => 256;
+        public int MapSizeZ => 1024000;
+
+        public Block GetBlock(BlockPos pos) => world.Blocks[blocks.TryGetValue(pos, out int id) ? id : 0];
+
+        /// <summary>Places a block; the old block entity is removed, and one of the new block's entity class is created.</summary>
+        public void SetBlock(int blockId, BlockPos pos)
+        {
+            pos = pos.Copy();
+            RemoveBlockEntity(pos);
+            blocks[pos] = blockId;
+            Block block = world.Blocks[blockId];
+            if (block.EntityClass != null)
+            {
+                var blockEntity = (BlockEntity)Activator.CreateInstance(world.Api.Host.Classes.BlockEntities[block.EntityClass]);
+                blockEntity.Pos = pos;
+                blockEntity.Block = block;
+                blockEntities[pos] = blockEntity;
+                blockEntity.Initialize(world.Api);
+            }
+        }
+
+        public void RemoveBlockEntity(BlockPos pos)
+        {
+            if (blockEntities.Remove(pos, out BlockEntity old)) old.OnBlockRemoved();
+        }
+
+        public BlockEntity GetBlockEntity(BlockPos pos) => blockEntities.GetValueOrDefault(pos);
+        public T GetBlockEntity<T>(BlockPos pos) where T : BlockEntity => GetBlockEntity(pos) as T;
+    }
+
+    /// <summary>Class names the assets refer to, the host's own and those the parts register.</summary>
+    public class ClassRegistry
+    {
+        public Dictionary<string, Type> Blocks { get; } = new();
+        public Dictionary<string, Type> BlockEntities { get; } = new();
+        public Dictionary<string, Type> Items { get; } = new();
+    }
+}
