@@ -1,5 +1,8 @@
 using GameApi.Host;
+using Newtonsoft.Json.Linq;
 using Vintagestory.API.Common;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -27,5 +30,31 @@ namespace Parts.Tests
             booted.JoinPlayer("tester");
             return booted;
         }
+
+        /// <summary>Places a block of the host's content in the server world, registering it on first use.</summary>
+        public static Block Place(string code, BlockPos pos, EnumBlockMaterial material = EnumBlockMaterial.Stone, string attributes = null)
+        {
+            var world = Host.Server.World;
+            Block block = world.GetBlock(new AssetLocation(code)) ?? world.Register(new Block
+            {
+                Code = new AssetLocation(code),
+                BlockMaterial = material,
+                Attributes = attributes == null ? null : new JsonObject(JToken.Parse(attributes))
+            });
+            world.BlockAccessor.SetBlock(block.Id, pos);
+            return block;
+        }
+
+        /// <summary>Puts a stack of the item in the joined player's active hotbar slot.</summary>
+        public static ItemSlot Hold(string code)
+        {
+            var slot = Host.Player.InventoryManager.ActiveHotbarSlot;
+            slot.Itemstack = new ItemStack(Host.Server.World.GetItem(new AssetLocation(code)));
+            return slot;
+        }
+
+        /// <summary>The codes of the item entities dropped at a block since the test began.</summary>
+        public static string[] DropsAt(BlockPos pos) => Host.Server.World.ItemEntities
+            .Where(e => e.Pos.AsBlockPos.Equals(pos)).Select(e => e.Itemstack.Collectible.Code.ToString()).ToArray();
     }
 }

@@ -3,5 +3,31 @@ using Vintagestory.API.Common;
 
 namespace Vintagestory.API.Client
 {
-    public interface ICoreClientAPI : ICoreAPI { }
+    public interface IClientPlayer : IPlayer { }
+
+    /// <summary>A texture on the graphics card; here only its size and whether it was released.</summary>
+    public class LoadedTexture : IDisposable
+    {
+        public int Width;
+        public int Height;
+        public bool Disposed { get; private set; }
+
+        public LoadedTexture(ICoreClientAPI capi, int width = 0, int height = 0)
+        {
+            Width = width;
+            Height = height;
+        }
+
+        public void Dispose() => Disposed = true;
+    }
+
+    public interface IGuiAPI
+    {
+        LoadedTexture LoadSvgWithPadding(AssetLocation loc, int textureWidth, int textureHeight, int padding = 0, int? color = 0);
+    }
+
+    public interface ICoreClientAPI : ICoreAPI
+    {
+        IGuiAPI Gui { get; }
+    }
 }

@@ -1,8 +1,23 @@
 // Stand-in for the host game's API, written from the parts' calls.
 using Vintagestory.API.Common.Entities;
+using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common.Entities
 {
+    public class EntityPos
+    {
+        public double X, Y, Z;
+        public float Yaw, Pitch;
+        public int Dimension;
+
+        public Vec3d XYZ => new(X, Y, Z);
+        public BlockPos AsBlockPos => new((int)Math.Floor(X), (int)Math.Floor(Y), (int)Math.Floor(Z), Dimension);
+
+        public void SetPos(double x, double y, double z) { X = x; Y = y; Z = z; }
+        public void SetPos(Vec3d pos) => SetPos(pos.X, pos.Y, pos.Z);
+        public double SquareDistanceTo(double x, double y, double z) => (X - x) * (X - x) + (Y - y) * (Y - y) + (Z - z) * (Z - z);
+    }
+
     public abstract class EntityBehavior
     {
         public Entity entity;
@@ -19,6 +34,7 @@ namespace Vintagestory.API.Common.Entities
         public IWorldAccessor World;
         public long EntityId;
         public AssetLocation Code;
+        public EntityPos Pos = new();
         public EntityStats Stats { get; }
         public List<EntityBehavior> SidedBehaviors = new();
 
@@ -85,6 +101,11 @@ namespace Vintagestory.API.Common
         Entity Entity { get; }
     }
 
+    public class EntityItem : Entity
+    {
+        public ItemStack Itemstack;
+    }
+
     public class EntityAgent : Entity
     {
         public EntityControls Controls = new();
@@ -95,5 +116,6 @@ namespace Vintagestory.API.Common
     {
         public IPlayer Player;
         public string PlayerUID => Player?.PlayerUID;
+        public EntitySelection EntitySelection;
     }
 }

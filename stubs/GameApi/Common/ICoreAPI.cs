@@ -9,6 +9,10 @@ namespace Vintagestory.API.Common
         IWorldAccessor World { get; }
         IEventAPI Event { get; }
         string DataBasePath { get; }
+        string GetOrCreateDataPath(string foldername);
+        void RegisterBlockClass(string blockClassName, Type blockType);
+        void RegisterBlockEntityClass(string className, Type blockentityType);
+        void RegisterItemClass(string itemClassName, Type itemType);
         T LoadModConfig<T>(string filename);
         void StoreModConfig<T>(T config, string filename);
     }

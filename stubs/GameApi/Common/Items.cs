@@ -1,7 +1,9 @@
 // Stand-in for the host game's API, written from the parts' calls.
 using System.Runtime.CompilerServices;
+using Vintagestory.API.Client;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common
 {
@@ -20,8 +22,22 @@ namespace Vintagestory.API.Common
         public CollectibleBehavior[] CollectibleBehaviors = Array.Empty<CollectibleBehavior>();
         public int MaxStackSize = 64;
         public int Durability;
+        public int ToolTier;
+        public EnumTool? Tool;
+        public EnumItemDamageSource[] DamagedBy;
+        public JsonObject Attributes;
+        public Dictionary<string, string> Variant { get; set; } = new();
 
         public virtual void OnLoaded(ICoreAPI api) { this.api = api; }
+        public virtual void OnUnloaded(ICoreAPI api) { }
+
+        /// <summary>The dash-separated part of the code's path at this index, from the start or from the end.</summary>
+        public string FirstCodePart(int atPosition = 0) => Code?.Path.Split('-').ElementAtOrDefault(atPosition);
+        public string LastCodePart(int atPosition = 0)
+        {
+            string[] parts = Code?.Path.Split('-') ?? Array.Empty<string>();
+            return parts.ElementAtOrDefault(parts.Length - 1 - atPosition);
+        }
 
         public bool HasBehavior<T>(bool withInheritance = false) where T : CollectibleBehavior => GetBehavior<T>(withInheritance) != null;
 
@@ -46,11 +62,32 @@ namespace Vintagestory.API.Common
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual string GetHeldTpUseAnimation(ItemSlot activeHotbarSlot, Entity forEntity) => "interactstatic";
+        public virtual string GetHeldTpHitAnimation(ItemSlot slot, Entity byEntity) => "breakhand";
+
+        public virtual WorldInteraction[] GetHeldInteractionHelp(ItemSlot inSlot) => Array.Empty<WorldInteraction>();
+        public virtual SkillItem[] GetToolModes(ItemSlot slot, IClientPlayer forPlayer, BlockSelection blockSel) => null;
+        public virtual int GetToolMode(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSelection) => 0;
+        public virtual void SetToolMode(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSelection, int toolMode) { }
+
+        /// <summary>Each tick of breaking a block with this in hand: the block takes dt of work.</summary>
+        public virtual float OnBlockBreaking(IPlayer player, BlockSelection blockSel, ItemSlot itemslot, float remainingResistance, float dt, int counter)
+        {
+            Block block = player.Entity.World.BlockAccessor.GetBlock(blockSel.Position);
+            return block.OnGettingBroken(player, blockSel, itemslot, remainingResistance, dt, counter);
+        }
+
+        /// <summary>When the block gives way: it breaks with its drops, and the tool wears if block breaking damages it.</summary>
+        public virtual bool OnBlockBrokenWith(IWorldAccessor world, Entity byEntity, ItemSlot itemslot, BlockSelection blockSel, float dropQuantityMultiplier = 1)
+        {
+            IPlayer byPlayer = (byEntity as EntityPlayer)?.Player;
+            world.BlockAccessor.BreakBlock(blockSel.Position, byPlayer, dropQuantityMultiplier);
+            if (DamagedBy != null && DamagedBy.Contains(EnumItemDamageSource.BlockBreaking)) DamageItem(world, byEntity, itemslot);
+            return true;
+        }
     }
 
     public class Item : CollectibleObject
     {
-        public EnumTool? Tool;
     }
 
     public class ItemStack
@@ -60,12 +97,15 @@ namespace Vintagestory.API.Common
         public Block Block => Collectible as Block;
         public int StackSize;
         public ITreeAttribute Attributes { get; set; } = new TreeAttribute();
+        public ITreeAttribute TempAttributes { get; set; } = new TreeAttribute();
 
         public ItemStack(CollectibleObject collectible, int stacksize = 1)
         {
             Collectible = collectible;
             StackSize = stacksize;
         }
+
+        public ItemStack Clone() => new(Collectible, StackSize) { Attributes = Attributes.Clone() };
     }
 
     public class ItemSlot

@@ -14,8 +14,14 @@ namespace Vintagestory.API.Common
         IPlayer[] AllOnlinePlayers { get; }
         IList<Block> Blocks { get; }
         IList<Item> Items { get; }
+        Random Rand { get; }
         Block GetBlock(AssetLocation code);
         Item GetItem(AssetLocation code);
+        IPlayer PlayerByUid(string playerUid);
+        void PlaySoundAt(AssetLocation location, Entities.Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
+        void PlaySoundAt(AssetLocation location, BlockPos pos, double yOffset, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
+        Entities.Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null);
+        void SpawnCubeParticles(BlockPos blockPos, Vec3d pos, float radius, int quantity, float scale = 1, IPlayer dualCallByPlayer = null, Vec3f velocity = null);
     }
 
     public interface IBlockAccessor
@@ -24,7 +30,10 @@ namespace Vintagestory.API.Common
         int MapSizeY { get; }
         int MapSizeZ { get; }
         Block GetBlock(BlockPos pos);
+        Block GetBlock(BlockPos pos, int layer);
+        Block GetBlockRaw(int x, int y, int z, int layer = 0);
         void SetBlock(int blockId, BlockPos pos);
+        void BreakBlock(BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1);
         BlockEntity GetBlockEntity(BlockPos pos);
         T GetBlockEntity<T>(BlockPos pos) where T : BlockEntity;
     }

@@ -32,6 +32,11 @@ namespace GameApi.Host
 
         private string ConfigPath(string filename) => Path.Combine(DataBasePath, "ModConfig", filename);
 
+        public string GetOrCreateDataPath(string foldername) => Directory.CreateDirectory(Path.Combine(DataBasePath, foldername)).FullName;
+        public void RegisterBlockClass(string blockClassName, Type blockType) => Host.Classes.Blocks[blockClassName] = blockType;
+        public void RegisterBlockEntityClass(string className, Type blockentityType) => Host.Classes.BlockEntities[className] = blockentityType;
+        public void RegisterItemClass(string itemClassName, Type itemType) => Host.Classes.Items[itemClassName] = itemType;
+
         /// <summary>Reads a JSON file from the ModConfig folder; a missing file gives the default (null).</summary>
         public T LoadModConfig<T>(string filename)
         {
@@ -55,7 +60,24 @@ namespace GameApi.Host
 
     public class ClientApi : CoreApi, ICoreClientAPI
     {
-        public ClientApi(GameHost host) : base(host, EnumAppSide.Client) { }
+        public ClientApi(GameHost host) : base(host, EnumAppSide.Client) { Gui = new GuiApi(this); }
+
+        public GuiApi Gui { get; }
+        IGuiAPI ICoreClientAPI.Gui => Gui;
+    }
+
+    /// <summary>Draws nothing: an svg icon is only looked up among the assets.</summary>
+    public class GuiApi : IGuiAPI
+    {
+        private readonly ClientApi capi;
+
+        public GuiApi(ClientApi capi) { this.capi = capi; }
+
+        public LoadedTexture LoadSvgWithPadding(AssetLocation loc, int textureWidth, int textureHeight, int padding = 0, int? color = 0)
+        {
+            if (!capi.Host.Assets.Exists(loc)) throw new FileNotFoundException("No such svg asset: " + loc);
+            return new LoadedTexture(capi, textureWidth, textureHeight);
+        }
     }
 
     public class InventoryManager : IPlayerInventoryManager

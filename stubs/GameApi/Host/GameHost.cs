@@ -1,5 +1,6 @@
 // Stand-in for the host game's engine: one process holding the server and the client, as in a single-player game.
 using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 using Vintagestory.GameContent;
 
@@ -16,6 +17,7 @@ namespace GameApi.Host
         public ClientApi Client { get; private set; }
         public ServerPlayer Player { get; private set; }
         public ClassRegistry Classes { get; } = new();
+        public AssetManager Assets { get; private set; }
 
         /// <summary>Called on each side while its assets load, before AssetsLoaded: the place to give the world its content.</summary>
         public event Action<CoreApi> AssetsLoading;
@@ -33,13 +35,18 @@ namespace GameApi.Host
         public void Start()
         {
             List<Mod> mods = ModLoader.Discover(ModsPath);
+            Assets = new AssetManager(mods);
             var gameMod = new Mod { Info = new ModInfo { ModID = "game", Name = "Game" }, Logger = new Logger("game") };
             Server = new ServerApi(this);
             Client = new ClientApi(this);
             foreach (CoreApi api in Sides)
             {
                 api.ModLoader.CreateSystems(mods, gameMod, GameSystems);
-                api.ModLoader.StartAll(() => AssetsLoading?.Invoke(api));
+                api.ModLoader.StartAll(() =>
+                {
+                    Assets.LoadCollectibles(api.World, Classes);
+                    AssetsLoading?.Invoke(api);
+                });
             }
         }
 
@@ -70,10 +77,38 @@ namespace GameApi.Host
             foreach (CoreApi api in Sides) api.Event.RunDue();
         }
 
+        /// <summary>
+        /// The joined player breaks the block at pos with the held item, as the engine does: a tick every 1/30 s
+        /// while it resists, then the item's OnBlockBrokenWith while the block is still there. False if it never gives way.
+        /// </summary>
+        public bool MineBlock(BlockPos pos, float maxSeconds = 60)
+        {
+            var world = Server.World;
+            var blockSel = new BlockSelection { Position = pos.Copy() };
+            Player.CurrentBlockSelection = blockSel;
+            ItemSlot slot = Player.InventoryManager.ActiveHotbarSlot;
+            float remaining = world.BlockAccessor.GetBlock(pos).Resistance;
+            const float dt = 1 / 30f;
+            for (int counter = 0; remaining > 0; counter++)
+            {
+                if (counter * dt > maxSeconds) return false;
+                CollectibleObject held = slot.Itemstack?.Collectible;
+                remaining = held != null
+                    ? held.OnBlockBreaking(Player, blockSel, slot, remaining, dt, counter)
+                    : world.BlockAccessor.GetBlock(pos).OnGettingBroken(Player, blockSel, slot, remaining, dt, counter);
+            }
+            if (slot.Itemstack != null) slot.Itemstack.Collectible.OnBlockBrokenWith(world, Player.Entity, slot, blockSel);
+            else world.BlockAccessor.BreakBlock(pos, Player);
+            return true;
+        }
+
         public void Dispose()
         {
-            Client?.ModLoader.DisposeAll();
-            Server?.ModLoader.DisposeAll();
+            foreach (CoreApi api in new CoreApi[] { Client, Server }.Where(a => a != null))
+            {
+                foreach (var collectible in api.World.Blocks.Cast<CollectibleObject>().Concat(api.World.Items)) collectible.OnUnloaded(api);
+                api.ModLoader.DisposeAll();
+            }
         }
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for the host game's engine: one side's world, its registered blocks and items, and its blocks in place.
 using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
 using Vintagestory.API.MathTools;
 
 namespace GameApi.Host
@@ -18,6 +19,9 @@ namespace GameApi.Host
         public IPlayer[] AllOnlinePlayers => Players.ToArray();
         public IList<Block> Blocks { get; } = new List<Block>();
         public IList<Item> Items { get; } = new List<Item>();
+        public Random Rand { get; } = new Random(1);
+        public List<(AssetLocation Sound, Vec3d Position)> SoundsPlayed { get; } = new();
+        public List<EntityItem> ItemEntities { get; } = new();
 
         public World(CoreApi api)
         {
@@ -37,6 +41,23 @@ namespace GameApi.Host
 
         public Block GetBlock(AssetLocation code) => Blocks.FirstOrDefault(b => b.Code == code);
         public Item GetItem(AssetLocation code) => Items.FirstOrDefault(i => i.Code == code);
+        public IPlayer PlayerByUid(string playerUid) => Players.FirstOrDefault(p => p.PlayerUID == playerUid);
+
+        /// <summary>Plays nothing; the sound and where it was played are kept.</summary>
+        public void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1) =>
+            SoundsPlayed.Add((location, atEntity.Pos?.XYZ));
+        public void PlaySoundAt(AssetLocation location, BlockPos pos, double yOffset, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1) =>
+            SoundsPlayed.Add((location, new Vec3d(pos.X + 0.5, pos.Y + 0.5 + yOffset, pos.Z + 0.5)));
+
+        public Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null)
+        {
+            var entity = new EntityItem { Api = Api, World = this, Itemstack = itemstack, Code = new AssetLocation("item") };
+            entity.Pos.SetPos(position);
+            ItemEntities.Add(entity);
+            return entity;
+        }
+
+        public void SpawnCubeParticles(BlockPos blockPos, Vec3d pos, float radius, int quantity, float scale = 1, IPlayer dualCallByPlayer = null, Vec3f velocity = null) { }
     }
 
     /// <summary>The blocks placed in a world, with their block entities, kept in memory.</summary>
@@ -53,6 +74,9 @@ namespace GameApi.Host
         public int MapSizeZ => 1024000;
 
         public Block GetBlock(BlockPos pos) => world.Blocks[blocks.TryGetValue(pos, out int id) ? id : 0];
+        public Block GetBlock(BlockPos pos, int layer) => GetBlock(pos);
+        public Block GetBlockRaw(int x, int y, int z, int layer = 0) => GetBlock(new BlockPos(x, y, z));
+        public void BreakBlock(BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1) => GetBlock(pos).OnBlockBroken(world, pos, byPlayer, dropQuantityMultiplier);
 
         /// <summary>Places a block; the old block entity is removed, and one of the new block's entity class is created.</summary>
         public void SetBlock(int blockId, BlockPos pos)

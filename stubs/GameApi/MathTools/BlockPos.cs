@@ -23,6 +23,7 @@ namespace Vintagestory.API.MathTools
         public BlockPos UpCopy(int dy = 1) => AddCopy(0, dy, 0);
         public BlockPos DownCopy(int dy = 1) => AddCopy(0, -dy, 0);
         public Vec3d ToVec3d() => new(X, Y, Z);
+        public float HorDistanceSqTo(double x, double z) => (float)((X - x) * (X - x) + (Z - z) * (Z - z));
 
         public bool Equals(BlockPos other) => other is not null && other.X == X && other.Y == Y && other.Z == Z && other.dimension == dimension;
         public override bool Equals(object obj) => Equals(obj as BlockPos);

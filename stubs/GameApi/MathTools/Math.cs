@@ -6,6 +6,8 @@ namespace Vintagestory.API.MathTools
         public static float Clamp(float val, float min, float max) => val < min ? min : val > max ? max : val;
         public static int Clamp(int val, int min, int max) => val < min ? min : val > max ? max : val;
         public static double Clamp(double val, double min, double max) => val < min ? min : val > max ? max : val;
+        public static float Sqrt(float value) => MathF.Sqrt(value);
+        public static float Sqrt(double value) => (float)Math.Sqrt(value);
     }
 
     public class Vec3d
@@ -14,5 +16,47 @@ namespace Vintagestory.API.MathTools
 
         public Vec3d() { }
         public Vec3d(double x, double y, double z) { X = x; Y = y; Z = z; }
+    }
+}
+
+namespace Vintagestory.API.MathTools
+{
+    public class Vec3i
+    {
+        public int X, Y, Z;
+
+        public Vec3i(int x, int y, int z) { X = x; Y = y; Z = z; }
+
+        /// <summary>The 26 offsets around a block: faces, edges and corners.</summary>
+        public static readonly Vec3i[] DirectAndIndirectNeighbours =
+            (from x in new[] { -1, 0, 1 } from y in new[] { -1, 0, 1 } from z in new[] { -1, 0, 1 }
+             where x != 0 || y != 0 || z != 0 select new Vec3i(x, y, z)).ToArray();
+
+        public bool Equals(int x, int y, int z) => X == x && Y == y && Z == z;
+    }
+
+    public class Vec4i
+    {
+        public int X, Y, Z, W;
+
+        public Vec4i(int x, int y, int z, int w) { X = x; Y = y; Z = z; W = w; }
+        public Vec4i(BlockPos pos, int w) : this(pos.X, pos.Y, pos.Z, w) { }
+    }
+
+    public static class ColorUtil
+    {
+        public const int WhiteArgb = -1;
+        public const int BlackArgb = -16777216;
+    }
+}
+
+namespace Vintagestory.API.MathTools
+{
+    public class Vec3f
+    {
+        public float X, Y, Z;
+
+        public Vec3f() { }
+        public Vec3f(float x, float y, float z) { X = x; Y = y; Z = z; }
     }
 }

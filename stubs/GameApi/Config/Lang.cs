@@ -1,0 +1,25 @@
+// Stand-in for the host game's API, written from the parts' calls.
+namespace Vintagestory.API.Config
+{
+    /// <summary>Translations from the mods' lang/en.json files, keyed "domain:key".</summary>
+    public static class Lang
+    {
+        public static readonly Dictionary<string, string> Entries = new();
+
+        public static bool HasTranslation(string key) => Find(key) != null;
+
+        private static string Find(string key)
+        {
+            if (Entries.TryGetValue(key, out string text)) return text;
+            if (!key.Contains(':') && Entries.TryGetValue("game:" + key, out text)) return text;
+            return null;
+        }
+
+        /// <summary>The text for the key with its {0} placeholders filled, or the key itself when there is none.</summary>
+        public static string Get(string key, params object[] args)
+        {
+            string text = Find(key) ?? key;
+            return args == null || args.Length == 0 ? text : string.Format(text, args);
+        }
+    }
+}

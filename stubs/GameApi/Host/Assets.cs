@@ -1,0 +1,78 @@
+// Stand-in for the host game's engine: the mods' asset files, their lang entries, and blocks and items built from their JSON.
+using Newtonsoft.Json.Linq;
+using Vintagestory.API.Common;
+using Vintagestory.API.Config;
+using Vintagestory.API.Datastructures;
+
+namespace GameApi.Host
+{
+    public class AssetManager
+    {
+        /// <summary>Every asset file of every mod, by "domain:path".</summary>
+        public Dictionary<AssetLocation, string> Files { get; } = new();
+
+        public AssetManager(IEnumerable<Mod> mods)
+        {
+            foreach (Mod mod in mods.Where(m => m.FolderPath != null))
+            {
+                string root = Path.Combine(mod.FolderPath, "assets");
+                if (!Directory.Exists(root)) continue;
+                foreach (string file in Directory.GetFiles(root, "*", SearchOption.AllDirectories))
+                {
+                    string[] parts = Path.GetRelativePath(root, file).Replace('\\', '/').Split('/', 2);
+                    if (parts.Length == 2) Files[new AssetLocation(parts[0], parts[1])] = file;
+                }
+            }
+            foreach (var (loc, file) in Files.Where(f => f.Key.Path == "lang/en.json"))
+            {
+                foreach (var (key, text) in JObject.Parse(File.ReadAllText(file)))
+                {
+                    Lang.Entries[key.Contains(':') ? key : loc.Domain + ":" + key] = (string)text;
+                }
+            }
+        }
+
+        public bool Exists(AssetLocation loc) => Files.ContainsKey(loc);
+
+        public IEnumerable<(AssetLocation Location, JObject Json)> JsonIn(string folder) =>
+            Files.Where(f => f.Key.Path.StartsWith(folder + "/") && f.Key.Path.EndsWith(".json")).OrderBy(f => f.Key.ToString())
+                .Select(f => (f.Key, JObject.Parse(File.ReadAllText(f.Value))));
+
+        /// <summary>Creates the world's blocks and items from the mods' blocktypes and itemtypes, one per variant.</summary>
+        public void LoadCollectibles(World world, ClassRegistry classes)
+        {
+            foreach (var (loc, json) in JsonIn("blocktypes")) Build<Block>(world, loc.Domain, json, classes.Blocks);
+            foreach (var (loc, json) in JsonIn("itemtypes")) Build<Item>(world, loc.Domain, json, classes.Items);
+        }
+
+        private static void Build<T>(World world, string domain, JObject json, Dictionary<string, Type> classes) where T : CollectibleObject
+        {
+            var variants = new List<List<(string Group, string State)>> { new() };
+            foreach (JToken group in json["variantgroups"] ?? new JArray())
+            {
+                variants = variants.SelectMany(v => group["states"].Select(state => v.Append(((string)group["code"], (string)state)).ToList())).ToList();
+            }
+            string className = (string)json["class"];
+            Type type = className == null ? typeof(T) : classes[className];
+            foreach (var variant in variants)
+            {
+                var collectible = (T)Activator.CreateInstance(type, true);
+                collectible.Code = new AssetLocation(domain, string.Join("-", variant.Select(v => v.State).Prepend((string)json["code"])));
+                collectible.Variant = variant.ToDictionary(v => v.Group, v => v.State);
+                collectible.Attributes = json["attributes"] == null ? null : new JsonObject(json["attributes"]);
+                collectible.Durability = (int?)json["durability"] ?? 0;
+                collectible.ToolTier = (int?)json["tooltier"] ?? (int?)json["toolTier"] ?? 0;
+                collectible.MaxStackSize = (int?)json["maxstacksize"] ?? (int?)json["maxStackSize"] ?? 64;
+                if (json["tool"] != null) collectible.Tool = Enum.Parse<EnumTool>((string)json["tool"], true);
+                collectible.DamagedBy = json["damagedby"]?.Select(s => Enum.Parse<EnumItemDamageSource>((string)s, true)).ToArray();
+                if (collectible is Block block)
+                {
+                    block.EntityClass = (string)json["entityClass"] ?? (string)json["entityclass"];
+                    if (json["blockmaterial"] != null) block.BlockMaterial = Enum.Parse<EnumBlockMaterial>((string)json["blockmaterial"], true);
+                    if (json["resistance"] != null) block.Resistance = (float)json["resistance"];
+                }
+                world.Register(collectible);
+            }
+        }
+    }
+}
