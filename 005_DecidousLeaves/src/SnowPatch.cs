@@ -108,10 +108,11 @@ namespace DecidousLeaves
                         // The queued set keeps a column from being queued twice while it waits.
                         if (queued.Contains(key)) continue;
                         int state = WinterState(ba, cx, cz);
-                        if (state != 1 /* not winter */) continue;
+                        // Outside winter the swept mark is dropped, so the column is swept again
+                        // in the next winter.
+                        if (state != 1 /* not winter */) { sweptState.Remove(key); continue; }
                         int swept;
-                        // A column swept under winter rules is not queued again while sweptState
-                        // holds 1 for it.
+                        // A column swept under winter rules is not queued again this winter.
                         if (sweptState.TryGetValue(key, out swept) && swept == state) continue;
                         queued.Add(key);
                         queue.Enqueue(key);

@@ -7,20 +7,20 @@ namespace Parts.Tests
 {
     public class DolabraTests
     {
-        private const string Log = "{\"treeFellingGroupCode\":\"oak\",\"treeFellingGroupSpreadIndex\":3}";
-        private const string Branch = "{\"treeFellingGroupCode\":\"oak\",\"treeFellingGroupSpreadIndex\":2}";
-        private const string Leaves = "{\"treeFellingGroupCode\":\"3oak\",\"treeFellingGroupSpreadIndex\":1}";
+        private const string Log = "{\"treeFellingGroupCode\":\"birch\",\"treeFellingGroupSpreadIndex\":3}";
+        private const string Branch = "{\"treeFellingGroupCode\":\"birch\",\"treeFellingGroupSpreadIndex\":2}";
+        private const string Leaves = "{\"treeFellingGroupCode\":\"3birch\",\"treeFellingGroupSpreadIndex\":1}";
 
         /// <summary>A trunk of six logs with a branchy log and a 5x5 crown of leaves two layers high: 54 blocks.</summary>
         private static BlockPos GrowTree(int x)
         {
             var root = new BlockPos(x, 5, 300);
-            for (int y = 0; y < 6; y++) Program.Place("log-grown-oak-ud", root.UpCopy(y), EnumBlockMaterial.Wood, Log);
-            Program.Place("log-branchy-oak", root.AddCopy(1, 4, 0), EnumBlockMaterial.Wood, Branch);
+            for (int y = 0; y < 6; y++) Program.Place("log-grown-birch-ud", root.UpCopy(y), EnumBlockMaterial.Wood, Log);
+            Program.Place("log-branchy-birch", root.AddCopy(1, 4, 0), EnumBlockMaterial.Wood, Branch);
             for (int dx = -2; dx <= 2; dx++)
                 for (int dz = -2; dz <= 2; dz++)
                     for (int y = 6; y < 8; y++)
-                        Program.Place("leaves-grown-oak", root.AddCopy(dx, y, dz), EnumBlockMaterial.Leaves, Leaves);
+                        Program.Place("leaves-grown-birch", root.AddCopy(dx, y, dz), EnumBlockMaterial.Leaves, Leaves);
             return root;
         }
 
@@ -119,7 +119,7 @@ namespace Parts.Tests
             Assert.Contains(world.SoundsPlayed, s => s.Sound.Path == "sounds/effect/treefell");
             // Leaf drops shrink by 0.85 per leaf until they round to nothing; the branchy log drops at 0.8.
             Assert.Single(Program.DropsAt(root.AddCopy(1, 4, 0)));
-            Assert.True(world.ItemEntities.Count(e => e.Itemstack.Collectible.Code.Path == "leaves-grown-oak" && e.Pos.Z > 297 && e.Pos.X > 337 && e.Pos.X < 343) < 10);
+            Assert.True(world.ItemEntities.Count(e => e.Itemstack.Collectible.Code.Path == "leaves-grown-birch" && e.Pos.Z > 297 && e.Pos.X > 337 && e.Pos.X < 343) < 10);
 
             var pickRoot = GrowTree(360);
             HoldDolabra("pick");

@@ -31,17 +31,20 @@ namespace Parts.Tests
             return booted;
         }
 
-        /// <summary>Places a block of the host's content in the server world, registering it on first use.</summary>
+        /// <summary>Places a block of the host's content in the server world, registering it on both sides on first use.</summary>
         public static Block Place(string code, BlockPos pos, EnumBlockMaterial material = EnumBlockMaterial.Stone, string attributes = null)
         {
-            var world = Host.Server.World;
-            Block block = world.GetBlock(new AssetLocation(code)) ?? world.Register(new Block
+            Block block = null;
+            foreach (var world in new[] { Host.Client.World, Host.Server.World })
             {
-                Code = new AssetLocation(code),
-                BlockMaterial = material,
-                Attributes = attributes == null ? null : new JsonObject(JToken.Parse(attributes))
-            });
-            world.BlockAccessor.SetBlock(block.Id, pos);
+                block = world.GetBlock(new AssetLocation(code)) ?? world.Register(new Block
+                {
+                    Code = new AssetLocation(code),
+                    BlockMaterial = material,
+                    Attributes = attributes == null ? null : new JsonObject(JToken.Parse(attributes))
+                });
+            }
+            Host.Server.World.BlockAccessor.SetBlock(block.Id, pos);
             return block;
         }
 

@@ -5,6 +5,11 @@ namespace Vintagestory.API.Client
 {
     public interface IClientPlayer : IPlayer { }
 
+    public interface IClientWorldAccessor : IWorldAccessor
+    {
+        IClientPlayer Player { get; }
+    }
+
     /// <summary>A texture on the graphics card; here only its size and whether it was released.</summary>
     public class LoadedTexture : IDisposable
     {
@@ -29,5 +34,17 @@ namespace Vintagestory.API.Client
     public interface ICoreClientAPI : ICoreAPI
     {
         IGuiAPI Gui { get; }
+        new IClientWorldAccessor World { get; }
+    }
+}
+
+namespace Vintagestory.API.Client
+{
+    /// <summary>A block's mesh; here only its vertex count.</summary>
+    public class MeshData
+    {
+        public int VerticesCount;
+
+        public MeshData(int capacity = 0) { VerticesCount = capacity; }
     }
 }

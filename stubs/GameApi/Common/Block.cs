@@ -1,5 +1,6 @@
 // Stand-in for the host game's API, written from the parts' calls.
 using System.Runtime.CompilerServices;
+using Vintagestory.API.Client;
 using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common
@@ -19,6 +20,28 @@ namespace Vintagestory.API.Common
         public string EntityClass;
         public float Resistance = 1f;
         public EnumBlockMaterial BlockMaterial = EnumBlockMaterial.Stone;
+        public Cuboidf[] CollisionBoxes = { new(0, 0, 0, 1, 1, 1) };
+        public Cuboidf[] SelectionBoxes = { new(0, 0, 0, 1, 1, 1) };
+
+        /// <summary>Client: the block's part of its chunk's mesh is built; the stand-in builds nothing.</summary>
+        public virtual void OnJsonTesselation(ref MeshData sourceMesh, ref int[] lightRgbsByCorner, BlockPos pos, Block[] chunkExtBlocks, int extIndex3d) { }
+
+        public virtual bool AllowSnowCoverage(IWorldAccessor world, BlockPos blockPos) => BlockMaterial != EnumBlockMaterial.Air;
+
+        /// <summary>The snow-covered form of this block: here the variant whose "cover" is "snow", if registered.</summary>
+        public virtual Block GetSnowCoveredVariant(BlockPos pos, float snowLevel) =>
+            Variant.ContainsKey("cover") ? api.World.GetBlock(new AssetLocation(Code.Domain, Code.Path.Replace("-" + Variant["cover"], "-snow"))) : null;
+
+        public virtual Cuboidf[] GetCollisionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => CollisionBoxes;
+        public virtual Cuboidf[] GetSelectionBoxes(IBlockAccessor blockAccessor, BlockPos pos) => SelectionBoxes;
+
+        /// <summary>Snow settles at pos: air gets a snow layer, a block that allows snow turns into its snow-covered variant.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void PerformSnowLevelUpdate(IBlockAccessor ba, BlockPos pos)
+        {
+            Block snowy = Id == 0 ? api.World.GetBlock(new AssetLocation("snowlayer-1")) : AllowSnowCoverage(api.World, pos) ? GetSnowCoveredVariant(pos, 1) : null;
+            if (snowy != null && snowy != this) ba.SetBlock(snowy.Id, pos);
+        }
 
         public T GetBlockEntity<T>(BlockSelection blockSel) where T : BlockEntity => api.World.BlockAccessor.GetBlockEntity<T>(blockSel.Position);
 

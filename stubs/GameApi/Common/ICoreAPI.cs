@@ -8,6 +8,7 @@ namespace Vintagestory.API.Common
         IModLoader ModLoader { get; }
         IWorldAccessor World { get; }
         IEventAPI Event { get; }
+        IChatCommandApi ChatCommands { get; }
         string DataBasePath { get; }
         string GetOrCreateDataPath(string foldername);
         void RegisterBlockClass(string blockClassName, Type blockType);

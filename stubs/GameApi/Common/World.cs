@@ -15,6 +15,7 @@ namespace Vintagestory.API.Common
         IList<Block> Blocks { get; }
         IList<Item> Items { get; }
         Random Rand { get; }
+        int SeaLevel { get; }
         Block GetBlock(AssetLocation code);
         Item GetItem(AssetLocation code);
         IPlayer PlayerByUid(string playerUid);
@@ -29,6 +30,10 @@ namespace Vintagestory.API.Common
         int MapSizeX { get; }
         int MapSizeY { get; }
         int MapSizeZ { get; }
+        int ChunkSize { get; }
+        ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0);
+        int GetRainMapHeightAt(int posX, int posZ);
+        void MarkBlockDirty(BlockPos pos, IPlayer skipPlayer = null);
         Block GetBlock(BlockPos pos);
         Block GetBlock(BlockPos pos, int layer);
         Block GetBlockRaw(int x, int y, int z, int layer = 0);

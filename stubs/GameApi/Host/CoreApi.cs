@@ -16,6 +16,8 @@ namespace GameApi.Host
         IWorldAccessor ICoreAPI.World => World;
         public EventApi Event { get; }
         IEventAPI ICoreAPI.Event => Event;
+        public ChatCommandApi ChatCommands { get; } = new();
+        IChatCommandApi ICoreAPI.ChatCommands => ChatCommands;
         public string DataBasePath { get; }
         public GameHost Host { get; }
 
@@ -64,6 +66,7 @@ namespace GameApi.Host
 
         public GuiApi Gui { get; }
         IGuiAPI ICoreClientAPI.Gui => Gui;
+        IClientWorldAccessor ICoreClientAPI.World => World;
     }
 
     /// <summary>Draws nothing: an svg icon is only looked up among the assets.</summary>
@@ -85,7 +88,8 @@ namespace GameApi.Host
         public ItemSlot ActiveHotbarSlot { get; set; } = new ItemSlot();
     }
 
-    public class ServerPlayer : IServerPlayer
+    /// <summary>The one player, seen by both sides of the process.</summary>
+    public class ServerPlayer : IServerPlayer, IClientPlayer
     {
         public string PlayerName { get; init; }
         public string PlayerUID { get; init; }

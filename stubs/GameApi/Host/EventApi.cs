@@ -38,17 +38,19 @@ namespace GameApi.Host
         public long RegisterCallback(Action<float> onTimePassed, int millisecondDelay) => Add(onTimePassed, 0, millisecondDelay, false);
         public void UnregisterCallback(long listenerId) => timers.Remove(listenerId);
 
-        /// <summary>Runs every listener and callback that is due by now, each with the seconds since it last ran.</summary>
+        /// <summary>Runs every listener and callback due by now, in time order, a listener once per interval that passed.</summary>
         public void RunDue()
         {
             long now = world.ElapsedMilliseconds;
-            foreach (var (id, timer) in timers.OrderBy(t => t.Value.NextAt).ToArray())
+            while (true)
             {
-                if (timer.NextAt > now || !timers.ContainsKey(id)) continue;
-                float dt = (now - timer.LastAt) / 1000f;
-                timer.LastAt = now;
-                if (timer.Repeat) timer.NextAt = now + Math.Max(1, timer.Interval);
-                else timers.Remove(id);
+                var due = timers.Where(t => t.Value.NextAt <= now).OrderBy(t => t.Value.NextAt).FirstOrDefault();
+                if (due.Value == null) return;
+                Timer timer = due.Value;
+                float dt = (timer.NextAt - timer.LastAt) / 1000f;
+                timer.LastAt = timer.NextAt;
+                if (timer.Repeat) timer.NextAt += Math.Max(1, timer.Interval);
+                else timers.Remove(due.Key);
                 timer.Handler(dt);
             }
         }

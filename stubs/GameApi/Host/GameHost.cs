@@ -19,6 +19,9 @@ namespace GameApi.Host
         public ClassRegistry Classes { get; } = new();
         public AssetManager Assets { get; private set; }
 
+        /// <summary>The temperature everywhere in the world, in °C.</summary>
+        public float Temperature = 15f;
+
         /// <summary>Called on each side while its assets load, before AssetsLoaded: the place to give the world its content.</summary>
         public event Action<CoreApi> AssetsLoading;
 
@@ -28,6 +31,9 @@ namespace GameApi.Host
             DataPath = dataPath;
             Classes.Blocks["BlockGrindingWheel"] = typeof(BlockGrindingWheel);
             Classes.BlockEntities["GrindingWheel"] = typeof(BlockEntityGrindingWheel);
+            Classes.Blocks["BlockLeaves"] = typeof(BlockLeaves);
+            Classes.Blocks["BlockLeavesNarrow"] = typeof(BlockLeavesNarrow);
+            Classes.Blocks["BlockVines"] = typeof(BlockVines);
         }
 
         public IEnumerable<CoreApi> Sides => new CoreApi[] { Server, Client };
@@ -66,7 +72,11 @@ namespace GameApi.Host
         /// <summary>Runs a chat command line as the joined player: '/' on the server, '.' on the client.</summary>
         public string RunCommand(string line)
         {
-            return "Unknown command: " + line;
+            CoreApi api = line.StartsWith('/') ? Server : line.StartsWith('.') ? Client : null;
+            if (api == null) return "Commands start with '/' (server) or '.' (client)";
+            var caller = new Caller { Player = Player, Side = api.Side };
+            TextCommandResult result = api.ChatCommands.Execute(line.Substring(1), caller);
+            return result.StatusMessage;
         }
 
         /// <summary>Lets game time pass: entities tick on the server, then due tick listeners and callbacks run on each side.</summary>

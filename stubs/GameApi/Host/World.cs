@@ -1,11 +1,12 @@
 // Stand-in for the host game's engine: one side's world, its registered blocks and items, and its blocks in place.
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Client;
 using Vintagestory.API.MathTools;
 
 namespace GameApi.Host
 {
-    public class World : IWorldAccessor
+    public class World : IClientWorldAccessor
     {
         public CoreApi Api { get; }
         ICoreAPI IWorldAccessor.Api => Api;
@@ -17,9 +18,11 @@ namespace GameApi.Host
         public long ElapsedMilliseconds { get; set; }
         public List<IPlayer> Players { get; } = new();
         public IPlayer[] AllOnlinePlayers => Players.ToArray();
+        public IClientPlayer Player => Api.Host.Player;
         public IList<Block> Blocks { get; } = new List<Block>();
         public IList<Item> Items { get; } = new List<Item>();
         public Random Rand { get; } = new Random(1);
+        public int SeaLevel => 110;
         public List<(AssetLocation Sound, Vec3d Position)> SoundsPlayed { get; } = new();
         public List<EntityItem> ItemEntities { get; } = new();
 
@@ -66,12 +69,30 @@ namespace GameApi.Host
         private readonly World world;
         private readonly Dictionary<BlockPos, int> blocks = new();
         private readonly Dictionary<BlockPos, BlockEntity> blockEntities = new();
+        private readonly Dictionary<(int X, int Z), SortedSet<int>> columns = new();
 
         public BlockAccessor(World world) { this.world = world; }
 
         public int MapSizeX => 1024000;
         public int MapSizeY => 256;
         public int MapSizeZ => 1024000;
+        public int ChunkSize => 32;
+
+        /// <summary>The climate is the same everywhere: the temperature the host (or a test) sets.</summary>
+        public ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0) =>
+            new() { Temperature = world.Api.Host.Temperature, Rainfall = 0.5f, WorldgenRainfall = 0.5f, Fertility = 0.5f, ForestDensity = 0.5f };
+
+        /// <summary>The height of the highest block in the column, 0 where there is none.</summary>
+        public int GetRainMapHeightAt(int posX, int posZ) => columns.TryGetValue((posX, posZ), out var ys) && ys.Count > 0 ? ys.Max : 0;
+
+        /// <summary>The client re-tessellates the block; the server passes the mark on to the client.</summary>
+        public void MarkBlockDirty(BlockPos pos, IPlayer skipPlayer = null)
+        {
+            if (world.Side == EnumAppSide.Server) { world.Api.Host.Client?.World.BlockAccessor.MarkBlockDirty(pos); return; }
+            MeshData mesh = new(24);
+            int[] light = new int[4];
+            GetBlock(pos).OnJsonTesselation(ref mesh, ref light, pos, null, 0);
+        }
 
         public Block GetBlock(BlockPos pos) => world.Blocks[blocks.TryGetValue(pos, out int id) ? id : 0];
         public Block GetBlock(BlockPos pos, int layer) => GetBlock(pos);
@@ -84,7 +105,17 @@ namespace GameApi.Host
             pos = pos.Copy();
             RemoveBlockEntity(pos);
             blocks[pos] = blockId;
+            if (!columns.TryGetValue((pos.X, pos.Z), out var ys)) columns[(pos.X, pos.Z)] = ys = new SortedSet<int>();
+            if (blockId == 0) ys.Remove(pos.Y); else ys.Add(pos.Y);
             Block block = world.Blocks[blockId];
+            // The server's change reaches the client world, which tessellates the block.
+            World client = world.Side == EnumAppSide.Server ? world.Api.Host.Client?.World : null;
+            Block clientBlock = client?.GetBlock(block.Code);
+            if (clientBlock != null)
+            {
+                client.BlockAccessor.SetBlock(clientBlock.Id, pos);
+                client.BlockAccessor.MarkBlockDirty(pos);
+            }
             if (block.EntityClass != null)
             {
                 var blockEntity = (BlockEntity)Activator.CreateInstance(world.Api.Host.Classes.BlockEntities[block.EntityClass]);
