@@ -15,12 +15,6 @@ namespace Parts.Tests
             return slot;
         }
 
-        private static void Give(string itemCode)
-        {
-            var world = Program.Host.Server.World;
-            if (world.GetItem(new AssetLocation(itemCode)) == null) world.Register(new Item { Code = new AssetLocation(itemCode) });
-        }
-
         [Fact]
         public void ConfigIsCreatedAndTheItemClassRegisteredUnderTheModId()
         {
@@ -52,7 +46,7 @@ namespace Parts.Tests
         [Fact]
         public void AshlarModeTurnsRockIntoBricksExceptMarbleAndRocksWithoutBricks()
         {
-            Give("stonebrick-granite");
+            Program.Item("stonebrick-granite");
             var granite = new BlockPos(200, 5, 200);
             Program.Place("rock-granite", granite);
             var slot = HoldChiselPick(0);
@@ -61,7 +55,7 @@ namespace Parts.Tests
             Assert.Equal(299, slot.Itemstack.Collectible.GetRemainingDurability(slot.Itemstack));
             Assert.Equal(0, Program.Host.Server.World.BlockAccessor.GetBlock(granite).Id);
 
-            Give("stonebrick-whitemarble");
+            Program.Item("stonebrick-whitemarble");
             var marble = new BlockPos(201, 5, 200);
             Program.Place("rock-whitemarble", marble);
             Program.Host.MineBlock(marble);

@@ -48,6 +48,17 @@ namespace Parts.Tests
             return block;
         }
 
+        /// <summary>An item of the host's content, registered on both sides on first use.</summary>
+        public static Item Item(string code)
+        {
+            Item item = null;
+            foreach (var world in new[] { Host.Client.World, Host.Server.World })
+            {
+                item = world.GetItem(new AssetLocation(code)) ?? world.Register(new Item { Code = new AssetLocation(code) });
+            }
+            return item;
+        }
+
         /// <summary>Puts a stack of the item in the joined player's active hotbar slot.</summary>
         public static ItemSlot Hold(string code)
         {

@@ -28,6 +28,8 @@ namespace Vintagestory.API.Client
 
     public interface IGuiAPI
     {
+        List<GuiDialog> OpenedGuis { get; }
+        GuiComposer CreateCompo(string dialogName, ElementBounds bounds);
         LoadedTexture LoadSvgWithPadding(AssetLocation loc, int textureWidth, int textureHeight, int padding = 0, int? color = 0);
     }
 
@@ -35,6 +37,7 @@ namespace Vintagestory.API.Client
     {
         IGuiAPI Gui { get; }
         new IClientWorldAccessor World { get; }
+        new IClientNetworkAPI Network { get; }
     }
 }
 

@@ -23,6 +23,8 @@ namespace Vintagestory.API.Common
             Path = path;
         }
 
+        public bool BeginsWith(string domain, string partialPath) => Domain == domain && Path.StartsWith(partialPath);
+
         public bool IsWildCard => Path.Contains('*') || Path.StartsWith('@');
 
         /// <summary>True when this code matches a pattern whose path may hold '*' wildcards (or is a regex after '@').</summary>

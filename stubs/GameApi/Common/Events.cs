@@ -19,5 +19,6 @@ namespace Vintagestory.API.Server
     public interface IServerEventAPI : IEventAPI
     {
         event PlayerDelegate PlayerJoin;
+        void ServerRunPhase(EnumServerRunPhase runPhase, Action handler);
     }
 }

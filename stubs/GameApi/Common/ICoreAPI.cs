@@ -9,6 +9,7 @@ namespace Vintagestory.API.Common
         IWorldAccessor World { get; }
         IEventAPI Event { get; }
         IChatCommandApi ChatCommands { get; }
+        INetworkAPI Network { get; }
         string DataBasePath { get; }
         string GetOrCreateDataPath(string foldername);
         void RegisterBlockClass(string blockClassName, Type blockType);

@@ -26,6 +26,9 @@ namespace Vintagestory.API.Common
         public EnumTool? Tool;
         public EnumItemDamageSource[] DamagedBy;
         public JsonObject Attributes;
+        public TransitionableProperties[] TransitionableProps;
+        public CombustibleProperties CombustibleProps;
+        public virtual EnumItemClass ItemClass => this is Block ? EnumItemClass.Block : EnumItemClass.Item;
         public Dictionary<string, string> Variant { get; set; } = new();
 
         public virtual void OnLoaded(ICoreAPI api) { this.api = api; }
@@ -43,6 +46,23 @@ namespace Vintagestory.API.Common
 
         public T GetBehavior<T>(bool withInheritance = true) where T : CollectibleBehavior =>
             (T)CollectibleBehaviors.FirstOrDefault(b => withInheritance ? b is T : b.GetType() == typeof(T));
+
+        /// <summary>How many of the source stack fit onto the sink stack: only equal stacks merge, up to the max stack size.</summary>
+        public virtual int GetMergableQuantity(ItemStack sinkStack, ItemStack sourceStack, EnumMergePriority priority) =>
+            sinkStack.Equals(sourceStack) ? Math.Max(0, Math.Min(MaxStackSize - sinkStack.StackSize, sourceStack.StackSize)) : 0;
+
+        public virtual void TryMergeStacks(ItemStackMergeOperation op)
+        {
+            ItemStack sink = op.SinkSlot.Itemstack, source = op.SourceSlot.Itemstack;
+            int moved = Math.Min(op.RequestedQuantity, GetMergableQuantity(sink, source, op.CurrentPriority));
+            sink.StackSize += moved;
+            source.StackSize -= moved;
+            if (source.StackSize <= 0) op.SourceSlot.Itemstack = null;
+            op.MovedQuantity = moved;
+        }
+
+        public virtual string GetHeldItemName(ItemStack itemStack) =>
+            Config.Lang.Get(Code.Domain + ":" + (ItemClass == EnumItemClass.Block ? "block-" : "item-") + Code.Path);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual int GetMaxDurability(ItemStack itemstack) => Durability;
@@ -105,7 +125,12 @@ namespace Vintagestory.API.Common
             StackSize = stacksize;
         }
 
+        public EnumItemClass Class => Collectible.ItemClass;
+        public string GetName() => Collectible.GetHeldItemName(this);
         public ItemStack Clone() => new(Collectible, StackSize) { Attributes = Attributes.Clone() };
+
+        /// <summary>Same collectible and same attributes, whatever the stack size.</summary>
+        public bool Equals(ItemStack other) => other != null && other.Collectible == Collectible && TreeAttribute.Same(Attributes, other.Attributes);
     }
 
     public class ItemSlot

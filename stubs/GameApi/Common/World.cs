@@ -16,6 +16,7 @@ namespace Vintagestory.API.Common
         IList<Item> Items { get; }
         Random Rand { get; }
         int SeaLevel { get; }
+        Datastructures.ITreeAttribute Config { get; }
         Block GetBlock(AssetLocation code);
         Item GetItem(AssetLocation code);
         IPlayer PlayerByUid(string playerUid);

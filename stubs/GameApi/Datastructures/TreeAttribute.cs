@@ -44,6 +44,14 @@ namespace Vintagestory.API.Datastructures
         public ITreeAttribute GetOrAddTreeAttribute(string key) => GetTreeAttribute(key) ?? (ITreeAttribute)(values[key] = new TreeAttribute());
         public IEnumerable<string> Keys => values.Keys;
 
+        /// <summary>True when both trees hold the same keys with equal values, sub-trees compared the same way.</summary>
+        public static bool Same(ITreeAttribute a, ITreeAttribute b)
+        {
+            if (a is not TreeAttribute x || b is not TreeAttribute y) return a == b;
+            return x.values.Count == y.values.Count && x.values.All(pair => y.values.TryGetValue(pair.Key, out object other)
+                && (pair.Value is ITreeAttribute tree ? Same(tree, other as ITreeAttribute) : Equals(pair.Value, other)));
+        }
+
         public ITreeAttribute Clone()
         {
             var copy = new TreeAttribute();

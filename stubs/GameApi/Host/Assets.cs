@@ -64,6 +64,8 @@ namespace GameApi.Host
                 collectible.ToolTier = (int?)json["tooltier"] ?? (int?)json["toolTier"] ?? 0;
                 collectible.MaxStackSize = (int?)json["maxstacksize"] ?? (int?)json["maxStackSize"] ?? 64;
                 if (json["tool"] != null) collectible.Tool = Enum.Parse<EnumTool>((string)json["tool"], true);
+                collectible.TransitionableProps = json["transitionableProps"]?.ToObject<TransitionableProperties[]>();
+                collectible.CombustibleProps = json["combustibleProps"]?.ToObject<CombustibleProperties>();
                 collectible.DamagedBy = json["damagedby"]?.Select(s => Enum.Parse<EnumItemDamageSource>((string)s, true)).ToArray();
                 if (collectible is Block block)
                 {

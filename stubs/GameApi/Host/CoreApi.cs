@@ -17,6 +17,8 @@ namespace GameApi.Host
         public EventApi Event { get; }
         IEventAPI ICoreAPI.Event => Event;
         public ChatCommandApi ChatCommands { get; } = new();
+        public NetworkApi Network { get; }
+        INetworkAPI ICoreAPI.Network => Network;
         IChatCommandApi ICoreAPI.ChatCommands => ChatCommands;
         public string DataBasePath { get; }
         public GameHost Host { get; }
@@ -30,6 +32,7 @@ namespace GameApi.Host
             ModLoader = new ModLoader(this);
             World = new World(this);
             Event = new EventApi(World);
+            Network = new NetworkApi(this);
         }
 
         private string ConfigPath(string filename) => Path.Combine(DataBasePath, "ModConfig", filename);
@@ -58,6 +61,7 @@ namespace GameApi.Host
     {
         public ServerApi(GameHost host) : base(host, EnumAppSide.Server) { }
         IServerEventAPI ICoreServerAPI.Event => Event;
+        IServerNetworkAPI ICoreServerAPI.Network => Network;
     }
 
     public class ClientApi : CoreApi, ICoreClientAPI
@@ -67,6 +71,7 @@ namespace GameApi.Host
         public GuiApi Gui { get; }
         IGuiAPI ICoreClientAPI.Gui => Gui;
         IClientWorldAccessor ICoreClientAPI.World => World;
+        IClientNetworkAPI ICoreClientAPI.Network => Network;
     }
 
     /// <summary>Draws nothing: an svg icon is only looked up among the assets.</summary>
@@ -75,6 +80,9 @@ namespace GameApi.Host
         private readonly ClientApi capi;
 
         public GuiApi(ClientApi capi) { this.capi = capi; }
+
+        public List<GuiDialog> OpenedGuis { get; } = new();
+        public GuiComposer CreateCompo(string dialogName, ElementBounds bounds) => new(dialogName, bounds);
 
         public LoadedTexture LoadSvgWithPadding(AssetLocation loc, int textureWidth, int textureHeight, int padding = 0, int? color = 0)
         {
@@ -97,5 +105,14 @@ namespace GameApi.Host
         public InventoryManager InventoryManager { get; } = new();
         IPlayerInventoryManager IPlayer.InventoryManager => InventoryManager;
         public BlockSelection CurrentBlockSelection { get; set; }
+
+        /// <summary>The chat messages the server sent this player, newest last; each is also printed.</summary>
+        public List<string> Messages { get; } = new();
+
+        public void SendMessage(int groupId, string message, EnumChatType chatType, string data = null)
+        {
+            Messages.Add(message);
+            Console.WriteLine($"[Chat to {PlayerName}] {message}");
+        }
     }
 }

@@ -25,6 +25,15 @@ namespace GameApi.Host
 
         public void FirePlayerJoin(IServerPlayer player) => PlayerJoin?.Invoke(player);
 
+        private readonly List<(EnumServerRunPhase Phase, Action Handler)> runPhaseHandlers = new();
+        public void ServerRunPhase(EnumServerRunPhase runPhase, Action handler) => runPhaseHandlers.Add((runPhase, handler));
+
+        /// <summary>The server enters a run phase: its handlers run in the order they were given.</summary>
+        public void EnterRunPhase(EnumServerRunPhase runPhase)
+        {
+            foreach (var (phase, handler) in runPhaseHandlers.ToArray()) if (phase == runPhase) handler();
+        }
+
         private long Add(Action<float> handler, long interval, long delay, bool repeat)
         {
             long now = world.ElapsedMilliseconds;

@@ -1,5 +1,6 @@
 // Stand-in for the host game's engine: one process holding the server and the client, as in a single-player game.
 using Vintagestory.API.Common;
+using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 using Vintagestory.GameContent;
@@ -9,7 +10,7 @@ namespace GameApi.Host
     public class GameHost : IDisposable
     {
         /// <summary>The host's own mod systems, started beside the parts'.</summary>
-        public static readonly Type[] GameSystems = { typeof(SystemTemporalStability) };
+        public static readonly Type[] GameSystems = { typeof(SystemTemporalStability), typeof(ModSleeping) };
 
         public string ModsPath { get; }
         public string DataPath { get; }
@@ -18,6 +19,9 @@ namespace GameApi.Host
         public ServerPlayer Player { get; private set; }
         public ClassRegistry Classes { get; } = new();
         public AssetManager Assets { get; private set; }
+
+        /// <summary>The world's settings, the same on both sides.</summary>
+        public TreeAttribute WorldConfig { get; } = new();
 
         /// <summary>The temperature everywhere in the world, in °C.</summary>
         public float Temperature = 15f;
@@ -34,6 +38,10 @@ namespace GameApi.Host
             Classes.Blocks["BlockLeaves"] = typeof(BlockLeaves);
             Classes.Blocks["BlockLeavesNarrow"] = typeof(BlockLeavesNarrow);
             Classes.Blocks["BlockVines"] = typeof(BlockVines);
+            Classes.BlockEntities["GenericContainer"] = typeof(BlockEntityGenericContainer);
+            Classes.BlockEntities["GenericTypedContainer"] = typeof(BlockEntityGenericTypedContainer);
+            Classes.BlockEntities["Bed"] = typeof(BlockEntityBed);
+            Classes.Items["ItemProspectingPick"] = typeof(ItemProspectingPick);
         }
 
         public IEnumerable<CoreApi> Sides => new CoreApi[] { Server, Client };
@@ -54,6 +62,7 @@ namespace GameApi.Host
                     AssetsLoading?.Invoke(api);
                 });
             }
+            Server.Event.EnterRunPhase(EnumServerRunPhase.RunGame);
         }
 
         /// <summary>Joins one player to the server world, with the entity stats and behaviors the game gives a player.</summary>

@@ -1,6 +1,7 @@
 // Stand-in for the host game's engine: one side's world, its registered blocks and items, and its blocks in place.
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Datastructures;
 using Vintagestory.API.Client;
 using Vintagestory.API.MathTools;
 
@@ -23,6 +24,7 @@ namespace GameApi.Host
         public IList<Item> Items { get; } = new List<Item>();
         public Random Rand { get; } = new Random(1);
         public int SeaLevel => 110;
+        public ITreeAttribute Config => Api.Host.WorldConfig;
         public List<(AssetLocation Sound, Vec3d Position)> SoundsPlayed { get; } = new();
         public List<EntityItem> ItemEntities { get; } = new();
 

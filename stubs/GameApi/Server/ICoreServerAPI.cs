@@ -3,10 +3,16 @@ using Vintagestory.API.Common;
 
 namespace Vintagestory.API.Server
 {
-    public interface IServerPlayer : IPlayer { }
+    public enum EnumChatType { CommandSuccess, CommandError, Notification, OwnMessage, OthersMessage, AllGroups }
+
+    public interface IServerPlayer : IPlayer
+    {
+        void SendMessage(int groupId, string message, EnumChatType chatType, string data = null);
+    }
 
     public interface ICoreServerAPI : ICoreAPI
     {
         new IServerEventAPI Event { get; }
+        new IServerNetworkAPI Network { get; }
     }
 }

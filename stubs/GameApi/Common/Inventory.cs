@@ -1,0 +1,87 @@
+// Stand-in for the host game's API, written from the parts' calls.
+using Vintagestory.API.MathTools;
+
+namespace Vintagestory.API.Common
+{
+    public enum EnumItemClass { Block, Item }
+    public enum EnumMergePriority { AutoMerge, DirectMerge, ConfirmedMerge }
+
+    [Flags]
+    public enum EnumModifierKey { CTRL = 1, ALT = 2, SHIFT = 4 }
+
+    public class ItemStackMergeOperation
+    {
+        public IWorldAccessor World;
+        public EnumMouseButton MouseButton;
+        public EnumModifierKey Modifiers;
+        public EnumMergePriority CurrentPriority;
+        public int RequestedQuantity;
+        public int MovedQuantity;
+        public ItemSlot SourceSlot;
+        public ItemSlot SinkSlot;
+        public IPlayer ActingPlayer;
+
+        public ItemStackMergeOperation(IWorldAccessor world, EnumMouseButton mouseButton, EnumModifierKey modifiers, EnumMergePriority currentPriority, int requestedQuantity)
+        {
+            World = world;
+            MouseButton = mouseButton;
+            Modifiers = modifiers;
+            CurrentPriority = currentPriority;
+            RequestedQuantity = requestedQuantity;
+        }
+    }
+
+    public interface IInventory : IEnumerable<ItemSlot>
+    {
+        string InventoryID { get; }
+        int Count { get; }
+        ItemSlot this[int slotId] { get; set; }
+    }
+
+    public abstract class InventoryBase : IInventory
+    {
+        protected ICoreAPI Api;
+        public string InventoryID { get; protected set; }
+        public BlockPos Pos { get; set; }
+        public abstract int Count { get; }
+        public abstract ItemSlot this[int slotId] { get; set; }
+
+        protected InventoryBase(string inventoryID, ICoreAPI api)
+        {
+            InventoryID = inventoryID;
+            Api = api;
+        }
+
+        public virtual void LateInitialize(string inventoryID, ICoreAPI api)
+        {
+            InventoryID = inventoryID;
+            Api = api;
+        }
+
+        public IEnumerator<ItemSlot> GetEnumerator()
+        {
+            for (int i = 0; i < Count; i++) yield return this[i];
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    /// <summary>A fixed number of plain slots.</summary>
+    public class InventoryGeneric : InventoryBase
+    {
+        private readonly ItemSlot[] slots;
+
+        public InventoryGeneric(int quantitySlots, string invId, ICoreAPI api) : base(invId, api)
+        {
+            slots = Enumerable.Range(0, quantitySlots).Select(_ => new ItemSlot()).ToArray();
+        }
+
+        public override int Count => slots.Length;
+        public override ItemSlot this[int slotId] { get => slots[slotId]; set => slots[slotId] = value; }
+    }
+
+    public interface IBlockEntityContainer
+    {
+        IInventory Inventory { get; }
+    }
+}

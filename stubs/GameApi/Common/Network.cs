@@ -1,0 +1,51 @@
+// Stand-in for the host game's API, written from the parts' calls.
+namespace Vintagestory.API.Common
+{
+    public interface INetworkChannel
+    {
+        string ChannelName { get; }
+    }
+
+    public interface INetworkAPI
+    {
+        INetworkChannel RegisterChannel(string channelName);
+    }
+}
+
+namespace Vintagestory.API.Server
+{
+    public delegate void NetworkClientMessageHandler<T>(IServerPlayer fromPlayer, T packet);
+
+    public interface IServerNetworkChannel : Common.INetworkChannel
+    {
+        IServerNetworkChannel RegisterMessageType<T>();
+        IServerNetworkChannel SetMessageHandler<T>(NetworkClientMessageHandler<T> handler);
+        void SendPacket<T>(T message, params IServerPlayer[] players);
+        void BroadcastPacket<T>(T message, params IServerPlayer[] exceptPlayers);
+    }
+
+    public interface IServerNetworkAPI : Common.INetworkAPI
+    {
+        new IServerNetworkChannel RegisterChannel(string channelName);
+        IServerNetworkChannel GetChannel(string channelName);
+    }
+}
+
+namespace Vintagestory.API.Client
+{
+    public delegate void NetworkServerMessageHandler<T>(T packet);
+
+    public interface IClientNetworkChannel : Common.INetworkChannel
+    {
+        bool Connected { get; }
+        IClientNetworkChannel RegisterMessageType<T>();
+        IClientNetworkChannel SetMessageHandler<T>(NetworkServerMessageHandler<T> handler);
+        void SendPacket<T>(T message);
+    }
+
+    public interface IClientNetworkAPI : Common.INetworkAPI
+    {
+        new IClientNetworkChannel RegisterChannel(string channelName);
+        IClientNetworkChannel GetChannel(string channelName);
+    }
+}
