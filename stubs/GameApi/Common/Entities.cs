@@ -1,5 +1,6 @@
 // Stand-in for the host game's API, written from the parts' calls.
 using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common.Entities
@@ -35,6 +36,11 @@ namespace Vintagestory.API.Common.Entities
         public long EntityId;
         public AssetLocation Code;
         public EntityPos Pos = new();
+        public EntityProperties Properties;
+        public EnumEntityState State;
+        public bool Alive = true;
+        public TreeAttribute Attributes = new();
+        public TreeAttribute WatchedAttributes = new();
         public EntityStats Stats { get; }
         public List<EntityBehavior> SidedBehaviors = new();
 
@@ -44,6 +50,14 @@ namespace Vintagestory.API.Common.Entities
 
         public T GetBehavior<T>() where T : EntityBehavior => SidedBehaviors.OfType<T>().FirstOrDefault();
         public void AddBehavior(EntityBehavior behavior) => SidedBehaviors.Add(behavior);
+
+        /// <summary>The entity dies: it is removed from its world, and the server tells who listens to deaths.</summary>
+        public virtual void Die(EnumDespawnReason reason = EnumDespawnReason.Death, DamageSource damageSourceForDeath = null)
+        {
+            Alive = reason != EnumDespawnReason.Death && Alive;
+            State = EnumEntityState.Despawned;
+            (World as GameApi.Host.World)?.Despawn(this, reason, damageSourceForDeath);
+        }
 
         /// <summary>The engine calls this each game tick; every behavior ticks in turn.</summary>
         public virtual void OnGameTick(float dt)

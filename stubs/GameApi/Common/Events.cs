@@ -15,10 +15,15 @@ namespace Vintagestory.API.Server
     using Vintagestory.API.Common;
 
     public delegate void PlayerDelegate(IServerPlayer byPlayer);
+    public delegate void EntityDeathDelegate(Common.Entities.Entity entity, DamageSource damageSource);
+    /// <summary>Asked before the world spawns a creature; false refuses the spawn.</summary>
+    public delegate bool TrySpawnEntityDelegate(Common.Entities.Entity entity);
 
     public interface IServerEventAPI : IEventAPI
     {
         event PlayerDelegate PlayerJoin;
+        event EntityDeathDelegate OnEntityDeath;
+        event TrySpawnEntityDelegate OnTrySpawnEntity;
         void ServerRunPhase(EnumServerRunPhase runPhase, Action handler);
     }
 }

@@ -17,6 +17,10 @@ namespace Vintagestory.API.Common
         Random Rand { get; }
         int SeaLevel { get; }
         Datastructures.ITreeAttribute Config { get; }
+        IGameCalendar Calendar { get; }
+        Entities.EntityPos DefaultSpawnPosition { get; }
+        IPlayer NearestPlayer(double x, double y, double z);
+        void SpawnEntity(Entities.Entity entity);
         Block GetBlock(AssetLocation code);
         Item GetItem(AssetLocation code);
         IPlayer PlayerByUid(string playerUid);
@@ -32,6 +36,8 @@ namespace Vintagestory.API.Common
         int MapSizeY { get; }
         int MapSizeZ { get; }
         int ChunkSize { get; }
+        IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ);
+        int GetLightLevel(int x, int y, int z, EnumLightLevelType type);
         ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0);
         int GetRainMapHeightAt(int posX, int posZ);
         void MarkBlockDirty(BlockPos pos, IPlayer skipPlayer = null);

@@ -1,6 +1,7 @@
 // Stand-in for the host game's engine: the mods' asset files, their lang entries, and blocks and items built from their JSON.
 using Newtonsoft.Json.Linq;
 using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
 
@@ -43,6 +44,23 @@ namespace GameApi.Host
         {
             foreach (var (loc, json) in JsonIn("blocktypes")) Build<Block>(world, loc.Domain, json, classes.Blocks);
             foreach (var (loc, json) in JsonIn("itemtypes")) Build<Item>(world, loc.Domain, json, classes.Items);
+        }
+
+        /// <summary>Loads the mods' entitytypes; on the server their tags are registered.</summary>
+        public void LoadEntityTypes(World world)
+        {
+            foreach (var (loc, json) in JsonIn("entitytypes"))
+            {
+                var type = new EntityProperties
+                {
+                    Code = new AssetLocation(loc.Domain, (string)json["code"]),
+                    Class = (string)json["class"],
+                    Attributes = json["attributes"] == null ? null : new JsonObject(json["attributes"]),
+                    Server = json["server"]?.ToObject<EntityServerProperties>()
+                };
+                if (world is Vintagestory.Server.ServerMain server) type.Tags = server.EntityTagRegistry.Register(json["tags"]?.Select(t => (string)t) ?? Enumerable.Empty<string>());
+                world.EntityTypes[type.Code.ToString()] = type;
+            }
         }
 
         private static void Build<T>(World world, string domain, JObject json, Dictionary<string, Type> classes) where T : CollectibleObject

@@ -30,7 +30,7 @@ namespace GameApi.Host
             DataBasePath = host.DataPath;
             Logger = new Logger(side.ToString());
             ModLoader = new ModLoader(this);
-            World = new World(this);
+            World = side == EnumAppSide.Server ? new Vintagestory.Server.ServerMain(this) : new World(this);
             Event = new EventApi(World);
             Network = new NetworkApi(this);
         }

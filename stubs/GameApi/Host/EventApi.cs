@@ -22,6 +22,12 @@ namespace GameApi.Host
         public EventApi(World world) { this.world = world; }
 
         public event PlayerDelegate PlayerJoin;
+        public event EntityDeathDelegate OnEntityDeath;
+        public event TrySpawnEntityDelegate OnTrySpawnEntity;
+
+        public void FireEntityDeath(Vintagestory.API.Common.Entities.Entity entity, DamageSource damageSource) => OnEntityDeath?.Invoke(entity, damageSource);
+        public bool FireTrySpawnEntity(Vintagestory.API.Common.Entities.Entity entity) =>
+            OnTrySpawnEntity?.GetInvocationList().Cast<TrySpawnEntityDelegate>().All(handler => handler(entity)) ?? true;
 
         public void FirePlayerJoin(IServerPlayer player) => PlayerJoin?.Invoke(player);
 

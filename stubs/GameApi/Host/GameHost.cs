@@ -1,5 +1,6 @@
 // Stand-in for the host game's engine: one process holding the server and the client, as in a single-player game.
 using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
@@ -25,6 +26,13 @@ namespace GameApi.Host
 
         /// <summary>The temperature everywhere in the world, in °C.</summary>
         public float Temperature = 15f;
+
+        /// <summary>The light level everywhere in the world.</summary>
+        public int LightLevel = 20;
+
+        /// <summary>The calendar's hour at the start, and game seconds per real second.</summary>
+        public double StartHours = 12;
+        public double SpeedOfTime = 60;
 
         /// <summary>Called on each side while its assets load, before AssetsLoaded: the place to give the world its content.</summary>
         public event Action<CoreApi> AssetsLoading;
@@ -59,10 +67,20 @@ namespace GameApi.Host
                 api.ModLoader.StartAll(() =>
                 {
                     Assets.LoadCollectibles(api.World, Classes);
+                    Assets.LoadEntityTypes(api.World);
                     AssetsLoading?.Invoke(api);
                 });
             }
             Server.Event.EnterRunPhase(EnumServerRunPhase.RunGame);
+        }
+
+        /// <summary>The server's creature spawner: the spawn is asked of the server's listeners and made if none refuses.</summary>
+        public Entity TrySpawnCreature(string typeCode, Vec3d pos, string origin = "entityspawner")
+        {
+            Entity entity = Server.World.CreateEntity(typeCode, pos, origin);
+            if (!Server.Event.FireTrySpawnEntity(entity)) return null;
+            Server.World.SpawnEntity(entity);
+            return entity;
         }
 
         /// <summary>Joins one player to the server world, with the entity stats and behaviors the game gives a player.</summary>
@@ -74,6 +92,7 @@ namespace GameApi.Host
             Player = new ServerPlayer { PlayerName = name, PlayerUID = name + "-uid", Entity = entity };
             entity.Player = Player;
             Server.World.Players.Add(Player);
+            Server.World.SpawnEntity(entity);
             Server.Event.FirePlayerJoin(Player);
             return Player;
         }

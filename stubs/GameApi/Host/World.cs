@@ -25,6 +25,11 @@ namespace GameApi.Host
         public Random Rand { get; } = new Random(1);
         public int SeaLevel => 110;
         public ITreeAttribute Config => Api.Host.WorldConfig;
+        public IGameCalendar Calendar { get; }
+        public EntityPos DefaultSpawnPosition { get; } = new();
+        public Dictionary<long, Entity> LoadedEntities { get; } = new();
+        public Dictionary<string, EntityProperties> EntityTypes { get; } = new();
+        private long nextEntityId = 100;
         public List<(AssetLocation Sound, Vec3d Position)> SoundsPlayed { get; } = new();
         public List<EntityItem> ItemEntities { get; } = new();
 
@@ -32,6 +37,7 @@ namespace GameApi.Host
         {
             Api = api;
             BlockAccessor = new BlockAccessor(this);
+            Calendar = new Calendar(this);
             Register(new Block { Code = new AssetLocation("air") });
         }
 
@@ -47,6 +53,34 @@ namespace GameApi.Host
         public Block GetBlock(AssetLocation code) => Blocks.FirstOrDefault(b => b.Code == code);
         public Item GetItem(AssetLocation code) => Items.FirstOrDefault(i => i.Code == code);
         public IPlayer PlayerByUid(string playerUid) => Players.FirstOrDefault(p => p.PlayerUID == playerUid);
+
+        public IPlayer NearestPlayer(double x, double y, double z) =>
+            Players.Where(p => p.Entity != null).OrderBy(p => p.Entity.Pos.SquareDistanceTo(x, y, z)).FirstOrDefault();
+
+        public void SpawnEntity(Entity entity)
+        {
+            if (entity.EntityId == 0) entity.EntityId = nextEntityId++;
+            entity.World = this;
+            entity.Api = Api;
+            LoadedEntities[entity.EntityId] = entity;
+        }
+
+        /// <summary>Removes a dead or despawned entity; on the server a death is passed to the death listeners.</summary>
+        public void Despawn(Entity entity, EnumDespawnReason reason, DamageSource damageSource)
+        {
+            LoadedEntities.Remove(entity.EntityId);
+            if (reason == EnumDespawnReason.Death && Api.Event is EventApi events && Side == EnumAppSide.Server) events.FireEntityDeath(entity, damageSource);
+        }
+
+        /// <summary>A creature of a loaded entity type, with its spawn origin, not yet in the world.</summary>
+        public Entity CreateEntity(string typeCode, Vec3d pos, string origin = null)
+        {
+            EntityProperties type = EntityTypes[new AssetLocation(typeCode).ToString()];
+            var entity = new EntityAgent { Code = type.Code, Properties = type, World = this, Api = Api };
+            entity.Pos.SetPos(pos);
+            if (origin != null) entity.Attributes.SetString("origin", origin);
+            return entity;
+        }
 
         /// <summary>Plays nothing; the sound and where it was played are kept.</summary>
         public void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1) =>
@@ -98,6 +132,23 @@ namespace GameApi.Host
 
         public Block GetBlock(BlockPos pos) => world.Blocks[blocks.TryGetValue(pos, out int id) ? id : 0];
         public Block GetBlock(BlockPos pos, int layer) => GetBlock(pos);
+
+        /// <summary>A view of the chunk: the loaded entities standing in it.</summary>
+        public IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ)
+        {
+            Entity[] inChunk = world.LoadedEntities.Values.Where(e => (int)Math.Floor(e.Pos.X / ChunkSize) == chunkX
+                && (int)Math.Floor(e.Pos.Y / ChunkSize) == chunkY && (int)Math.Floor(e.Pos.Z / ChunkSize) == chunkZ).ToArray();
+            return new Chunk { Entities = inChunk, EntitiesCount = inChunk.Length };
+        }
+
+        private class Chunk : IWorldChunk
+        {
+            public Entity[] Entities { get; init; }
+            public int EntitiesCount { get; init; }
+        }
+
+        /// <summary>The light is the same everywhere: the level the host (or a test) sets.</summary>
+        public int GetLightLevel(int x, int y, int z, EnumLightLevelType type) => world.Api.Host.LightLevel;
         public Block GetBlockRaw(int x, int y, int z, int layer = 0) => GetBlock(new BlockPos(x, y, z));
         public void BreakBlock(BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1) => GetBlock(pos).OnBlockBroken(world, pos, byPlayer, dropQuantityMultiplier);
 

@@ -1,0 +1,79 @@
+// Stand-in for the host game's API, written from the parts' calls.
+using Vintagestory.API.Datastructures;
+
+namespace Vintagestory.API.Datastructures
+{
+    public enum TagRegistryError { None, UnknownTag, TooManyTags }
+
+    /// <summary>A set of entity tags, one bit per tag registered in the world's tag registry.</summary>
+    public readonly struct EntityTagSet
+    {
+        public readonly ulong Bits;
+
+        public EntityTagSet(ulong bits) { Bits = bits; }
+
+        public bool IsEmpty => Bits == 0;
+        public bool Overlaps(EntityTagSet other) => (Bits & other.Bits) != 0;
+    }
+}
+
+namespace Vintagestory.API.Common
+{
+    public enum EnumEntityState { Active, Inactive, Despawned }
+    public enum EnumLightLevelType { OnlyBlockLight, OnlySunLight, MaxLight, MaxTimeOfDayLight, TimeOfDaySunLight, Sunbrightness }
+    public enum EnumDamageSource { Block, Player, Fall, Drown, Revive, Void, Explosion, Machine, Unknown, Internal, Entity, Weather }
+    public enum EnumDespawnReason { Death, Combusted, OutOfRange, PickedUp, Unload, Disconnect, Expire, Removed }
+
+    public static class GlobalConstants
+    {
+        public const int ChunkSize = 32;
+    }
+
+    public class DamageSource
+    {
+        public EnumDamageSource Source;
+        public Entities.Entity SourceEntity;
+        public Entities.Entity CauseEntity;
+
+        public Entities.Entity GetCauseEntity() => CauseEntity ?? SourceEntity;
+    }
+
+    /// <summary>The entities whose positions fall in one chunk.</summary>
+    public interface IWorldChunk
+    {
+        Entities.Entity[] Entities { get; }
+        int EntitiesCount { get; }
+    }
+}
+
+namespace Vintagestory.API.Common.Entities
+{
+    public class RuntimeSpawnConditions
+    {
+        public string Group = "hostile";
+        public EnumLightLevelType LightLevelType = EnumLightLevelType.MaxLight;
+        public int MinLightLevel;
+        public int MaxLightLevel = 32;
+        public double MinDistanceToPlayer = 18;
+    }
+
+    public class SpawnConditions
+    {
+        public RuntimeSpawnConditions Runtime;
+    }
+
+    public class EntityServerProperties
+    {
+        public SpawnConditions SpawnConditions;
+    }
+
+    /// <summary>An entity type: its code, tags, attributes and server-side spawn rules.</summary>
+    public class EntityProperties
+    {
+        public AssetLocation Code;
+        public string Class;
+        public EntityTagSet Tags;
+        public JsonObject Attributes;
+        public EntityServerProperties Server;
+    }
+}
