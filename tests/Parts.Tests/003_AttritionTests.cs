@@ -122,6 +122,7 @@ namespace Parts.Tests
             finally { stability.Rifts.Clear(); }
 
             // Within the creature's minimum distance of a player it may spawn closer: low stability lets it.
+            host.Player.Entity.Pos.SetPos(0, 0, 0);
             Configure(c => c.DensityCap = 1);
             Assert.Equal(3, Spawned("locust-bronze", 10, 0, 10, 3));
             Assert.Equal(0, Spawned("drifter-normal", 10, 0, 10, 1));

@@ -25,6 +25,7 @@ namespace Parts.Tests
         private static bool ClickSort(BlockPos pos)
         {
             var host = Program.Host;
+            host.Player.Entity.Pos.SetPos(0, 0, 0);
             var clientChest = host.Client.World.BlockAccessor.GetBlockEntity<BlockEntityGenericTypedContainer>(pos);
             clientChest.OnPlayerRightClick(host.Player, new BlockSelection { Position = pos });
             var button = clientChest.Dialog.SingleComposer.GetElement(SortingContainersButtonMod.SortButtonKey);

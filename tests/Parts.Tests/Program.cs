@@ -26,6 +26,9 @@ namespace Parts.Tests
                 new GridRecipe { Output = new CraftingRecipeIngredient { Code = new AssetLocation("hide-scraped-huge") } },
                 new GridRecipe { Output = new CraftingRecipeIngredient { Code = new AssetLocation("knife-flint") } },
             });
+            // A casket registered in an earlier session of this world.
+            Directory.CreateDirectory(Path.Combine(DataPath, "world"));
+            File.WriteAllText(Path.Combine(DataPath, "world", "quatebex-caskets.json"), "[{\"X\":-900,\"Y\":5,\"Z\":-900}]");
             booted.Start();
             booted.JoinPlayer("tester");
             return booted;

@@ -19,6 +19,8 @@ namespace Vintagestory.API.Common
         public int BlockId { get => Id; set => Id = value; }
         public string EntityClass;
         public float Resistance = 1f;
+        /// <summary>How readily another block takes this one's place: 6000 and over can be replaced (air is 9999).</summary>
+        public int Replaceable = 100;
         public EnumBlockMaterial BlockMaterial = EnumBlockMaterial.Stone;
         public Cuboidf[] CollisionBoxes = { new(0, 0, 0, 1, 1, 1) };
         public Cuboidf[] SelectionBoxes = { new(0, 0, 0, 1, 1, 1) };
@@ -52,11 +54,21 @@ namespace Vintagestory.API.Common
             return remainingResistance - dt;
         }
 
+        public virtual bool IsReplacableBy(Block block) => Replaceable >= 6000;
+
+        /// <summary>After the block is set in the world (on the server): its block entity hears of it.</summary>
+        public virtual void OnBlockPlaced(IWorldAccessor world, BlockPos blockPos, ItemStack byItemStack = null)
+        {
+            world.BlockAccessor.GetBlockEntity(blockPos)?.OnBlockPlaced(byItemStack);
+        }
+
+        public virtual WorldInteraction[] GetPlacedBlockInteractionHelp(IWorldAccessor world, BlockSelection selection, IPlayer forPlayer) => Array.Empty<WorldInteraction>();
+
         /// <summary>What breaking drops: the block itself, as many as the multiplier rounds to.</summary>
         public virtual ItemStack[] GetDrops(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1)
         {
             int quantity = (int)Math.Floor(dropQuantityMultiplier + 0.5f);
-            return quantity > 0 ? new[] { new ItemStack(this, quantity) } : Array.Empty<ItemStack>();
+            return quantity > 0 && BlockMaterial != EnumBlockMaterial.Air ? new[] { new ItemStack(this, quantity) } : Array.Empty<ItemStack>();
         }
 
         public virtual void OnBlockBroken(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1)

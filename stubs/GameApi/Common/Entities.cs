@@ -122,6 +122,11 @@ namespace Vintagestory.API.Common
 
     public class EntityAgent : Entity
     {
+        public Vec3d PositionBeforeFalling;
+
+        public void TeleportTo(int x, int y, int z) => TeleportTo((double)x, y, z);
+        public virtual void TeleportTo(double x, double y, double z) => Pos.SetPos(x, y, z);
+
         public EntityControls Controls = new();
         public IMountableSeat MountedOn;
     }

@@ -65,6 +65,7 @@ namespace Vintagestory.API.Common.Entities
     public class EntityServerProperties
     {
         public SpawnConditions SpawnConditions;
+        public ITreeAttribute Attributes;
     }
 
     /// <summary>An entity type: its code, tags, attributes and server-side spawn rules.</summary>

@@ -15,6 +15,7 @@ namespace Vintagestory.API.Server
     using Vintagestory.API.Common;
 
     public delegate void PlayerDelegate(IServerPlayer byPlayer);
+    public delegate void PlayerDeathDelegate(IServerPlayer byPlayer, DamageSource damageSource);
     public delegate void EntityDeathDelegate(Common.Entities.Entity entity, DamageSource damageSource);
     /// <summary>Asked before the world spawns a creature; false refuses the spawn.</summary>
     public delegate bool TrySpawnEntityDelegate(Common.Entities.Entity entity);
@@ -22,6 +23,8 @@ namespace Vintagestory.API.Server
     public interface IServerEventAPI : IEventAPI
     {
         event PlayerDelegate PlayerJoin;
+        event PlayerDelegate PlayerRespawn;
+        event PlayerDeathDelegate PlayerDeath;
         event EntityDeathDelegate OnEntityDeath;
         event TrySpawnEntityDelegate OnTrySpawnEntity;
         void ServerRunPhase(EnumServerRunPhase runPhase, Action handler);

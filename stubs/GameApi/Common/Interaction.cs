@@ -40,6 +40,12 @@ namespace Vintagestory.API.Common
         public void Dispose() => Texture?.Dispose();
     }
 
+    /// <summary>A block that players may use inside another's land claim.</summary>
+    public interface IClaimTraverseable
+    {
+        bool IsTraversableBy(IPlayer player);
+    }
+
     public class EntitySelection
     {
         public Entities.Entity Entity;

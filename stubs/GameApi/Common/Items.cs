@@ -29,7 +29,7 @@ namespace Vintagestory.API.Common
         public TransitionableProperties[] TransitionableProps;
         public CombustibleProperties CombustibleProps;
         public virtual EnumItemClass ItemClass => this is Block ? EnumItemClass.Block : EnumItemClass.Item;
-        public Dictionary<string, string> Variant { get; set; } = new();
+        public VariantDictionary Variant { get; set; } = new();
 
         public virtual void OnLoaded(ICoreAPI api) { this.api = api; }
         public virtual void OnUnloaded(ICoreAPI api) { }
@@ -106,8 +106,21 @@ namespace Vintagestory.API.Common
         }
     }
 
+    public enum EnumHandHandling { NotHandled, Handled, PreventDefault, PreventDefaultAnimation, PreventDefaultAction }
+
+    /// <summary>The variant groups' states by group code; a missing group reads as null.</summary>
+    public class VariantDictionary : Dictionary<string, string>
+    {
+        public new string this[string key]
+        {
+            get => TryGetValue(key, out string value) ? value : null;
+            set => base[key] = value;
+        }
+    }
+
     public class Item : CollectibleObject
     {
+        public virtual void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handling) { }
     }
 
     public class ItemStack
@@ -139,6 +152,23 @@ namespace Vintagestory.API.Common
         public bool Empty => Itemstack == null;
 
         public virtual void MarkDirty() { }
+
+        public virtual ItemStack TakeOut(int quantity)
+        {
+            if (Itemstack == null) return null;
+            ItemStack taken = Itemstack.Clone();
+            taken.StackSize = Math.Min(quantity, Itemstack.StackSize);
+            Itemstack.StackSize -= taken.StackSize;
+            if (Itemstack.StackSize <= 0) Itemstack = null;
+            return taken;
+        }
+
+        public virtual ItemStack TakeOutWhole()
+        {
+            ItemStack taken = Itemstack;
+            Itemstack = null;
+            return taken;
+        }
     }
 
     public class DummySlot : ItemSlot

@@ -4,6 +4,8 @@ namespace Vintagestory.API.Common
     public interface IPlayerInventoryManager
     {
         ItemSlot ActiveHotbarSlot { get; }
+        IInventory GetHotbarInventory();
+        IInventory GetOwnInventory(string className);
     }
 
     public interface IPlayer

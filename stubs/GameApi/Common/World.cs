@@ -43,6 +43,7 @@ namespace Vintagestory.API.Common
         void MarkBlockDirty(BlockPos pos, IPlayer skipPlayer = null);
         Block GetBlock(BlockPos pos);
         Block GetBlock(BlockPos pos, int layer);
+        Block GetBlock(AssetLocation code);
         Block GetBlockRaw(int x, int y, int z, int layer = 0);
         void SetBlock(int blockId, BlockPos pos);
         void BreakBlock(BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1);

@@ -1,8 +1,26 @@
 // Stand-in for the host game's API, written from the parts' calls.
 namespace Vintagestory.API.Datastructures
 {
-    public interface ITreeAttribute
+    public interface IAttribute
     {
+        object GetValue();
+    }
+
+    /// <summary>A plain value seen as an attribute, when a tree is enumerated.</summary>
+    public class ValueAttribute : IAttribute
+    {
+        private readonly object value;
+
+        public ValueAttribute(object value) { this.value = value; }
+
+        public object GetValue() => value;
+    }
+
+    public interface ITreeAttribute : IAttribute, IEnumerable<KeyValuePair<string, IAttribute>>
+    {
+        IAttribute this[string key] { get; set; }
+        Common.ItemStack GetItemstack(string key, Common.ItemStack defaultValue = null);
+        void SetItemstack(string key, Common.ItemStack itemstack);
         bool HasAttribute(string key);
         void RemoveAttribute(string key);
         int GetInt(string key, int defaultValue = 0);
@@ -25,6 +43,23 @@ namespace Vintagestory.API.Datastructures
     public class TreeAttribute : ITreeAttribute
     {
         protected readonly Dictionary<string, object> values = new();
+
+        public object GetValue() => this;
+
+        public IAttribute this[string key]
+        {
+            get => values.TryGetValue(key, out object v) ? v as IAttribute ?? new ValueAttribute(v) : null;
+            set => values[key] = value is ValueAttribute plain ? plain.GetValue() : value;
+        }
+
+        public IEnumerator<KeyValuePair<string, IAttribute>> GetEnumerator() =>
+            values.Keys.ToList().Select(key => new KeyValuePair<string, IAttribute>(key, this[key])).GetEnumerator();
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+
+        /// <summary>Stacks are kept as copies, so the tree does not change with the stack it was given.</summary>
+        public Common.ItemStack GetItemstack(string key, Common.ItemStack defaultValue = null) => Get<Common.ItemStack>(key, null)?.Clone() ?? defaultValue;
+        public void SetItemstack(string key, Common.ItemStack itemstack) => values[key] = itemstack?.Clone();
 
         private T Get<T>(string key, T defaultValue) => values.TryGetValue(key, out object v) && v is T t ? t : defaultValue;
 

@@ -10,6 +10,11 @@ namespace Vintagestory.GameContent
 
     public class BlockLeavesNarrow : BlockLeaves { }
 
+    public class BlockSnowLayer : Block
+    {
+        public BlockSnowLayer() { BlockMaterial = EnumBlockMaterial.Snow; Replaceable = 6000; }
+    }
+
     public class BlockVines : Block
     {
         public BlockVines() { BlockMaterial = EnumBlockMaterial.Plant; }

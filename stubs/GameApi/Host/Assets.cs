@@ -76,7 +76,7 @@ namespace GameApi.Host
             {
                 var collectible = (T)Activator.CreateInstance(type, true);
                 collectible.Code = new AssetLocation(domain, string.Join("-", variant.Select(v => v.State).Prepend((string)json["code"])));
-                collectible.Variant = variant.ToDictionary(v => v.Group, v => v.State);
+                foreach (var (group, state) in variant) collectible.Variant[group] = state;
                 collectible.Attributes = json["attributes"] == null ? null : new JsonObject(json["attributes"]);
                 collectible.Durability = (int?)json["durability"] ?? 0;
                 collectible.ToolTier = (int?)json["tooltier"] ?? (int?)json["toolTier"] ?? 0;
@@ -90,6 +90,7 @@ namespace GameApi.Host
                     block.EntityClass = (string)json["entityClass"] ?? (string)json["entityclass"];
                     if (json["blockmaterial"] != null) block.BlockMaterial = Enum.Parse<EnumBlockMaterial>((string)json["blockmaterial"], true);
                     if (json["resistance"] != null) block.Resistance = (float)json["resistance"];
+                    if (json["replaceable"] != null) block.Replaceable = (int)json["replaceable"];
                 }
                 world.Register(collectible);
             }

@@ -91,9 +91,22 @@ namespace GameApi.Host
         }
     }
 
+    /// <summary>The player's own inventories: hotbar, backpack, crafting grid, mouse slot and character (worn) slots.</summary>
     public class InventoryManager : IPlayerInventoryManager
     {
-        public ItemSlot ActiveHotbarSlot { get; set; } = new ItemSlot();
+        public Dictionary<string, InventoryGeneric> Inventories { get; } = new()
+        {
+            ["hotbar"] = new InventoryGeneric(10, "hotbar", null),
+            ["backpack"] = new InventoryGeneric(4, "backpack", null),
+            ["crafting"] = new InventoryGeneric(10, "craftinggrid", null),
+            ["mouse"] = new InventoryGeneric(1, "mouse", null),
+            ["character"] = new InventoryGeneric(15, "character", null)
+        };
+
+        public int ActiveHotbarSlotNumber;
+        public ItemSlot ActiveHotbarSlot => Inventories["hotbar"][ActiveHotbarSlotNumber];
+        public IInventory GetHotbarInventory() => Inventories["hotbar"];
+        public IInventory GetOwnInventory(string className) => Inventories.GetValueOrDefault(className);
     }
 
     /// <summary>The one player, seen by both sides of the process.</summary>

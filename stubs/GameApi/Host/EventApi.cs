@@ -22,6 +22,11 @@ namespace GameApi.Host
         public EventApi(World world) { this.world = world; }
 
         public event PlayerDelegate PlayerJoin;
+        public event PlayerDelegate PlayerRespawn;
+        public event PlayerDeathDelegate PlayerDeath;
+
+        public void FirePlayerDeath(IServerPlayer player, DamageSource damageSource) => PlayerDeath?.Invoke(player, damageSource);
+        public void FirePlayerRespawn(IServerPlayer player) => PlayerRespawn?.Invoke(player);
         public event EntityDeathDelegate OnEntityDeath;
         public event TrySpawnEntityDelegate OnTrySpawnEntity;
 

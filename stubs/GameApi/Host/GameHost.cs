@@ -46,6 +46,7 @@ namespace GameApi.Host
             Classes.Blocks["BlockLeaves"] = typeof(BlockLeaves);
             Classes.Blocks["BlockLeavesNarrow"] = typeof(BlockLeavesNarrow);
             Classes.Blocks["BlockVines"] = typeof(BlockVines);
+            Classes.Blocks["BlockSnowLayer"] = typeof(BlockSnowLayer);
             Classes.BlockEntities["GenericContainer"] = typeof(BlockEntityGenericContainer);
             Classes.BlockEntities["GenericTypedContainer"] = typeof(BlockEntityGenericTypedContainer);
             Classes.BlockEntities["Bed"] = typeof(BlockEntityBed);
@@ -86,7 +87,11 @@ namespace GameApi.Host
         /// <summary>Joins one player to the server world, with the entity stats and behaviors the game gives a player.</summary>
         public ServerPlayer JoinPlayer(string name)
         {
-            var entity = new EntityPlayer { Api = Server, World = Server.World, EntityId = 1, Code = new AssetLocation("player") };
+            var entity = new EntityPlayer
+            {
+                Api = Server, World = Server.World, EntityId = 1, Code = new AssetLocation("player"),
+                Properties = new EntityProperties { Code = new AssetLocation("player"), Server = new EntityServerProperties() }
+            };
             entity.Stats.Register("hungerrate");
             entity.AddBehavior(new EntityBehaviorHunger(entity));
             Player = new ServerPlayer { PlayerName = name, PlayerUID = name + "-uid", Entity = entity };
@@ -95,6 +100,31 @@ namespace GameApi.Host
             Server.World.SpawnEntity(entity);
             Server.Event.FirePlayerJoin(Player);
             return Player;
+        }
+
+        /// <summary>
+        /// The joined player dies: the death listeners run, then, unless the player's type keeps its contents,
+        /// every item the player carries drops where they fell.
+        /// </summary>
+        public void KillPlayer(DamageSource damageSource = null)
+        {
+            EntityPlayer entity = Player.Entity;
+            entity.Alive = false;
+            Server.Event.FirePlayerDeath(Player, damageSource ?? new DamageSource { Source = EnumDamageSource.Fall });
+            if (entity.Properties.Server.Attributes?.GetBool("keepContents") == true) return;
+            foreach (ItemSlot slot in Player.InventoryManager.Inventories.Values.SelectMany(inv => inv).Where(slot => !slot.Empty))
+            {
+                Server.World.SpawnItemEntity(slot.TakeOutWhole(), entity.Pos.XYZ);
+            }
+        }
+
+        /// <summary>The dead player comes back at the world's spawn; then the respawn listeners run.</summary>
+        public void RespawnPlayer()
+        {
+            EntityPlayer entity = Player.Entity;
+            entity.Alive = true;
+            entity.TeleportTo(Server.World.DefaultSpawnPosition.X, Server.World.DefaultSpawnPosition.Y, Server.World.DefaultSpawnPosition.Z);
+            Server.Event.FirePlayerRespawn(Player);
         }
 
         /// <summary>Runs a chat command line as the joined player: '/' on the server, '.' on the client.</summary>

@@ -38,7 +38,7 @@ namespace GameApi.Host
             Api = api;
             BlockAccessor = new BlockAccessor(this);
             Calendar = new Calendar(this);
-            Register(new Block { Code = new AssetLocation("air") });
+            Register(new Block { Code = new AssetLocation("air"), BlockMaterial = EnumBlockMaterial.Air, Replaceable = 9999 });
         }
 
         /// <summary>Gives a block or item its id in this world and loads it, as the engine does with the assets.</summary>
@@ -132,6 +132,7 @@ namespace GameApi.Host
 
         public Block GetBlock(BlockPos pos) => world.Blocks[blocks.TryGetValue(pos, out int id) ? id : 0];
         public Block GetBlock(BlockPos pos, int layer) => GetBlock(pos);
+        public Block GetBlock(AssetLocation code) => world.GetBlock(code);
 
         /// <summary>A view of the chunk: the loaded entities standing in it.</summary>
         public IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ)
@@ -169,6 +170,7 @@ namespace GameApi.Host
                 client.BlockAccessor.SetBlock(clientBlock.Id, pos);
                 client.BlockAccessor.MarkBlockDirty(pos);
             }
+            if (world.Side == EnumAppSide.Server) block.OnBlockPlaced(world, pos);
             if (block.EntityClass != null)
             {
                 var blockEntity = (BlockEntity)Activator.CreateInstance(world.Api.Host.Classes.BlockEntities[block.EntityClass]);

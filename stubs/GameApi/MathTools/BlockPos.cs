@@ -20,7 +20,10 @@ namespace Vintagestory.API.MathTools
         public BlockPos Set(int x, int y, int z) { X = x; Y = y; Z = z; return this; }
         public BlockPos Copy() => new(X, Y, Z, dimension);
         public BlockPos AddCopy(int dx, int dy, int dz) => new(X + dx, Y + dy, Z + dz, dimension);
+        public BlockPos AddCopy(BlockFacing facing) => AddCopy(facing.Normali.X, facing.Normali.Y, facing.Normali.Z);
         public BlockPos UpCopy(int dy = 1) => AddCopy(0, dy, 0);
+        public BlockPos Up(int dy = 1) { Y += dy; return this; }
+        public float DistanceTo(BlockPos pos) => (float)Math.Sqrt((X - pos.X) * (X - pos.X) + (Y - pos.Y) * (Y - pos.Y) + (Z - pos.Z) * (Z - pos.Z));
         public BlockPos DownCopy(int dy = 1) => AddCopy(0, -dy, 0);
         public Vec3d ToVec3d() => new(X, Y, Z);
         public float HorDistanceSqTo(double x, double z) => (float)((X - x) * (X - x) + (Z - z) * (Z - z));

@@ -3,6 +3,8 @@ namespace Vintagestory.API.MathTools
 {
     public static class GameMath
     {
+        public const float RAD2DEG = 180f / MathF.PI;
+        public const float DEG2RAD = MathF.PI / 180f;
         public static float Clamp(float val, float min, float max) => val < min ? min : val > max ? max : val;
         public static int Clamp(int val, int min, int max) => val < min ? min : val > max ? max : val;
         public static double Clamp(double val, double min, double max) => val < min ? min : val > max ? max : val;
@@ -16,6 +18,9 @@ namespace Vintagestory.API.MathTools
 
         public Vec3d() { }
         public Vec3d(double x, double y, double z) { X = x; Y = y; Z = z; }
+
+        public Vec3d Add(double x, double y, double z) { X += x; Y += y; Z += z; return this; }
+        public BlockPos AsBlockPos => new((int)Math.Floor(X), (int)Math.Floor(Y), (int)Math.Floor(Z));
     }
 }
 
