@@ -22,6 +22,10 @@ namespace Vintagestory.API.Common
         /// <summary>How readily another block takes this one's place: 6000 and over can be replaced (air is 9999).</summary>
         public int Replaceable = 100;
         public EnumBlockMaterial BlockMaterial = EnumBlockMaterial.Stone;
+        /// <summary>Whether each face (north, east, south, west, up, down) is solid.</summary>
+        public bool[] SideSolid = { true, true, true, true, true, true };
+
+        public virtual bool IsLiquid() => BlockMaterial == EnumBlockMaterial.Liquid;
         public Cuboidf[] CollisionBoxes = { new(0, 0, 0, 1, 1, 1) };
         public Cuboidf[] SelectionBoxes = { new(0, 0, 0, 1, 1, 1) };
 

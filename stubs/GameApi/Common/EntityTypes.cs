@@ -27,6 +27,7 @@ namespace Vintagestory.API.Common
     public static class GlobalConstants
     {
         public const int ChunkSize = 32;
+        public const int GeneralChatGroup = 0;
     }
 
     public class DamageSource

@@ -24,6 +24,7 @@ namespace Vintagestory.API.Server
     {
         event PlayerDelegate PlayerJoin;
         event PlayerDelegate PlayerRespawn;
+        event PlayerDelegate PlayerDisconnect;
         event PlayerDeathDelegate PlayerDeath;
         event EntityDeathDelegate OnEntityDeath;
         event TrySpawnEntityDelegate OnTrySpawnEntity;

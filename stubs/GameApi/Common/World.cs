@@ -21,6 +21,8 @@ namespace Vintagestory.API.Common
         Entities.EntityPos DefaultSpawnPosition { get; }
         IPlayer NearestPlayer(double x, double y, double z);
         void SpawnEntity(Entities.Entity entity);
+        long RegisterCallback(Action<float> onTimePassed, int millisecondDelay);
+        void HighlightBlocks(IPlayer player, int slotId, List<BlockPos> blocks, List<int> colors, EnumHighlightBlocksMode mode = EnumHighlightBlocksMode.Absolute, EnumHighlightShape shape = EnumHighlightShape.Arbitrary, float scale = 1);
         Block GetBlock(AssetLocation code);
         Item GetItem(AssetLocation code);
         IPlayer PlayerByUid(string playerUid);
@@ -29,6 +31,9 @@ namespace Vintagestory.API.Common
         Entities.Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null);
         void SpawnCubeParticles(BlockPos blockPos, Vec3d pos, float radius, int quantity, float scale = 1, IPlayer dualCallByPlayer = null, Vec3f velocity = null);
     }
+
+    public enum EnumHighlightBlocksMode { Absolute, AttachedToSelectedBlock, CenteredToSelectedBlock, AttachedToBlockSelectionIndex }
+    public enum EnumHighlightShape { Arbitrary, Cube, Cubes, Ball, Cylinder }
 
     public interface IBlockAccessor
     {

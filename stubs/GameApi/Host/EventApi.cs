@@ -23,6 +23,9 @@ namespace GameApi.Host
 
         public event PlayerDelegate PlayerJoin;
         public event PlayerDelegate PlayerRespawn;
+        public event PlayerDelegate PlayerDisconnect;
+
+        public void FirePlayerDisconnect(IServerPlayer player) => PlayerDisconnect?.Invoke(player);
         public event PlayerDeathDelegate PlayerDeath;
 
         public void FirePlayerDeath(IServerPlayer player, DamageSource damageSource) => PlayerDeath?.Invoke(player, damageSource);

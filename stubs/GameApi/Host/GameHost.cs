@@ -11,7 +11,7 @@ namespace GameApi.Host
     public class GameHost : IDisposable
     {
         /// <summary>The host's own mod systems, started beside the parts'.</summary>
-        public static readonly Type[] GameSystems = { typeof(SystemTemporalStability), typeof(ModSleeping) };
+        public static readonly Type[] GameSystems = { typeof(SystemTemporalStability), typeof(ModSleeping), typeof(RoomRegistry) };
 
         public string ModsPath { get; }
         public string DataPath { get; }
@@ -50,6 +50,7 @@ namespace GameApi.Host
             Classes.BlockEntities["GenericContainer"] = typeof(BlockEntityGenericContainer);
             Classes.BlockEntities["GenericTypedContainer"] = typeof(BlockEntityGenericTypedContainer);
             Classes.BlockEntities["Bed"] = typeof(BlockEntityBed);
+            Classes.BlockEntities["Farmland"] = typeof(BlockEntityFarmland);
             Classes.Items["ItemProspectingPick"] = typeof(ItemProspectingPick);
         }
 
@@ -100,6 +101,14 @@ namespace GameApi.Host
             Server.World.SpawnEntity(entity);
             Server.Event.FirePlayerJoin(Player);
             return Player;
+        }
+
+        /// <summary>The player leaves: the disconnect listeners run, then the player and its entity leave the world.</summary>
+        public void DisconnectPlayer()
+        {
+            Server.Event.FirePlayerDisconnect(Player);
+            Server.World.Players.Remove(Player);
+            Server.World.LoadedEntities.Remove(Player.Entity.EntityId);
         }
 
         /// <summary>

@@ -96,6 +96,14 @@ namespace GameApi.Host
             return entity;
         }
 
+        public long RegisterCallback(Action<float> onTimePassed, int millisecondDelay) => Api.Event.RegisterCallback(onTimePassed, millisecondDelay);
+
+        /// <summary>Draws nothing: the blocks and colours last sent to each player's slot are kept.</summary>
+        public Dictionary<(string PlayerUid, int SlotId), (List<BlockPos> Blocks, List<int> Colors)> Highlights { get; } = new();
+
+        public void HighlightBlocks(IPlayer player, int slotId, List<BlockPos> blocks, List<int> colors, EnumHighlightBlocksMode mode = EnumHighlightBlocksMode.Absolute, EnumHighlightShape shape = EnumHighlightShape.Arbitrary, float scale = 1) =>
+            Highlights[(player.PlayerUID, slotId)] = (blocks, colors);
+
         public void SpawnCubeParticles(BlockPos blockPos, Vec3d pos, float radius, int quantity, float scale = 1, IPlayer dualCallByPlayer = null, Vec3f velocity = null) { }
     }
 

@@ -52,6 +52,8 @@ namespace Vintagestory.API.MathTools
     {
         public const int WhiteArgb = -1;
         public const int BlackArgb = -16777216;
+
+        public static int ColorFromRgba(int r, int g, int b, int a) => (a << 24) | (b << 16) | (g << 8) | r;
     }
 }
 
@@ -74,5 +76,26 @@ namespace Vintagestory.API.MathTools
 
         public Cuboidf() { }
         public Cuboidf(float x1, float y1, float z1, float x2, float y2, float z2) { X1 = x1; Y1 = y1; Z1 = z1; X2 = x2; Y2 = y2; Z2 = z2; }
+    }
+}
+
+namespace Vintagestory.API.MathTools
+{
+    /// <summary>A box of whole blocks, both corners included.</summary>
+    public class Cuboidi
+    {
+        public int X1, Y1, Z1, X2, Y2, Z2;
+
+        public Cuboidi() { }
+        public Cuboidi(int x1, int y1, int z1, int x2, int y2, int z2) { X1 = x1; Y1 = y1; Z1 = z1; X2 = x2; Y2 = y2; Z2 = z2; }
+
+        public bool Contains(BlockPos pos) => pos.X >= X1 && pos.X <= X2 && pos.Y >= Y1 && pos.Y <= Y2 && pos.Z >= Z1 && pos.Z <= Z2;
+        public override string ToString() => $"X={X1}..{X2}, Y={Y1}..{Y2}, Z={Z1}..{Z2}";
+    }
+
+    public static class MapUtil
+    {
+        /// <summary>The index of a cell in a grid sizeX wide and sizeZ deep, x varying fastest, then z, then y.</summary>
+        public static long Index3dL(int x, int y, int z, long sizeX, long sizeZ) => (y * sizeZ + z) * sizeX + x;
     }
 }
