@@ -16,6 +16,7 @@ namespace Vintagestory.API.Common
         IList<Item> Items { get; }
         Random Rand { get; }
         int SeaLevel { get; }
+        int Seed { get; }
         Datastructures.ITreeAttribute Config { get; }
         IGameCalendar Calendar { get; }
         Entities.EntityPos DefaultSpawnPosition { get; }

@@ -19,7 +19,11 @@ namespace GameApi.Host
         private readonly Dictionary<long, Timer> timers = new();
         private long nextId = 1;
 
-        public EventApi(World world) { this.world = world; }
+        public EventApi(World world)
+        {
+            this.world = world;
+            WorldGen = new WorldGenerator(world);
+        }
 
         public event PlayerDelegate PlayerJoin;
         public event PlayerDelegate PlayerRespawn;
@@ -38,6 +42,10 @@ namespace GameApi.Host
             OnTrySpawnEntity?.GetInvocationList().Cast<TrySpawnEntityDelegate>().All(handler => handler(entity)) ?? true;
 
         public void FirePlayerJoin(IServerPlayer player) => PlayerJoin?.Invoke(player);
+
+        public WorldGenerator WorldGen { get; }
+        public void GetWorldgenBlockAccessor(WorldGenThreadDelegate handler) => WorldGen.AddAccessorHandler(handler);
+        public void ChunkColumnGeneration(ChunkColumnGenerationDelegate handler, EnumWorldGenPass pass, string forWorldType) => WorldGen.AddColumnHandler(handler, pass, forWorldType);
 
         private readonly List<(EnumServerRunPhase Phase, Action Handler)> runPhaseHandlers = new();
         public void ServerRunPhase(EnumServerRunPhase runPhase, Action handler) => runPhaseHandlers.Add((runPhase, handler));

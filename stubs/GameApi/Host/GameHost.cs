@@ -30,6 +30,8 @@ namespace GameApi.Host
         /// <summary>The light level everywhere in the world.</summary>
         public int LightLevel = 20;
 
+        public int WorldSeed = 12345;
+
         /// <summary>The calendar's hour at the start, and game seconds per real second.</summary>
         public double StartHours = 12;
         public double SpeedOfTime = 60;

@@ -24,6 +24,10 @@ namespace GameApi.Host
         public IList<Item> Items { get; } = new List<Item>();
         public Random Rand { get; } = new Random(1);
         public int SeaLevel => 110;
+        public int Seed => Api.Host.WorldSeed;
+        private readonly Dictionary<(int, int), MapChunk> mapChunks = new();
+        public MapChunk GetMapChunk(int chunkX, int chunkZ) =>
+            mapChunks.TryGetValue((chunkX, chunkZ), out MapChunk chunk) ? chunk : mapChunks[(chunkX, chunkZ)] = new MapChunk();
         public ITreeAttribute Config => Api.Host.WorldConfig;
         public IGameCalendar Calendar { get; }
         public EntityPos DefaultSpawnPosition { get; } = new();
@@ -166,9 +170,7 @@ namespace GameApi.Host
         {
             pos = pos.Copy();
             RemoveBlockEntity(pos);
-            blocks[pos] = blockId;
-            if (!columns.TryGetValue((pos.X, pos.Z), out var ys)) columns[(pos.X, pos.Z)] = ys = new SortedSet<int>();
-            if (blockId == 0) ys.Remove(pos.Y); else ys.Add(pos.Y);
+            SetBlockRaw(blockId, pos);
             Block block = world.Blocks[blockId];
             // The server's change reaches the client world, which tessellates the block.
             World client = world.Side == EnumAppSide.Server ? world.Api.Host.Client?.World : null;
@@ -187,6 +189,15 @@ namespace GameApi.Host
                 blockEntities[pos] = blockEntity;
                 blockEntity.Initialize(world.Api);
             }
+        }
+
+        /// <summary>Sets a block as world generation does: no block entity, no placement, nothing passed on.</summary>
+        public void SetBlockRaw(int blockId, BlockPos pos)
+        {
+            pos = pos.Copy();
+            blocks[pos] = blockId;
+            if (!columns.TryGetValue((pos.X, pos.Z), out var ys)) columns[(pos.X, pos.Z)] = ys = new SortedSet<int>();
+            if (blockId == 0) ys.Remove(pos.Y); else ys.Add(pos.Y);
         }
 
         public void RemoveBlockEntity(BlockPos pos)
