@@ -128,6 +128,7 @@ namespace Parts.Tests
         public void ColdColumnsNearPlayersLoseTheSnowOnDormantCanopiesEachWinter()
         {
             var host = Program.Host;
+            host.Player.Entity.Pos.SetPos(0, 60, 0);
             var leaf = new BlockPos(5, 60, 5);
             var stone = new BlockPos(6, 60, 5);
             Program.Place("leaves-grown-oak", leaf);

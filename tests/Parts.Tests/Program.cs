@@ -19,6 +19,8 @@ namespace Parts.Tests
 
         private static GameHost Boot()
         {
+            // The client's own data folder (exports and the like) lies in the test's data folder too.
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(DataPath, "config")).FullName);
             var booted = new GameHost(Path.Combine(AppContext.BaseDirectory, "mods"), DataPath);
             // The world's grid recipes are the host's content, present before AssetsFinalize.
             booted.AssetsLoading += api => api.World.GridRecipes.AddRange(new[]

@@ -7,11 +7,54 @@ namespace Vintagestory.API.Client
 
     public enum EnumDialogArea { None, LeftTop, LeftMiddle, LeftBottom, CenterTop, CenterMiddle, CenterBottom, RightTop, RightMiddle, RightBottom, LeftFixed, CenterFixed, RightFixed }
     public enum EnumButtonStyle { None, MainMenu, Normal, Small }
+    public enum ElementSizing { Fixed, Percentual, FitToChildren }
 
+    public static class GuiStyle
+    {
+        public const double ElementToDialogPadding = 20;
+    }
+
+    public class CairoFont
+    {
+        public static CairoFont WhiteSmallText() => new();
+        public static CairoFont TextInput() => new();
+    }
+
+    public static class ElementStdBounds
+    {
+        public static ElementBounds AutosizedMainDialog => new() { BothSizing = ElementSizing.FitToChildren };
+    }
+
+    public class MouseEvent
+    {
+        public int X, Y;
+        public EnumMouseButton Button;
+        public bool Handled;
+
+        public MouseEvent(int x, int y, EnumMouseButton button = EnumMouseButton.Left)
+        {
+            X = x;
+            Y = y;
+            Button = button;
+        }
+    }
+
+    /// <summary>Where an element sits; with no layout done here, its fixed position counts as absolute.</summary>
     public class ElementBounds
     {
         public EnumDialogArea Alignment;
-        public double fixedX, fixedY, fixedWidth, fixedHeight;
+        public double fixedX, fixedY, fixedWidth, fixedHeight, fixedPadding;
+        public ElementSizing BothSizing;
+
+        public double absX => fixedX;
+        public double absY => fixedY;
+        public double InnerWidth => fixedWidth;
+        public double InnerHeight => fixedHeight;
+        public bool PointInside(double x, double y) => x >= absX && y >= absY && x < absX + InnerWidth && y < absY + InnerHeight;
+
+        public static ElementBounds Fill => new() { BothSizing = ElementSizing.Percentual };
+        public ElementBounds WithAlignment(EnumDialogArea alignment) { Alignment = alignment; return this; }
+        public ElementBounds WithFixedPadding(double padding) { fixedPadding = padding; return this; }
 
         public static ElementBounds Fixed(EnumDialogArea alignment, double fixedX, double fixedY, double fixedWidth, double fixedHeight) =>
             new() { Alignment = alignment, fixedX = fixedX, fixedY = fixedY, fixedWidth = fixedWidth, fixedHeight = fixedHeight };
@@ -24,6 +67,21 @@ namespace Vintagestory.API.Client
         public string Text;
         public ElementBounds Bounds;
         public ActionConsumable OnClick;
+        public int TabIndex;
+    }
+
+    public class GuiElementTextInput : GuiElement
+    {
+        public Action<string> OnTextChanged;
+
+        public string GetText() => Text ?? "";
+
+        /// <summary>What typing does: the text changes and the listener hears of it.</summary>
+        public void SetValue(string text)
+        {
+            Text = text;
+            OnTextChanged?.Invoke(text);
+        }
     }
 
     public class GuiComposer
@@ -39,13 +97,33 @@ namespace Vintagestory.API.Client
             Bounds = bounds;
         }
 
+        public string Title;
+        public Action OnTitleBarClose;
+        public int FocusedTabIndex = -1;
+
         public GuiComposer AddElement(string key, GuiElement element)
         {
+            element.TabIndex = Elements.Count;
             Elements[key ?? "element-" + Elements.Count] = element;
             return this;
         }
 
         public GuiElement GetElement(string key) => Elements.GetValueOrDefault(key);
+        public GuiElementTextInput GetTextInput(string key) => GetElement(key) as GuiElementTextInput;
+        /// <summary>The element showing this text, e.g. a button by its label.</summary>
+        public GuiElement FindByText(string text) => Elements.Values.FirstOrDefault(e => e.Text == text);
+        public void FocusElement(int tabIndex) => FocusedTabIndex = tabIndex;
+
+        public GuiComposer AddShadedDialogBG(ElementBounds bounds, bool withTitleBar = true) => this;
+        public GuiComposer BeginChildElements(ElementBounds bounds) => this;
+        public GuiComposer EndChildElements() => this;
+
+        public GuiComposer AddDialogTitleBar(string text, Action onClose = null)
+        {
+            Title = text;
+            OnTitleBarClose = onClose;
+            return this;
+        }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public GuiComposer Compose(bool focusFirstElement = true)
@@ -61,8 +139,10 @@ namespace Vintagestory.API.Client
             composer.AddElement(key, new GuiElement { Text = text, Bounds = bounds, OnClick = onClick });
         public static GuiComposer AddButton(this GuiComposer composer, string text, ActionConsumable onClick, ElementBounds bounds, EnumButtonStyle style = EnumButtonStyle.Normal, string key = null) =>
             composer.AddElement(key, new GuiElement { Text = text, Bounds = bounds, OnClick = onClick });
-        public static GuiComposer AddStaticText(this GuiComposer composer, string text, object font, ElementBounds bounds, string key = null) =>
+        public static GuiComposer AddStaticText(this GuiComposer composer, string text, CairoFont font, ElementBounds bounds, string key = null) =>
             composer.AddElement(key, new GuiElement { Text = text, Bounds = bounds });
+        public static GuiComposer AddTextInput(this GuiComposer composer, ElementBounds bounds, Action<string> onTextChanged, CairoFont font = null, string key = null) =>
+            composer.AddElement(key, new GuiElementTextInput { Bounds = bounds, OnTextChanged = onTextChanged });
     }
 
     /// <summary>A dialog: it is open or closed, and the client's list of open dialogs holds it while open.</summary>
@@ -73,6 +153,12 @@ namespace Vintagestory.API.Client
         public bool IsOpened() => capi.Gui.OpenedGuis.Contains(this);
 
         protected GuiDialog(ICoreClientAPI capi) { this.capi = capi; }
+
+        public virtual string ToggleKeyCombinationCode => null;
+        public virtual bool PrefersUngrabbedMouse => false;
+        public virtual void OnMouseDown(MouseEvent args) { }
+        public virtual void OnMouseMove(MouseEvent args) { }
+        public virtual void OnMouseUp(MouseEvent args) { }
 
         public virtual bool TryOpen()
         {

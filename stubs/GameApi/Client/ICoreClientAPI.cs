@@ -33,8 +33,37 @@ namespace Vintagestory.API.Client
         LoadedTexture LoadSvgWithPadding(AssetLocation loc, int textureWidth, int textureHeight, int padding = 0, int? color = 0);
     }
 
+    public enum EnumItemRenderTarget { Gui, HandFp, HandTp, HandTpOff, Ground }
+
+    public class MultiTextureMeshRef : IDisposable
+    {
+        public bool Disposed { get; private set; }
+        public void Dispose() => Disposed = true;
+    }
+
+    public class ItemRenderInfo
+    {
+        public MultiTextureMeshRef ModelRef;
+    }
+
+    public interface ITexPositionSource { }
+
+    public interface ITesselatorAPI
+    {
+        ITexPositionSource GetTextureSource(CollectibleObject collectible);
+        void TesselateShape(string typeForLogging, Shape shapeBase, out MeshData modeldata, ITexPositionSource texSource);
+    }
+
+    public interface IRenderAPI
+    {
+        MultiTextureMeshRef UploadMultiTextureMesh(MeshData data);
+    }
+
     public interface ICoreClientAPI : ICoreAPI
     {
+        ITesselatorAPI Tesselator { get; }
+        IRenderAPI Render { get; }
+        void ShowChatMessage(string message);
         IGuiAPI Gui { get; }
         new IClientWorldAccessor World { get; }
         new IClientNetworkAPI Network { get; }

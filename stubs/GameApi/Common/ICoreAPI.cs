@@ -10,6 +10,7 @@ namespace Vintagestory.API.Common
         IEventAPI Event { get; }
         IChatCommandApi ChatCommands { get; }
         INetworkAPI Network { get; }
+        IAssetManager Assets { get; }
         string DataBasePath { get; }
         string GetOrCreateDataPath(string foldername);
         void RegisterBlockClass(string blockClassName, Type blockType);

@@ -36,6 +36,7 @@ namespace Vintagestory.API.Common
         string InventoryID { get; }
         int Count { get; }
         ItemSlot this[int slotId] { get; set; }
+        void MarkSlotDirty(int slotId);
     }
 
     public abstract class InventoryBase : IInventory
@@ -58,6 +59,14 @@ namespace Vintagestory.API.Common
             Api = api;
         }
 
+        public int GetSlotId(ItemSlot slot)
+        {
+            for (int i = 0; i < Count; i++) if (this[i] == slot) return i;
+            return -1;
+        }
+
+        public virtual void MarkSlotDirty(int slotId) => this[slotId].MarkDirty();
+
         public IEnumerator<ItemSlot> GetEnumerator()
         {
             for (int i = 0; i < Count; i++) yield return this[i];
@@ -73,7 +82,7 @@ namespace Vintagestory.API.Common
 
         public InventoryGeneric(int quantitySlots, string invId, ICoreAPI api) : base(invId, api)
         {
-            slots = Enumerable.Range(0, quantitySlots).Select(_ => new ItemSlot()).ToArray();
+            slots = Enumerable.Range(0, quantitySlots).Select(_ => new ItemSlot(this)).ToArray();
         }
 
         public override int Count => slots.Length;

@@ -84,6 +84,10 @@ namespace Vintagestory.API.Common
         public virtual string GetHeldTpUseAnimation(ItemSlot activeHotbarSlot, Entity forEntity) => "interactstatic";
         public virtual string GetHeldTpHitAnimation(ItemSlot slot, Entity byEntity) => "breakhand";
 
+        public virtual void OnBeforeRender(ICoreClientAPI capi, ItemStack itemstack, EnumItemRenderTarget target, ref ItemRenderInfo renderinfo) { }
+        public virtual void GetHeldItemInfo(ItemSlot inSlot, System.Text.StringBuilder dsc, IWorldAccessor world, bool withDebugInfo) { }
+        public virtual void OnCreatedByCrafting(ItemSlot[] allInputslots, ItemSlot outputSlot, IRecipeBase byRecipe) { }
+
         public virtual WorldInteraction[] GetHeldInteractionHelp(ItemSlot inSlot) => Array.Empty<WorldInteraction>();
         public virtual SkillItem[] GetToolModes(ItemSlot slot, IClientPlayer forPlayer, BlockSelection blockSel) => null;
         public virtual int GetToolMode(ItemSlot slot, IPlayer byPlayer, BlockSelection blockSelection) => 0;
@@ -149,6 +153,11 @@ namespace Vintagestory.API.Common
     public class ItemSlot
     {
         public ItemStack Itemstack;
+        public InventoryBase Inventory;
+
+        public ItemSlot() { }
+        public ItemSlot(InventoryBase inventory) { Inventory = inventory; }
+
         public bool Empty => Itemstack == null;
 
         public virtual void MarkDirty() { }

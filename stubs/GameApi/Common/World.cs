@@ -63,7 +63,7 @@ namespace Vintagestory.API.Common
         public int Quantity = 1;
     }
 
-    public class GridRecipe
+    public class GridRecipe : IRecipeBase
     {
         public bool Enabled = true;
         public bool ShowInCreatedBy = true;

@@ -7,7 +7,16 @@ using Vintagestory.API.Datastructures;
 
 namespace GameApi.Host
 {
-    public class AssetManager
+    public class Asset : IAsset
+    {
+        public AssetLocation Location { get; init; }
+        public string FilePath { get; init; }
+        public byte[] Data => File.ReadAllBytes(FilePath);
+        public string ToText() => File.ReadAllText(FilePath);
+        public T ToObject<T>(Newtonsoft.Json.JsonSerializerSettings settings = null) => Newtonsoft.Json.JsonConvert.DeserializeObject<T>(ToText(), settings);
+    }
+
+    public class AssetManager : IAssetManager
     {
         /// <summary>Every asset file of every mod, by "domain:path".</summary>
         public Dictionary<AssetLocation, string> Files { get; } = new();
@@ -34,6 +43,8 @@ namespace GameApi.Host
         }
 
         public bool Exists(AssetLocation loc) => Files.ContainsKey(loc);
+        public IAsset TryGet(AssetLocation location, bool loadAsset = true) => Files.TryGetValue(location, out string file) ? new Asset { Location = location, FilePath = file } : null;
+        public IAsset Get(AssetLocation location) => TryGet(location) ?? throw new FileNotFoundException("No such asset: " + location);
 
         public IEnumerable<(AssetLocation Location, JObject Json)> JsonIn(string folder) =>
             Files.Where(f => f.Key.Path.StartsWith(folder + "/") && f.Key.Path.EndsWith(".json")).OrderBy(f => f.Key.ToString())

@@ -19,6 +19,7 @@ namespace GameApi.Host
         public ChatCommandApi ChatCommands { get; } = new();
         public NetworkApi Network { get; }
         INetworkAPI ICoreAPI.Network => Network;
+        public IAssetManager Assets => Host.Assets;
         IChatCommandApi ICoreAPI.ChatCommands => ChatCommands;
         public string DataBasePath { get; }
         public GameHost Host { get; }
@@ -62,6 +63,17 @@ namespace GameApi.Host
         public ServerApi(GameHost host) : base(host, EnumAppSide.Server) { }
         IServerEventAPI ICoreServerAPI.Event => Event;
         IServerNetworkAPI ICoreServerAPI.Network => Network;
+        public IWorldManagerAPI WorldManager { get; } = new WorldManager();
+    }
+
+    /// <summary>The save game's data, kept in memory for as long as the program runs.</summary>
+    public class WorldManager : IWorldManagerAPI, ISaveGame
+    {
+        private readonly Dictionary<string, byte[]> data = new();
+
+        public ISaveGame SaveGame => this;
+        public void StoreData(string name, byte[] value) => data[name] = value;
+        public byte[] GetData(string name) => data.GetValueOrDefault(name);
     }
 
     public class ClientApi : CoreApi, ICoreClientAPI
@@ -70,8 +82,34 @@ namespace GameApi.Host
 
         public GuiApi Gui { get; }
         IGuiAPI ICoreClientAPI.Gui => Gui;
+        public ITesselatorAPI Tesselator { get; } = new Tesselator();
+        public IRenderAPI Render { get; } = new RenderApi();
+
+        /// <summary>The chat lines shown to the player, newest last; each is also printed.</summary>
+        public List<string> ChatMessages { get; } = new();
+
+        public void ShowChatMessage(string message)
+        {
+            ChatMessages.Add(message);
+            Console.WriteLine("[Chat] " + message);
+        }
         IClientWorldAccessor ICoreClientAPI.World => World;
         IClientNetworkAPI ICoreClientAPI.Network => Network;
+    }
+
+    /// <summary>Builds no geometry: a shape becomes an empty mesh.</summary>
+    public class Tesselator : ITesselatorAPI
+    {
+        public ITexPositionSource GetTextureSource(CollectibleObject collectible) => new TexPositionSource();
+        public void TesselateShape(string typeForLogging, Shape shapeBase, out MeshData modeldata, ITexPositionSource texSource) => modeldata = new MeshData();
+
+        private class TexPositionSource : ITexPositionSource { }
+    }
+
+    /// <summary>Uploads nothing: a mesh gets a reference that can be disposed.</summary>
+    public class RenderApi : IRenderAPI
+    {
+        public MultiTextureMeshRef UploadMultiTextureMesh(MeshData data) => new();
     }
 
     /// <summary>Draws nothing: an svg icon is only looked up among the assets.</summary>

@@ -14,5 +14,21 @@ namespace Vintagestory.API.Server
     {
         new IServerEventAPI Event { get; }
         new IServerNetworkAPI Network { get; }
+        IWorldManagerAPI WorldManager { get; }
+    }
+}
+
+namespace Vintagestory.API.Server
+{
+    /// <summary>Data a mod keeps in the save game, by key.</summary>
+    public interface ISaveGame
+    {
+        void StoreData(string name, byte[] value);
+        byte[] GetData(string name);
+    }
+
+    public interface IWorldManagerAPI
+    {
+        ISaveGame SaveGame { get; }
     }
 }
