@@ -21,5 +21,5 @@ public struct SpawnFilterConfig
     public bool AllowNearRifts;
     public bool AllowNearUnstablePlayers;
     public bool DebugLogging;
-    public EntityTagSet RequiredTagSet;
+    public TagSetFast RequiredTagSet;
 }

@@ -1,5 +1,6 @@
 // Stand-in for the host game's API, written from the parts' calls.
 using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Client
 {
@@ -8,6 +9,7 @@ namespace Vintagestory.API.Client
     public interface IClientWorldAccessor : IWorldAccessor
     {
         IClientPlayer Player { get; }
+        IPlayer[] AllPlayers { get; }
     }
 
     /// <summary>A texture on the graphics card; here only its size and whether it was released.</summary>
@@ -57,6 +59,17 @@ namespace Vintagestory.API.Client
     public interface IRenderAPI
     {
         MultiTextureMeshRef UploadMultiTextureMesh(MeshData data);
+        MeshRef UploadMesh(MeshData data);
+        void RenderMesh(MeshRef meshRef);
+        void DeleteMesh(MeshRef meshRef);
+        void BindTexture2d(int textureId);
+        void GlToggleBlend(bool blend);
+        int GetOrLoadTexture(AssetLocation name);
+        float[] CurrentProjectionMatrix { get; }
+        float[] CameraMatrixOriginf { get; }
+        Vec4f FogColor { get; }
+        float FogDensity { get; }
+        float FogMin { get; }
     }
 
     public interface ICoreClientAPI : ICoreAPI
@@ -66,16 +79,22 @@ namespace Vintagestory.API.Client
         void ShowChatMessage(string message);
         IGuiAPI Gui { get; }
         new IClientWorldAccessor World { get; }
+        new IClientEventAPI Event { get; }
+        IShaderAPI Shader { get; }
+        IAmbientManager Ambient { get; }
+        bool IsShuttingDown { get; }
         new IClientNetworkAPI Network { get; }
     }
 }
 
 namespace Vintagestory.API.Client
 {
-    /// <summary>A block's mesh; here only its vertex count.</summary>
+    /// <summary>A mesh; here only its vertex count, colours and size.</summary>
     public class MeshData
     {
         public int VerticesCount;
+        public byte[] Rgba;
+        public float Width, Height;
 
         public MeshData(int capacity = 0) { VerticesCount = capacity; }
     }

@@ -17,6 +17,16 @@ namespace Vintagestory.API.Common.Entities
         public void SetPos(double x, double y, double z) { X = x; Y = y; Z = z; }
         public void SetPos(Vec3d pos) => SetPos(pos.X, pos.Y, pos.Z);
         public double SquareDistanceTo(double x, double y, double z) => (X - x) * (X - x) + (Y - y) * (Y - y) + (Z - z) * (Z - z);
+        public Vec3d Motion = new();
+
+        public void SetFrom(EntityPos pos)
+        {
+            SetPos(pos.X, pos.Y, pos.Z);
+            Yaw = pos.Yaw;
+            Pitch = pos.Pitch;
+            Dimension = pos.Dimension;
+            Motion = new Vec3d(pos.Motion.X, pos.Motion.Y, pos.Motion.Z);
+        }
     }
 
     public abstract class EntityBehavior
@@ -26,7 +36,10 @@ namespace Vintagestory.API.Common.Entities
         protected EntityBehavior(Entity entity) { this.entity = entity; }
 
         public virtual string PropertyName() => GetType().Name;
+        public virtual void Initialize(EntityProperties properties, JsonObject attributes) { }
         public virtual void OnGameTick(float deltaTime) { }
+        public virtual void OnEntityDespawn(EntityDespawnData despawn) { }
+        public virtual void OnEntityDeath(DamageSource damageSourceForDeath) { }
     }
 
     public class Entity
@@ -40,7 +53,8 @@ namespace Vintagestory.API.Common.Entities
         public EnumEntityState State;
         public bool Alive = true;
         public TreeAttribute Attributes = new();
-        public TreeAttribute WatchedAttributes = new();
+        public SyncedTreeAttribute WatchedAttributes = new();
+        public TagSetFast Tags;
         public EntityStats Stats { get; }
         public List<EntityBehavior> SidedBehaviors = new();
 
@@ -56,7 +70,14 @@ namespace Vintagestory.API.Common.Entities
         {
             Alive = reason != EnumDespawnReason.Death && Alive;
             State = EnumEntityState.Despawned;
+            if (reason == EnumDespawnReason.Death) foreach (EntityBehavior behavior in SidedBehaviors.ToArray()) behavior.OnEntityDeath(damageSourceForDeath);
             (World as GameApi.Host.World)?.Despawn(this, reason, damageSourceForDeath);
+        }
+
+        /// <summary>The entity leaves its world: each behavior hears why.</summary>
+        public virtual void OnEntityDespawn(EntityDespawnData despawn)
+        {
+            foreach (EntityBehavior behavior in SidedBehaviors.ToArray()) behavior.OnEntityDespawn(despawn);
         }
 
         /// <summary>The engine calls this each game tick; every behavior ticks in turn.</summary>
@@ -133,6 +154,17 @@ namespace Vintagestory.API.Common
 
     public class EntityPlayer : EntityAgent
     {
+        public event Action OnFootStep;
+        public event Action<double> OnImpact;
+        public bool OnGround = true;
+        public Vec3d CameraPos => new(Pos.X, Pos.Y + 1.6, Pos.Z);
+
+        /// <summary>The engine calls this at each step the player takes.</summary>
+        public void FootStep() => OnFootStep?.Invoke();
+
+        /// <summary>The engine calls this when the player hits something at this vertical speed (negative: downward).</summary>
+        public void Impact(double motionY) => OnImpact?.Invoke(motionY);
+
         public IPlayer Player;
         public string PlayerUID => Player?.PlayerUID;
         public EntitySelection EntitySelection;

@@ -6,14 +6,16 @@ namespace Vintagestory.API.Datastructures
     public enum TagRegistryError { None, UnknownTag, TooManyTags }
 
     /// <summary>A set of entity tags, one bit per tag registered in the world's tag registry.</summary>
-    public readonly struct EntityTagSet
+    public readonly struct TagSetFast
     {
         public readonly ulong Bits;
 
-        public EntityTagSet(ulong bits) { Bits = bits; }
+        public TagSetFast(ulong bits) { Bits = bits; }
 
         public bool IsEmpty => Bits == 0;
-        public bool Overlaps(EntityTagSet other) => (Bits & other.Bits) != 0;
+        public bool Overlaps(TagSetFast other) => (Bits & other.Bits) != 0;
+        /// <summary>True when the set has tags and all of them are among the given tags.</summary>
+        public bool IsFullyContainedIn(ref TagSetFast tags) => Bits != 0 && (Bits & tags.Bits) == Bits;
     }
 }
 
@@ -63,6 +65,11 @@ namespace Vintagestory.API.Common.Entities
         public RuntimeSpawnConditions Runtime;
     }
 
+    public class EntityClientProperties
+    {
+        public float SizeGrowthFactor;
+    }
+
     public class EntityServerProperties
     {
         public SpawnConditions SpawnConditions;
@@ -74,8 +81,18 @@ namespace Vintagestory.API.Common.Entities
     {
         public AssetLocation Code;
         public string Class;
-        public EntityTagSet Tags;
+        public TagSetFast Tags;
         public JsonObject Attributes;
         public EntityServerProperties Server;
+        public EntityClientProperties Client = new();
+        /// <summary>The behaviors each side gives entities of this type: code and attributes.</summary>
+        public JsonObject[] ClientBehaviors = Array.Empty<JsonObject>();
+        public JsonObject[] ServerBehaviors = Array.Empty<JsonObject>();
+    }
+
+    public class EntityDespawnData
+    {
+        public EnumDespawnReason Reason;
+        public DamageSource DamageSourceForDeath;
     }
 }

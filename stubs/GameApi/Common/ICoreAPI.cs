@@ -11,6 +11,8 @@ namespace Vintagestory.API.Common
         IChatCommandApi ChatCommands { get; }
         INetworkAPI Network { get; }
         IAssetManager Assets { get; }
+        Vintagestory.Server.EntityTagRegistry EntityTagRegistry { get; }
+        void RegisterEntityBehaviorClass(string code, Type behaviorType);
         string DataBasePath { get; }
         string GetOrCreateDataPath(string foldername);
         void RegisterBlockClass(string blockClassName, Type blockType);

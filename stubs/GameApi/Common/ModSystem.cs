@@ -3,6 +3,12 @@ namespace Vintagestory.API.Common
 {
     public enum EnumAppSide { Server = 1, Client = 2, Universal = 3 }
 
+    public static class EnumAppSideExtensions
+    {
+        public static bool IsClient(this EnumAppSide side) => (side & EnumAppSide.Client) != 0;
+        public static bool IsServer(this EnumAppSide side) => (side & EnumAppSide.Server) != 0;
+    }
+
     public class ModInfo
     {
         public string Type;

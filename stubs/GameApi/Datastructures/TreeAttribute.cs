@@ -95,3 +95,30 @@ namespace Vintagestory.API.Datastructures
         }
     }
 }
+
+namespace Vintagestory.API.Datastructures
+{
+    /// <summary>A tree whose changes are sent to the other side; listeners hear of a key when its path is marked dirty.</summary>
+    public class SyncedTreeAttribute : TreeAttribute
+    {
+        private readonly List<(string Key, Action Listener)> listeners = new();
+
+        public void RegisterModifiedListener(string path, Action listener) => listeners.Add((path, listener));
+
+        public void MarkPathDirty(string path)
+        {
+            foreach (var (key, listener) in listeners.ToArray()) if (key == path) listener();
+        }
+
+        /// <summary>Takes the other side's values; each key whose value changed is marked dirty.</summary>
+        public void CopyChangedFrom(SyncedTreeAttribute source)
+        {
+            foreach (var (key, value) in source.values.ToArray())
+            {
+                if (values.TryGetValue(key, out object mine) && Equals(mine, value)) continue;
+                values[key] = value is ITreeAttribute tree ? tree.Clone() : value;
+                MarkPathDirty(key);
+            }
+        }
+    }
+}

@@ -57,11 +57,31 @@ namespace GameApi.Host
             foreach (var (loc, json) in JsonIn("itemtypes")) Build<Item>(world, loc.Domain, json, classes.Items);
         }
 
-        /// <summary>Loads the mods' entitytypes; on the server their tags are registered.</summary>
+        /// <summary>
+        /// The mods' patches to other assets: each "add" puts its value at the JSON path of the file it names,
+        /// a path ending in "/-" appending to the array there.
+        /// </summary>
+        private void ApplyPatches(AssetLocation file, JObject json)
+        {
+            foreach (var (_, patches) in Files.Where(f => f.Key.Path.StartsWith("patches/")).OrderBy(f => f.Key.ToString()).Select(f => (f.Key, JArray.Parse(File.ReadAllText(f.Value)))))
+            {
+                foreach (JToken patch in patches.Where(p => (string)p["op"] == "add" && new AssetLocation((string)p["file"]) == file))
+                {
+                    string[] path = ((string)patch["path"]).Trim('/').Split('/');
+                    JToken node = json;
+                    foreach (string part in path.SkipLast(1)) node = node[part] ?? (node[part] = path.Last() == "-" && part == path[^2] ? new JArray() : new JObject());
+                    if (path.Last() == "-") ((JArray)node).Add(patch["value"].DeepClone());
+                    else node[path.Last()] = patch["value"].DeepClone();
+                }
+            }
+        }
+
+        /// <summary>Loads the mods' entitytypes, patched, and registers their tags.</summary>
         public void LoadEntityTypes(World world)
         {
             foreach (var (loc, json) in JsonIn("entitytypes"))
             {
+                ApplyPatches(loc, json);
                 var type = new EntityProperties
                 {
                     Code = new AssetLocation(loc.Domain, (string)json["code"]),
@@ -69,7 +89,10 @@ namespace GameApi.Host
                     Attributes = json["attributes"] == null ? null : new JsonObject(json["attributes"]),
                     Server = json["server"]?.ToObject<EntityServerProperties>()
                 };
-                if (world is Vintagestory.Server.ServerMain server) type.Tags = server.EntityTagRegistry.Register(json["tags"]?.Select(t => (string)t) ?? Enumerable.Empty<string>());
+                type.Tags = world.EntityTagRegistry.Register(json["tags"]?.Select(t => (string)t) ?? Enumerable.Empty<string>());
+                type.ClientBehaviors = json["client"]?["behaviors"]?.Select(b => new JsonObject(b)).ToArray() ?? Array.Empty<JsonObject>();
+                type.ServerBehaviors = json["server"]?["behaviors"]?.Select(b => new JsonObject(b)).ToArray() ?? Array.Empty<JsonObject>();
+                if (json["client"]?["sizeGrowthFactor"] != null) type.Client.SizeGrowthFactor = (float)json["client"]["sizeGrowthFactor"];
                 world.EntityTypes[type.Code.ToString()] = type;
             }
         }

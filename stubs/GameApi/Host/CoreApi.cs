@@ -20,6 +20,8 @@ namespace GameApi.Host
         public NetworkApi Network { get; }
         INetworkAPI ICoreAPI.Network => Network;
         public IAssetManager Assets => Host.Assets;
+        public Vintagestory.Server.EntityTagRegistry EntityTagRegistry => World.EntityTagRegistry;
+        public void RegisterEntityBehaviorClass(string code, Type behaviorType) => Host.Classes.EntityBehaviors[code] = behaviorType;
         IChatCommandApi ICoreAPI.ChatCommands => ChatCommands;
         public string DataBasePath { get; }
         public GameHost Host { get; }
@@ -83,7 +85,14 @@ namespace GameApi.Host
         public GuiApi Gui { get; }
         IGuiAPI ICoreClientAPI.Gui => Gui;
         public ITesselatorAPI Tesselator { get; } = new Tesselator();
-        public IRenderAPI Render { get; } = new RenderApi();
+        public RenderApi Render => render ??= new RenderApi(Host.Assets);
+        private RenderApi render;
+        IRenderAPI ICoreClientAPI.Render => Render;
+        public ShaderApi Shader { get; } = new();
+        IShaderAPI ICoreClientAPI.Shader => Shader;
+        public IAmbientManager Ambient { get; } = new AmbientManager();
+        public bool IsShuttingDown { get; set; }
+        IClientEventAPI ICoreClientAPI.Event => Event;
 
         /// <summary>The chat lines shown to the player, newest last; each is also printed.</summary>
         public List<string> ChatMessages { get; } = new();
@@ -104,12 +113,6 @@ namespace GameApi.Host
         public void TesselateShape(string typeForLogging, Shape shapeBase, out MeshData modeldata, ITexPositionSource texSource) => modeldata = new MeshData();
 
         private class TexPositionSource : ITexPositionSource { }
-    }
-
-    /// <summary>Uploads nothing: a mesh gets a reference that can be disposed.</summary>
-    public class RenderApi : IRenderAPI
-    {
-        public MultiTextureMeshRef UploadMultiTextureMesh(MeshData data) => new();
     }
 
     /// <summary>Draws nothing: an svg icon is only looked up among the assets.</summary>

@@ -1,10 +1,11 @@
 // Stand-in for the host game's engine: tick listeners, callbacks and the events each side fires.
+using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Server;
 
 namespace GameApi.Host
 {
-    public class EventApi : IServerEventAPI
+    public class EventApi : IServerEventAPI, IClientEventAPI
     {
         private class Timer
         {
@@ -26,6 +27,35 @@ namespace GameApi.Host
         }
 
         public event PlayerDelegate PlayerJoin;
+        public event EntityDelegate OnEntitySpawn;
+        public event EntityDelegate OnEntityLoaded;
+        public event EntityDespawnDelegate OnEntityDespawn;
+        public event ActionBoolReturn ReloadShader;
+        public event Action ReloadTextures;
+
+        public void FireEntitySpawn(Vintagestory.API.Common.Entities.Entity entity) => OnEntitySpawn?.Invoke(entity);
+        public void FireEntityDespawn(Vintagestory.API.Common.Entities.Entity entity, Vintagestory.API.Common.Entities.EntityDespawnData data) => OnEntityDespawn?.Invoke(entity, data);
+        public void FireReloadShaders() => ReloadShader?.Invoke();
+        public void FireReloadTextures() => ReloadTextures?.Invoke();
+
+        public List<(IRenderer Renderer, EnumRenderStage Stage)> Renderers { get; } = new();
+        private readonly Queue<Action> mainThreadTasks = new();
+
+        public void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null) => Renderers.Add((renderer, renderStage));
+        public void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage) => Renderers.Remove((renderer, renderStage));
+        public void EnqueueMainThreadTask(Action action, string code) => mainThreadTasks.Enqueue(action);
+
+        /// <summary>One frame: each renderer draws its stages in order, then the queued main-thread tasks run.</summary>
+        public void RenderFrame(float deltaTime)
+        {
+            foreach (var (renderer, stage) in Renderers.OrderBy(r => r.Stage).ThenBy(r => r.Renderer.RenderOrder).ToArray()) renderer.OnRenderFrame(deltaTime, stage);
+            RunMainThreadTasks();
+        }
+
+        public void RunMainThreadTasks()
+        {
+            while (mainThreadTasks.Count > 0) mainThreadTasks.Dequeue()();
+        }
         public event PlayerDelegate PlayerRespawn;
         public event PlayerDelegate PlayerDisconnect;
 

@@ -102,6 +102,7 @@ namespace GameApi.Host
             Server.World.Players.Add(Player);
             Server.World.SpawnEntity(entity);
             Server.Event.FirePlayerJoin(Player);
+            Client.Event.FireEntitySpawn(entity);
             return Player;
         }
 
@@ -111,6 +112,7 @@ namespace GameApi.Host
             Server.Event.FirePlayerDisconnect(Player);
             Server.World.Players.Remove(Player);
             Server.World.LoadedEntities.Remove(Player.Entity.EntityId);
+            Client.Event.FireEntityDespawn(Player.Entity, new EntityDespawnData { Reason = EnumDespawnReason.Disconnect });
         }
 
         /// <summary>
@@ -148,12 +150,27 @@ namespace GameApi.Host
             return result.StatusMessage;
         }
 
-        /// <summary>Lets game time pass: entities tick on the server, then due tick listeners and callbacks run on each side.</summary>
+        /// <summary>
+        /// Lets game time pass: entities tick on each side (the player once), the server's creatures reach the client,
+        /// due tick listeners and callbacks run on each side, then the client renders a frame.
+        /// </summary>
         public void Advance(float seconds)
         {
             foreach (CoreApi api in Sides) api.World.ElapsedMilliseconds += (long)(seconds * 1000);
-            foreach (IPlayer player in Server.World.Players) player.Entity.OnGameTick(seconds);
-            foreach (CoreApi api in Sides) api.Event.RunDue();
+            foreach (CoreApi api in Sides)
+            {
+                foreach (var entity in api.World.LoadedEntities.Values.ToArray())
+                {
+                    if (api.Side == EnumAppSide.Server || entity is not EntityPlayer) entity.OnGameTick(seconds);
+                }
+            }
+            Server.World.SyncEntitiesToClient();
+            foreach (CoreApi api in Sides)
+            {
+                api.Event.RunDue();
+                api.Event.RunMainThreadTasks();
+            }
+            Client.Event.RenderFrame(seconds);
         }
 
         /// <summary>
@@ -183,6 +200,7 @@ namespace GameApi.Host
 
         public void Dispose()
         {
+            if (Client != null) Client.IsShuttingDown = true;
             foreach (CoreApi api in new CoreApi[] { Client, Server }.Where(a => a != null))
             {
                 foreach (var collectible in api.World.Blocks.Cast<CollectibleObject>().Concat(api.World.Items)) collectible.OnUnloaded(api);

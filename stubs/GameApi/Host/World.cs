@@ -20,6 +20,7 @@ namespace GameApi.Host
         public List<IPlayer> Players { get; } = new();
         public IPlayer[] AllOnlinePlayers => Players.ToArray();
         public IClientPlayer Player => Api.Host.Player;
+        public IPlayer[] AllPlayers => Api.Host.Server.World.AllOnlinePlayers;
         public IList<Block> Blocks { get; } = new List<Block>();
         public IList<Item> Items { get; } = new List<Item>();
         public Random Rand { get; } = new Random(1);
@@ -33,6 +34,7 @@ namespace GameApi.Host
         public EntityPos DefaultSpawnPosition { get; } = new();
         public Dictionary<long, Entity> LoadedEntities { get; } = new();
         public Dictionary<string, EntityProperties> EntityTypes { get; } = new();
+        public Vintagestory.Server.EntityTagRegistry EntityTagRegistry { get; } = new();
         private long nextEntityId = 100;
         public List<(AssetLocation Sound, Vec3d Position)> SoundsPlayed { get; } = new();
         public List<EntityItem> ItemEntities { get; } = new();
@@ -42,6 +44,7 @@ namespace GameApi.Host
             Api = api;
             BlockAccessor = new BlockAccessor(this);
             Calendar = new Calendar(this);
+            EntityTagRegistry.Logger = api.Logger;
             Register(new Block { Code = new AssetLocation("air"), BlockMaterial = EnumBlockMaterial.Air, Replaceable = 9999 });
         }
 
@@ -61,28 +64,72 @@ namespace GameApi.Host
         public IPlayer NearestPlayer(double x, double y, double z) =>
             Players.Where(p => p.Entity != null).OrderBy(p => p.Entity.Pos.SquareDistanceTo(x, y, z)).FirstOrDefault();
 
+        /// <summary>Adds the entity to this world; the server's creatures appear on the client too, as the client's own entity.</summary>
         public void SpawnEntity(Entity entity)
         {
             if (entity.EntityId == 0) entity.EntityId = nextEntityId++;
             entity.World = this;
             entity.Api = Api;
             LoadedEntities[entity.EntityId] = entity;
+            World client = Side == EnumAppSide.Server && entity is not EntityPlayer ? Api.Host.Client?.World : null;
+            if (client != null && entity.Properties != null && client.EntityTypes.ContainsKey(entity.Properties.Code.ToString()))
+            {
+                Entity copy = client.CreateEntity(entity.Properties.Code.ToString(), entity.Pos.XYZ);
+                copy.EntityId = entity.EntityId;
+                copy.Pos.SetFrom(entity.Pos);
+                copy.WatchedAttributes.CopyChangedFrom(entity.WatchedAttributes);
+                client.LoadedEntities[copy.EntityId] = copy;
+                client.Api.Event.FireEntitySpawn(copy);
+            }
         }
 
-        /// <summary>Removes a dead or despawned entity; on the server a death is passed to the death listeners.</summary>
+        /// <summary>Removes a dead or despawned entity, and its client copy; on the server a death is passed to the death listeners.</summary>
         public void Despawn(Entity entity, EnumDespawnReason reason, DamageSource damageSource)
         {
             LoadedEntities.Remove(entity.EntityId);
-            if (reason == EnumDespawnReason.Death && Api.Event is EventApi events && Side == EnumAppSide.Server) events.FireEntityDeath(entity, damageSource);
+            var data = new EntityDespawnData { Reason = reason, DamageSourceForDeath = damageSource };
+            entity.OnEntityDespawn(data);
+            if (Side != EnumAppSide.Server) return;
+            if (reason == EnumDespawnReason.Death && Api.Event is EventApi events) events.FireEntityDeath(entity, damageSource);
+            World client = Api.Host.Client?.World;
+            if (client != null && client.LoadedEntities.TryGetValue(entity.EntityId, out Entity copy) && copy != entity)
+            {
+                if (reason == EnumDespawnReason.Death) foreach (EntityBehavior behavior in copy.SidedBehaviors.ToArray()) behavior.OnEntityDeath(damageSource);
+                copy.Alive = entity.Alive;
+                client.LoadedEntities.Remove(copy.EntityId);
+                copy.OnEntityDespawn(data);
+                client.Api.Event.FireEntityDespawn(copy, data);
+            }
+        }
+
+        /// <summary>The client's copies of the server's creatures take their position and watched attributes.</summary>
+        public void SyncEntitiesToClient()
+        {
+            World client = Api.Host.Client?.World;
+            if (client == null) return;
+            foreach (Entity entity in LoadedEntities.Values.ToArray())
+            {
+                if (entity is EntityPlayer || !client.LoadedEntities.TryGetValue(entity.EntityId, out Entity copy) || copy == entity) continue;
+                copy.Pos.SetFrom(entity.Pos);
+                copy.Alive = entity.Alive;
+                copy.WatchedAttributes.CopyChangedFrom(entity.WatchedAttributes);
+            }
         }
 
         /// <summary>A creature of a loaded entity type, with its spawn origin, not yet in the world.</summary>
         public Entity CreateEntity(string typeCode, Vec3d pos, string origin = null)
         {
             EntityProperties type = EntityTypes[new AssetLocation(typeCode).ToString()];
-            var entity = new EntityAgent { Code = type.Code, Properties = type, World = this, Api = Api };
+            var entity = new EntityAgent { Code = type.Code, Properties = type, World = this, Api = Api, Tags = type.Tags };
             entity.Pos.SetPos(pos);
             if (origin != null) entity.Attributes.SetString("origin", origin);
+            foreach (JsonObject behaviorJson in Side == EnumAppSide.Server ? type.ServerBehaviors : type.ClientBehaviors)
+            {
+                if (!Api.Host.Classes.EntityBehaviors.TryGetValue(behaviorJson["code"].AsString(), out Type behaviorType)) continue;
+                var behavior = (EntityBehavior)Activator.CreateInstance(behaviorType, entity);
+                entity.AddBehavior(behavior);
+                behavior.Initialize(type, behaviorJson);
+            }
             return entity;
         }
 
@@ -215,5 +262,6 @@ namespace GameApi.Host
         public Dictionary<string, Type> Blocks { get; } = new();
         public Dictionary<string, Type> BlockEntities { get; } = new();
         public Dictionary<string, Type> Items { get; } = new();
+        public Dictionary<string, Type> EntityBehaviors { get; } = new();
     }
 }

@@ -9,6 +9,7 @@ namespace Vintagestory.API.MathTools
         public static int Clamp(int val, int min, int max) => val < min ? min : val > max ? max : val;
         public static double Clamp(double val, double min, double max) => val < min ? min : val > max ? max : val;
         public static float Sqrt(float value) => MathF.Sqrt(value);
+        public static float Lerp(float v0, float v1, float t) => v0 + (v1 - v0) * t;
         public static float Sqrt(double value) => (float)Math.Sqrt(value);
     }
 
@@ -20,6 +21,13 @@ namespace Vintagestory.API.MathTools
         public Vec3d(double x, double y, double z) { X = x; Y = y; Z = z; }
 
         public Vec3d Add(double x, double y, double z) { X += x; Y += y; Z += z; return this; }
+        public Vec3d Clone() => new(X, Y, Z);
+        public Vec3d Set(Vec3d other) { X = other.X; Y = other.Y; Z = other.Z; return this; }
+        public double DistanceTo(Vec3d other) => Math.Sqrt(SquareDistanceTo(other.X, other.Y, other.Z));
+        public double SquareDistanceTo(double x, double y, double z) => (X - x) * (X - x) + (Y - y) * (Y - y) + (Z - z) * (Z - z);
+        public override bool Equals(object obj) => obj is Vec3d v && v.X == X && v.Y == Y && v.Z == Z;
+        public override int GetHashCode() => HashCode.Combine(X, Y, Z);
+        public override string ToString() => $"{X}, {Y}, {Z}";
         public BlockPos AsBlockPos => new((int)Math.Floor(X), (int)Math.Floor(Y), (int)Math.Floor(Z));
     }
 }
@@ -65,6 +73,23 @@ namespace Vintagestory.API.MathTools
 
         public Vec3f() { }
         public Vec3f(float x, float y, float z) { X = x; Y = y; Z = z; }
+
+        public Vec3f Clone() => new(X, Y, Z);
+        public float DistanceSq(float x, float y, float z) => (X - x) * (X - x) + (Y - y) * (Y - y) + (Z - z) * (Z - z);
+    }
+
+    public class Vec2f
+    {
+        public float X, Y;
+
+        public Vec2f(float x, float y) { X = x; Y = y; }
+    }
+
+    public class Vec4f
+    {
+        public float X, Y, Z, W;
+
+        public Vec4f(float x, float y, float z, float w) { X = x; Y = y; Z = z; W = w; }
     }
 }
 

@@ -6,8 +6,6 @@ namespace Vintagestory.Server
 {
     public class ServerMain : World
     {
-        public EntityTagRegistry EntityTagRegistry { get; } = new();
-
         public ServerMain(CoreApi api) : base(api) { }
     }
 
@@ -16,7 +14,7 @@ namespace Vintagestory.Server
     {
         private readonly List<string> names = new();
 
-        public EntityTagSet Register(IEnumerable<string> tags)
+        public TagSetFast Register(IEnumerable<string> tags)
         {
             ulong bits = 0;
             foreach (string tag in tags)
@@ -25,11 +23,21 @@ namespace Vintagestory.Server
                 if (index < 0) { names.Add(tag); index = names.Count - 1; }
                 bits |= 1UL << index;
             }
-            return new EntityTagSet(bits);
+            return new TagSetFast(bits);
         }
 
         /// <summary>The set of the known tags among these; an unknown tag is left out and reported.</summary>
-        public TagRegistryError TryCreateTagSet(out EntityTagSet tagSet, params string[] tags)
+        /// <summary>As TryCreateTagSet, and an unknown tag is logged as a warning.</summary>
+        public TagRegistryError TryCreateTagSetAndLogIssues(out TagSetFast tagSet, params string[] tags)
+        {
+            TagRegistryError error = TryCreateTagSet(out tagSet, tags);
+            if (error != TagRegistryError.None) Logger?.Warning("Entity tags not registered: " + string.Join(", ", tags.Where(t => !names.Contains(t))));
+            return error;
+        }
+
+        public Vintagestory.API.Common.ILogger Logger;
+
+        public TagRegistryError TryCreateTagSet(out TagSetFast tagSet, params string[] tags)
         {
             ulong bits = 0;
             TagRegistryError error = TagRegistryError.None;
@@ -39,11 +47,11 @@ namespace Vintagestory.Server
                 if (index < 0) error = TagRegistryError.UnknownTag;
                 else bits |= 1UL << index;
             }
-            tagSet = new EntityTagSet(bits);
+            tagSet = new TagSetFast(bits);
             return error;
         }
 
-        public IEnumerable<string> SlowEnumerateTagNames(EntityTagSet tagSet) =>
+        public IEnumerable<string> SlowEnumerateTagNames(TagSetFast tagSet) =>
             names.Where((_, index) => (tagSet.Bits & (1UL << index)) != 0);
     }
 }

@@ -5,6 +5,7 @@ namespace Vintagestory.API.Util
     {
         public static bool EndsWithOrdinal(this string s, string value) => s.EndsWith(value, StringComparison.Ordinal);
         public static bool StartsWithOrdinal(this string s, string value) => s.StartsWith(value, StringComparison.Ordinal);
+        public static bool StartsWithFast(this string s, string value) => s.StartsWith(value, StringComparison.Ordinal);
     }
 }
 
