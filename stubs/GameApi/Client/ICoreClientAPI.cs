@@ -10,6 +10,7 @@ namespace Vintagestory.API.Client
     {
         IClientPlayer Player { get; }
         IPlayer[] AllPlayers { get; }
+        ILoadedSound LoadSound(SoundParams sound);
     }
 
     /// <summary>A texture on the graphics card; here only its size and whether it was released.</summary>

@@ -58,7 +58,18 @@ namespace Vintagestory.API.Common
             return remainingResistance - dt;
         }
 
+        public bool PlacedPriorityInteract;
+
         public virtual bool IsReplacableBy(Block block) => Replaceable >= 6000;
+
+        /// <summary>Places this block at the selected position, as the engine does when a player places it.</summary>
+        public virtual bool DoPlaceBlock(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ItemStack byItemStack)
+        {
+            world.BlockAccessor.SetBlock(Id, blockSel.Position);
+            return true;
+        }
+
+        public virtual ItemStack OnPickBlock(IWorldAccessor world, BlockPos pos) => new(this);
 
         /// <summary>After the block is set in the world (on the server): its block entity hears of it.</summary>
         public virtual void OnBlockPlaced(IWorldAccessor world, BlockPos blockPos, ItemStack byItemStack = null)

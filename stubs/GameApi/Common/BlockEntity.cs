@@ -9,16 +9,22 @@ namespace Vintagestory.API.Common
         public ICoreAPI Api;
         public BlockPos Pos;
         public Block Block { get; set; }
+        public List<BlockEntityBehavior> Behaviors = new();
         private readonly List<long> listenerIds = new();
+        private readonly List<long> callbackIds = new();
 
         public virtual void Initialize(ICoreAPI api) { Api = api; }
         public virtual void OnBlockPlaced(ItemStack byItemStack = null) { }
-        public virtual void OnBlockRemoved()
+        public virtual void OnBlockRemoved() => StopListeners();
+        public virtual void OnBlockUnloaded() => StopListeners();
+
+        private void StopListeners()
         {
             foreach (long id in listenerIds) Api?.Event.UnregisterGameTickListener(id);
+            foreach (long id in callbackIds) Api?.Event.UnregisterCallback(id);
             listenerIds.Clear();
+            callbackIds.Clear();
         }
-        public virtual void OnBlockUnloaded() => OnBlockRemoved();
         public virtual void OnBlockBroken(IPlayer byPlayer = null) { }
         public virtual void ToTreeAttributes(ITreeAttribute tree) { }
         public virtual void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldAccessForResolve) { }
@@ -36,6 +42,25 @@ namespace Vintagestory.API.Common
             listenerIds.Remove(listenerId);
         }
 
-        public virtual void MarkDirty(bool redrawOnClient = false, IPlayer skipPlayer = null) { }
+        /// <summary>The block entity's state reaches the client: its copy there reads the server's tree.</summary>
+        public virtual void MarkDirty(bool redrawOnClient = false, IPlayer skipPlayer = null)
+        {
+            if (Api?.Side == EnumAppSide.Server) (Api.World as GameApi.Host.World)?.BlockAccessor.SyncBlockEntityToClient(Pos);
+        }
+
+        public virtual void GetBlockInfo(IPlayer forPlayer, System.Text.StringBuilder dsc) { }
+
+        public virtual long RegisterDelayedCallback(Action<float> onDelayedCallbackTick, int millisecondInterval)
+        {
+            long id = Api.Event.RegisterCallback(onDelayedCallbackTick, millisecondInterval);
+            callbackIds.Add(id);
+            return id;
+        }
+
+        public virtual void UnregisterDelayedCallback(long listenerId)
+        {
+            Api.Event.UnregisterCallback(listenerId);
+            callbackIds.Remove(listenerId);
+        }
     }
 }

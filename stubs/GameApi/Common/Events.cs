@@ -29,6 +29,7 @@ namespace Vintagestory.API.Server
         event EntityDeathDelegate OnEntityDeath;
         event TrySpawnEntityDelegate OnTrySpawnEntity;
         void ServerRunPhase(EnumServerRunPhase runPhase, Action handler);
+        void EnqueueMainThreadTask(Action action, string code);
         void GetWorldgenBlockAccessor(WorldGenThreadDelegate handler);
         void ChunkColumnGeneration(ChunkColumnGenerationDelegate handler, EnumWorldGenPass pass, string forWorldType);
     }

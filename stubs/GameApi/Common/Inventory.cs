@@ -67,6 +67,25 @@ namespace Vintagestory.API.Common
 
         public virtual void MarkSlotDirty(int slotId) => this[slotId].MarkDirty();
 
+        private readonly HashSet<string> openedBy = new();
+        public bool HasOpened(IPlayer player) => openedBy.Contains(player.PlayerUID);
+        public virtual void Open(IPlayer player) => openedBy.Add(player.PlayerUID);
+        public virtual void Close(IPlayer player) => openedBy.Remove(player.PlayerUID);
+
+        /// <summary>Each stack in a sub-tree keyed by its slot number.</summary>
+        public virtual void ToTreeAttributes(ITreeAttribute tree)
+        {
+            tree.SetInt("qslots", Count);
+            ITreeAttribute slots = tree.GetOrAddTreeAttribute("slots");
+            for (int i = 0; i < Count; i++) if (!this[i].Empty) slots.SetItemstack(i.ToString(), this[i].Itemstack);
+        }
+
+        public virtual void FromTreeAttributes(ITreeAttribute tree)
+        {
+            ITreeAttribute slots = tree.GetTreeAttribute("slots");
+            for (int i = 0; i < Count; i++) this[i].Itemstack = slots?.GetItemstack(i.ToString());
+        }
+
         public IEnumerator<ItemSlot> GetEnumerator()
         {
             for (int i = 0; i < Count; i++) yield return this[i];

@@ -6,6 +6,8 @@ namespace Vintagestory.API.Common
         ItemSlot ActiveHotbarSlot { get; }
         IInventory GetHotbarInventory();
         IInventory GetOwnInventory(string className);
+        bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false);
+        void CloseInventoryAndSync(IInventory inventory);
     }
 
     public interface IPlayer

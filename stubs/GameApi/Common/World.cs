@@ -17,7 +17,7 @@ namespace Vintagestory.API.Common
         Random Rand { get; }
         int SeaLevel { get; }
         int Seed { get; }
-        Datastructures.ITreeAttribute Config { get; }
+        ITreeAttribute Config { get; }
         IGameCalendar Calendar { get; }
         Entities.EntityPos DefaultSpawnPosition { get; }
         IPlayer NearestPlayer(double x, double y, double z);
@@ -30,6 +30,8 @@ namespace Vintagestory.API.Common
         void PlaySoundAt(AssetLocation location, Entities.Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
         void PlaySoundAt(AssetLocation location, BlockPos pos, double yOffset, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
         Entities.Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null);
+        void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
+        void SpawnParticles(float quantity, int color, Vec3d minPos, Vec3d maxPos, Vec3f minVelocity, Vec3f maxVelocity, float lifeLength, float gravityEffect, float scale = 1, EnumParticleModel model = EnumParticleModel.Quad, IPlayer dualCallByPlayer = null);
         void SpawnCubeParticles(BlockPos blockPos, Vec3d pos, float radius, int quantity, float scale = 1, IPlayer dualCallByPlayer = null, Vec3f velocity = null);
     }
 
@@ -52,6 +54,10 @@ namespace Vintagestory.API.Common
         Block GetBlock(AssetLocation code);
         Block GetBlockRaw(int x, int y, int z, int layer = 0);
         void SetBlock(int blockId, BlockPos pos);
+        void ExchangeBlock(int blockId, BlockPos pos);
+        void RemoveBlockEntity(BlockPos pos);
+        IWorldChunk GetChunkAtBlockPos(BlockPos pos);
+        void MarkBlockEntityDirty(BlockPos pos);
         void BreakBlock(BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1);
         BlockEntity GetBlockEntity(BlockPos pos);
         T GetBlockEntity<T>(BlockPos pos) where T : BlockEntity;

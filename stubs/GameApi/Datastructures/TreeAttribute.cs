@@ -1,4 +1,5 @@
 // Stand-in for the host game's API, written from the parts' calls.
+using Vintagestory.API.Common;
 namespace Vintagestory.API.Datastructures
 {
     public interface IAttribute
@@ -14,29 +15,6 @@ namespace Vintagestory.API.Datastructures
         public ValueAttribute(object value) { this.value = value; }
 
         public object GetValue() => value;
-    }
-
-    public interface ITreeAttribute : IAttribute, IEnumerable<KeyValuePair<string, IAttribute>>
-    {
-        IAttribute this[string key] { get; set; }
-        Common.ItemStack GetItemstack(string key, Common.ItemStack defaultValue = null);
-        void SetItemstack(string key, Common.ItemStack itemstack);
-        bool HasAttribute(string key);
-        void RemoveAttribute(string key);
-        int GetInt(string key, int defaultValue = 0);
-        void SetInt(string key, int value);
-        float GetFloat(string key, float defaultValue = 0);
-        void SetFloat(string key, float value);
-        bool GetBool(string key, bool defaultValue = false);
-        void SetBool(string key, bool value);
-        double GetDouble(string key, double defaultValue = 0);
-        void SetDouble(string key, double value);
-        string GetString(string key, string defaultValue = null);
-        void SetString(string key, string value);
-        ITreeAttribute GetTreeAttribute(string key);
-        ITreeAttribute GetOrAddTreeAttribute(string key);
-        IEnumerable<string> Keys { get; }
-        ITreeAttribute Clone();
     }
 
     /// <summary>Keyed values of any type, with typed getters that fall back to a default.</summary>
@@ -120,5 +98,33 @@ namespace Vintagestory.API.Datastructures
                 MarkPathDirty(key);
             }
         }
+    }
+}
+
+namespace Vintagestory.API.Common
+{
+    using Vintagestory.API.Datastructures;
+
+    public interface ITreeAttribute : IAttribute, IEnumerable<KeyValuePair<string, IAttribute>>
+    {
+        IAttribute this[string key] { get; set; }
+        Common.ItemStack GetItemstack(string key, Common.ItemStack defaultValue = null);
+        void SetItemstack(string key, Common.ItemStack itemstack);
+        bool HasAttribute(string key);
+        void RemoveAttribute(string key);
+        int GetInt(string key, int defaultValue = 0);
+        void SetInt(string key, int value);
+        float GetFloat(string key, float defaultValue = 0);
+        void SetFloat(string key, float value);
+        bool GetBool(string key, bool defaultValue = false);
+        void SetBool(string key, bool value);
+        double GetDouble(string key, double defaultValue = 0);
+        void SetDouble(string key, double value);
+        string GetString(string key, string defaultValue = null);
+        void SetString(string key, string value);
+        ITreeAttribute GetTreeAttribute(string key);
+        ITreeAttribute GetOrAddTreeAttribute(string key);
+        IEnumerable<string> Keys { get; }
+        ITreeAttribute Clone();
     }
 }

@@ -10,7 +10,8 @@ namespace Vintagestory.GameContent
     public abstract class BlockEntityContainer : BlockEntity, IBlockEntityContainer
     {
         protected InventoryGeneric inventory;
-        public IInventory Inventory => inventory;
+        public InventoryBase Inventory => inventory;
+        IInventory IBlockEntityContainer.Inventory => inventory;
         public GuiDialogBlockEntityInventory Dialog;
 
         protected BlockEntityContainer() { inventory = new InventoryGeneric(16, null, null); }
@@ -19,14 +20,37 @@ namespace Vintagestory.GameContent
         {
             base.Initialize(api);
             int slots = Block.Attributes?["quantitySlots"].AsInt(16) ?? 16;
-            if (slots != inventory.Count) inventory = new InventoryGeneric(slots, null, api);
-            inventory.LateInitialize($"{GetType().Name}-{Pos.X}/{Pos.Y}/{Pos.Z}", api);
+            if (slots != inventory.Count && inventory.All(s => s.Empty)) inventory = new InventoryGeneric(slots, null, api);
+            LateInitInventory();
+        }
+
+        public virtual void LateInitInventory()
+        {
+            inventory.LateInitialize($"{GetType().Name}-{Pos.X}/{Pos.Y}/{Pos.Z}", Api);
             inventory.Pos = Pos;
         }
 
-        /// <summary>Client: the player's right click opens the container's dialog.</summary>
+        public override void ToTreeAttributes(ITreeAttribute tree)
+        {
+            base.ToTreeAttributes(tree);
+            inventory.ToTreeAttributes(tree.GetOrAddTreeAttribute("inventory"));
+        }
+
+        /// <summary>The inventory takes the slot count and stacks that were saved.</summary>
+        public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldAccessForResolve)
+        {
+            base.FromTreeAttributes(tree, worldAccessForResolve);
+            ITreeAttribute saved = tree.GetTreeAttribute("inventory");
+            if (saved == null) return;
+            int slots = saved.GetInt("qslots", inventory.Count);
+            if (slots != inventory.Count) inventory = new InventoryGeneric(slots, inventory.InventoryID, Api);
+            inventory.FromTreeAttributes(saved);
+        }
+
+        /// <summary>The player's right click opens the container; on the client its dialog opens too.</summary>
         public virtual bool OnPlayerRightClick(IPlayer byPlayer, BlockSelection blockSel)
         {
+            inventory.Open(byPlayer);
             if (Api is ICoreClientAPI capi)
             {
                 Dialog = new GuiDialogBlockEntityInventory(Block.Code.Path, inventory, Pos, 4, (inventory.Count + 3) / 4, capi);
@@ -41,6 +65,37 @@ namespace Vintagestory.GameContent
     public class BlockEntityGenericTypedContainer : BlockEntityContainer
     {
         public string type = "normal-generic";
+        /// <summary>Which way the container faces, in radians.</summary>
+        public float MeshAngle { get; set; }
+
+        public override void ToTreeAttributes(ITreeAttribute tree)
+        {
+            base.ToTreeAttributes(tree);
+            tree.SetFloat("meshAngle", MeshAngle);
+        }
+
+        public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldAccessForResolve)
+        {
+            base.FromTreeAttributes(tree, worldAccessForResolve);
+            MeshAngle = tree.GetFloat("meshAngle", MeshAngle);
+        }
+    }
+
+    /// <summary>A container block: placed, it faces away from the player; used, it opens.</summary>
+    public class BlockGenericTypedContainer : Block
+    {
+        public override bool DoPlaceBlock(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ItemStack byItemStack)
+        {
+            if (!base.DoPlaceBlock(world, byPlayer, blockSel, byItemStack)) return false;
+            if (world.BlockAccessor.GetBlockEntity(blockSel.Position) is BlockEntityGenericTypedContainer container && byPlayer?.Entity != null)
+            {
+                container.MeshAngle = byPlayer.Entity.Pos.Yaw;
+            }
+            return true;
+        }
+
+        public override bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) =>
+            world.BlockAccessor.GetBlockEntity(blockSel.Position) is BlockEntityContainer container && container.OnPlayerRightClick(byPlayer, blockSel);
     }
 
     public class GuiDialogBlockEntityInventory : GuiDialog

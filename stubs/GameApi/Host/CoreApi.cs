@@ -65,13 +65,31 @@ namespace GameApi.Host
         public ServerApi(GameHost host) : base(host, EnumAppSide.Server) { }
         IServerEventAPI ICoreServerAPI.Event => Event;
         IServerNetworkAPI ICoreServerAPI.Network => Network;
-        public IWorldManagerAPI WorldManager { get; } = new WorldManager();
+        public IWorldManagerAPI WorldManager => worldManager ??= new WorldManager(this);
+        private WorldManager worldManager;
     }
 
-    /// <summary>The save game's data, kept in memory for as long as the program runs.</summary>
+    /// <summary>The save game's data, kept in memory for as long as the program runs, and the loaded chunk columns.</summary>
     public class WorldManager : IWorldManagerAPI, ISaveGame
     {
         private readonly Dictionary<string, byte[]> data = new();
+        private readonly ServerApi sapi;
+
+        public WorldManager(ServerApi sapi) { this.sapi = sapi; }
+
+        /// <summary>Loads the column on both sides; then the loaded callback runs.</summary>
+        public void LoadChunkColumnPriority(int chunkX, int chunkZ, ChunkLoadOptions options = null)
+        {
+            sapi.World.BlockAccessor.LoadChunkColumn(chunkX, chunkZ);
+            sapi.Host.Client?.World.BlockAccessor.LoadChunkColumn(chunkX, chunkZ);
+            options?.OnLoaded?.Invoke();
+        }
+
+        public void UnloadChunkColumn(int chunkX, int chunkZ)
+        {
+            sapi.World.BlockAccessor.UnloadChunkColumn(chunkX, chunkZ);
+            sapi.Host.Client?.World.BlockAccessor.UnloadChunkColumn(chunkX, chunkZ);
+        }
 
         public ISaveGame SaveGame => this;
         public void StoreData(string name, byte[] value) => data[name] = value;
@@ -148,6 +166,18 @@ namespace GameApi.Host
         public ItemSlot ActiveHotbarSlot => Inventories["hotbar"][ActiveHotbarSlotNumber];
         public IInventory GetHotbarInventory() => Inventories["hotbar"];
         public IInventory GetOwnInventory(string className) => Inventories.GetValueOrDefault(className);
+        public IPlayer Owner;
+
+        /// <summary>Puts the stack in the first empty hotbar or backpack slot; false when there is none.</summary>
+        public bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false)
+        {
+            ItemSlot slot = Inventories["hotbar"].Concat(Inventories["backpack"]).FirstOrDefault(s => s.Empty);
+            if (slot == null) return false;
+            slot.Itemstack = itemstack;
+            return true;
+        }
+
+        public void CloseInventoryAndSync(IInventory inventory) => (inventory as InventoryBase)?.Close(Owner);
     }
 
     /// <summary>The one player, seen by both sides of the process.</summary>
@@ -156,7 +186,9 @@ namespace GameApi.Host
         public string PlayerName { get; init; }
         public string PlayerUID { get; init; }
         public EntityPlayer Entity { get; init; }
-        public InventoryManager InventoryManager { get; } = new();
+        public InventoryManager InventoryManager { get; }
+
+        public ServerPlayer() { InventoryManager = new InventoryManager { Owner = this }; }
         IPlayerInventoryManager IPlayer.InventoryManager => InventoryManager;
         public BlockSelection CurrentBlockSelection { get; set; }
 
@@ -168,5 +200,8 @@ namespace GameApi.Host
             Messages.Add(message);
             Console.WriteLine($"[Chat to {PlayerName}] {message}");
         }
+
+        public void SendLocalisedMessage(int groupId, string message, params object[] args) =>
+            SendMessage(groupId, Vintagestory.API.Config.Lang.Get(message, args), EnumChatType.Notification);
     }
 }

@@ -51,6 +51,7 @@ namespace GameApi.Host
             Classes.Blocks["BlockSnowLayer"] = typeof(BlockSnowLayer);
             Classes.BlockEntities["GenericContainer"] = typeof(BlockEntityGenericContainer);
             Classes.BlockEntities["GenericTypedContainer"] = typeof(BlockEntityGenericTypedContainer);
+            Classes.Blocks["BlockGenericTypedContainer"] = typeof(BlockGenericTypedContainer);
             Classes.BlockEntities["Bed"] = typeof(BlockEntityBed);
             Classes.BlockEntities["Farmland"] = typeof(BlockEntityFarmland);
             Classes.Items["ItemProspectingPick"] = typeof(ItemProspectingPick);

@@ -155,6 +155,14 @@ namespace GameApi.Host
         public void HighlightBlocks(IPlayer player, int slotId, List<BlockPos> blocks, List<int> colors, EnumHighlightBlocksMode mode = EnumHighlightBlocksMode.Absolute, EnumHighlightShape shape = EnumHighlightShape.Arbitrary, float scale = 1) =>
             Highlights[(player.PlayerUID, slotId)] = (blocks, colors);
 
+        public void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1) =>
+            SoundsPlayed.Add((location, new Vec3d(posx, posy, posz)));
+
+        public void SpawnParticles(float quantity, int color, Vec3d minPos, Vec3d maxPos, Vec3f minVelocity, Vec3f maxVelocity, float lifeLength, float gravityEffect, float scale = 1, EnumParticleModel model = EnumParticleModel.Quad, IPlayer dualCallByPlayer = null) { }
+
+        /// <summary>Plays nothing: the sound keeps its state.</summary>
+        public ILoadedSound LoadSound(SoundParams sound) => new LoadedSound(sound);
+
         public void SpawnCubeParticles(BlockPos blockPos, Vec3d pos, float radius, int quantity, float scale = 1, IPlayer dualCallByPlayer = null, Vec3f velocity = null) { }
     }
 
@@ -250,6 +258,72 @@ namespace GameApi.Host
         public void RemoveBlockEntity(BlockPos pos)
         {
             if (blockEntities.Remove(pos, out BlockEntity old)) old.OnBlockRemoved();
+            if (world.Side == EnumAppSide.Server) world.Api.Host.Client?.World.BlockAccessor.RemoveBlockEntity(pos);
+        }
+
+        /// <summary>Changes the block but keeps its block entity, which then belongs to the new block.</summary>
+        public void ExchangeBlock(int blockId, BlockPos pos)
+        {
+            pos = pos.Copy();
+            SetBlockRaw(blockId, pos);
+            Block block = world.Blocks[blockId];
+            if (blockEntities.TryGetValue(pos, out BlockEntity blockEntity)) blockEntity.Block = block;
+            World client = world.Side == EnumAppSide.Server ? world.Api.Host.Client?.World : null;
+            Block clientBlock = client?.GetBlock(block.Code);
+            if (clientBlock != null) client.BlockAccessor.ExchangeBlock(clientBlock.Id, pos);
+        }
+
+        public void MarkBlockEntityDirty(BlockPos pos) => SyncBlockEntityToClient(pos);
+
+        /// <summary>The client's block entity at pos reads the server's one's tree attributes.</summary>
+        public void SyncBlockEntityToClient(BlockPos pos)
+        {
+            World client = world.Api.Host.Client?.World;
+            BlockEntity serverEntity = GetBlockEntity(pos), clientEntity = client?.BlockAccessor.GetBlockEntity(pos);
+            if (serverEntity == null || clientEntity == null || clientEntity == serverEntity) return;
+            var tree = new TreeAttribute();
+            serverEntity.ToTreeAttributes(tree);
+            clientEntity.FromTreeAttributes(tree, client);
+        }
+
+        private readonly HashSet<(int, int)> unloadedColumns = new();
+        private readonly Dictionary<BlockPos, TreeAttribute> unloadedBlockEntities = new();
+
+        public IWorldChunk GetChunkAtBlockPos(BlockPos pos) =>
+            unloadedColumns.Contains(ColumnOf(pos)) ? null : GetChunk((int)Math.Floor(pos.X / 32.0), (int)Math.Floor(pos.Y / 32.0), (int)Math.Floor(pos.Z / 32.0));
+
+        private static (int, int) ColumnOf(BlockPos pos) => ((int)Math.Floor(pos.X / 32.0), (int)Math.Floor(pos.Z / 32.0));
+
+        /// <summary>The column's block entities hear they unload, are saved and removed; its blocks stay, but it counts as not loaded.</summary>
+        public void UnloadChunkColumn(int chunkX, int chunkZ)
+        {
+            unloadedColumns.Add((chunkX, chunkZ));
+            foreach (var (pos, blockEntity) in blockEntities.Where(b => ColumnOf(b.Key) == (chunkX, chunkZ)).ToArray())
+            {
+                blockEntity.OnBlockUnloaded();
+                var tree = new TreeAttribute();
+                blockEntity.ToTreeAttributes(tree);
+                unloadedBlockEntities[pos] = tree;
+                blockEntities.Remove(pos);
+            }
+        }
+
+        /// <summary>The column is loaded again: its block entities come back from what was saved, then are initialized.</summary>
+        public void LoadChunkColumn(int chunkX, int chunkZ)
+        {
+            if (!unloadedColumns.Remove((chunkX, chunkZ))) return;
+            foreach (var (pos, tree) in unloadedBlockEntities.Where(b => ColumnOf(b.Key) == (chunkX, chunkZ)).ToArray())
+            {
+                unloadedBlockEntities.Remove(pos);
+                Block block = GetBlock(pos);
+                if (block.EntityClass == null) continue;
+                var blockEntity = (BlockEntity)Activator.CreateInstance(world.Api.Host.Classes.BlockEntities[block.EntityClass]);
+                blockEntity.Pos = pos;
+                blockEntity.Block = block;
+                blockEntity.FromTreeAttributes(tree, world);
+                blockEntities[pos] = blockEntity;
+                blockEntity.Initialize(world.Api);
+            }
         }
 
         public BlockEntity GetBlockEntity(BlockPos pos) => blockEntities.GetValueOrDefault(pos);

@@ -41,6 +41,10 @@ namespace GameApi.Host
         public ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0) => Blocks.GetClimateAt(pos, mode, totalDays);
         public int GetRainMapHeightAt(int posX, int posZ) => Blocks.GetRainMapHeightAt(posX, posZ);
         public void MarkBlockDirty(BlockPos pos, IPlayer skipPlayer = null) { }
+        public void ExchangeBlock(int blockId, BlockPos pos) => Blocks.SetBlockRaw(blockId, pos);
+        public void RemoveBlockEntity(BlockPos pos) { }
+        public IWorldChunk GetChunkAtBlockPos(BlockPos pos) => Blocks.GetChunkAtBlockPos(pos);
+        public void MarkBlockEntityDirty(BlockPos pos) { }
     }
 
     public class WorldGenerator : IChunkProviderThread

@@ -8,6 +8,7 @@ namespace Vintagestory.API.Server
     public interface IServerPlayer : IPlayer
     {
         void SendMessage(int groupId, string message, EnumChatType chatType, string data = null);
+        void SendLocalisedMessage(int groupId, string message, params object[] args);
     }
 
     public interface ICoreServerAPI : ICoreAPI
@@ -30,5 +31,7 @@ namespace Vintagestory.API.Server
     public interface IWorldManagerAPI
     {
         ISaveGame SaveGame { get; }
+        void LoadChunkColumnPriority(int chunkX, int chunkZ, ChunkLoadOptions options = null);
+        void UnloadChunkColumn(int chunkX, int chunkZ);
     }
 }

@@ -1,0 +1,77 @@
+// Stand-in for the host game's API, written from the parts' calls. Nothing is heard: a sound keeps its state.
+using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
+
+namespace Vintagestory.API.Client
+{
+    public class SoundParams
+    {
+        public AssetLocation Location;
+        public Vec3f Position;
+        public bool ShouldLoop;
+        public bool DisposeOnFinish = true;
+        public float Pitch = 1;
+        public float Volume = 1;
+        public float Range = 32;
+    }
+
+    public interface ILoadedSound : IDisposable
+    {
+        bool IsPlaying { get; }
+        bool IsDisposed { get; }
+        SoundParams Params { get; }
+        void Start();
+        void Stop();
+        void SetPitch(float pitch);
+        void SetPosition(Vec3f position);
+    }
+
+    public class LoadedSound : ILoadedSound
+    {
+        public LoadedSound(SoundParams soundParams) { Params = soundParams; }
+
+        public SoundParams Params { get; }
+        public bool IsPlaying { get; private set; }
+        public bool IsDisposed { get; private set; }
+        public void Start() => IsPlaying = true;
+        public void Stop() => IsPlaying = false;
+        public void SetPitch(float pitch) => Params.Pitch = pitch;
+        public void SetPosition(Vec3f position) => Params.Position = position;
+        public void Dispose()
+        {
+            IsPlaying = false;
+            IsDisposed = true;
+        }
+    }
+}
+
+namespace Vintagestory.API.Common
+{
+    public enum EnumParticleModel { Quad, Cube }
+
+    /// <summary>Which animation to play, how fast and how it eases in and out.</summary>
+    public class AnimationMetaData
+    {
+        public string Code;
+        public string Animation;
+        public float AnimationSpeed = 1;
+        public float EaseInSpeed = 1;
+        public float EaseOutSpeed = 1;
+    }
+
+    public abstract class BlockEntityBehavior
+    {
+        public BlockEntity Blockentity;
+
+        protected BlockEntityBehavior(BlockEntity blockentity) { Blockentity = blockentity; }
+    }
+}
+
+namespace Vintagestory.API.Server
+{
+    public class ChunkLoadOptions
+    {
+        public bool KeepLoaded;
+        public Action OnLoaded;
+    }
+}
