@@ -361,7 +361,7 @@ namespace dorvetro.src.treegrowth.sackedsaplings
         private bool IsTempCheck(BlockPos pos)
         {
             Api.World.BlockAccessor.GetClimateAt(Pos, EnumGetClimateMode.WorldGenValues);
-            Climate climate = Api.World.BlockAccessor.GetClimateAt(Pos, EnumGetClimateMode.NowValues);
+            ClimateCondition climate = Api.World.BlockAccessor.GetClimateAt(Pos, EnumGetClimateMode.NowValues);
             float Temp = climate.Temperature;
 
             // Temperature is in Celsius

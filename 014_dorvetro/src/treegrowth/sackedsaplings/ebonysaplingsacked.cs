@@ -428,7 +428,7 @@ namespace dorvetro.src.treegrowth.sackedsaplings
         {
             // Get climate values
             Api.World.BlockAccessor.GetClimateAt(Pos, EnumGetClimateMode.WorldGenValues);
-            Climate climate = Api.World.BlockAccessor.GetClimateAt(Pos, EnumGetClimateMode.NowValues);
+            ClimateCondition climate = Api.World.BlockAccessor.GetClimateAt(Pos, EnumGetClimateMode.NowValues);
             float Temp = climate.Temperature;
 
             // Check in °C

@@ -39,12 +39,12 @@ namespace dorvetro.src.treegrowth.sackedsaplings
         // Temperature limits (°C / °F) for oak
         private const double minTempC = -8;
         /// <summary>
-        /// Only the Celsius limits -8 to 32 gate growth. The Fahrenheit values are shown as-is and
-        /// are not derived from the Celsius values.
+        /// Only the Celsius limits -8 to 32 gate growth. The Fahrenheit values are the same limits,
+        /// shown rounded.
         /// </summary>
         private const double maxTempC = 32;
-        private const double minTempF = 0;
-        private const double maxTempF = 107;
+        private const double minTempF = 18;
+        private const double maxTempF = 90;
 
         // ── Init
 
