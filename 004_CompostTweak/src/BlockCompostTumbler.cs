@@ -183,7 +183,7 @@ public class BlockCompostTumbler : Block
         if (world.Side != EnumAppSide.Server) return;
 
         string side = GetSide(tumblerBlock);
-        Block crank = world.GetBlock(new AssetLocation("rlldtco0001", $"composttumblercrank-{side}"));
+        Block crank = world.GetBlock(new AssetLocation(CompostTweakModSystem.ModId, $"composttumblercrank-{side}"));
         if (crank == null) return;
 
         BlockPos crankPos = tumblerPos.AddCopy(GetCrankOffset(side));
@@ -237,7 +237,7 @@ public class BlockCompostTumbler : Block
     /// </summary>
     public static bool IsCrankProxy(Block block)
     {
-        return block.Code?.Domain == "rlldtco0001" && block.Code.Path.StartsWith("composttumblercrank-", StringComparison.Ordinal);
+        return block.Code?.Domain == CompostTweakModSystem.ModId && block.Code.Path.StartsWith("composttumblercrank-", StringComparison.Ordinal);
     }
 
     private static void RemoveStaleCrankProxies(IWorldAccessor world, BlockPos tumblerPos, BlockPos desiredProxyPos)

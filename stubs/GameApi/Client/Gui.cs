@@ -17,12 +17,15 @@ namespace Vintagestory.API.Client
     public class CairoFont
     {
         public static CairoFont WhiteSmallText() => new();
+        public static CairoFont WhiteSmallishText() => new();
         public static CairoFont TextInput() => new();
     }
 
     public static class ElementStdBounds
     {
         public static ElementBounds AutosizedMainDialog => new() { BothSizing = ElementSizing.FitToChildren };
+        public static ElementBounds TitleBar() => ElementBounds.Fixed(0, 0, 400, 30);
+        public static ElementBounds SlotGrid(EnumDialogArea alignment, double x, double y, int columns, int rows) => ElementBounds.Fixed(alignment, x, y, columns * 60, rows * 60);
     }
 
     public class MouseEvent
@@ -70,6 +73,18 @@ namespace Vintagestory.API.Client
         public int TabIndex;
     }
 
+    public class GuiElementDynamicText : GuiElement
+    {
+        public void SetNewText(string text, bool autoHeight = false, bool forceRedraw = false) => Text = text;
+    }
+
+    /// <summary>A grid of an inventory's slots; a slot click goes out through sendPacket.</summary>
+    public class GuiElementItemSlotGrid : GuiElement
+    {
+        public IInventory Inventory;
+        public Action<object> SendPacket;
+    }
+
     public class GuiElementTextInput : GuiElement
     {
         public Action<string> OnTextChanged;
@@ -114,11 +129,12 @@ namespace Vintagestory.API.Client
         public GuiElement FindByText(string text) => Elements.Values.FirstOrDefault(e => e.Text == text);
         public void FocusElement(int tabIndex) => FocusedTabIndex = tabIndex;
 
-        public GuiComposer AddShadedDialogBG(ElementBounds bounds, bool withTitleBar = true) => this;
+        public GuiComposer AddShadedDialogBG(ElementBounds bounds, bool withTitleBar = true, double strokeWidth = 5, float alpha = 0.75f) => this;
+        public GuiElementDynamicText GetDynamicText(string key) => GetElement(key) as GuiElementDynamicText;
         public GuiComposer BeginChildElements(ElementBounds bounds) => this;
         public GuiComposer EndChildElements() => this;
 
-        public GuiComposer AddDialogTitleBar(string text, Action onClose = null)
+        public GuiComposer AddDialogTitleBar(string text, Action onClose = null, CairoFont font = null, ElementBounds bounds = null, string key = null)
         {
             Title = text;
             OnTitleBarClose = onClose;
@@ -141,6 +157,10 @@ namespace Vintagestory.API.Client
             composer.AddElement(key, new GuiElement { Text = text, Bounds = bounds, OnClick = onClick });
         public static GuiComposer AddStaticText(this GuiComposer composer, string text, CairoFont font, ElementBounds bounds, string key = null) =>
             composer.AddElement(key, new GuiElement { Text = text, Bounds = bounds });
+        public static GuiComposer AddDynamicText(this GuiComposer composer, string text, CairoFont font, ElementBounds bounds, string key = null) =>
+            composer.AddElement(key, new GuiElementDynamicText { Text = text, Bounds = bounds });
+        public static GuiComposer AddItemSlotGrid(this GuiComposer composer, IInventory inventory, Action<object> sendPacket, int columns, ElementBounds bounds, string key = null) =>
+            composer.AddElement(key, new GuiElementItemSlotGrid { Inventory = inventory, SendPacket = sendPacket, Bounds = bounds });
         public static GuiComposer AddTextInput(this GuiComposer composer, ElementBounds bounds, Action<string> onTextChanged, CairoFont font = null, string key = null) =>
             composer.AddElement(key, new GuiElementTextInput { Bounds = bounds, OnTextChanged = onTextChanged });
     }
@@ -156,6 +176,7 @@ namespace Vintagestory.API.Client
 
         public virtual string ToggleKeyCombinationCode => null;
         public virtual bool PrefersUngrabbedMouse => false;
+        public virtual void OnRenderGUI(float deltaTime) { }
         public virtual void OnMouseDown(MouseEvent args) { }
         public virtual void OnMouseMove(MouseEvent args) { }
         public virtual void OnMouseUp(MouseEvent args) { }

@@ -4,7 +4,10 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Client
 {
-    public interface IClientPlayer : IPlayer { }
+    public interface IClientPlayer : IPlayer
+    {
+        void TriggerFpAnimation(EnumHandInteract anim);
+    }
 
     public interface IClientWorldAccessor : IWorldAccessor
     {
@@ -47,6 +50,7 @@ namespace Vintagestory.API.Client
     public class ItemRenderInfo
     {
         public MultiTextureMeshRef ModelRef;
+        public ModelTransform Transform;
     }
 
     public interface ITexPositionSource { }
@@ -54,7 +58,7 @@ namespace Vintagestory.API.Client
     public interface ITesselatorAPI
     {
         ITexPositionSource GetTextureSource(CollectibleObject collectible);
-        void TesselateShape(string typeForLogging, Shape shapeBase, out MeshData modeldata, ITexPositionSource texSource);
+        void TesselateShape(string typeForLogging, Shape shapeBase, out MeshData modeldata, ITexPositionSource texSource, Vec3f meshRotationDeg = null);
     }
 
     public interface IRenderAPI
@@ -66,6 +70,8 @@ namespace Vintagestory.API.Client
         void BindTexture2d(int textureId);
         void GlToggleBlend(bool blend);
         int GetOrLoadTexture(AssetLocation name);
+        IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ);
+        void RenderMultiTextureMesh(MultiTextureMeshRef mmr, string textureSampleName = "tex");
         float[] CurrentProjectionMatrix { get; }
         float[] CameraMatrixOriginf { get; }
         Vec4f FogColor { get; }
@@ -76,6 +82,7 @@ namespace Vintagestory.API.Client
     public interface ICoreClientAPI : ICoreAPI
     {
         ITesselatorAPI Tesselator { get; }
+        ITesselatorManager TesselatorManager { get; }
         IRenderAPI Render { get; }
         void ShowChatMessage(string message);
         IGuiAPI Gui { get; }

@@ -76,3 +76,54 @@ namespace Vintagestory.API.Client
         void EnqueueMainThreadTask(Action action, string code);
     }
 }
+
+namespace Vintagestory.API.Client
+{
+    public interface ITerrainMeshPool { }
+
+    public interface ITesselatorManager
+    {
+        MultiTextureMeshRef GetDefaultBlockMeshRef(Block block);
+    }
+
+    public class ModelTransform
+    {
+        public Vec3f Translation = new();
+        public Vec3f Rotation = new();
+        public Vec3f Origin = new(0.5f, 0.5f, 0.5f);
+        public float Scale = 1;
+
+        public ModelTransform Clone() => new() { Translation = Translation.Clone(), Rotation = Rotation.Clone(), Origin = Origin.Clone(), Scale = Scale };
+    }
+
+    public interface IStandardShaderProgram : IShaderProgram
+    {
+        float[] ModelMatrix { get; set; }
+        float[] ViewMatrix { get; set; }
+        float[] ProjectionMatrix { get; set; }
+    }
+
+    public enum EnumHandInteract { None, HeldItemAttack, HeldItemInteract, BlockInteract }
+}
+
+namespace Vintagestory.API.MathTools
+{
+    /// <summary>A 4x4 matrix, column by column.</summary>
+    public class Matrixf
+    {
+        public float[] Values = new float[16];
+
+        public Matrixf Identity()
+        {
+            Values = new float[16];
+            Values[0] = Values[5] = Values[10] = Values[15] = 1;
+            return this;
+        }
+
+        public Matrixf Translate(double x, double y, double z)
+        {
+            for (int i = 0; i < 4; i++) Values[12 + i] += Values[i] * (float)x + Values[4 + i] * (float)y + Values[8 + i] * (float)z;
+            return this;
+        }
+    }
+}

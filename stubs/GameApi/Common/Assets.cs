@@ -21,8 +21,30 @@ namespace Vintagestory.API.Common
     /// <summary>A model: its elements are what the tessellator turns into a mesh.</summary>
     public class Shape
     {
-        public Dictionary<string, object> Textures;
-        public object[] Elements;
+        public Dictionary<string, AssetLocation> Textures;
+        public ShapeElement[] Elements = Array.Empty<ShapeElement>();
+
+        /// <summary>The shape asset, or null when there is none.</summary>
+        public static Shape TryGet(ICoreAPI api, AssetLocation shapePath) => api.Assets.TryGet(shapePath)?.ToObject<Shape>();
+
+        public Shape Clone() => new() { Textures = Textures, Elements = Elements.Select(e => e.Clone()).ToArray() };
+    }
+
+    public class ShapeElement
+    {
+        public string Name;
+        public double[] From, To;
+        public double[] RotationOrigin;
+        public double RotationX, RotationY, RotationZ;
+        public ShapeElement[] Children;
+
+        public ShapeElement Clone()
+        {
+            var copy = (ShapeElement)MemberwiseClone();
+            copy.RotationOrigin = (double[])RotationOrigin?.Clone();
+            copy.Children = Children?.Select(c => c.Clone()).ToArray();
+            return copy;
+        }
     }
 
     public interface IRecipeBase

@@ -12,6 +12,19 @@ namespace Vintagestory.API.Common
     public class BlockSelection
     {
         public BlockPos Position;
+        public int SelectionBoxIndex;
+    }
+
+    public class CompositeShape
+    {
+        public AssetLocation Base;
+        public float rotateX, rotateY, rotateZ;
+        public Vec3f RotateXYZCopy => new(rotateX, rotateY, rotateZ);
+    }
+
+    public class BlockCropProperties
+    {
+        public int GrowthStages;
     }
 
     public class Block : CollectibleObject
@@ -62,6 +75,24 @@ namespace Vintagestory.API.Common
 
         public virtual bool IsReplacableBy(Block block) => Replaceable >= 6000;
 
+        public CompositeShape Shape = new();
+        public BlockCropProperties CropProps;
+
+        /// <summary>Whether the block may go at the selected position: only where the block there can be replaced.</summary>
+        public virtual bool CanPlaceBlock(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ref string failureCode)
+        {
+            if (world.BlockAccessor.GetBlock(blockSel.Position).Replaceable >= 6000) return true;
+            failureCode = "notreplaceable";
+            return false;
+        }
+
+        /// <summary>A player places the block from a stack, as the engine does: if it can go there, it is placed.</summary>
+        public virtual bool TryPlaceBlock(IWorldAccessor world, IPlayer byPlayer, ItemStack itemstack, BlockSelection blockSel, ref string failureCode) =>
+            CanPlaceBlock(world, byPlayer, blockSel, ref failureCode) && DoPlaceBlock(world, byPlayer, blockSel, itemstack);
+
+        /// <summary>The block at pos is about to be replaced or removed.</summary>
+        public virtual void OnBlockRemoved(IWorldAccessor world, BlockPos pos) { }
+
         /// <summary>Places this block at the selected position, as the engine does when a player places it.</summary>
         public virtual bool DoPlaceBlock(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ItemStack byItemStack)
         {
@@ -99,6 +130,6 @@ namespace Vintagestory.API.Common
         public virtual bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) => false;
         public virtual bool OnBlockInteractStep(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) => false;
         public virtual void OnBlockInteractStop(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel) { }
-        public virtual void OnBlockInteractCancel(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, EnumItemUseCancelReason cancelReason) { }
+        public virtual bool OnBlockInteractCancel(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, EnumItemUseCancelReason cancelReason) => true;
     }
 }

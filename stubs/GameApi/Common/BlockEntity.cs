@@ -49,6 +49,9 @@ namespace Vintagestory.API.Common
         }
 
         public virtual void GetBlockInfo(IPlayer forPlayer, System.Text.StringBuilder dsc) { }
+        public virtual void OnReceivedClientPacket(IPlayer fromPlayer, int packetid, byte[] data) { }
+        public virtual void OnReceivedServerPacket(int packetid, byte[] data) { }
+        public virtual bool OnTesselation(Client.ITerrainMeshPool mesher, Client.ITesselatorAPI tessThreadTesselator) => false;
 
         public virtual long RegisterDelayedCallback(Action<float> onDelayedCallbackTick, int millisecondInterval)
         {

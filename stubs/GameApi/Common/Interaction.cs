@@ -4,6 +4,7 @@ using Vintagestory.API.Client;
 namespace Vintagestory.API.Common
 {
     public enum EnumMouseButton { Left, Middle, Right, None }
+    public enum EnumBlockEntityPacketId { Open = 1000, Close = 1001 }
     public enum EnumHandling { PassThrough, Handled, PreventDefault, PreventSubsequent }
     public enum EnumItemDamageSource { BlockBreaking, Attacking, Fall, Fire }
     public enum EnumBlockMaterial { Air, Soil, Gravel, Sand, Wood, Leaves, Stone, Ore, Liquid, Snow, Ice, Metal, Mantle, Plant, Glass, Ceramic, Cloth, Lava, Brick, Other }

@@ -39,10 +39,18 @@ namespace Vintagestory.API.Common
         void MarkSlotDirty(int slotId);
     }
 
+    /// <summary>Takes the inventory packets a client sends about slots; the stand-in's slots are moved directly, so it has nothing to do.</summary>
+    public class InventoryNetworkUtil
+    {
+        public object HandleClientPacket(IPlayer player, int packetId, byte[] data) => null;
+    }
+
     public abstract class InventoryBase : IInventory
     {
         protected ICoreAPI Api;
         public string InventoryID { get; protected set; }
+        public string ClassName { get; protected set; }
+        public InventoryNetworkUtil InvNetworkUtil { get; } = new();
         public BlockPos Pos { get; set; }
         public abstract int Count { get; }
         public abstract ItemSlot this[int slotId] { get; set; }
@@ -102,6 +110,11 @@ namespace Vintagestory.API.Common
         public InventoryGeneric(int quantitySlots, string invId, ICoreAPI api) : base(invId, api)
         {
             slots = Enumerable.Range(0, quantitySlots).Select(_ => new ItemSlot(this)).ToArray();
+        }
+
+        public InventoryGeneric(int quantitySlots, string className, string instanceID, ICoreAPI api, Func<int, InventoryGeneric, ItemSlot> onNewSlot) : this(quantitySlots, instanceID, api)
+        {
+            ClassName = className;
         }
 
         public override int Count => slots.Length;

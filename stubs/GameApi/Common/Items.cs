@@ -146,6 +146,14 @@ namespace Vintagestory.API.Common
         public string GetName() => Collectible.GetHeldItemName(this);
         public ItemStack Clone() => new(Collectible, StackSize) { Attributes = Attributes.Clone() };
 
+        /// <summary>Finds the collectible again in the given world, by code; false when it has none of that code.</summary>
+        public bool ResolveBlockOrItem(IWorldAccessor resolver)
+        {
+            CollectibleObject found = Collectible is Block ? resolver.GetBlock(Collectible.Code) : resolver.GetItem(Collectible.Code);
+            if (found != null) Collectible = found;
+            return found != null;
+        }
+
         /// <summary>Same collectible and same attributes, whatever the stack size.</summary>
         public bool Equals(ItemStack other) => other != null && other.Collectible == Collectible && TreeAttribute.Same(Attributes, other.Attributes);
     }
@@ -159,6 +167,7 @@ namespace Vintagestory.API.Common
         public ItemSlot(InventoryBase inventory) { Inventory = inventory; }
 
         public bool Empty => Itemstack == null;
+        public int StackSize => Itemstack?.StackSize ?? 0;
 
         public virtual void MarkDirty() { }
 

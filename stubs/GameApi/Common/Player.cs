@@ -8,6 +8,8 @@ namespace Vintagestory.API.Common
         IInventory GetOwnInventory(string className);
         bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false);
         void CloseInventoryAndSync(IInventory inventory);
+        void OpenInventory(IInventory inventory);
+        void CloseInventory(IInventory inventory);
     }
 
     public interface IPlayer

@@ -64,9 +64,7 @@ namespace Vintagestory.GameContent
             GetBlockEntity<BlockEntityGrindingWheel>(blockSel)?.OnInteractStep(secondsUsed, byPlayer) ?? false;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public override void OnBlockInteractCancel(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, EnumItemUseCancelReason cancelReason)
-        {
-        }
+        public override bool OnBlockInteractCancel(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, EnumItemUseCancelReason cancelReason) => true;
     }
 
     /// <summary>The wheel: while a player grinds, each step wears the held tool and raises its sharpness up to a cap.</summary>

@@ -65,6 +65,29 @@ namespace Vintagestory.GameContent
     public class BlockEntityFarmland : BlockEntity
     {
         private int roomness;
+        /// <summary>Nitrogen, phosphorus and potassium, 0 to 100 each.</summary>
+        private float[] nutrients = new float[3];
+        private Dictionary<string, float> fertilizerOverlayStrength;
+        /// <summary>How strongly the fertilizer overlay shows, once drawn; drawing is the host's.</summary>
+        public float FertilizerOverlayShown { get; private set; }
+
+        public float[] Nutrients => nutrients;
+
+        private void updateFertilizerQuad() => FertilizerOverlayShown = fertilizerOverlayStrength?.Values.Sum() ?? 0;
+
+        public override void ToTreeAttributes(ITreeAttribute tree)
+        {
+            base.ToTreeAttributes(tree);
+            tree.SetFloat("n", nutrients[0]);
+            tree.SetFloat("p", nutrients[1]);
+            tree.SetFloat("k", nutrients[2]);
+        }
+
+        public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldAccessForResolve)
+        {
+            base.FromTreeAttributes(tree, worldAccessForResolve);
+            nutrients = new[] { tree.GetFloat("n"), tree.GetFloat("p"), tree.GetFloat("k") };
+        }
 
         public override void Initialize(ICoreAPI api)
         {

@@ -66,6 +66,10 @@ namespace GameApi.Host
         IServerEventAPI ICoreServerAPI.Event => Event;
         IServerNetworkAPI ICoreServerAPI.Network => Network;
         public IWorldManagerAPI WorldManager => worldManager ??= new WorldManager(this);
+
+        /// <summary>The player is told: the text goes to their messages.</summary>
+        public void SendIngameError(IServerPlayer player, string errorCode, string text = null, params object[] langparams) =>
+            player.SendMessage(0, text ?? Vintagestory.API.Config.Lang.Get("ingameerror-" + errorCode, langparams), EnumChatType.Notification);
         private WorldManager worldManager;
     }
 
@@ -103,6 +107,7 @@ namespace GameApi.Host
         public GuiApi Gui { get; }
         IGuiAPI ICoreClientAPI.Gui => Gui;
         public ITesselatorAPI Tesselator { get; } = new Tesselator();
+        public ITesselatorManager TesselatorManager { get; } = new Tesselator();
         public RenderApi Render => render ??= new RenderApi(Host.Assets);
         private RenderApi render;
         IRenderAPI ICoreClientAPI.Render => Render;
@@ -125,10 +130,12 @@ namespace GameApi.Host
     }
 
     /// <summary>Builds no geometry: a shape becomes an empty mesh.</summary>
-    public class Tesselator : ITesselatorAPI
+    public class Tesselator : ITesselatorAPI, ITesselatorManager
     {
         public ITexPositionSource GetTextureSource(CollectibleObject collectible) => new TexPositionSource();
-        public void TesselateShape(string typeForLogging, Shape shapeBase, out MeshData modeldata, ITexPositionSource texSource) => modeldata = new MeshData();
+        public void TesselateShape(string typeForLogging, Shape shapeBase, out MeshData modeldata, ITexPositionSource texSource, Vintagestory.API.MathTools.Vec3f meshRotationDeg = null) =>
+            modeldata = new MeshData(shapeBase.Elements.Length * 24);
+        public MultiTextureMeshRef GetDefaultBlockMeshRef(Block block) => new();
 
         private class TexPositionSource : ITexPositionSource { }
     }
@@ -178,6 +185,8 @@ namespace GameApi.Host
         }
 
         public void CloseInventoryAndSync(IInventory inventory) => (inventory as InventoryBase)?.Close(Owner);
+        public void OpenInventory(IInventory inventory) => (inventory as InventoryBase)?.Open(Owner);
+        public void CloseInventory(IInventory inventory) => (inventory as InventoryBase)?.Close(Owner);
     }
 
     /// <summary>The one player, seen by both sides of the process.</summary>
@@ -200,6 +209,9 @@ namespace GameApi.Host
             Messages.Add(message);
             Console.WriteLine($"[Chat to {PlayerName}] {message}");
         }
+
+        public EnumHandInteract LastFpAnimation;
+        public void TriggerFpAnimation(EnumHandInteract anim) => LastFpAnimation = anim;
 
         public void SendLocalisedMessage(int groupId, string message, params object[] args) =>
             SendMessage(groupId, Vintagestory.API.Config.Lang.Get(message, args), EnumChatType.Notification);

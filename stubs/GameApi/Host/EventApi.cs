@@ -49,6 +49,7 @@ namespace GameApi.Host
         public void RenderFrame(float deltaTime)
         {
             foreach (var (renderer, stage) in Renderers.OrderBy(r => r.Stage).ThenBy(r => r.Renderer.RenderOrder).ToArray()) renderer.OnRenderFrame(deltaTime, stage);
+            if (world.Api is ClientApi capi) foreach (GuiDialog dialog in capi.Gui.OpenedGuis.ToArray()) dialog.OnRenderGUI(deltaTime);
             RunMainThreadTasks();
         }
 

@@ -11,7 +11,7 @@ namespace GameApi.Host
     public class GameHost : IDisposable
     {
         /// <summary>The host's own mod systems, started beside the parts'.</summary>
-        public static readonly Type[] GameSystems = { typeof(SystemTemporalStability), typeof(ModSleeping), typeof(RoomRegistry) };
+        public static readonly Type[] GameSystems = { typeof(SystemTemporalStability), typeof(ModSleeping), typeof(RoomRegistry), typeof(RecipeRegistrySystem) };
 
         public string ModsPath { get; }
         public string DataPath { get; }

@@ -2,6 +2,7 @@
 using ProtoBuf;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 
 namespace GameApi.Host
@@ -65,5 +66,17 @@ namespace GameApi.Host
         IServerNetworkChannel IServerNetworkAPI.GetChannel(string channelName) => GetChannel(channelName);
         IClientNetworkChannel IClientNetworkAPI.RegisterChannel(string channelName) => RegisterChannel(channelName);
         IClientNetworkChannel IClientNetworkAPI.GetChannel(string channelName) => GetChannel(channelName);
+
+        /// <summary>Client: the server's block entity at pos receives the packet from the player.</summary>
+        public void SendBlockEntityPacket(BlockPos pos, int packetId, byte[] data = null) =>
+            Api.Host.Server.World.BlockAccessor.GetBlockEntity(pos)?.OnReceivedClientPacket(Api.Host.Player, packetId, data);
+
+        /// <summary>Client: an inventory packet for the block entity's inventory, at the given packet id offset.</summary>
+        public void SendBlockEntityPacketWithOffset(int x, int y, int z, int idOffset, object packet) =>
+            SendBlockEntityPacket(new BlockPos(x, y, z), idOffset, packet as byte[]);
+
+        /// <summary>Server: the client's block entity at pos receives the packet.</summary>
+        public void BroadcastBlockEntityPacket(BlockPos pos, int packetId, byte[] data = null) =>
+            Api.Host.Client?.World.BlockAccessor.GetBlockEntity(pos)?.OnReceivedServerPacket(packetId, data);
     }
 }

@@ -15,6 +15,17 @@ namespace GameApi.Host
         public RenderApi(AssetManager assets) { this.assets = assets; }
 
         public List<(int TextureId, MeshRef Mesh)> RenderedMeshes { get; } = new();
+        public List<(MultiTextureMeshRef Mesh, float[] ModelMatrix)> RenderedMultiTextureMeshes { get; } = new();
+        private readonly StandardShaderProgram standardShader = new();
+
+        public IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ)
+        {
+            standardShader.Use();
+            return standardShader;
+        }
+
+        public void RenderMultiTextureMesh(MultiTextureMeshRef mmr, string textureSampleName = "tex") =>
+            RenderedMultiTextureMeshes.Add((mmr, standardShader.ModelMatrix));
         public int BoundTexture { get; private set; }
 
         public MultiTextureMeshRef UploadMultiTextureMesh(MeshData data) => new();
@@ -61,6 +72,13 @@ namespace GameApi.Host
         public void Uniform(string uniformName, Vec3f value) => Uniforms[uniformName] = value;
         public void Uniform(string uniformName, Vec4f value) => Uniforms[uniformName] = value;
         public void UniformMatrix(string uniformName, float[] matrix) => Uniforms[uniformName] = matrix;
+    }
+
+    public class StandardShaderProgram : ShaderProgram, IStandardShaderProgram
+    {
+        public float[] ModelMatrix { get; set; }
+        public float[] ViewMatrix { get; set; }
+        public float[] ProjectionMatrix { get; set; }
     }
 
     public class ShaderApi : IShaderAPI

@@ -224,6 +224,8 @@ namespace GameApi.Host
         public void SetBlock(int blockId, BlockPos pos)
         {
             pos = pos.Copy();
+            Block old = GetBlock(pos);
+            if (world.Side == EnumAppSide.Server && old.Id != blockId) old.OnBlockRemoved(world, pos);
             RemoveBlockEntity(pos);
             SetBlockRaw(blockId, pos);
             Block block = world.Blocks[blockId];
