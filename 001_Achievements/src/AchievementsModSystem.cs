@@ -11,7 +11,6 @@ using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.Server;
-using EntityPlayer = Vintagestory.API.Common.Entities.EntityPlayer;
 
 namespace Achievements;
 

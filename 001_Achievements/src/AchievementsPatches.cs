@@ -19,7 +19,6 @@ using achievements.Achievements.JsonLoader;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using HarmonyLib;
-using PlayerAchievements;
 using System.Text.Json;
 
 namespace Achievements {

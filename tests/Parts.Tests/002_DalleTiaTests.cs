@@ -167,7 +167,7 @@ namespace Parts.Tests
             Assert.False(picker.IsOpened());
 
             var answers = new List<string>();
-            var prompt = new GuiDialogGeneric("Name", t => answers.Add("ok:" + t), () => answers.Add("cancel"), t => answers.Add("typed:" + t), capi);
+            var prompt = new DalleTia.GuiDialogGeneric("Name", t => answers.Add("ok:" + t), () => answers.Add("cancel"), t => answers.Add("typed:" + t), capi);
             prompt.TryOpen();
             prompt.SingleComposer.GetTextInput("textinput").SetValue("Moss");
             Click(prompt, "OK");

@@ -68,7 +68,7 @@ namespace Parts.Tests
         public static ItemSlot Hold(string code)
         {
             var slot = Host.Player.InventoryManager.ActiveHotbarSlot;
-            slot.Itemstack = new ItemStack(Host.Server.World.GetItem(new AssetLocation(code)));
+            slot.Itemstack = new ItemStack(Item(code));
             return slot;
         }
 

@@ -14,8 +14,16 @@ namespace Vintagestory.API.Client
         public const double ElementToDialogPadding = 20;
     }
 
+    /// <summary>A font; text is measured at about half its size per character.</summary>
     public class CairoFont
     {
+        public double UnscaledFontsize = 14;
+        public double[] Color = { 1, 1, 1, 1 };
+        public static CairoFont WhiteDetailText() => new();
+        public CairoFont WithFontSize(float fontSize) { UnscaledFontsize = fontSize; return this; }
+        public CairoFont WithColor(double[] color) { Color = color; return this; }
+        public Cairo.TextExtents GetTextExtents(string text) => new() { Width = text.Length * UnscaledFontsize / 2, Height = UnscaledFontsize, YBearing = -UnscaledFontsize };
+        public void SetupContext(Cairo.Context ctx) { }
         public static CairoFont WhiteSmallText() => new();
         public static CairoFont WhiteSmallishText() => new();
         public static CairoFont TextInput() => new();
@@ -56,6 +64,20 @@ namespace Vintagestory.API.Client
         public bool PointInside(double x, double y) => x >= absX && y >= absY && x < absX + InnerWidth && y < absY + InnerHeight;
 
         public static ElementBounds Fill => new() { BothSizing = ElementSizing.Percentual };
+        public ElementBounds ParentBounds;
+        public double renderX => absX;
+        public double renderY => absY;
+        public double drawX => absX;
+        public double drawY => absY;
+        public ElementBounds WithParent(ElementBounds bounds) { ParentBounds = bounds; return this; }
+        public ElementBounds ForkBoundingParent(double leftSpacing, double topSpacing, double rightSpacing, double bottomSpacing) =>
+            new() { Alignment = Alignment, fixedWidth = fixedWidth + leftSpacing + rightSpacing, fixedHeight = fixedHeight + topSpacing + bottomSpacing };
+        public ElementBounds FlatCopy() => (ElementBounds)MemberwiseClone();
+        public ElementBounds WithFixedOffset(double x, double y) { fixedX += x; fixedY += y; return this; }
+        public ElementBounds WithFixedSize(double width, double height) { fixedWidth = width; fixedHeight = height; return this; }
+        public ElementBounds BelowCopy(double fixedDeltaX = 0, double fixedDeltaY = 0) => FlatCopy().WithFixedOffset(fixedDeltaX, fixedHeight + fixedDeltaY);
+        public void CalcWorldBounds() { }
+        public bool PartiallyInside(ElementBounds bounds) => absX < bounds.absX + bounds.InnerWidth && bounds.absX < absX + InnerWidth && absY < bounds.absY + bounds.InnerHeight && bounds.absY < absY + InnerHeight;
         public ElementBounds WithAlignment(EnumDialogArea alignment) { Alignment = alignment; return this; }
         public ElementBounds WithFixedPadding(double padding) { fixedPadding = padding; return this; }
 
@@ -65,12 +87,50 @@ namespace Vintagestory.API.Client
     }
 
     /// <summary>A GUI element: its text, its bounds and what a click does.</summary>
-    public class GuiElement
+    public class GuiElement : IDisposable
     {
         public string Text;
         public ElementBounds Bounds;
         public ActionConsumable OnClick;
         public int TabIndex;
+        protected ICoreClientAPI api;
+        public ElementBounds InsideClipBounds;
+        public string MouseOverCursor;
+
+        public GuiElement() { }
+        public GuiElement(ICoreClientAPI capi, ElementBounds bounds) { api = capi; Bounds = bounds; }
+
+        public static double scaled(double value) => value;
+        public static void Rectangle(Cairo.Context ctx, ElementBounds bounds) => ctx.Rectangle(bounds.drawX, bounds.drawY, bounds.InnerWidth, bounds.InnerHeight);
+        public Cairo.Context genContext(Cairo.ImageSurface surface) => new(surface);
+        public void generateTexture(Cairo.ImageSurface surface, ref LoadedTexture intoTexture, bool linearMag = true) =>
+            intoTexture = new LoadedTexture(api, surface.Width, surface.Height);
+        public void EmbossRoundRectangleElement(Cairo.Context ctx, ElementBounds bounds, bool inverse = false, int depth = 2) { }
+
+        public virtual void ComposeElements(Cairo.Context ctx, Cairo.ImageSurface surface) { }
+        public virtual void RenderInteractiveElements(float deltaTime) { }
+        public virtual void OnMouseDownOnElement(ICoreClientAPI api, MouseEvent args) { }
+        public virtual void Dispose() { }
+    }
+
+    public class GuiElementHoverText : GuiElement
+    {
+        public GuiElementHoverText(ICoreClientAPI capi, string text, CairoFont font, int maxWidth, ElementBounds bounds) : base(capi, bounds) { Text = text; }
+    }
+
+    public class GuiElementScrollbar : GuiElement
+    {
+        public float VisibleHeight, TotalHeight, CurrentPosition;
+        public Action<float> OnNewScrollbarValue;
+        public void SetHeights(float visibleHeight, float totalHeight) { VisibleHeight = visibleHeight; TotalHeight = totalHeight; }
+        public void SetScrollbarPosition(int pos) { CurrentPosition = pos; OnNewScrollbarValue?.Invoke(pos); }
+    }
+
+    public class GuiTab
+    {
+        public int DataInt;
+        public bool Active;
+        public string Name;
     }
 
     public class GuiElementDynamicText : GuiElement
@@ -114,6 +174,15 @@ namespace Vintagestory.API.Client
 
         public string Title;
         public Action OnTitleBarClose;
+        public ICoreClientAPI Api;
+        public GuiComposer AddInteractiveElement(GuiElement element, string key = null) => AddElement(key, element);
+        public GuiComposer AddInset(ElementBounds bounds, int depth = 4, float brightness = 0.85f) => this;
+        public GuiComposer BeginClip(ElementBounds clipBounds) => this;
+        public GuiComposer EndClip() => this;
+        public GuiComposer AddVerticalScrollbar(Action<float> onNewScrollbarValue, ElementBounds bounds, string key = null) =>
+            AddElement(key, new GuiElementScrollbar { Bounds = bounds, OnNewScrollbarValue = onNewScrollbarValue });
+        public GuiElementScrollbar GetScrollbar(string key) => GetElement(key) as GuiElementScrollbar;
+        public GuiComposer AddRichtext(string vtmlCode, CairoFont baseFont, ElementBounds bounds, string key = null) => AddElement(key, new GuiElement { Text = vtmlCode, Bounds = bounds });
         public int FocusedTabIndex = -1;
 
         public GuiComposer AddElement(string key, GuiElement element)
@@ -197,5 +266,23 @@ namespace Vintagestory.API.Client
 
         public virtual void OnGuiOpened() { }
         public virtual void OnGuiClosed() { }
+    }
+
+    /// <summary>A titled dialog made of named composers.</summary>
+    public class GuiDialogGeneric : GuiDialog
+    {
+        public string DialogTitle;
+        public Dictionary<string, GuiComposer> Composers { get; } = new();
+        public event Action OnClosed;
+
+        public GuiDialogGeneric(string dialogTitle, ICoreClientAPI capi) : base(capi) { DialogTitle = dialogTitle; }
+
+        public void ClearComposers() => Composers.Clear();
+
+        public override void OnGuiClosed()
+        {
+            base.OnGuiClosed();
+            OnClosed?.Invoke();
+        }
     }
 }

@@ -73,6 +73,9 @@ namespace Vintagestory.API.Client
         IStandardShaderProgram PreparedStandardShader(int posX, int posY, int posZ);
         void RenderMultiTextureMesh(MultiTextureMeshRef mmr, string textureSampleName = "tex");
         float[] CurrentProjectionMatrix { get; }
+        void Render2DTexture(int textureid, float posX, float posY, float width, float height, float z = 50, Vec4f color = null);
+        void RenderItemstackToGui(ItemSlot inSlot, double posX, double posY, double posZ, float size, int color, float dt, bool shading = true, bool origRotate = false, bool showStackSize = true);
+        void Render2DLoadedTexture(LoadedTexture textTexture, float posX, float posY, float z = 50);
         float[] CameraMatrixOriginf { get; }
         Vec4f FogColor { get; }
         float FogDensity { get; }
@@ -92,6 +95,22 @@ namespace Vintagestory.API.Client
         IAmbientManager Ambient { get; }
         bool IsShuttingDown { get; }
         new IClientNetworkAPI Network { get; }
+        IInputAPI Input { get; }
+    }
+
+    public enum GlKeys { A = 83, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z }
+    public enum HotkeyType { GUIOrOtherControls, HelpAndOverlays, MovementControls, CharacterControls, InventoryHotkeys, CreativeOrSpectatorTool, CreativeTool, DevTool, MouseModifiers, MouseControls }
+    public delegate bool ActionConsumable<T>(T t);
+
+    public class KeyCombination
+    {
+        public int KeyCode;
+    }
+
+    public interface IInputAPI
+    {
+        void RegisterHotKey(string hotkeyCode, string name, GlKeys key, HotkeyType type = HotkeyType.CharacterControls, bool altPressed = false, bool ctrlPressed = false, bool shiftPressed = false);
+        void SetHotKeyHandler(string hotkeyCode, ActionConsumable<KeyCombination> handler);
     }
 }
 

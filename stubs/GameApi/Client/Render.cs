@@ -64,16 +64,18 @@ namespace Vintagestory.API.Client
     public delegate void EntityDelegate(Entity entity);
     public delegate void EntityDespawnDelegate(Entity entity, EntityDespawnData reason);
 
+    public delegate bool IsPlayerReadyDelegate(ref EnumHandling handling);
+
     public interface IClientEventAPI : IEventAPI
     {
         event EntityDelegate OnEntitySpawn;
+        event IsPlayerReadyDelegate IsPlayerReady;
         event EntityDelegate OnEntityLoaded;
         event EntityDespawnDelegate OnEntityDespawn;
         event ActionBoolReturn ReloadShader;
         event Action ReloadTextures;
         void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null);
         void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage);
-        void EnqueueMainThreadTask(Action action, string code);
     }
 }
 

@@ -6,6 +6,8 @@ namespace Vintagestory.API.Common
     /// <summary>A "domain:path" code; the domain defaults to "game".</summary>
     public class AssetLocation : IEquatable<AssetLocation>
     {
+        public string ToShortString() => Domain == DefaultDomain ? Path : ToString();
+        public string FirstCodePart() => Path.Split('-')[0];
         public const string DefaultDomain = "game";
         public string Domain;
         public string Path;

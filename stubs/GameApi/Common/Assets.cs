@@ -16,6 +16,14 @@ namespace Vintagestory.API.Common
         IAsset TryGet(AssetLocation location, bool loadAsset = true);
         IAsset Get(AssetLocation location);
         bool Exists(AssetLocation location);
+        Dictionary<AssetLocation, T> GetMany<T>(ILogger logger, string category, string domain = null);
+    }
+
+    /// <summary>A folder of assets that every mod may hold, e.g. "achievements".</summary>
+    public class AssetCategory
+    {
+        public string Code;
+        public AssetCategory(string code, bool affectsGameplay, EnumAppSide sideType) { Code = code; }
     }
 
     /// <summary>A model: its elements are what the tessellator turns into a mesh.</summary>

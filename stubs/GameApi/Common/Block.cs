@@ -13,6 +13,7 @@ namespace Vintagestory.API.Common
     {
         public BlockPos Position;
         public int SelectionBoxIndex;
+        public Block Block;
     }
 
     public class CompositeShape

@@ -2,6 +2,7 @@
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
+using Vintagestory.API.Server;
 
 namespace Vintagestory.API.Common.Entities
 {
@@ -40,6 +41,8 @@ namespace Vintagestory.API.Common.Entities
         public virtual void OnGameTick(float deltaTime) { }
         public virtual void OnEntityDespawn(EntityDespawnData despawn) { }
         public virtual void OnEntityDeath(DamageSource damageSourceForDeath) { }
+        public virtual void OnReceivedClientPacket(IServerPlayer player, int packetid, byte[] data, ref EnumHandling handled) { }
+        public virtual void OnReceivedServerPacket(int packetid, byte[] data, ref EnumHandling handled) { }
     }
 
     public class Entity
@@ -64,6 +67,13 @@ namespace Vintagestory.API.Common.Entities
 
         public T GetBehavior<T>() where T : EntityBehavior => SidedBehaviors.OfType<T>().FirstOrDefault();
         public void AddBehavior(EntityBehavior behavior) => SidedBehaviors.Add(behavior);
+        public bool HasBehavior<T>() where T : EntityBehavior => GetBehavior<T>() != null;
+        public string FirstCodePart() => Code?.Path.Split('-')[0];
+        public virtual string GetName() => Vintagestory.API.Config.Lang.Get(Code.Domain + ":item-creature-" + Code.Path);
+
+        /// <summary>The entity is hit; health is not kept here, so only whether a living entity took it is told.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public virtual bool ReceiveDamage(DamageSource damageSource, float damage) => Alive && damage > 0;
 
         /// <summary>The entity dies: it is removed from its world, and the server tells who listens to deaths.</summary>
         public virtual void Die(EnumDespawnReason reason = EnumDespawnReason.Death, DamageSource damageSourceForDeath = null)
@@ -150,6 +160,9 @@ namespace Vintagestory.API.Common
 
         public EntityControls Controls = new();
         public IMountableSeat MountedOn;
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override void Die(EnumDespawnReason reason = EnumDespawnReason.Death, DamageSource damageSourceForDeath = null) => base.Die(reason, damageSourceForDeath);
     }
 
     public class EntityPlayer : EntityAgent
@@ -168,5 +181,7 @@ namespace Vintagestory.API.Common
         public IPlayer Player;
         public string PlayerUID => Player?.PlayerUID;
         public EntitySelection EntitySelection;
+        public ItemSlot RightHandItemSlot => Player?.InventoryManager.ActiveHotbarSlot;
+        public ItemSlot LeftHandItemSlot { get; } = new();
     }
 }

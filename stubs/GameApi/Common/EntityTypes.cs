@@ -32,6 +32,13 @@ namespace Vintagestory.API.Common
         public const int GeneralChatGroup = 0;
     }
 
+    public interface IProjectile
+    {
+        ItemStack ProjectileStack { get; }
+        ItemStack WeaponStack { get; }
+        Entities.Entity FiredBy { get; }
+    }
+
     public class DamageSource
     {
         public EnumDamageSource Source;

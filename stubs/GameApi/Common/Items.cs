@@ -16,6 +16,14 @@ namespace Vintagestory.API.Common
 
     public abstract class CollectibleObject
     {
+        public bool WildCardMatch(AssetLocation wildCard) => Code != null && Code.WildCardMatch(wildCard);
+        /// <summary>The player lets go of use after holding it; eating is the host's and keeps nothing here.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual void OnHeldInteractStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) { }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual void tryEatStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity) { }
+
         protected ICoreAPI api;
         public int Id;
         public AssetLocation Code;
@@ -169,7 +177,11 @@ namespace Vintagestory.API.Common
         public bool Empty => Itemstack == null;
         public int StackSize => Itemstack?.StackSize ?? 0;
 
-        public virtual void MarkDirty() { }
+        /// <summary>The slot's contents changed: it hears of it.</summary>
+        public virtual void MarkDirty() => OnItemSlotModified(null);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public virtual void OnItemSlotModified(ItemStack sinkStack) { }
 
         public virtual ItemStack TakeOut(int quantity)
         {

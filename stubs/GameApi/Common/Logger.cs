@@ -10,6 +10,7 @@ namespace Vintagestory.API.Common
         void Error(string message, params object[] args);
         void Error(Exception e);
         void Debug(string message, params object[] args);
+        void StoryEvent(string message);
         void VerboseDebug(string message, params object[] args);
     }
 
@@ -35,6 +36,7 @@ namespace Vintagestory.API.Common
         public void Error(string message, params object[] args) => Log("Error", message, args);
         public void Error(Exception e) => Log("Error", e.ToString(), null);
         public void Debug(string message, params object[] args) => Log("Debug", message, args);
+        public void StoryEvent(string message) => Log("StoryEvent", message, null);
         public void VerboseDebug(string message, params object[] args) => Log("VerboseDebug", message, args);
     }
 }

@@ -27,6 +27,7 @@ namespace Vintagestory.API.Server
     public interface IServerNetworkAPI : Common.INetworkAPI
     {
         void BroadcastBlockEntityPacket(MathTools.BlockPos pos, int packetId, byte[] data = null);
+        void SendEntityPacket(IServerPlayer player, long entityId, int packetId, byte[] data = null);
         new IServerNetworkChannel RegisterChannel(string channelName);
         IServerNetworkChannel GetChannel(string channelName);
     }
@@ -47,6 +48,7 @@ namespace Vintagestory.API.Client
     public interface IClientNetworkAPI : Common.INetworkAPI
     {
         void SendBlockEntityPacket(MathTools.BlockPos pos, int packetId, byte[] data = null);
+        void SendEntityPacket(long entityId, int packetId, byte[] data = null);
         void SendBlockEntityPacketWithOffset(int x, int y, int z, int idOffset, object packet);
         new IClientNetworkChannel RegisterChannel(string channelName);
         IClientNetworkChannel GetChannel(string channelName);

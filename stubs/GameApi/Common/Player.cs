@@ -19,5 +19,13 @@ namespace Vintagestory.API.Common
         EntityPlayer Entity { get; }
         IPlayerInventoryManager InventoryManager { get; }
         BlockSelection CurrentBlockSelection { get; }
+        IWorldPlayerData WorldData { get; }
+    }
+
+    public enum EnumGameMode { Guest, Survival, Creative, Spectator }
+
+    public interface IWorldPlayerData
+    {
+        EnumGameMode CurrentGameMode { get; }
     }
 }

@@ -27,6 +27,8 @@ namespace Vintagestory.API.Common
         Block GetBlock(AssetLocation code);
         Item GetItem(AssetLocation code);
         IPlayer PlayerByUid(string playerUid);
+        Item[] SearchItems(AssetLocation wildcard);
+        Block[] SearchBlocks(AssetLocation wildcard);
         void PlaySoundAt(AssetLocation location, Entities.Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
         void PlaySoundAt(AssetLocation location, BlockPos pos, double yOffset, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
         Entities.Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null);
@@ -40,6 +42,7 @@ namespace Vintagestory.API.Common
 
     public interface IBlockAccessor
     {
+        int GetBlockId(BlockPos pos);
         int MapSizeX { get; }
         int MapSizeY { get; }
         int MapSizeZ { get; }
@@ -67,6 +70,7 @@ namespace Vintagestory.API.Common
     {
         public AssetLocation Code;
         public int Quantity = 1;
+        public ItemStack ResolvedItemStack;
     }
 
     public class GridRecipe : IRecipeBase
@@ -75,5 +79,13 @@ namespace Vintagestory.API.Common
         public bool ShowInCreatedBy = true;
         public string IngredientPattern;
         public CraftingRecipeIngredient Output;
+
+        /// <summary>Crafting takes one of each filled input slot.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public bool ConsumeInput(IPlayer byPlayer, ItemSlot[] inputSlots, int gridWidth)
+        {
+            foreach (ItemSlot slot in inputSlots.Where(s => !s.Empty)) slot.TakeOut(1);
+            return true;
+        }
     }
 }

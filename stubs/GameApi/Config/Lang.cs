@@ -6,7 +6,13 @@ namespace Vintagestory.API.Config
     {
         public static readonly Dictionary<string, string> Entries = new();
 
+        public static string CurrentLocale = "en";
+        private static readonly TranslationService Service = new();
+
         public static bool HasTranslation(string key) => Find(key) != null;
+        public static bool HasTranslation(string key, bool findWildcarded, bool logErrors = true) => Service.HasTranslation(key, findWildcarded, logErrors);
+        /// <summary>Only English is loaded: every language code gets the English text.</summary>
+        public static string GetL(string langcode, string key, params object[] args) => Get(key, args);
 
         private static string Find(string key)
         {
@@ -21,5 +27,18 @@ namespace Vintagestory.API.Config
             string text = Find(key) ?? key;
             return args == null || args.Length == 0 ? text : string.Format(text, args);
         }
+    }
+}
+
+namespace Vintagestory.API.Config
+{
+    /// <summary>The lookup behind Lang: whether a key has a text.</summary>
+    public class TranslationService
+    {
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public bool HasTranslation(string key, bool findWildcarded) => Lang.HasTranslation(key);
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public bool HasTranslation(string key, bool findWildcarded, bool logErrors) => HasTranslation(key, findWildcarded);
     }
 }

@@ -17,6 +17,7 @@ namespace Vintagestory.API.Datastructures
         public int AsInt(int defaultValue = 0) => Exists ? Token.Value<int>() : defaultValue;
         public float AsFloat(float defaultValue = 0) => Exists ? Token.Value<float>() : defaultValue;
         public double AsDouble(double defaultValue = 0) => Exists ? Token.Value<double>() : defaultValue;
+        public bool IsTrue(string attrName) => this[attrName].AsBool();
         public bool AsBool(bool defaultValue = false) => Exists ? Token.Value<bool>() : defaultValue;
         public T AsObject<T>(T defaultValue = default) => Exists ? Token.ToObject<T>() : defaultValue;
         public JsonObject[] AsArray() => Token is JArray array ? array.Select(t => new JsonObject(t)).ToArray() : null;

@@ -38,6 +38,7 @@ namespace Vintagestory.API.Datastructures
         /// <summary>Stacks are kept as copies, so the tree does not change with the stack it was given.</summary>
         public Common.ItemStack GetItemstack(string key, Common.ItemStack defaultValue = null) => Get<Common.ItemStack>(key, null)?.Clone() ?? defaultValue;
         public void SetItemstack(string key, Common.ItemStack itemstack) => values[key] = itemstack?.Clone();
+        public void SetAttribute(string key, IAttribute value) => this[key] = value;
 
         private T Get<T>(string key, T defaultValue) => values.TryGetValue(key, out object v) && v is T t ? t : defaultValue;
 

@@ -44,6 +44,10 @@ namespace GameApi.Host
 
         public bool Exists(AssetLocation loc) => Files.ContainsKey(loc);
         public IAsset TryGet(AssetLocation location, bool loadAsset = true) => Files.TryGetValue(location, out string file) ? new Asset { Location = location, FilePath = file } : null;
+        /// <summary>Every file in the category's folder of every mod (or of one domain), read as T.</summary>
+        public Dictionary<AssetLocation, T> GetMany<T>(ILogger logger, string category, string domain = null) => Files
+            .Where(f => f.Key.Path.StartsWith(category + "/") && (domain == null || f.Key.Domain == domain))
+            .ToDictionary(f => f.Key, f => TryGet(f.Key).ToObject<T>());
         public IAsset Get(AssetLocation location) => TryGet(location) ?? throw new FileNotFoundException("No such asset: " + location);
 
         public IEnumerable<(AssetLocation Location, JObject Json)> JsonIn(string folder) =>

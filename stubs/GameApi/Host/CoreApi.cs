@@ -2,6 +2,7 @@
 using Newtonsoft.Json;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
+using Vintagestory.Common;
 using Vintagestory.API.Server;
 
 namespace GameApi.Host
@@ -105,6 +106,8 @@ namespace GameApi.Host
         public ClientApi(GameHost host) : base(host, EnumAppSide.Client) { Gui = new GuiApi(this); }
 
         public GuiApi Gui { get; }
+        public InputApi Input { get; } = new();
+        IInputAPI ICoreClientAPI.Input => Input;
         IGuiAPI ICoreClientAPI.Gui => Gui;
         public ITesselatorAPI Tesselator { get; } = new Tesselator();
         public ITesselatorManager TesselatorManager { get; } = new Tesselator();
@@ -141,6 +144,18 @@ namespace GameApi.Host
     }
 
     /// <summary>Draws nothing: an svg icon is only looked up among the assets.</summary>
+    /// <summary>The client's hotkeys: a press runs the handler set for the key's code.</summary>
+    public class InputApi : IInputAPI
+    {
+        public Dictionary<string, (string Name, GlKeys Key)> HotKeys { get; } = new();
+        private readonly Dictionary<string, ActionConsumable<KeyCombination>> handlers = new();
+
+        public void RegisterHotKey(string hotkeyCode, string name, GlKeys key, HotkeyType type = HotkeyType.CharacterControls, bool altPressed = false, bool ctrlPressed = false, bool shiftPressed = false) =>
+            HotKeys[hotkeyCode] = (name, key);
+        public void SetHotKeyHandler(string hotkeyCode, ActionConsumable<KeyCombination> handler) => handlers[hotkeyCode] = handler;
+        public bool PressHotKey(string hotkeyCode) => handlers.TryGetValue(hotkeyCode, out var handler) && handler(new KeyCombination { KeyCode = (int)HotKeys[hotkeyCode].Key });
+    }
+
     public class GuiApi : IGuiAPI
     {
         private readonly ClientApi capi;
@@ -148,7 +163,7 @@ namespace GameApi.Host
         public GuiApi(ClientApi capi) { this.capi = capi; }
 
         public List<GuiDialog> OpenedGuis { get; } = new();
-        public GuiComposer CreateCompo(string dialogName, ElementBounds bounds) => new(dialogName, bounds);
+        public GuiComposer CreateCompo(string dialogName, ElementBounds bounds) => new(dialogName, bounds) { Api = capi };
 
         public LoadedTexture LoadSvgWithPadding(AssetLocation loc, int textureWidth, int textureHeight, int padding = 0, int? color = 0)
         {
@@ -157,49 +172,20 @@ namespace GameApi.Host
         }
     }
 
-    /// <summary>The player's own inventories: hotbar, backpack, crafting grid, mouse slot and character (worn) slots.</summary>
-    public class InventoryManager : IPlayerInventoryManager
-    {
-        public Dictionary<string, InventoryGeneric> Inventories { get; } = new()
-        {
-            ["hotbar"] = new InventoryGeneric(10, "hotbar", null),
-            ["backpack"] = new InventoryGeneric(4, "backpack", null),
-            ["crafting"] = new InventoryGeneric(10, "craftinggrid", null),
-            ["mouse"] = new InventoryGeneric(1, "mouse", null),
-            ["character"] = new InventoryGeneric(15, "character", null)
-        };
-
-        public int ActiveHotbarSlotNumber;
-        public ItemSlot ActiveHotbarSlot => Inventories["hotbar"][ActiveHotbarSlotNumber];
-        public IInventory GetHotbarInventory() => Inventories["hotbar"];
-        public IInventory GetOwnInventory(string className) => Inventories.GetValueOrDefault(className);
-        public IPlayer Owner;
-
-        /// <summary>Puts the stack in the first empty hotbar or backpack slot; false when there is none.</summary>
-        public bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false)
-        {
-            ItemSlot slot = Inventories["hotbar"].Concat(Inventories["backpack"]).FirstOrDefault(s => s.Empty);
-            if (slot == null) return false;
-            slot.Itemstack = itemstack;
-            return true;
-        }
-
-        public void CloseInventoryAndSync(IInventory inventory) => (inventory as InventoryBase)?.Close(Owner);
-        public void OpenInventory(IInventory inventory) => (inventory as InventoryBase)?.Open(Owner);
-        public void CloseInventory(IInventory inventory) => (inventory as InventoryBase)?.Close(Owner);
-    }
-
     /// <summary>The one player, seen by both sides of the process.</summary>
-    public class ServerPlayer : IServerPlayer, IClientPlayer
+    public class ServerPlayer : IServerPlayer, IClientPlayer, IWorldPlayerData
     {
         public string PlayerName { get; init; }
         public string PlayerUID { get; init; }
         public EntityPlayer Entity { get; init; }
-        public InventoryManager InventoryManager { get; }
+        public PlayerInventoryManager InventoryManager { get; }
 
-        public ServerPlayer() { InventoryManager = new InventoryManager { Owner = this }; }
+        public ServerPlayer() { InventoryManager = new PlayerInventoryManager { player = this }; }
         IPlayerInventoryManager IPlayer.InventoryManager => InventoryManager;
         public BlockSelection CurrentBlockSelection { get; set; }
+        public EnumGameMode GameMode = EnumGameMode.Survival;
+        public IWorldPlayerData WorldData => this;
+        EnumGameMode IWorldPlayerData.CurrentGameMode => GameMode;
 
         /// <summary>The chat messages the server sent this player, newest last; each is also printed.</summary>
         public List<string> Messages { get; } = new();

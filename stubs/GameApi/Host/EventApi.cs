@@ -74,6 +74,20 @@ namespace GameApi.Host
 
         public void FirePlayerJoin(IServerPlayer player) => PlayerJoin?.Invoke(player);
 
+        public event BlockBreakDelegate BreakBlock;
+        public event BlockPlacedDelegate DidPlaceBlock;
+        public event IsPlayerReadyDelegate IsPlayerReady;
+        public void FireBreakBlock(IServerPlayer player, BlockSelection blockSel, ref float dropQuantityMultiplier, ref EnumHandling handling) =>
+            BreakBlock?.Invoke(player, blockSel, ref dropQuantityMultiplier, ref handling);
+        public void FireDidPlaceBlock(IServerPlayer player, int oldblockId, BlockSelection blockSel, ItemStack withItemStack) => DidPlaceBlock?.Invoke(player, oldblockId, blockSel, withItemStack);
+
+        /// <summary>The client's player is ready to play: every listener is asked.</summary>
+        public void FireIsPlayerReady()
+        {
+            var handling = EnumHandling.PassThrough;
+            foreach (IsPlayerReadyDelegate handler in IsPlayerReady?.GetInvocationList() ?? Array.Empty<Delegate>()) handler(ref handling);
+        }
+
         public WorldGenerator WorldGen { get; }
         public void GetWorldgenBlockAccessor(WorldGenThreadDelegate handler) => WorldGen.AddAccessorHandler(handler);
         public void ChunkColumnGeneration(ChunkColumnGenerationDelegate handler, EnumWorldGenPass pass, string forWorldType) => WorldGen.AddColumnHandler(handler, pass, forWorldType);

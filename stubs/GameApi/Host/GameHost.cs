@@ -100,10 +100,13 @@ namespace GameApi.Host
             entity.AddBehavior(new EntityBehaviorHunger(entity));
             Player = new ServerPlayer { PlayerName = name, PlayerUID = name + "-uid", Entity = entity };
             entity.Player = Player;
+            // The behaviors the content's player type names (e.g. ones the mods patch in).
+            if (Server.World.EntityTypes.TryGetValue("game:player", out EntityProperties type)) Server.World.AddBehaviors(entity, type);
             Server.World.Players.Add(Player);
             Server.World.SpawnEntity(entity);
             Server.Event.FirePlayerJoin(Player);
             Client.Event.FireEntitySpawn(entity);
+            Client.Event.FireIsPlayerReady();
             return Player;
         }
 
@@ -181,7 +184,7 @@ namespace GameApi.Host
         public bool MineBlock(BlockPos pos, float maxSeconds = 60)
         {
             var world = Server.World;
-            var blockSel = new BlockSelection { Position = pos.Copy() };
+            var blockSel = new BlockSelection { Position = pos.Copy(), Block = world.BlockAccessor.GetBlock(pos) };
             Player.CurrentBlockSelection = blockSel;
             ItemSlot slot = Player.InventoryManager.ActiveHotbarSlot;
             float remaining = world.BlockAccessor.GetBlock(pos).Resistance;
@@ -194,8 +197,23 @@ namespace GameApi.Host
                     ? held.OnBlockBreaking(Player, blockSel, slot, remaining, dt, counter)
                     : world.BlockAccessor.GetBlock(pos).OnGettingBroken(Player, blockSel, slot, remaining, dt, counter);
             }
+            float dropQuantityMultiplier = 1;
+            var handling = EnumHandling.PassThrough;
+            Server.Event.FireBreakBlock(Player, blockSel, ref dropQuantityMultiplier, ref handling);
             if (slot.Itemstack != null) slot.Itemstack.Collectible.OnBlockBrokenWith(world, Player.Entity, slot, blockSel);
             else world.BlockAccessor.BreakBlock(pos, Player);
+            return true;
+        }
+
+        /// <summary>The joined player places the block at pos from a stack of it, as the engine does; the server's listeners hear of it.</summary>
+        public bool PlaceBlock(Block block, BlockPos pos)
+        {
+            var blockSel = new BlockSelection { Position = pos.Copy() };
+            var stack = new ItemStack(block);
+            int oldBlockId = Server.World.BlockAccessor.GetBlockId(pos);
+            string failureCode = null;
+            if (!block.TryPlaceBlock(Server.World, Player, stack, blockSel, ref failureCode)) return false;
+            Server.Event.FireDidPlaceBlock(Player, oldBlockId, blockSel, stack);
             return true;
         }
 

@@ -75,6 +75,23 @@ namespace GameApi.Host
         public void SendBlockEntityPacketWithOffset(int x, int y, int z, int idOffset, object packet) =>
             SendBlockEntityPacket(new BlockPos(x, y, z), idOffset, packet as byte[]);
 
+        /// <summary>Client: the server's copy of the entity receives the packet from the player.</summary>
+        public void SendEntityPacket(long entityId, int packetId, byte[] data = null)
+        {
+            if (!Api.Host.Server.World.LoadedEntities.TryGetValue(entityId, out var entity)) return;
+            var handling = EnumHandling.PassThrough;
+            foreach (var behavior in entity.SidedBehaviors.ToArray()) behavior.OnReceivedClientPacket(Api.Host.Player, packetId, data, ref handling);
+        }
+
+        /// <summary>Server: the player's client copy of the entity receives the packet.</summary>
+        public void SendEntityPacket(IServerPlayer player, long entityId, int packetId, byte[] data = null)
+        {
+            var world = Api.Host.Client?.World;
+            if (world == null || !(world.LoadedEntities.TryGetValue(entityId, out var entity) || Api.Host.Server.World.LoadedEntities.TryGetValue(entityId, out entity))) return;
+            var handling = EnumHandling.PassThrough;
+            foreach (var behavior in entity.SidedBehaviors.ToArray()) behavior.OnReceivedServerPacket(packetId, data, ref handling);
+        }
+
         /// <summary>Server: the client's block entity at pos receives the packet.</summary>
         public void BroadcastBlockEntityPacket(BlockPos pos, int packetId, byte[] data = null) =>
             Api.Host.Client?.World.BlockAccessor.GetBlockEntity(pos)?.OnReceivedServerPacket(packetId, data);

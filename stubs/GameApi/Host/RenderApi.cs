@@ -27,6 +27,9 @@ namespace GameApi.Host
         public void RenderMultiTextureMesh(MultiTextureMeshRef mmr, string textureSampleName = "tex") =>
             RenderedMultiTextureMeshes.Add((mmr, standardShader.ModelMatrix));
         public int BoundTexture { get; private set; }
+        public void Render2DTexture(int textureid, float posX, float posY, float width, float height, float z = 50, Vec4f color = null) { }
+        public void RenderItemstackToGui(ItemSlot inSlot, double posX, double posY, double posZ, float size, int color, float dt, bool shading = true, bool origRotate = false, bool showStackSize = true) { }
+        public void Render2DLoadedTexture(LoadedTexture textTexture, float posX, float posY, float z = 50) { }
 
         public MultiTextureMeshRef UploadMultiTextureMesh(MeshData data) => new();
         public MeshRef UploadMesh(MeshData data) => new() { Data = data };

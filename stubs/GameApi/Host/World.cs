@@ -59,6 +59,8 @@ namespace GameApi.Host
 
         public Block GetBlock(AssetLocation code) => Blocks.FirstOrDefault(b => b.Code == code);
         public Item GetItem(AssetLocation code) => Items.FirstOrDefault(i => i.Code == code);
+        public Item[] SearchItems(AssetLocation wildcard) => Items.Where(i => i?.Code != null && i.WildCardMatch(wildcard)).ToArray();
+        public Block[] SearchBlocks(AssetLocation wildcard) => Blocks.Where(b => b?.Code != null && b.WildCardMatch(wildcard)).ToArray();
         public IPlayer PlayerByUid(string playerUid) => Players.FirstOrDefault(p => p.PlayerUID == playerUid);
 
         public IPlayer NearestPlayer(double x, double y, double z) =>
@@ -123,6 +125,13 @@ namespace GameApi.Host
             var entity = new EntityAgent { Code = type.Code, Properties = type, World = this, Api = Api, Tags = type.Tags };
             entity.Pos.SetPos(pos);
             if (origin != null) entity.Attributes.SetString("origin", origin);
+            AddBehaviors(entity, type);
+            return entity;
+        }
+
+        /// <summary>The entity gets this side's behaviors that its type names.</summary>
+        public void AddBehaviors(Entity entity, EntityProperties type)
+        {
             foreach (JsonObject behaviorJson in Side == EnumAppSide.Server ? type.ServerBehaviors : type.ClientBehaviors)
             {
                 if (!Api.Host.Classes.EntityBehaviors.TryGetValue(behaviorJson["code"].AsString(), out Type behaviorType)) continue;
@@ -130,7 +139,6 @@ namespace GameApi.Host
                 entity.AddBehavior(behavior);
                 behavior.Initialize(type, behaviorJson);
             }
-            return entity;
         }
 
         /// <summary>Plays nothing; the sound and where it was played are kept.</summary>
@@ -197,6 +205,7 @@ namespace GameApi.Host
             GetBlock(pos).OnJsonTesselation(ref mesh, ref light, pos, null, 0);
         }
 
+        public int GetBlockId(BlockPos pos) => GetBlock(pos).Id;
         public Block GetBlock(BlockPos pos) => world.Blocks[blocks.TryGetValue(pos, out int id) ? id : 0];
         public Block GetBlock(BlockPos pos, int layer) => GetBlock(pos);
         public Block GetBlock(AssetLocation code) => world.GetBlock(code);

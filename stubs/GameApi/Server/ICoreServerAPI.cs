@@ -36,3 +36,8 @@ namespace Vintagestory.API.Server
         void UnloadChunkColumn(int chunkX, int chunkZ);
     }
 }
+
+namespace Vintagestory.API.Server
+{
+    public interface IServerWorldAccessor : Common.IWorldAccessor { }
+}

@@ -4,7 +4,7 @@ using Vintagestory.API.Datastructures;
 
 namespace Vintagestory.Server
 {
-    public class ServerMain : World
+    public class ServerMain : World, Vintagestory.API.Server.IServerWorldAccessor
     {
         public ServerMain(CoreApi api) : base(api) { }
     }
