@@ -31,6 +31,9 @@ namespace Parts.Tests
             // A casket registered in an earlier session of this world.
             Directory.CreateDirectory(Path.Combine(DataPath, "world"));
             File.WriteAllText(Path.Combine(DataPath, "world", "quatebex-caskets.json"), "[{\"X\":-900,\"Y\":5,\"Z\":-900}]");
+            // A beehive config of an older version, with the settings it used to have.
+            Directory.CreateDirectory(Path.Combine(DataPath, "ModConfig"));
+            File.WriteAllText(Path.Combine(DataPath, "ModConfig", "NorneRex.json"), "{ \"CropBonus\": \"Speed\", \"MinTemperatureGrowth\": 3, \"MaxBeePopulation\": 40000 }");
             booted.Start();
             booted.JoinPlayer("tester");
             return booted;

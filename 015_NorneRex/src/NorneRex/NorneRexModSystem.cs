@@ -37,12 +37,12 @@ public class NorneRexModSystem : ModSystem
         var root = api.ChatCommands.Create("beehives");
 
         ConfigCommands.Register<Config>(
-            root: root,
-            chatCommandApi: api.ChatCommands,
-            configDomain: lang_domain,
-            server: false,
-            configFactory: () => Config.Instance,
-            onClosed: SaveClientConfig
+            root,
+            api.ChatCommands,
+            lang_domain,
+            false,
+            () => Config.Instance,
+            SaveClientConfig
         );
 
         root.BeginSubCommand("tester")
@@ -59,12 +59,12 @@ public class NorneRexModSystem : ModSystem
         var root = api.ChatCommands.Create("beehives");
 
         ConfigCommands.Register<Config>(
-            root: root,
-            chatCommandApi: api.ChatCommands,
-            configDomain: lang_domain,
-            server: true,
-            configFactory: () => Config.Instance,
-            onClosed: SaveServerConfig
+            root,
+            api.ChatCommands,
+            lang_domain,
+            true,
+            () => Config.Instance,
+            SaveServerConfig
         );
 
         root.BeginSubCommand("PlantReg")

@@ -59,6 +59,8 @@ namespace Vintagestory.API.Client
     {
         ITexPositionSource GetTextureSource(CollectibleObject collectible);
         void TesselateShape(string typeForLogging, Shape shapeBase, out MeshData modeldata, ITexPositionSource texSource, Vec3f meshRotationDeg = null);
+        void TesselateShape(CollectibleObject collObj, Shape shape, out MeshData modeldata);
+        void TesselateBlock(Block block, out MeshData modeldata);
     }
 
     public interface IRenderAPI
@@ -124,5 +126,9 @@ namespace Vintagestory.API.Client
         public float Width, Height;
 
         public MeshData(int capacity = 0) { VerticesCount = capacity; }
+        public MeshData Rotate(Vec3f origin, float radX, float radY, float radZ) => this;
+        public MeshData Translate(float x, float y, float z) => this;
+        public MeshData Clone() => (MeshData)MemberwiseClone();
+        public void AddMeshData(MeshData data) => VerticesCount += data.VerticesCount;
     }
 }

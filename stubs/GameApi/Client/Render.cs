@@ -70,6 +70,7 @@ namespace Vintagestory.API.Client
     {
         event EntityDelegate OnEntitySpawn;
         event IsPlayerReadyDelegate IsPlayerReady;
+        event Action LevelFinalize;
         event EntityDelegate OnEntityLoaded;
         event EntityDespawnDelegate OnEntityDespawn;
         event ActionBoolReturn ReloadShader;

@@ -59,11 +59,22 @@ namespace Vintagestory.API.Common
         public float EaseOutSpeed = 1;
     }
 
+    /// <summary>A behavior the block's JSON gives its block entity; it hears of the entity's life.</summary>
     public abstract class BlockEntityBehavior
     {
         public BlockEntity Blockentity;
+        public Datastructures.JsonObject properties;
+        public ICoreAPI Api => Blockentity.Api;
+        public MathTools.BlockPos Pos => Blockentity.Pos;
 
         protected BlockEntityBehavior(BlockEntity blockentity) { Blockentity = blockentity; }
+
+        public virtual void Initialize(ICoreAPI api, Datastructures.JsonObject properties) { this.properties = properties; }
+        public virtual void OnBlockRemoved() { }
+        public virtual void OnBlockUnloaded() { }
+        public virtual void ToTreeAttributes(ITreeAttribute tree) { }
+        public virtual void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldAccessForResolve) { }
+        public virtual void GetBlockInfo(IPlayer forPlayer, System.Text.StringBuilder dsc) { }
     }
 }
 

@@ -1,4 +1,5 @@
 // Stand-in for the host game's API, written from the parts' calls.
+using Vintagestory.API.Datastructures;
 using System.Runtime.CompilerServices;
 using Vintagestory.API.Client;
 using Vintagestory.API.MathTools;
@@ -14,6 +15,7 @@ namespace Vintagestory.API.Common
         public BlockPos Position;
         public int SelectionBoxIndex;
         public Block Block;
+        public Vec3d HitPosition;
     }
 
     public class CompositeShape
@@ -28,8 +30,46 @@ namespace Vintagestory.API.Common
         public int GrowthStages;
     }
 
+    /// <summary>A behavior the block's JSON gives it; it hears of placing, removal and neighbour changes.</summary>
+    public abstract class BlockBehavior
+    {
+        protected Block block;
+        public JsonObject properties;
+
+        protected BlockBehavior(Block block) { this.block = block; }
+
+        public virtual void Initialize(JsonObject properties) { this.properties = properties; }
+        public virtual string GetPlacedBlockInfo(IWorldAccessor world, BlockPos pos, IPlayer forPlayer) => "";
+        public virtual void OnBlockPlaced(IWorldAccessor world, BlockPos blockPos, ref EnumHandling handled) { }
+        public virtual void OnBlockRemoved(IWorldAccessor world, BlockPos pos, ref EnumHandling handling) { }
+        public virtual void OnNeighbourBlockChange(IWorldAccessor world, BlockPos pos, BlockPos neibpos, ref EnumHandling handling) { }
+    }
+
     public class Block : CollectibleObject
     {
+        public BlockBehavior[] BlockBehaviors = Array.Empty<BlockBehavior>();
+        public JsonObject[] BlockEntityBehaviors;
+
+        /// <summary>What the player sees looking at the placed block: its entity's info, then its behaviors'.</summary>
+        public virtual string GetPlacedBlockInfo(IWorldAccessor world, BlockPos pos, IPlayer forPlayer)
+        {
+            var info = new System.Text.StringBuilder();
+            world.BlockAccessor.GetBlockEntity(pos)?.GetBlockInfo(forPlayer, info);
+            foreach (BlockBehavior behavior in BlockBehaviors) info.Append(behavior.GetPlacedBlockInfo(world, pos, forPlayer));
+            return info.ToString();
+        }
+
+        public virtual void OnNeighbourBlockChange(IWorldAccessor world, BlockPos pos, BlockPos neibpos)
+        {
+            var handling = EnumHandling.PassThrough;
+            foreach (BlockBehavior behavior in BlockBehaviors) behavior.OnNeighbourBlockChange(world, pos, neibpos, ref handling);
+        }
+
+        public virtual float GetAmbientSoundStrength(IWorldAccessor world, BlockPos pos) => 0;
+        public virtual bool DoParticalSelection(IWorldAccessor world, BlockPos pos) => false;
+        public virtual Vec4f GetSelectionColor(Vintagestory.API.Client.ICoreClientAPI capi, BlockPos pos) => new(1, 1, 1, 1);
+        public T GetBlockEntity<T>(BlockPos pos) where T : BlockEntity => api.World.BlockAccessor.GetBlockEntity(pos) as T;
+        public T GetBEBehavior<T>(BlockPos pos) where T : BlockEntityBehavior => api.World.BlockAccessor.GetBlockEntity(pos)?.GetBehavior<T>();
         public int BlockId { get => Id; set => Id = value; }
         public string EntityClass;
         public float Resistance = 1f;
@@ -92,12 +132,16 @@ namespace Vintagestory.API.Common
             CanPlaceBlock(world, byPlayer, blockSel, ref failureCode) && DoPlaceBlock(world, byPlayer, blockSel, itemstack);
 
         /// <summary>The block at pos is about to be replaced or removed.</summary>
-        public virtual void OnBlockRemoved(IWorldAccessor world, BlockPos pos) { }
+        public virtual void OnBlockRemoved(IWorldAccessor world, BlockPos pos)
+        {
+            var handling = EnumHandling.PassThrough;
+            foreach (BlockBehavior behavior in BlockBehaviors) behavior.OnBlockRemoved(world, pos, ref handling);
+        }
 
         /// <summary>Places this block at the selected position, as the engine does when a player places it.</summary>
         public virtual bool DoPlaceBlock(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ItemStack byItemStack)
         {
-            world.BlockAccessor.SetBlock(Id, blockSel.Position);
+            world.BlockAccessor.SetBlock(Id, blockSel.Position, byItemStack);
             return true;
         }
 
@@ -106,6 +150,8 @@ namespace Vintagestory.API.Common
         /// <summary>After the block is set in the world (on the server): its block entity hears of it.</summary>
         public virtual void OnBlockPlaced(IWorldAccessor world, BlockPos blockPos, ItemStack byItemStack = null)
         {
+            var handling = EnumHandling.PassThrough;
+            foreach (BlockBehavior behavior in BlockBehaviors) behavior.OnBlockPlaced(world, blockPos, ref handling);
             world.BlockAccessor.GetBlockEntity(blockPos)?.OnBlockPlaced(byItemStack);
         }
 

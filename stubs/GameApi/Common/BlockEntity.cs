@@ -13,10 +13,31 @@ namespace Vintagestory.API.Common
         private readonly List<long> listenerIds = new();
         private readonly List<long> callbackIds = new();
 
-        public virtual void Initialize(ICoreAPI api) { Api = api; }
+        /// <summary>The entity joins its world, with the behaviors its block's JSON names.</summary>
+        public virtual void Initialize(ICoreAPI api)
+        {
+            Api = api;
+            if (Behaviors.Count > 0 || Block?.BlockEntityBehaviors == null) return;
+            foreach (JsonObject behaviorJson in Block.BlockEntityBehaviors)
+            {
+                if (!((GameApi.Host.CoreApi)api).Host.Classes.BlockEntityBehaviors.TryGetValue(behaviorJson["name"].AsString(), out Type type)) continue;
+                var behavior = (BlockEntityBehavior)Activator.CreateInstance(type, this);
+                Behaviors.Add(behavior);
+                behavior.Initialize(api, behaviorJson["properties"]);
+            }
+        }
         public virtual void OnBlockPlaced(ItemStack byItemStack = null) { }
-        public virtual void OnBlockRemoved() => StopListeners();
-        public virtual void OnBlockUnloaded() => StopListeners();
+        public virtual void OnBlockRemoved()
+        {
+            StopListeners();
+            foreach (BlockEntityBehavior behavior in Behaviors) behavior.OnBlockRemoved();
+        }
+        public virtual void OnBlockUnloaded()
+        {
+            StopListeners();
+            foreach (BlockEntityBehavior behavior in Behaviors) behavior.OnBlockUnloaded();
+        }
+        public T GetBehavior<T>() where T : BlockEntityBehavior => Behaviors.OfType<T>().FirstOrDefault();
 
         private void StopListeners()
         {
@@ -26,8 +47,14 @@ namespace Vintagestory.API.Common
             callbackIds.Clear();
         }
         public virtual void OnBlockBroken(IPlayer byPlayer = null) { }
-        public virtual void ToTreeAttributes(ITreeAttribute tree) { }
-        public virtual void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldAccessForResolve) { }
+        public virtual void ToTreeAttributes(ITreeAttribute tree)
+        {
+            foreach (BlockEntityBehavior behavior in Behaviors) behavior.ToTreeAttributes(tree);
+        }
+        public virtual void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldAccessForResolve)
+        {
+            foreach (BlockEntityBehavior behavior in Behaviors) behavior.FromTreeAttributes(tree, worldAccessForResolve);
+        }
 
         public virtual long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0)
         {
@@ -48,7 +75,10 @@ namespace Vintagestory.API.Common
             if (Api?.Side == EnumAppSide.Server) (Api.World as GameApi.Host.World)?.BlockAccessor.SyncBlockEntityToClient(Pos);
         }
 
-        public virtual void GetBlockInfo(IPlayer forPlayer, System.Text.StringBuilder dsc) { }
+        public virtual void GetBlockInfo(IPlayer forPlayer, System.Text.StringBuilder dsc)
+        {
+            foreach (BlockEntityBehavior behavior in Behaviors) behavior.GetBlockInfo(forPlayer, dsc);
+        }
         public virtual void OnReceivedClientPacket(IPlayer fromPlayer, int packetid, byte[] data) { }
         public virtual void OnReceivedServerPacket(int packetid, byte[] data) { }
         public virtual bool OnTesselation(Client.ITerrainMeshPool mesher, Client.ITesselatorAPI tessThreadTesselator) => false;

@@ -139,6 +139,7 @@ namespace Vintagestory.API.Common
         public bool FloorSitting;
         public bool Sneak;
         public bool ShiftKey;
+        public bool CtrlKey;
     }
 
     public interface IMountableSeat

@@ -20,6 +20,7 @@ namespace Vintagestory.API.Common
     {
         public string ActionLangCode;
         public string[] HotKeyCodes;
+        public string HotKeyCode;
         public EnumMouseButton MouseButton;
         public ItemStack[] Itemstacks;
     }

@@ -14,7 +14,12 @@ namespace Vintagestory.API.Common
         public CollectibleBehavior(CollectibleObject collObj) { this.collObj = collObj; }
     }
 
-    public abstract class CollectibleObject
+    public abstract class RegistryObject
+    {
+        public AssetLocation Code;
+    }
+
+    public abstract class CollectibleObject : RegistryObject
     {
         public bool WildCardMatch(AssetLocation wildCard) => Code != null && Code.WildCardMatch(wildCard);
         /// <summary>The player lets go of use after holding it; eating is the host's and keeps nothing here.</summary>
@@ -26,7 +31,6 @@ namespace Vintagestory.API.Common
 
         protected ICoreAPI api;
         public int Id;
-        public AssetLocation Code;
         public CollectibleBehavior[] CollectibleBehaviors = Array.Empty<CollectibleBehavior>();
         public int MaxStackSize = 64;
         public int Durability;
@@ -191,6 +195,20 @@ namespace Vintagestory.API.Common
             Itemstack.StackSize -= taken.StackSize;
             if (Itemstack.StackSize <= 0) Itemstack = null;
             return taken;
+        }
+
+        /// <summary>Moves up to quantity items into the sink slot, when it is empty or holds the same; how many moved.</summary>
+        public virtual int TryPutInto(IWorldAccessor world, ItemSlot sinkSlot, int quantity = 1)
+        {
+            if (Empty || (!sinkSlot.Empty && sinkSlot.Itemstack.Collectible != Itemstack.Collectible)) return 0;
+            int moved = Math.Min(quantity, Math.Min(StackSize, Itemstack.Collectible.MaxStackSize - sinkSlot.StackSize));
+            if (moved <= 0) return 0;
+            if (sinkSlot.Empty) sinkSlot.Itemstack = new ItemStack(Itemstack.Collectible, 0) { Attributes = Itemstack.Attributes.Clone() };
+            sinkSlot.Itemstack.StackSize += moved;
+            TakeOut(moved);
+            sinkSlot.MarkDirty();
+            MarkDirty();
+            return moved;
         }
 
         public virtual ItemStack TakeOutWhole()

@@ -42,6 +42,7 @@ namespace Vintagestory.API.Common
 
     public interface IModLoader
     {
+        bool IsModSystemEnabled(string fullName);
         IEnumerable<Mod> Mods { get; }
         IEnumerable<ModSystem> Systems { get; }
         bool IsModEnabled(string modID);

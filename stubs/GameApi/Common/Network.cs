@@ -4,6 +4,7 @@ namespace Vintagestory.API.Common
     public interface INetworkChannel
     {
         string ChannelName { get; }
+        INetworkChannel RegisterMessageType<T>();
     }
 
     public interface INetworkAPI

@@ -7,6 +7,7 @@ namespace Vintagestory.API.Common
         IInventory GetHotbarInventory();
         IInventory GetOwnInventory(string className);
         bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false);
+        IEnumerable<IInventory> OpenedInventories { get; }
         void CloseInventoryAndSync(IInventory inventory);
         void OpenInventory(IInventory inventory);
         void CloseInventory(IInventory inventory);

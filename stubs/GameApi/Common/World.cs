@@ -57,6 +57,7 @@ namespace Vintagestory.API.Common
         Block GetBlock(AssetLocation code);
         Block GetBlockRaw(int x, int y, int z, int layer = 0);
         void SetBlock(int blockId, BlockPos pos);
+        void SetBlock(int blockId, BlockPos pos, ItemStack byItemstack);
         void ExchangeBlock(int blockId, BlockPos pos);
         void RemoveBlockEntity(BlockPos pos);
         IWorldChunk GetChunkAtBlockPos(BlockPos pos);

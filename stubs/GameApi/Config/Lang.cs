@@ -12,6 +12,7 @@ namespace Vintagestory.API.Config
         public static bool HasTranslation(string key) => Find(key) != null;
         public static bool HasTranslation(string key, bool findWildcarded, bool logErrors = true) => Service.HasTranslation(key, findWildcarded, logErrors);
         /// <summary>Only English is loaded: every language code gets the English text.</summary>
+        public static string GetWithFallback(string key, string fallbackKey, params object[] args) => HasTranslation(key) ? Get(key, args) : Get(fallbackKey, args);
         public static string GetL(string langcode, string key, params object[] args) => Get(key, args);
 
         private static string Find(string key)

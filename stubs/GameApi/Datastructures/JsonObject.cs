@@ -14,9 +14,11 @@ namespace Vintagestory.API.Datastructures
         public bool Exists => Token != null && Token.Type != JTokenType.Null;
 
         public string AsString(string defaultValue = null) => Exists ? Token.ToString() : defaultValue;
-        public int AsInt(int defaultValue = 0) => Exists ? Token.Value<int>() : defaultValue;
+        /// <summary>The value as an int; a value that is not a number gives the default.</summary>
+        public int AsInt(int defaultValue = 0) => Exists && Token.Type is JTokenType.Integer or JTokenType.Float ? Token.Value<int>() : defaultValue;
         public float AsFloat(float defaultValue = 0) => Exists ? Token.Value<float>() : defaultValue;
         public double AsDouble(double defaultValue = 0) => Exists ? Token.Value<double>() : defaultValue;
+        public bool KeyExists(string key) => Token is JObject obj && obj.ContainsKey(key);
         public bool IsTrue(string attrName) => this[attrName].AsBool();
         public bool AsBool(bool defaultValue = false) => Exists ? Token.Value<bool>() : defaultValue;
         public T AsObject<T>(T defaultValue = default) => Exists ? Token.ToObject<T>() : defaultValue;

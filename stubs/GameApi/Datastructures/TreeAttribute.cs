@@ -40,6 +40,16 @@ namespace Vintagestory.API.Datastructures
         public void SetItemstack(string key, Common.ItemStack itemstack) => values[key] = itemstack?.Clone();
         public void SetAttribute(string key, IAttribute value) => this[key] = value;
 
+        /// <summary>A position is kept as three ints, keyX, keyY and keyZ; a missing one reads as null.</summary>
+        public void SetBlockPos(string key, MathTools.BlockPos pos)
+        {
+            values[key + "X"] = pos.X;
+            values[key + "Y"] = pos.Y;
+            values[key + "Z"] = pos.Z;
+        }
+        public MathTools.BlockPos GetBlockPos(string key) =>
+            HasAttribute(key + "X") ? new MathTools.BlockPos(GetInt(key + "X"), GetInt(key + "Y"), GetInt(key + "Z")) : null;
+
         private T Get<T>(string key, T defaultValue) => values.TryGetValue(key, out object v) && v is T t ? t : defaultValue;
 
         public bool HasAttribute(string key) => values.ContainsKey(key);
@@ -78,6 +88,13 @@ namespace Vintagestory.API.Datastructures
 namespace Vintagestory.API.Datastructures
 {
     /// <summary>A tree whose changes are sent to the other side; listeners hear of a key when its path is marked dirty.</summary>
+    public class TreeArrayAttribute : IAttribute
+    {
+        public TreeAttribute[] value;
+        public TreeArrayAttribute(TreeAttribute[] value) { this.value = value; }
+        public object GetValue() => value;
+    }
+
     public class SyncedTreeAttribute : TreeAttribute
     {
         private readonly List<(string Key, Action Listener)> listeners = new();
@@ -127,5 +144,7 @@ namespace Vintagestory.API.Common
         ITreeAttribute GetOrAddTreeAttribute(string key);
         IEnumerable<string> Keys { get; }
         ITreeAttribute Clone();
+        void SetBlockPos(string key, MathTools.BlockPos pos);
+        MathTools.BlockPos GetBlockPos(string key);
     }
 }

@@ -20,6 +20,8 @@ namespace Vintagestory.Common
         public IInventory GetHotbarInventory() => Inventories["hotbar"];
         public IInventory GetOwnInventory(string className) => Inventories.GetValueOrDefault(className);
         public IPlayer player;
+        /// <summary>The player's own inventories are always open.</summary>
+        public IEnumerable<IInventory> OpenedInventories => Inventories.Values;
 
         public PlayerInventoryManager()
         {

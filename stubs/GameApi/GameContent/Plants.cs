@@ -20,3 +20,34 @@ namespace Vintagestory.GameContent
         public BlockVines() { BlockMaterial = EnumBlockMaterial.Plant; }
     }
 }
+
+namespace Vintagestory.GameContent
+{
+    public class BlockSoil : Block { }
+
+    public class BlockPlantContainer : Block { }
+
+    /// <summary>A pot or planter: what grows in it is a stack kept in its tree.</summary>
+    public class BlockEntityPlantContainer : BlockEntity
+    {
+        private ItemStack contents;
+        public ItemStack GetContents() => contents;
+        public void SetContents(ItemStack stack) => contents = stack;
+    }
+
+    public class BlockBerryBush : Block { }
+
+    public class BlockEntityBerryBush : BlockEntity
+    {
+        public bool IsFlowering;
+    }
+
+    public enum EnumFoliageState { Plain, Flowering, Fruiting, Ripe, Dead, DormantNoLeaves }
+
+    public class BlockFruitTreePart : Block { }
+
+    public class BlockEntityFruitTreeFoliage : BlockEntity
+    {
+        public EnumFoliageState FoliageState;
+    }
+}

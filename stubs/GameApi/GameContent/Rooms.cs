@@ -62,6 +62,20 @@ namespace Vintagestory.GameContent
     }
 
     /// <summary>Tilled soil; every few seconds it checks whether the room above it is a greenhouse (roomness 1) or not (0).</summary>
+    public enum EnumSoilNutrient { N, P, K }
+
+    /// <summary>A crop: its growth stage is the last part of its code.</summary>
+    public class BlockCrop : Block
+    {
+        public int CurrentCropStage => int.TryParse(LastCodePart(), out int stage) ? stage : 0;
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public override ItemStack[] GetDrops(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1) =>
+            base.GetDrops(world, pos, byPlayer, dropQuantityMultiplier);
+    }
+
+    public class BlockFarmland : Block { }
+
     public class BlockEntityFarmland : BlockEntity
     {
         private int roomness;
@@ -72,6 +86,10 @@ namespace Vintagestory.GameContent
         public float FertilizerOverlayShown { get; private set; }
 
         public float[] Nutrients => nutrients;
+
+        /// <summary>How fast a crop grows on this nutrient: full from a level of 10 up, half below.</summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        public float GetGrowthRate(EnumSoilNutrient nutrient) => nutrients[(int)nutrient] >= 10 ? 1f : 0.5f;
 
         private void updateFertilizerQuad() => FertilizerOverlayShown = fertilizerOverlayStrength?.Values.Sum() ?? 0;
 

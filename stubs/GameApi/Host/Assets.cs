@@ -52,20 +52,20 @@ namespace GameApi.Host
 
         public IEnumerable<(AssetLocation Location, JObject Json)> JsonIn(string folder) =>
             Files.Where(f => f.Key.Path.StartsWith(folder + "/") && f.Key.Path.EndsWith(".json")).OrderBy(f => f.Key.ToString())
-                .Select(f => (f.Key, JObject.Parse(File.ReadAllText(f.Value))));
+                .Select(f => (f.Key, ApplyPatches(f.Key, JObject.Parse(File.ReadAllText(f.Value)))));
 
         /// <summary>Creates the world's blocks and items from the mods' blocktypes and itemtypes, one per variant.</summary>
         public void LoadCollectibles(World world, ClassRegistry classes)
         {
-            foreach (var (loc, json) in JsonIn("blocktypes")) Build<Block>(world, loc.Domain, json, classes.Blocks);
-            foreach (var (loc, json) in JsonIn("itemtypes")) Build<Item>(world, loc.Domain, json, classes.Items);
+            foreach (var (loc, json) in JsonIn("blocktypes")) Build<Block>(world, loc.Domain, json, classes.Blocks, classes);
+            foreach (var (loc, json) in JsonIn("itemtypes")) Build<Item>(world, loc.Domain, json, classes.Items, classes);
         }
 
         /// <summary>
         /// The mods' patches to other assets: each "add" puts its value at the JSON path of the file it names,
         /// a path ending in "/-" appending to the array there.
         /// </summary>
-        private void ApplyPatches(AssetLocation file, JObject json)
+        private JObject ApplyPatches(AssetLocation file, JObject json)
         {
             foreach (var (_, patches) in Files.Where(f => f.Key.Path.StartsWith("patches/")).OrderBy(f => f.Key.ToString()).Select(f => (f.Key, JArray.Parse(File.ReadAllText(f.Value)))))
             {
@@ -78,6 +78,7 @@ namespace GameApi.Host
                     else node[path.Last()] = patch["value"].DeepClone();
                 }
             }
+            return json;
         }
 
         /// <summary>Loads the mods' entitytypes, patched, and registers their tags.</summary>
@@ -85,7 +86,6 @@ namespace GameApi.Host
         {
             foreach (var (loc, json) in JsonIn("entitytypes"))
             {
-                ApplyPatches(loc, json);
                 var type = new EntityProperties
                 {
                     Code = new AssetLocation(loc.Domain, (string)json["code"]),
@@ -101,7 +101,7 @@ namespace GameApi.Host
             }
         }
 
-        private static void Build<T>(World world, string domain, JObject json, Dictionary<string, Type> classes) where T : CollectibleObject
+        private static void Build<T>(World world, string domain, JObject json, Dictionary<string, Type> classes, ClassRegistry registry) where T : CollectibleObject
         {
             var variants = new List<List<(string Group, string State)>> { new() };
             foreach (JToken group in json["variantgroups"] ?? new JArray())
@@ -129,6 +129,13 @@ namespace GameApi.Host
                     if (json["blockmaterial"] != null) block.BlockMaterial = Enum.Parse<EnumBlockMaterial>((string)json["blockmaterial"], true);
                     if (json["resistance"] != null) block.Resistance = (float)json["resistance"];
                     if (json["replaceable"] != null) block.Replaceable = (int)json["replaceable"];
+                    block.BlockEntityBehaviors = json["entityBehaviors"]?.Select(b => new JsonObject(b)).ToArray();
+                    block.BlockBehaviors = (json["behaviors"] ?? new JArray()).Where(b => registry.BlockBehaviors.ContainsKey((string)b["name"])).Select(b =>
+                    {
+                        var behavior = (BlockBehavior)Activator.CreateInstance(registry.BlockBehaviors[(string)b["name"]], block);
+                        behavior.Initialize(new JsonObject(b["properties"]));
+                        return behavior;
+                    }).ToArray();
                 }
                 world.Register(collectible);
             }

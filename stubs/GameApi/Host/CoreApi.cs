@@ -23,6 +23,8 @@ namespace GameApi.Host
         public IAssetManager Assets => Host.Assets;
         public Vintagestory.Server.EntityTagRegistry EntityTagRegistry => World.EntityTagRegistry;
         public void RegisterEntityBehaviorClass(string code, Type behaviorType) => Host.Classes.EntityBehaviors[code] = behaviorType;
+        public void RegisterBlockBehaviorClass(string className, Type blockBehaviorType) => Host.Classes.BlockBehaviors[className] = blockBehaviorType;
+        public void RegisterBlockEntityBehaviorClass(string className, Type blockEntityBehaviorType) => Host.Classes.BlockEntityBehaviors[className] = blockEntityBehaviorType;
         IChatCommandApi ICoreAPI.ChatCommands => ChatCommands;
         public string DataBasePath { get; }
         public GameHost Host { get; }
@@ -53,6 +55,12 @@ namespace GameApi.Host
             return File.Exists(path) ? JsonConvert.DeserializeObject<T>(File.ReadAllText(path)) : default;
         }
 
+        public Vintagestory.API.Datastructures.JsonObject LoadModConfig(string filename)
+        {
+            string path = ConfigPath(filename);
+            return File.Exists(path) ? new Vintagestory.API.Datastructures.JsonObject(Newtonsoft.Json.Linq.JToken.Parse(File.ReadAllText(path))) : null;
+        }
+
         public void StoreModConfig<T>(T config, string filename)
         {
             string path = ConfigPath(filename);
@@ -67,6 +75,12 @@ namespace GameApi.Host
         IServerEventAPI ICoreServerAPI.Event => Event;
         IServerNetworkAPI ICoreServerAPI.Network => Network;
         public IWorldManagerAPI WorldManager => worldManager ??= new WorldManager(this);
+
+        /// <summary>Every online player is told.</summary>
+        public void BroadcastMessageToAllGroups(string message, EnumChatType type, string data = null)
+        {
+            foreach (IServerPlayer player in World.AllOnlinePlayers.Cast<IServerPlayer>()) player.SendMessage(0, message, type, data);
+        }
 
         /// <summary>The player is told: the text goes to their messages.</summary>
         public void SendIngameError(IServerPlayer player, string errorCode, string text = null, params object[] langparams) =>
@@ -139,6 +153,8 @@ namespace GameApi.Host
         public void TesselateShape(string typeForLogging, Shape shapeBase, out MeshData modeldata, ITexPositionSource texSource, Vintagestory.API.MathTools.Vec3f meshRotationDeg = null) =>
             modeldata = new MeshData(shapeBase.Elements.Length * 24);
         public MultiTextureMeshRef GetDefaultBlockMeshRef(Block block) => new();
+        public void TesselateShape(CollectibleObject collObj, Shape shape, out MeshData modeldata) => TesselateShape(collObj.Code?.ToString(), shape, out modeldata, null);
+        public void TesselateBlock(Block block, out MeshData modeldata) => modeldata = new MeshData(24);
 
         private class TexPositionSource : ITexPositionSource { }
     }

@@ -77,6 +77,8 @@ namespace GameApi.Host
         public event BlockBreakDelegate BreakBlock;
         public event BlockPlacedDelegate DidPlaceBlock;
         public event IsPlayerReadyDelegate IsPlayerReady;
+        public event Action LevelFinalize;
+        public void FireLevelFinalize() => LevelFinalize?.Invoke();
         public void FireBreakBlock(IServerPlayer player, BlockSelection blockSel, ref float dropQuantityMultiplier, ref EnumHandling handling) =>
             BreakBlock?.Invoke(player, blockSel, ref dropQuantityMultiplier, ref handling);
         public void FireDidPlaceBlock(IServerPlayer player, int oldblockId, BlockSelection blockSel, ItemStack withItemStack) => DidPlaceBlock?.Invoke(player, oldblockId, blockSel, withItemStack);

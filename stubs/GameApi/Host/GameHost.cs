@@ -54,6 +54,8 @@ namespace GameApi.Host
             Classes.Blocks["BlockGenericTypedContainer"] = typeof(BlockGenericTypedContainer);
             Classes.BlockEntities["Bed"] = typeof(BlockEntityBed);
             Classes.BlockEntities["Farmland"] = typeof(BlockEntityFarmland);
+            Classes.Blocks["BlockFarmland"] = typeof(BlockFarmland);
+            Classes.Blocks["BlockCrop"] = typeof(BlockCrop);
             Classes.Items["ItemProspectingPick"] = typeof(ItemProspectingPick);
         }
 
@@ -63,7 +65,7 @@ namespace GameApi.Host
         {
             List<Mod> mods = ModLoader.Discover(ModsPath);
             Assets = new AssetManager(mods);
-            var gameMod = new Mod { Info = new ModInfo { ModID = "game", Name = "Game" }, Logger = new Logger("game") };
+            var gameMod = new Mod { Info = new ModInfo { ModID = "game", Name = "Game", Version = "1.21.0" }, Logger = new Logger("game") };
             Server = new ServerApi(this);
             Client = new ClientApi(this);
             foreach (CoreApi api in Sides)
@@ -107,6 +109,7 @@ namespace GameApi.Host
             Server.Event.FirePlayerJoin(Player);
             Client.Event.FireEntitySpawn(entity);
             Client.Event.FireIsPlayerReady();
+            Client.Event.FireLevelFinalize();
             return Player;
         }
 

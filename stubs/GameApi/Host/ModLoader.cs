@@ -22,6 +22,7 @@ namespace GameApi.Host
         public bool IsModEnabled(string modID) => GetMod(modID) != null;
         public Mod GetMod(string modID) => mods.FirstOrDefault(m => m.Info.ModID == modID);
 
+        public bool IsModSystemEnabled(string fullName) => systems.Any(s => s.GetType().FullName == fullName);
         public T GetModSystem<T>(bool withInheritance = true) where T : ModSystem =>
             (T)systems.FirstOrDefault(s => withInheritance ? s is T : s.GetType() == typeof(T));
 

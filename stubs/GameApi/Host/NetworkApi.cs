@@ -25,6 +25,7 @@ namespace GameApi.Host
         private NetworkChannel Register<T>() { messageTypes.Add(typeof(T)); return this; }
         IServerNetworkChannel IServerNetworkChannel.RegisterMessageType<T>() => Register<T>();
         IClientNetworkChannel IClientNetworkChannel.RegisterMessageType<T>() => Register<T>();
+        INetworkChannel INetworkChannel.RegisterMessageType<T>() => Register<T>();
 
         private NetworkChannel Handle<T>(Action<IServerPlayer, T> handler)
         {

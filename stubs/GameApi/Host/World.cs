@@ -230,7 +230,10 @@ namespace GameApi.Host
         public void BreakBlock(BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1) => GetBlock(pos).OnBlockBroken(world, pos, byPlayer, dropQuantityMultiplier);
 
         /// <summary>Places a block; the old block entity is removed, and one of the new block's entity class is created.</summary>
-        public void SetBlock(int blockId, BlockPos pos)
+        public void SetBlock(int blockId, BlockPos pos) => SetBlock(blockId, pos, null);
+
+        /// <summary>As above, placed from a stack: the block hears of the stack once its entity exists.</summary>
+        public void SetBlock(int blockId, BlockPos pos, ItemStack byItemstack)
         {
             pos = pos.Copy();
             Block old = GetBlock(pos);
@@ -246,7 +249,7 @@ namespace GameApi.Host
                 client.BlockAccessor.SetBlock(clientBlock.Id, pos);
                 client.BlockAccessor.MarkBlockDirty(pos);
             }
-            if (world.Side == EnumAppSide.Server) block.OnBlockPlaced(world, pos);
+            if (world.Side == EnumAppSide.Server) foreach (BlockFacing facing in BlockFacing.ALLFACES) GetBlock(pos.AddCopy(facing)).OnNeighbourBlockChange(world, pos.AddCopy(facing), pos);
             if (block.EntityClass != null)
             {
                 var blockEntity = (BlockEntity)Activator.CreateInstance(world.Api.Host.Classes.BlockEntities[block.EntityClass]);
@@ -255,6 +258,7 @@ namespace GameApi.Host
                 blockEntities[pos] = blockEntity;
                 blockEntity.Initialize(world.Api);
             }
+            if (world.Side == EnumAppSide.Server) block.OnBlockPlaced(world, pos, byItemstack);
         }
 
         /// <summary>Sets a block as world generation does: no block entity, no placement, nothing passed on.</summary>
@@ -348,5 +352,7 @@ namespace GameApi.Host
         public Dictionary<string, Type> BlockEntities { get; } = new();
         public Dictionary<string, Type> Items { get; } = new();
         public Dictionary<string, Type> EntityBehaviors { get; } = new();
+        public Dictionary<string, Type> BlockBehaviors { get; } = new();
+        public Dictionary<string, Type> BlockEntityBehaviors { get; } = new();
     }
 }

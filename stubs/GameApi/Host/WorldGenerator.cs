@@ -34,6 +34,7 @@ namespace GameApi.Host
         public Block GetBlock(AssetLocation code) => Blocks.GetBlock(code);
         public Block GetBlockRaw(int x, int y, int z, int layer = 0) => Blocks.GetBlockRaw(x, y, z, layer);
         public void SetBlock(int blockId, BlockPos pos) => Blocks.SetBlockRaw(blockId, pos);
+        public void SetBlock(int blockId, BlockPos pos, ItemStack byItemstack) => Blocks.SetBlockRaw(blockId, pos);
         public void BreakBlock(BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1) => Blocks.SetBlockRaw(0, pos);
         public BlockEntity GetBlockEntity(BlockPos pos) => Blocks.GetBlockEntity(pos);
         public T GetBlockEntity<T>(BlockPos pos) where T : BlockEntity => Blocks.GetBlockEntity<T>(pos);

@@ -22,6 +22,10 @@ namespace Vintagestory.API.MathTools
         public BlockPos AddCopy(int dx, int dy, int dz) => new(X + dx, Y + dy, Z + dz, dimension);
         public BlockPos AddCopy(BlockFacing facing) => AddCopy(facing.Normali.X, facing.Normali.Y, facing.Normali.Z);
         public BlockPos UpCopy(int dy = 1) => AddCopy(0, dy, 0);
+        public BlockPos NorthCopy(int length = 1) => AddCopy(0, 0, -length);
+        public BlockPos EastCopy(int length = 1) => AddCopy(length, 0, 0);
+        public BlockPos SouthCopy(int length = 1) => AddCopy(0, 0, length);
+        public BlockPos WestCopy(int length = 1) => AddCopy(-length, 0, 0);
         public BlockPos Up(int dy = 1) { Y += dy; return this; }
         public float DistanceTo(BlockPos pos) => (float)Math.Sqrt((X - pos.X) * (X - pos.X) + (Y - pos.Y) * (Y - pos.Y) + (Z - pos.Z) * (Z - pos.Z));
         public BlockPos DownCopy(int dy = 1) => AddCopy(0, -dy, 0);

@@ -3,6 +3,8 @@ namespace Vintagestory.API.MathTools
 {
     public static class GameMath
     {
+        public static float Cos(float value) => MathF.Cos(value);
+        public static float Sin(float value) => MathF.Sin(value);
         public const float RAD2DEG = 180f / MathF.PI;
         public const float DEG2RAD = MathF.PI / 180f;
         public static float Clamp(float val, float min, float max) => val < min ? min : val > max ? max : val;
@@ -90,6 +92,7 @@ namespace Vintagestory.API.MathTools
         public float X, Y, Z, W;
 
         public Vec4f(float x, float y, float z, float w) { X = x; Y = y; Z = z; W = w; }
+        public float A { get => W; set => W = value; }
     }
 }
 
@@ -101,6 +104,8 @@ namespace Vintagestory.API.MathTools
 
         public Cuboidf() { }
         public Cuboidf(float x1, float y1, float z1, float x2, float y2, float z2) { X1 = x1; Y1 = y1; Z1 = z1; X2 = x2; Y2 = y2; Z2 = z2; }
+        public Cuboidf Clone() => (Cuboidf)MemberwiseClone();
+        public bool Contains(double x, double y, double z) => x >= X1 && x <= X2 && y >= Y1 && y <= Y2 && z >= Z1 && z <= Z2;
     }
 }
 

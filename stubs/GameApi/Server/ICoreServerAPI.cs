@@ -16,6 +16,7 @@ namespace Vintagestory.API.Server
         new IServerEventAPI Event { get; }
         new IServerNetworkAPI Network { get; }
         IWorldManagerAPI WorldManager { get; }
+        void BroadcastMessageToAllGroups(string message, EnumChatType type, string data = null);
         void SendIngameError(IServerPlayer player, string errorCode, string text = null, params object[] langparams);
     }
 }

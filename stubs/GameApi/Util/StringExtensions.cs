@@ -22,3 +22,11 @@ namespace Vintagestory.API.Util
         public static T[] Append<T>(this T[] array, T value) => array.Concat(new[] { value }).ToArray();
     }
 }
+
+namespace Vintagestory.API.Util
+{
+    public static class WildcardUtil
+    {
+        public static bool Match(Common.AssetLocation pattern, Common.AssetLocation code) => code != null && code.WildCardMatch(pattern);
+    }
+}

@@ -13,10 +13,10 @@ public interface IPlantPositionRegistry {
 	ICoreAPI Api { get; }
 	void AddPlantPosition(BlockPos pos, Block block);
 	int CountBeehivesInRadius(BlockPos pos, int radius);
-	(int totalBlockCount, int plantBlockCount, float totalPlantHp, float maturePlantHp)
+	(int FlowerCount, int CropCount, float Incremental, float RescanProgress)
 		GetPlantCountsNearPosition(BlockPos hivePos, int radius);
 
-	(float flowerCoverage, float cropCoverage) GetPlantsNearPosition(BlockPos hivePos, int radius,
+	(float Incremental, float RescanProgress) GetPlantsNearPosition(BlockPos hivePos, int radius,
 		List<StructVec3i> flowerPositionsBuffer, List<StructVec3i> cropPositionsBuffer);
 
 	/// <summary>

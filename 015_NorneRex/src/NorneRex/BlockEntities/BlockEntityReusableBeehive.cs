@@ -485,7 +485,7 @@ public class BlockEntityReusableBeehive : BlockEntityContainer, IModEntity
         // process, which the following check reports.
         if (catchUpTargetTotalHours is not null && catchUpTargetTotalHours.Value > simulationTotalHours)
         {
-            swarmEntity.FastForwardTo(catchUpTargetTotalHours.Value, skipInventoryAndVanillaSpawning: true);
+            swarmEntity.FastForwardTo(catchUpTargetTotalHours.Value, debugAsCatchUp: true);
 
             if (Api.World.BlockAccessor.GetBlockEntity(spawnPos) is BlockEntityBeeSwarm)
             {

@@ -11,7 +11,7 @@ namespace NorneRex.Helpers;
 public static class BeehiveInfoStringBuilder
 {
     public static void BuildBeehiveInfo(
-        System.Text.StringBuilder builder,
+        this System.Text.StringBuilder builder,
         NorneRex.BlockEntities.BeehiveStats stats,
         NorneRex.BlockEntities.BlockEntityReusableBeehive beehive)
     {
@@ -29,12 +29,12 @@ public static class BeehiveInfoStringBuilder
         // when the hive would be ready if the scheduling check were ignored.
         if (beehive.IsSwarmBuildingNearby())
             builder.AppendLine($"<font color=\"#00bb00\">{Lang.Get("nornerex:beehive-info-source-swarm-forming")}</font>");
-        else if (!beehive.IsReadyToStartSwarm() && beehive.IsReadyToStartSwarm(ignoreScheduling: true))
+        else if (!beehive.IsReadyToStartSwarm() && beehive.IsReadyToStartSwarm(ignoreDayTime: true))
             builder.AppendLine($"<font color=\"#00bb00\">{Lang.Get("nornerex:beehive-info-ready-waiting-morning")}</font>");
 
         // Pre-swarm progress appears only while swarming is still building. It is hidden once a
         // swarm is forming nearby or the hive is already ready.
-        if (!beehive.SwarmsDisabled && !beehive.IsSwarmBuildingNearby() && beehive.PreSwarmProgress > 0 && !beehive.IsReadyToStartSwarm(ignoreScheduling: true))
+        if (!beehive.SwarmsDisabled && !beehive.IsSwarmBuildingNearby() && beehive.PreSwarmProgress > 0 && !beehive.IsReadyToStartSwarm(ignoreDayTime: true))
             AppendPreSwarmProgress(builder, beehive, stats, verbosity);
         
         if (verbosity >= 4)

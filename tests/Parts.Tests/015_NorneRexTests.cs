@@ -1,0 +1,134 @@
+using System.Text;
+using BeltaBex.Common;
+using ConfigLib;
+using Newtonsoft.Json.Linq;
+using NorneRex;
+using NorneRex.BlockEntities;
+using Vintagestory.API.Common;
+using Vintagestory.API.MathTools;
+using Vintagestory.GameContent;
+using Xunit;
+
+namespace Parts.Tests
+{
+    public class NorneRexTests
+    {
+        private static IBlockAccessor Ba => Program.Host.Server.World.BlockAccessor;
+        private static string ConfigFile => Path.Combine(Program.DataPath, "ModConfig", "NorneRex.json");
+        private static Block Get(string code) => Program.Host.Server.World.GetBlock(new AssetLocation(code));
+
+        /// <summary>A hive at pos with a small radius, fully scanned by a fast scanner.</summary>
+        private static BlockEntityReusableBeehive Hive(BlockPos pos, int population)
+        {
+            Config.Instance.BeehiveRadius = 4;
+            Program.Host.Server.ModLoader.GetModSystem<PlantPositionRegistryModSystem2>().BlocksPerTick = 1000;
+            Ba.SetBlock(Get("nornerex:beehive-north").Id, pos);
+            var hive = Ba.GetBlockEntity<BlockEntityReusableBeehive>(pos);
+            Program.Host.Player.CurrentBlockSelection = new BlockSelection { Position = pos };
+            Assert.Equal($"Bee population set to {population}.", Program.Host.RunCommand($"/beehives setPopulation {population}"));
+            return hive;
+        }
+
+        [Fact]
+        public void TheServerConfigIsMigratedAndTheCommandsReadAndSetIt()
+        {
+            var host = Program.Host;
+            var json = JObject.Parse(File.ReadAllText(ConfigFile));
+            Assert.False(json.ContainsKey("CropBonus"));
+            Assert.Equal(3f, (float)json["TemperatureMinimum"]);
+            Assert.Equal((true, false), ((bool)json["SpeedBoost"], (bool)json["YieldBoost"]));
+            var saved = (Config.Instance.YieldBoost, Config.Instance.MaxBeePopulation);
+            try
+            {
+                Assert.Equal("nornerex:config-desc-MaxBeePopulation\nMaxBeePopulation=40000", host.RunCommand("/beehives MaxBeePopulation").ReplaceLineEndings("\n"));
+                host.RunCommand("/beehives YieldBoost true");
+                Assert.True((bool)JObject.Parse(File.ReadAllText(ConfigFile))["YieldBoost"]);
+                host.RunCommand("/beehives MaxBeePopulation 99999999");
+                Assert.Equal(40000, Config.Instance.MaxBeePopulation);
+
+                Assert.Equal("PlantReg BlocksPerTick=50", host.RunCommand("/beehives PlantReg BlocksPerTick 50"));
+                Assert.Equal("PlantReg BlocksPerTick=50", host.RunCommand("/beehives PlantReg BlocksPerTick 2000"));
+
+                host.Server.ModLoader.GetModSystem<ConfigLibModSystem>().ChangeSetting("nornerex", "MaxBeePopulation", 1234);
+                Assert.Equal(1234, Config.Instance.MaxBeePopulation);
+            }
+            finally
+            {
+                host.Server.ModLoader.GetModSystem<ConfigLibModSystem>().ChangeSetting("nornerex", "MaxBeePopulation", saved.MaxBeePopulation);
+                Config.Instance.YieldBoost = saved.YieldBoost;
+            }
+        }
+
+        [Fact]
+        public void TheClientCommandsSetTheLocalSettings()
+        {
+            var host = Program.Host;
+            Assert.Equal("nornerex@1.0.0", host.RunCommand(".beehives version"));
+            host.RunCommand(".beehives InformationVerbosity 4");
+            Assert.Equal(4, Config.Instance.InformationVerbosity);
+            Assert.Equal(4, (int)JObject.Parse(File.ReadAllText(ConfigFile))["InformationVerbosity"]);
+            host.RunCommand(".beehives tester");
+            Assert.True((bool)JObject.Parse(File.ReadAllText(Path.Combine(Program.DataPath, "ModConfig", "NorneRexMeta.json")))["IsTester"]);
+        }
+
+        [Fact]
+        public void TheScannerCountsFlowersAndCropsAroundAHive()
+        {
+            var host = Program.Host;
+            var pos = new BlockPos(700, 10, 700);
+            var hive = Hive(pos, 20000);
+            Ba.SetBlock(Get("flower-lupine").Id, pos.AddCopy(2, 0, 0));
+            Ba.SetBlock(Get("flower-daisy").Id, pos.AddCopy(0, 0, 2));
+            Ba.SetBlock(Get("farmland-moist").Id, pos.AddCopy(-2, -1, 0));
+            Ba.SetBlock(Get("crop-carrot-1").Id, pos.AddCopy(-2, 0, 0));
+            Ba.SetBlock(Get("flower-daisy").Id, pos.AddCopy(9, 0, 0));
+            host.Advance(6);
+            var registry = host.Server.ModLoader.GetModSystem<PlantPositionRegistryModSystem2>();
+            var (flowers, crops, scanned, _) = registry.GetPlantCountsNearPosition(pos, 4);
+            Assert.Equal((2, 1, 1f), (flowers, crops, scanned));
+            Assert.Equal(2, hive.FlowersAround);
+            Assert.Equal(1, registry.CountBeehivesInRadius(pos.AddCopy(-2, 0, 0), 4));
+
+            var info = Get("farmland-moist").GetPlacedBlockInfo(host.Server.World, pos.AddCopy(-2, -1, 0), host.Player);
+            Assert.Contains("nornerex:blockinfo-in-range-beehive", info);
+            Ba.SetBlock(0, pos);
+        }
+
+        [Fact]
+        public void ABrokenHiveKeepsItsBeesAndFramesInTheDroppedStack()
+        {
+            var host = Program.Host;
+            var pos = new BlockPos(720, 10, 700);
+            var hive = Hive(pos, 12345);
+            hive.Inventory[0].Itemstack = new ItemStack(Get("nornerex:beehiveframe-filled"));
+            Ba.BreakBlock(pos, host.Player);
+            var drop = host.Server.World.ItemEntities.Last(e => e.Pos.AsBlockPos.Equals(pos)).Itemstack;
+            Assert.Equal("beehive-north", drop.Collectible.Code.Path);
+            var info = new StringBuilder();
+            drop.Collectible.GetHeldItemInfo(new ItemSlot { Itemstack = drop }, info, host.Server.World, false);
+            Assert.NotEqual("", info.ToString());
+
+            string failure = null;
+            Assert.True(((Block)drop.Collectible).TryPlaceBlock(host.Server.World, host.Player, drop, new BlockSelection { Position = pos }, ref failure));
+            var placed = Ba.GetBlockEntity<BlockEntityReusableBeehive>(pos);
+            Assert.Equal(12345, placed.BeePopulation);
+            Assert.Equal("beehiveframe-filled", placed.Inventory[0].Itemstack.Collectible.Code.Path);
+            Ba.SetBlock(0, pos);
+        }
+
+        [Fact]
+        public void NearbyHivesSpeedUpFarmlandAndPollinatedCropsYieldMore()
+        {
+            var host = Program.Host;
+            var pos = new BlockPos(740, 10, 700);
+            Hive(pos, 40000);
+            var farmlandPos = pos.AddCopy(2, -1, 0);
+            Ba.SetBlock(Get("farmland-moist").Id, farmlandPos);
+            var farmland = Ba.GetBlockEntity<BlockEntityFarmland>(farmlandPos);
+            farmland.Nutrients[0] = 50;
+            Assert.True(farmland.GetGrowthRate(EnumSoilNutrient.N) > 1f);
+            Ba.SetBlock(0, pos);
+            Assert.Equal(1f, farmland.GetGrowthRate(EnumSoilNutrient.N));
+        }
+    }
+}
