@@ -130,5 +130,57 @@ namespace Parts.Tests
             Ba.SetBlock(0, pos);
             Assert.Equal(1f, farmland.GetGrowthRate(EnumSoilNutrient.N));
         }
+
+        [Fact]
+        public void RightClicksOpenTheHiveMoveFramesAndCloseIt()
+        {
+            var host = Program.Host;
+            var world = host.Server.World;
+            var pos = new BlockPos(760, 10, 700);
+            var hive = Hive(pos, 1000);
+            var block = Ba.GetBlock(pos);
+            bool Click(double x, double y) => block.OnBlockInteractStart(world, host.Player, new BlockSelection { Position = pos, HitPosition = new Vec3d(x, y, 0.5) });
+
+            var hand = host.Player.InventoryManager.ActiveHotbarSlot;
+            hand.Itemstack = new ItemStack(Program.Item("wrench-iron"));
+            Assert.True(Click(0.5, 0.1));
+            Assert.True(hive.SwarmsDisabled);
+            hand.Itemstack = new ItemStack(Get("nornerex:beehiveframe-empty"));
+            Assert.True(Click(0.5, 0.1));
+            Assert.True(hive.IsOpen);
+            Assert.True(Click(2.75 / 16, 0.6));
+            Assert.True(hand.Empty);
+            Assert.Equal(1, hive.Inventory.Count(s => !s.Empty));
+            Assert.True(Click(2.75 / 16, 0.6));
+            Assert.Equal(0, hive.Inventory.Count(s => !s.Empty));
+            Assert.True(Click(0.5, 0.1));
+            Assert.False(hive.IsOpen);
+            Ba.SetBlock(0, pos);
+        }
+
+        [Fact]
+        public void AFedHiveWithFlowersFillsItsFramesWithHoneyOverTime()
+        {
+            var host = Program.Host;
+            var pos = new BlockPos(780, 10, 700);
+            for (int i = 0; i < 12; i++) Ba.SetBlock(Get("flower-lupine").Id, pos.AddCopy(i % 4 - 2, 0, i / 4 + 1));
+            var hive = Hive(pos, 30000);
+            for (int i = 0; i < 8; i++) hive.Inventory[i].Itemstack = new ItemStack(Get("nornerex:beehiveframe-empty"));
+            Config.Instance.InformationVerbosity = 0;
+            host.Advance(6);
+            Assert.Equal(12, hive.FlowersAround);
+            var info = new StringBuilder();
+            hive.GetBlockInfo(host.Player, info);
+            Assert.Equal("", info.ToString().Trim());
+
+            Config.Instance.InformationVerbosity = 3;
+            host.StartHours += 24 * 20;
+            for (int i = 0; i < 8; i++) host.Advance(5.5f);
+            Assert.True(hive.CountFilledFrames() > 0);
+            Assert.NotEqual(30000, hive.BeePopulation);
+            hive.GetBlockInfo(host.Player, info);
+            Assert.NotEqual("", info.ToString().Trim());
+            Ba.SetBlock(0, pos);
+        }
     }
 }
