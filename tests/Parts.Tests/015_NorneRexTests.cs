@@ -63,7 +63,7 @@ namespace Parts.Tests
         public void TheClientCommandsSetTheLocalSettings()
         {
             var host = Program.Host;
-            Assert.Equal("nornerex@1.0.0", host.RunCommand(".beehives version"));
+            Assert.Equal("nornerex@1.0.0\nroamingbees@1.0.0", host.RunCommand(".beehives version").ReplaceLineEndings("\n"));
             host.RunCommand(".beehives InformationVerbosity 4");
             Assert.Equal(4, Config.Instance.InformationVerbosity);
             Assert.Equal(4, (int)JObject.Parse(File.ReadAllText(ConfigFile))["InformationVerbosity"]);

@@ -49,6 +49,19 @@ namespace Vintagestory.API.Common
 {
     public enum EnumParticleModel { Quad, Cube }
 
+    /// <summary>What a particle burst looks like and where it starts.</summary>
+    public class SimpleParticleProperties
+    {
+        public Vec3d MinPos, AddPos;
+        public Vec3f MinVelocity, AddVelocity;
+        public float MinSize = 1, MaxSize = 1, LifeLength = 1, MinQuantity = 1, AddQuantity, GravityEffect = 1;
+        public int Color;
+        public bool WithTerrainCollision = true, SelfPropelled, RandomVelocityChange, WindAffected;
+        public EnumParticleModel ParticleModel = EnumParticleModel.Cube;
+
+        public SimpleParticleProperties Clone(IWorldAccessor worldForResolve) => (SimpleParticleProperties)MemberwiseClone();
+    }
+
     /// <summary>Which animation to play, how fast and how it eases in and out.</summary>
     public class AnimationMetaData
     {
@@ -66,6 +79,7 @@ namespace Vintagestory.API.Common
         public Datastructures.JsonObject properties;
         public ICoreAPI Api => Blockentity.Api;
         public MathTools.BlockPos Pos => Blockentity.Pos;
+        public Block Block => Blockentity.Block;
 
         protected BlockEntityBehavior(BlockEntity blockentity) { Blockentity = blockentity; }
 

@@ -6,6 +6,7 @@ namespace Vintagestory.API.Common
     /// <summary>A "domain:path" code; the domain defaults to "game".</summary>
     public class AssetLocation : IEquatable<AssetLocation>
     {
+        public AssetLocation Clone() => new(Domain, Path);
         public string ToShortString() => Domain == DefaultDomain ? Path : ToString();
         public string FirstCodePart() => Path.Split('-')[0];
         public const string DefaultDomain = "game";

@@ -48,6 +48,8 @@ namespace Vintagestory.API.Common
     public class Block : CollectibleObject
     {
         public BlockBehavior[] BlockBehaviors = Array.Empty<BlockBehavior>();
+        public string Class;
+        public virtual JsonObject GetAttributes(IBlockAccessor blockAccessor, BlockPos pos) => Attributes ?? new JsonObject(null);
         public JsonObject[] BlockEntityBehaviors;
 
         /// <summary>What the player sees looking at the placed block: its entity's info, then its behaviors'.</summary>

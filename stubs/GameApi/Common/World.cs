@@ -5,6 +5,7 @@ namespace Vintagestory.API.Common
 {
     public interface IWorldAccessor
     {
+        bool EntityDebugMode { get; }
         ICoreAPI Api { get; }
         EnumAppSide Side { get; }
         ILogger Logger { get; }
@@ -34,6 +35,7 @@ namespace Vintagestory.API.Common
         Entities.Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null);
         void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
         void SpawnParticles(float quantity, int color, Vec3d minPos, Vec3d maxPos, Vec3f minVelocity, Vec3f maxVelocity, float lifeLength, float gravityEffect, float scale = 1, EnumParticleModel model = EnumParticleModel.Quad, IPlayer dualCallByPlayer = null);
+        void SpawnParticles(SimpleParticleProperties particlePropertiesProvider, IPlayer dualCallByPlayer = null);
         void SpawnCubeParticles(BlockPos blockPos, Vec3d pos, float radius, int quantity, float scale = 1, IPlayer dualCallByPlayer = null, Vec3f velocity = null);
     }
 
@@ -43,6 +45,7 @@ namespace Vintagestory.API.Common
     public interface IBlockAccessor
     {
         int GetBlockId(BlockPos pos);
+        Vec3d GetWindSpeedAt(BlockPos pos);
         int MapSizeX { get; }
         int MapSizeY { get; }
         int MapSizeZ { get; }

@@ -39,6 +39,9 @@ namespace Vintagestory.API.Datastructures
         public Common.ItemStack GetItemstack(string key, Common.ItemStack defaultValue = null) => Get<Common.ItemStack>(key, null)?.Clone() ?? defaultValue;
         public void SetItemstack(string key, Common.ItemStack itemstack) => values[key] = itemstack?.Clone();
         public void SetAttribute(string key, IAttribute value) => this[key] = value;
+        public void Clear() => values.Clear();
+        /// <summary>A number of any kind, read as an int.</summary>
+        public int GetAsInt(string key, int defaultValue = 0) => values.TryGetValue(key, out object v) && v is IConvertible ? Convert.ToInt32(v) : defaultValue;
 
         /// <summary>A position is kept as three ints, keyX, keyY and keyZ; a missing one reads as null.</summary>
         public void SetBlockPos(string key, MathTools.BlockPos pos)

@@ -51,3 +51,18 @@ namespace Vintagestory.GameContent
         public EnumFoliageState FoliageState;
     }
 }
+
+namespace Vintagestory.GameContent
+{
+    /// <summary>A plant: drawn up to drawnHeight (in 1/32 blocks), offset at random by up to RandomDrawOffset.</summary>
+    public class BlockPlant : Block
+    {
+        public int RandomDrawOffset = 1;
+        public int drawnHeight = 16;
+    }
+
+    public class BlockSkep : Block { }
+
+    /// <summary>A block entity that shows the items of its inventory.</summary>
+    public abstract class BlockEntityDisplay : BlockEntityContainer { }
+}

@@ -126,6 +126,7 @@ namespace GameApi.Host
                 if (collectible is Block block)
                 {
                     block.EntityClass = (string)json["entityClass"] ?? (string)json["entityclass"];
+                    block.Class = className;
                     if (json["blockmaterial"] != null) block.BlockMaterial = Enum.Parse<EnumBlockMaterial>((string)json["blockmaterial"], true);
                     if (json["resistance"] != null) block.Resistance = (float)json["resistance"];
                     if (json["replaceable"] != null) block.Replaceable = (int)json["replaceable"];

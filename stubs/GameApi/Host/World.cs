@@ -24,6 +24,7 @@ namespace GameApi.Host
         public IList<Block> Blocks { get; } = new List<Block>();
         public IList<Item> Items { get; } = new List<Item>();
         public Random Rand { get; } = new Random(1);
+        public bool EntityDebugMode { get; set; }
         public int SeaLevel => 110;
         public int Seed => Api.Host.WorldSeed;
         private readonly Dictionary<(int, int), MapChunk> mapChunks = new();
@@ -171,6 +172,9 @@ namespace GameApi.Host
         /// <summary>Plays nothing: the sound keeps its state.</summary>
         public ILoadedSound LoadSound(SoundParams sound) => new LoadedSound(sound);
 
+        /// <summary>Nothing is drawn: only the bursts asked for are counted.</summary>
+        public int ParticlesSpawned { get; private set; }
+        public void SpawnParticles(SimpleParticleProperties particlePropertiesProvider, IPlayer dualCallByPlayer = null) => ParticlesSpawned++;
         public void SpawnCubeParticles(BlockPos blockPos, Vec3d pos, float radius, int quantity, float scale = 1, IPlayer dualCallByPlayer = null, Vec3f velocity = null) { }
     }
 
@@ -206,6 +210,8 @@ namespace GameApi.Host
         }
 
         public int GetBlockId(BlockPos pos) => GetBlock(pos).Id;
+        /// <summary>The wind is still here.</summary>
+        public Vec3d GetWindSpeedAt(BlockPos pos) => new();
         public Block GetBlock(BlockPos pos) => world.Blocks[blocks.TryGetValue(pos, out int id) ? id : 0];
         public Block GetBlock(BlockPos pos, int layer) => GetBlock(pos);
         public Block GetBlock(AssetLocation code) => world.GetBlock(code);

@@ -29,6 +29,7 @@ namespace GameApi.Host
         public bool IsValidPos(BlockPos pos) => pos.X >= 0 && pos.Z >= 0 && pos.Y >= 0 && pos.X < MapSizeX && pos.Y < MapSizeY && pos.Z < MapSizeZ;
         public IMapChunk GetMapChunk(int chunkX, int chunkZ) => world.GetMapChunk(chunkX, chunkZ);
         public int GetBlockId(BlockPos pos) => GetBlock(pos).Id;
+        public Vec3d GetWindSpeedAt(BlockPos pos) => new();
         public Block GetBlock(BlockPos pos) => Blocks.GetBlock(pos);
         public Block GetBlock(BlockPos pos, int layer) => Blocks.GetBlock(pos);
         public Block GetBlock(AssetLocation code) => Blocks.GetBlock(code);

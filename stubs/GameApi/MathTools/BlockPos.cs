@@ -35,6 +35,8 @@ namespace Vintagestory.API.MathTools
         public bool Equals(BlockPos other) => other is not null && other.X == X && other.Y == Y && other.Z == Z && other.dimension == dimension;
         public override bool Equals(object obj) => Equals(obj as BlockPos);
         public override int GetHashCode() => HashCode.Combine(X, Y, Z, dimension);
+        public static BlockPos operator +(BlockPos a, BlockPos b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z, a.dimension);
+        public Vec3f ToVec3f() => new(X, Y, Z);
         public static bool operator ==(BlockPos a, BlockPos b) => a is null ? b is null : a.Equals(b);
         public static bool operator !=(BlockPos a, BlockPos b) => !(a == b);
         public override string ToString() => $"{X}, {Y}, {Z}";

@@ -23,6 +23,11 @@ namespace Vintagestory.API.MathTools
         public Vec3d(double x, double y, double z) { X = x; Y = y; Z = z; }
 
         public Vec3d Add(double x, double y, double z) { X += x; Y += y; Z += z; return this; }
+        public Vec3d Add(Vec3d other) => Add(other.X, other.Y, other.Z);
+        public Vec3d Add(BlockPos pos) => Add(pos.X, pos.Y, pos.Z);
+        public double Length() => Math.Sqrt(X * X + Y * Y + Z * Z);
+        public static Vec3d operator *(Vec3d a, double f) => new(a.X * f, a.Y * f, a.Z * f);
+        public static Vec3d operator -(Vec3d a, Vec3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public Vec3d Clone() => new(X, Y, Z);
         public Vec3d Set(Vec3d other) { X = other.X; Y = other.Y; Z = other.Z; return this; }
         public double DistanceTo(Vec3d other) => Math.Sqrt(SquareDistanceTo(other.X, other.Y, other.Z));
@@ -64,14 +69,18 @@ namespace Vintagestory.API.MathTools
         public const int BlackArgb = -16777216;
 
         public static int ColorFromRgba(int r, int g, int b, int a) => (a << 24) | (b << 16) | (g << 8) | r;
+        public static int ToRgba(int a, int r, int g, int b) => (a << 24) | (r << 16) | (g << 8) | b;
     }
 }
 
 namespace Vintagestory.API.MathTools
 {
+    [ProtoBuf.ProtoContract]
     public class Vec3f
     {
-        public float X, Y, Z;
+        [ProtoBuf.ProtoMember(1)] public float X;
+        [ProtoBuf.ProtoMember(2)] public float Y;
+        [ProtoBuf.ProtoMember(3)] public float Z;
 
         public Vec3f() { }
         public Vec3f(float x, float y, float z) { X = x; Y = y; Z = z; }
@@ -105,6 +114,12 @@ namespace Vintagestory.API.MathTools
         public Cuboidf() { }
         public Cuboidf(float x1, float y1, float z1, float x2, float y2, float z2) { X1 = x1; Y1 = y1; Z1 = z1; X2 = x2; Y2 = y2; Z2 = z2; }
         public Cuboidf Clone() => (Cuboidf)MemberwiseClone();
+        public Vec3f Start => new(X1, Y1, Z1);
+        public Vec3f End => new(X2, Y2, Z2);
+        public Vec3d Center => new((X1 + X2) / 2.0, (Y1 + Y2) / 2.0, (Z1 + Z2) / 2.0);
+        public float Width => X2 - X1;
+        public float Height => Y2 - Y1;
+        public float Length => Z2 - Z1;
         public bool Contains(double x, double y, double z) => x >= X1 && x <= X2 && y >= Y1 && y <= Y2 && z >= Z1 && z <= Z2;
     }
 }

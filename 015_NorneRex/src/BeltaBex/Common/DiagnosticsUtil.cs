@@ -16,11 +16,11 @@ public static class DiagnosticsUtil {
     /// <param name="stopwatch">Stopwatch instance to stop and measure</param>
     /// <param name="instance">Instance to retrieve Mod from</param>
     /// <param name="totalSecondsThreshold">Time in seconds required to log</param>
-    /// <param name="note">Optional line shown in parentheses after the method name if logged</param>
-    /// <param name="callerName">Method name this util is called from</param>
+    /// <param name="label">Optional line shown in parentheses after the method name if logged</param>
+    /// <param name="sourceMethodName">Method name this util is called from</param>
     /// <returns>true - stopped time is above threshold,
     /// false - stopped time is below</returns>
-    public static bool StopAndLogTime<T>(this Stopwatch stopwatch, T instance, double totalSecondsThreshold, string? note = null, [CallerMemberName] string? callerName = null)
+    public static bool StopAndLogTime<T>(this Stopwatch stopwatch, T instance, double totalSecondsThreshold, string? label = null, [CallerMemberName] string? sourceMethodName = null)
         where T : IModEntity {
 
         stopwatch.Stop();
@@ -32,7 +32,7 @@ public static class DiagnosticsUtil {
             var logger = instance.Mod?.Logger;
             // With no note given, the message still contains empty parentheses, e.g. "Foo.OnTick
             // () took 0.06s".
-            logger?.Warning($"{typeof(T).Name}.{callerName} ({note}) took {stopwatch.Elapsed.TotalSeconds:F2}s");
+            logger?.Warning($"{typeof(T).Name}.{sourceMethodName} ({label}) took {stopwatch.Elapsed.TotalSeconds:F2}s");
             return true;
         }
         

@@ -1,4 +1,3 @@
-using RoamingBees.Blocks.Entity;
 
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;

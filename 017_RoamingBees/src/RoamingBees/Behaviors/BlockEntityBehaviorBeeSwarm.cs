@@ -1,6 +1,7 @@
 using BeltaBex.Common;
 using RoamingBees.Particles;
 using RoamingBees.Particles.Catchup;
+using RoamingBees.Util;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -1,4 +1,5 @@
 using System.Numerics;
+using NumericsVector = System.Numerics.Vector3;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;

@@ -60,7 +60,7 @@ namespace RoamingBees.Particles
         /// <summary>
         /// Null once the index runs past the last point, which puts the bee in the Idle state.
         /// </summary>
-        public BeePlannedPathPoint? Target => path.ElementAtOrDefault(currentTargetIndex);
+        public BeePlannedPathPoint? Target => currentTargetIndex < path.Length ? path[currentTargetIndex] : null;
         public Vector3? NextTarget { get; private set; }
         public float TimeAtTarget { get; private set; }
         public float DesiredTimeAtTarget { get; }

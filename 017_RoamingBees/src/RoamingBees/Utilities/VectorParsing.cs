@@ -18,7 +18,7 @@ internal static class VectorParsing
         return new Vector3((float)arr[0], (float)arr[1], (float)arr[2]);
     }
 
-    public static Dictionary<string, Vector3>? ParseVector3Map(JsonObject? obj)
+    public static Dictionary<string, Vector3>? ParseVector3Map(this JsonObject? obj)
     {
         if (obj?.Token == null) return null;
         // Keys are matched without regard to case; if two keys differ only in case, the later one
