@@ -26,6 +26,8 @@ namespace GameApi.Host
 
         /// <summary>The temperature everywhere in the world, in °C.</summary>
         public float Temperature = 15f;
+        /// <summary>The rainfall everywhere, 0 to 1; a test may set it.</summary>
+        public float Rainfall = 0.5f;
 
         /// <summary>The light level everywhere in the world.</summary>
         public int LightLevel = 20;

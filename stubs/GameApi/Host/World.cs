@@ -195,7 +195,7 @@ namespace GameApi.Host
 
         /// <summary>The climate is the same everywhere: the temperature the host (or a test) sets.</summary>
         public ClimateCondition GetClimateAt(BlockPos pos, EnumGetClimateMode mode = EnumGetClimateMode.NowValues, double totalDays = 0) =>
-            new() { Temperature = world.Api.Host.Temperature, Rainfall = 0.5f, WorldgenRainfall = 0.5f, Fertility = 0.5f, ForestDensity = 0.5f };
+            new() { Temperature = world.Api.Host.Temperature, Rainfall = world.Api.Host.Rainfall, WorldgenRainfall = 0.5f, Fertility = 0.5f, ForestDensity = 0.5f };
 
         /// <summary>The height of the highest block in the column, 0 where there is none.</summary>
         public int GetRainMapHeightAt(int posX, int posZ) => columns.TryGetValue((posX, posZ), out var ys) && ys.Count > 0 ? ys.Max : 0;
