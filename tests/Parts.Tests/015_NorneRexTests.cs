@@ -67,6 +67,12 @@ namespace Parts.Tests
             host.RunCommand(".beehives InformationVerbosity 4");
             Assert.Equal(4, Config.Instance.InformationVerbosity);
             Assert.Equal(4, (int)JObject.Parse(File.ReadAllText(ConfigFile))["InformationVerbosity"]);
+            // The server's settings reach the client, which keeps its own three.
+            var sent = new Config { MaxBeePopulation = 777, InformationVerbosity = 0 };
+            var server = Config.Instance;
+            host.Server.Network.GetChannel("nornerex-config").SendPacket(sent, host.Player);
+            Assert.Equal((777, 4), (Config.Instance.MaxBeePopulation, Config.Instance.InformationVerbosity));
+            host.Server.Network.GetChannel("nornerex-config").SendPacket(server, host.Player);
             host.RunCommand(".beehives tester");
             Assert.True((bool)JObject.Parse(File.ReadAllText(Path.Combine(Program.DataPath, "ModConfig", "NorneRexMeta.json")))["IsTester"]);
         }
@@ -181,6 +187,57 @@ namespace Parts.Tests
             hive.GetBlockInfo(host.Player, info);
             Assert.NotEqual("", info.ToString().Trim());
             Ba.SetBlock(0, pos);
+        }
+
+        [Fact]
+        public void APollinatedCropOnFarmlandNearAHiveDropsMore()
+        {
+            var host = Program.Host;
+            var pos = new BlockPos(800, 10, 720);
+            Hive(pos, 40000);
+            var cropPos = pos.AddCopy(2, 0, 0);
+            Ba.SetBlock(Get("farmland-moist").Id, cropPos.DownCopy());
+            Ba.SetBlock(Get("crop-carrot-1").Id, cropPos);
+            var saved = (Config.Instance.YieldBoost, Config.Instance.YieldMultiplier);
+            Config.Instance.YieldBoost = true;
+            Config.Instance.YieldMultiplier = 3;
+            try
+            {
+                var crop = Get("crop-carrot-2");
+                host.Advance(11);
+                Assert.Equal(1, crop.GetDrops(host.Server.World, cropPos, host.Player).Single().StackSize);
+                Ba.SetBlock(crop.Id, cropPos);
+                host.Advance(11);
+                Assert.Equal(3, crop.GetDrops(host.Server.World, cropPos, host.Player).Single().StackSize);
+            }
+            finally
+            {
+                (Config.Instance.YieldBoost, Config.Instance.YieldMultiplier) = saved;
+                Ba.SetBlock(0, pos);
+            }
+        }
+
+        [Fact]
+        public void AFullHiveSendsOutASwarmNearWoodInTheMorning()
+        {
+            var host = Program.Host;
+            var pos = new BlockPos(840, 10, 720);
+            for (int i = 0; i < 12; i++) Ba.SetBlock(Get("flower-lupine").Id, pos.AddCopy(i % 4 - 2, 0, i / 4 + 1));
+            Program.Place("log-grown-oak-ud", pos.AddCopy(0, 0, -4), EnumBlockMaterial.Wood);
+            Program.Place("log-grown-oak-ud", pos.AddCopy(0, 1, -4), EnumBlockMaterial.Wood);
+            Program.Place("leaves-grown-oak", pos.AddCopy(0, 2, -4), EnumBlockMaterial.Leaves);
+            Hive(pos.AddCopy(3, 0, -1), 0);
+            var hive = Hive(pos, 40000);
+            host.Advance(6);
+            host.StartHours += 24 * 3 + (33 - host.Server.World.Calendar.HourOfDay) % 24;
+            for (int i = 0; i < 6; i++) host.Advance(5.5f);
+            var swarms = Enumerable.Range(-10, 21).SelectMany(x => Enumerable.Range(-5, 11).SelectMany(y => Enumerable.Range(-10, 21).Select(z => pos.AddCopy(x, y, z))))
+                .Where(p => Ba.GetBlock(p).Code?.Path.StartsWith("beeswarm-") == true).ToArray();
+            Assert.Single(swarms);
+            Assert.True(hive.BeePopulation < 40000);
+            Ba.SetBlock(0, swarms[0]);
+            Ba.SetBlock(0, pos);
+            Ba.SetBlock(0, pos.AddCopy(3, 0, -1));
         }
     }
 }

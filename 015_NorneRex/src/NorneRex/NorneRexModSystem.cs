@@ -487,6 +487,7 @@ public class NorneRexModSystem : ModSystem
         api.Network.RegisterChannel(CONFIG_CHANNEL_NAME).RegisterMessageType<Config>();
 
         _harmony = new Harmony("com.calmeria.beehives");
+        if (Harmony.HasAnyPatches(_harmony.Id)) return;
         _harmony.PatchAllUncategorized();
         if (api.ModLoader.GetMod("game").Info.Version.StartsWith("1.22"))
         {
