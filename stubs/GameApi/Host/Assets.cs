@@ -84,7 +84,11 @@ namespace GameApi.Host
         /// <summary>Loads the mods' entitytypes, patched, and registers their tags.</summary>
         public void LoadEntityTypes(World world)
         {
-            foreach (var (loc, json) in JsonIn("entitytypes"))
+            var entries = JsonIn("entitytypes").ToList();
+            // The game's own player type, which the mods patch (e.g. to give the player behaviors).
+            var player = new AssetLocation("game", "entitytypes/player.json");
+            if (entries.All(e => e.Location != player)) entries.Add((player, ApplyPatches(player, new JObject { ["code"] = "player" })));
+            foreach (var (loc, json) in entries)
             {
                 var type = new EntityProperties
                 {
