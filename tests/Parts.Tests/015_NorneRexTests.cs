@@ -143,7 +143,7 @@ namespace Parts.Tests
             var host = Program.Host;
             var world = host.Server.World;
             var pos = new BlockPos(760, 10, 700);
-            var hive = Hive(pos, 1000);
+            var hive = Hive(pos, 100);
             var block = Ba.GetBlock(pos);
             bool Click(double x, double y) => block.OnBlockInteractStart(world, host.Player, new BlockSelection { Position = pos, HitPosition = new Vec3d(x, y, 0.5) });
 
@@ -161,7 +161,43 @@ namespace Parts.Tests
             Assert.Equal(0, hive.Inventory.Count(s => !s.Empty));
             Assert.True(Click(0.5, 0.1));
             Assert.False(hive.IsOpen);
+
+            // Ctrl with a populated skep peoples an empty hive; Ctrl+Shift fills every slot from the
+            // player's inventories, and Ctrl takes them all out again.
+            hand.Itemstack = new ItemStack(Get("skep-reed-populated-east"));
+            host.Player.Entity.Controls.CtrlKey = true;
+            try
+            {
+                Assert.True(Click(0.5, 0.1));
+                Assert.Equal(100 + Config.Instance.InitialBeePopulation, hive.BeePopulation);
+                Assert.True(hand.Empty);
+                Assert.True(Click(0.5, 0.1));
+                host.Player.InventoryManager.Inventories["backpack"][0].Itemstack = new ItemStack(Get("nornerex:beehiveframe-empty"), 10);
+                host.Player.Entity.Controls.ShiftKey = true;
+                Assert.True(Click(0.5, 0.1));
+                Assert.Equal(8, hive.CountEmptyFrames());
+                Assert.Equal(2, host.Player.InventoryManager.Inventories["backpack"][0].StackSize);
+                host.Player.Entity.Controls.ShiftKey = false;
+                Assert.True(Click(0.5, 0.1));
+                Assert.Equal(0, hive.CountTotalFrames());
+            }
+            finally
+            {
+                host.Player.Entity.Controls.CtrlKey = host.Player.Entity.Controls.ShiftKey = false;
+                foreach (var inventory in host.Player.InventoryManager.Inventories.Values) foreach (var slot in inventory) slot.Itemstack = null;
+            }
             Ba.SetBlock(0, pos);
+        }
+
+        [Fact]
+        public void AnEmptyVanillaSkepIsKnownAsASwarmTarget()
+        {
+            var pos = new BlockPos(860, 10, 720);
+            var skeps = Program.Host.Server.ModLoader.GetModSystem<NorneRexModSystem>().VanillaSkepRegistry;
+            Ba.SetBlock(Get("skep-reed-empty-east").Id, pos);
+            Assert.Contains(new KeyValuePair<StructVec3i, string>(StructVec3i.FromBlockPos(pos), "game:skep-reed-populated-east"), skeps.Entries);
+            Ba.SetBlock(0, pos);
+            Assert.DoesNotContain(skeps.Entries, e => e.Key == StructVec3i.FromBlockPos(pos));
         }
 
         [Fact]

@@ -64,7 +64,8 @@ namespace Parts.Tests
             try
             {
                 Noon();
-                host.Advance(20);
+                // The weather is first read after 10 s; from then on a bee may leave at each try.
+                host.Advance(40);
                 Assert.True(bees.ActiveBeesCount > 0);
                 Assert.Equal(4, bees.FlowerCount);
                 int drawn = host.Client.World.ParticlesSpawned;
