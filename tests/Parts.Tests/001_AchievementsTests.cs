@@ -108,6 +108,13 @@ namespace Parts.Tests
             host.Advance(0.1f);
             Assert.True(Got("firstflint"));
 
+            var clay = new BlockPos(611, 10, 600);
+            Program.Place("clayform", clay);
+            new BlockEntityClayForm { Api = host.Server, Pos = clay, VoxelsLeft = 3 }.CheckIfFinished(player, 1);
+            new BlockEntityClayForm { Api = host.Server, Pos = clay }.CheckIfFinished(player, 2);
+            host.Advance(0.1f);
+            Assert.True(Got("firstclay"));
+
             var copper = new Item { Code = new AssetLocation("ingot-copper") };
             copper.Variant["metal"] = "copper";
             new BlockEntityIngotMold { ContentsLeft = new ItemStack(copper) }.TryTakeIngot(player, new Vec3d(0.2, 0, 0));
@@ -165,6 +172,13 @@ namespace Parts.Tests
             ((EntityAgent)wolf).Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Player, SourceEntity = Player });
             Assert.True(Got("killwolf"));
             Assert.True(Got("packleader"));
+
+            // A bear hit by the player's thrown stone, dying later of something else.
+            var bear = new EntityAgent { Code = new AssetLocation("bear-brown-adult"), Api = host.Server, World = host.Server.World, EntityId = 9001 };
+            bear.ReceiveDamage(new DamageSource { Source = EnumDamageSource.Player, SourceEntity = new EntityThrownStone { FiredBy = Player }, CauseEntity = Player }, 5);
+            Assert.False(Got("goliath"));
+            bear.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Fall });
+            Assert.True(Got("goliath"));
 
             var bobber = new EntityBobber();
             bobber.Hook(new EntityFish { Code = new AssetLocation("fish") });
