@@ -40,7 +40,7 @@ namespace Parts.Tests
             var saved = (Config.Instance.YieldBoost, Config.Instance.MaxBeePopulation);
             try
             {
-                Assert.Equal("nornerex:config-desc-MaxBeePopulation\nMaxBeePopulation=40000", host.RunCommand("/beehives MaxBeePopulation").ReplaceLineEndings("\n"));
+                Assert.Equal("Max bee population\nMaxBeePopulation=40000", host.RunCommand("/beehives MaxBeePopulation").ReplaceLineEndings("\n"));
                 host.RunCommand("/beehives YieldBoost true");
                 Assert.True((bool)JObject.Parse(File.ReadAllText(ConfigFile))["YieldBoost"]);
                 host.RunCommand("/beehives MaxBeePopulation 99999999");
@@ -96,7 +96,7 @@ namespace Parts.Tests
             Assert.Equal(1, registry.CountBeehivesInRadius(pos.AddCopy(-2, 0, 0), 4));
 
             var info = Get("farmland-moist").GetPlacedBlockInfo(host.Server.World, pos.AddCopy(-2, -1, 0), host.Player);
-            Assert.Contains("nornerex:blockinfo-in-range-beehive", info);
+            Assert.Contains("In range of 1 beehive(s)", info);
             Ba.SetBlock(0, pos);
         }
 
