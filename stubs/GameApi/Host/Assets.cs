@@ -61,22 +61,24 @@ namespace GameApi.Host
             foreach (var (loc, json) in JsonIn("itemtypes")) Build<Item>(world, loc.Domain, json, classes.Items, classes);
         }
 
+        /// <summary>The mods' "add" patches, read once.</summary>
+        private List<JToken> patchOps;
+
         /// <summary>
         /// The mods' patches to other assets: each "add" puts its value at the JSON path of the file it names,
         /// a path ending in "/-" appending to the array there.
         /// </summary>
         private JObject ApplyPatches(AssetLocation file, JObject json)
         {
-            foreach (var (_, patches) in Files.Where(f => f.Key.Path.StartsWith("patches/")).OrderBy(f => f.Key.ToString()).Select(f => (f.Key, JArray.Parse(File.ReadAllText(f.Value)))))
+            patchOps ??= Files.Where(f => f.Key.Path.StartsWith("patches/")).OrderBy(f => f.Key.ToString())
+                .SelectMany(f => JArray.Parse(File.ReadAllText(f.Value))).Where(p => (string)p["op"] == "add").ToList();
+            foreach (JToken patch in patchOps.Where(p => new AssetLocation((string)p["file"]) == file))
             {
-                foreach (JToken patch in patches.Where(p => (string)p["op"] == "add" && new AssetLocation((string)p["file"]) == file))
-                {
-                    string[] path = ((string)patch["path"]).Trim('/').Split('/');
-                    JToken node = json;
-                    foreach (string part in path.SkipLast(1)) node = node[part] ?? (node[part] = path.Last() == "-" && part == path[^2] ? new JArray() : new JObject());
-                    if (path.Last() == "-") ((JArray)node).Add(patch["value"].DeepClone());
-                    else node[path.Last()] = patch["value"].DeepClone();
-                }
+                string[] path = ((string)patch["path"]).Trim('/').Split('/');
+                JToken node = json;
+                foreach (string part in path.SkipLast(1)) node = node[part] ?? (node[part] = path.Last() == "-" && part == path[^2] ? new JArray() : new JObject());
+                if (path.Last() == "-") ((JArray)node).Add(patch["value"].DeepClone());
+                else node[path.Last()] = patch["value"].DeepClone();
             }
             return json;
         }

@@ -87,7 +87,7 @@ namespace GameApi.Host
         public void FireIsPlayerReady()
         {
             var handling = EnumHandling.PassThrough;
-            foreach (IsPlayerReadyDelegate handler in IsPlayerReady?.GetInvocationList() ?? Array.Empty<Delegate>()) handler(ref handling);
+            IsPlayerReady?.Invoke(ref handling);
         }
 
         public WorldGenerator WorldGen { get; }
