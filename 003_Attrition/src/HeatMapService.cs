@@ -177,7 +177,7 @@ namespace Attrition
 
         /// <summary>
         /// A kill weighs 1 in its chunk, KernelInnerWeight in the 3×3×3 ring around it and
-        /// KernelOuterWeight in the 5×5×5 ring. Heat is 1 − (1 − kills/KillsToSuppress)^BuildExponent,
+        /// KernelOuterWeight in the 5×5×5 ring. Heat is (kills/KillsToSuppress)^BuildExponent,
         /// saturating at 1 once KillsToSuppress weighted kills have added up.
         /// </summary>
         private void ApplyKill(Vec3i chunk, HeatMapConfig cfg)
@@ -192,8 +192,8 @@ namespace Attrition
                         long key = Key(chunk.X + dx, chunk.Y + dy, chunk.Z + dz);
                         if (!_regions.TryGetValue(key, out RegionData? region)) _regions[key] = region = new RegionData();
 
-                        float kills = cfg.KillsToSuppress * (1f - MathF.Pow(1f - region.Heat, 1f / exponent)) + weight;
-                        region.Heat = 1f - MathF.Pow(1f - Math.Min(1f, kills / cfg.KillsToSuppress), exponent);
+                        float kills = cfg.KillsToSuppress * MathF.Pow(region.Heat, 1f / exponent) + weight;
+                        region.Heat = MathF.Pow(Math.Min(1f, kills / cfg.KillsToSuppress), exponent);
                         region.QuietTicks = 0;
                     }
         }

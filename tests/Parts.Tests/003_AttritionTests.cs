@@ -53,19 +53,19 @@ namespace Parts.Tests
             Kill("drifter-normal", 10016, 16, 16);
             Kill("wolf-male", 10016, 16, 16);
             Service.Tick();
-            // One kill of 20: 1 - (1 - 1/20)^3; the inner ring weighs 0.8 and the outer 0.6.
-            Assert.Equal(0.142625f, Service.GetHeat(Chunk(10016, 16, 16)).Heat, 4);
-            Assert.Equal(0.115264f, Service.GetHeat(Chunk(10048, 48, 48)).Heat, 4);
-            Assert.Equal(0.087327f, Service.GetHeat(Chunk(10080, 16, -48)).Heat, 4);
+            // One kill of 20: (1/20)^3; the inner ring weighs 0.8 and the outer 0.6.
+            Assert.Equal(0.000125f, Service.GetHeat(Chunk(10016, 16, 16)).Heat, 7);
+            Assert.Equal(0.000064f, Service.GetHeat(Chunk(10048, 48, 48)).Heat, 7);
+            Assert.Equal(0.000027f, Service.GetHeat(Chunk(10080, 16, -48)).Heat, 7);
             Assert.Equal(0f, Service.GetHeat(Chunk(10112, 16, 16)).Heat);
 
             // Delay 120 s is 2 ticks of 60 s; the heat then falls and is gone within the 3 ticks 180 s give.
             Service.Tick();
             Service.Tick();
-            Assert.Equal(0.142625f, Service.GetHeat(Chunk(10016, 16, 16)).Heat, 4);
+            Assert.Equal(0.000125f, Service.GetHeat(Chunk(10016, 16, 16)).Heat, 7);
             Assert.Equal(2, Service.GetHeat(Chunk(10016, 16, 16)).QuietTicks);
             Service.Tick();
-            Assert.True(Service.GetHeat(Chunk(10016, 16, 16)).Heat < 0.142f);
+            Assert.True(Service.GetHeat(Chunk(10016, 16, 16)).Heat < 0.000125f);
             for (int i = 0; i < 4; i++) Service.Tick();
             Assert.Equal(RegionHeatState.Empty.Heat, Service.GetHeat(Chunk(10016, 16, 16)).Heat);
         }
@@ -88,10 +88,12 @@ namespace Parts.Tests
             Assert.Equal(4, Spawned("wolf-male", 30016, 16, 16, 4));
             Assert.Equal(2, Spawned("drifter-normal", 30016, 16, 16, 2, "blockspawner"));
 
-            Configure(c => c.DensityCap = 3);
+            Configure(c => { c.DensityCap = 4; c.KillsToSuppress = 4; c.BuildExponent = 2; });
+            Kill("drifter-normal", 31016, 16, 16);
             Kill("drifter-normal", 31016, 16, 16);
             Service.Tick();
-            // Heat 0.14 leaves a cap of 2.57: two may stand nearby, a third is refused.
+            // Two kills of four at exponent 2: heat 0.25 leaves a cap of 3 of 4, so a fourth is refused.
+            Assert.Equal(0.25f, Service.GetHeat(Chunk(31016, 16, 16)).Heat, 4);
             Assert.Equal(3, Spawned("drifter-normal", 31016, 16, 16, 5));
             Kill("drifter-normal", 31016, 16, 16);
             Service.Tick();
@@ -142,7 +144,7 @@ namespace Parts.Tests
             Assert.Equal(before + 1, stats.TotalKillsProcessed);
             Assert.Equal(1f, Service.GetHeat(Chunk(50016, 16, 16)).Heat);
             Assert.True(stats.SaturatedCount >= 1);
-            Assert.Equal(0.992f, Service.GetHeat(Chunk(50048, 16, 16)).Heat, 4);
+            Assert.Equal(0.512f, Service.GetHeat(Chunk(50048, 16, 16)).Heat, 4);
             Assert.Equal(1f, stats.MaxHeat);
             Assert.True(stats.AvgTickMs1Min >= 0 && stats.EstimatedBytes > 0);
         }
