@@ -450,9 +450,6 @@ namespace DecidousLeaves
 
         private static void OnTick(float dt)
         {
-            // Without SetPositions the whole tick is skipped, including chunk marking and the
-            // season refresh.
-            if (setPositionsMethod == null) return;
             // Runs before the snapshot so a season flip's changes go out on this same tick.
             TryLiveSeasonRefresh();
 
@@ -477,9 +474,9 @@ namespace DecidousLeaves
                 }
             }
 
-            // Skipped when the count matches the last push. A set that changes but keeps its size
-            // is not pushed.
-            if (snapshot != null && snapshot.Count != lastPushCount)
+            // Skipped without SetPositions, or when the count matches the last push. A set that
+            // changes but keeps its size is not pushed.
+            if (setPositionsMethod != null && snapshot != null && snapshot.Count != lastPushCount)
             {
                 try { setPositionsMethod.Invoke(null, new object[] { snapshot }); lastPushCount = snapshot.Count; }
                 catch (Exception e) { Warn("SetPositions: " + e.Message); }

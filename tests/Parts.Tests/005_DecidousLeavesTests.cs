@@ -7,17 +7,25 @@ using Xunit;
 
 namespace Parts.Tests
 {
+    // The /wl test forces every leaf for the rest of the process, so the tests run in the order of their names and it comes last.
+    [TestCaseOrderer("Parts.Tests.ByName", "Parts.Tests")]
     public class DecidousLeavesTests
     {
         private static Block Block(string code) => Program.Host.Server.World.GetBlock(new AssetLocation(code));
         private static IBlockAccessor Ba => Program.Host.Server.World.BlockAccessor;
 
-        /// <summary>Sets the world's temperature and lets the part decide dormancy afresh.</summary>
+        /// <summary>Sets the world's temperature and lets the client's season tick (every 3 s) see it.</summary>
         private static void Weather(float temperature)
         {
             Program.Host.Temperature = temperature;
-            LeafDormancy.ForceAll(false);
-            LeafDormancy.ForceClear = false;
+            Program.Host.Advance(3);
+        }
+
+        /// <summary>Spring: above LeaveDormancyTemp, so the season flips to leafy; then the host's usual 15 °C.</summary>
+        private static void Thaw()
+        {
+            Weather(25);
+            Program.Host.Temperature = 15;
         }
 
         private static bool Dormant(Block block, BlockPos pos) =>
@@ -46,7 +54,7 @@ namespace Parts.Tests
             {
                 File.Delete(file);
                 new WinterLeavesModSystem().Start(host.Server);
-                Weather(15);
+                Thaw();
             }
         }
 
@@ -62,10 +70,33 @@ namespace Parts.Tests
                 Assert.True(Dormant(Block("leavesnarrow-grown-larch"), pos));
                 Assert.False(Dormant(Block("leaves-grown-pine"), pos));
                 Assert.NotNull(Block("leaves-grown-pine").GetCollisionBoxes(Ba, pos));
+                // Between EnterDormancyTemp and LeaveDormancyTemp the season, and so the leaf, stays as it was.
                 Weather(5);
+                Assert.True(Dormant(Block("leaves-grown-oak"), pos));
+                Weather(25);
                 Assert.False(Dormant(Block("leaves-grown-oak"), pos));
             }
-            finally { Weather(15); }
+            finally { Thaw(); }
+        }
+
+        [Fact]
+        public void OnASeasonFlipTheClientTickRedecidesLeavesAndMarksTheirChunksDirty()
+        {
+            var host = Program.Host;
+            host.Player.Entity.Pos.SetPos(0, 60, 0);
+            var pos = new BlockPos(16, 48, 16);
+            Program.Place("leaves-grown-oak", pos);
+            try
+            {
+                Assert.False(Dormant(Block("leaves-grown-oak"), pos));
+                var client = host.Client.World.BlockAccessor;
+                int redrawn = client.Retesselated.Count(p => p.Equals(pos));
+                Weather(-5);
+                Assert.True(Dormant(Block("leaves-grown-oak"), pos));
+                // The leaf stands at the centre of its chunk, the block that marks the chunk for re-render.
+                Assert.True(client.Retesselated.Count(p => p.Equals(pos)) > redrawn);
+            }
+            finally { Thaw(); }
         }
 
         [Fact]
@@ -80,20 +111,19 @@ namespace Parts.Tests
             {
                 Weather(-5);
                 Assert.True(LeafDormancy.VineShouldHide(vine));
-                Weather(5);
+                Weather(25);
                 Assert.False(LeafDormancy.VineShouldHide(vine));
             }
-            finally { Weather(15); }
+            finally { Thaw(); }
         }
 
         [Fact]
-        public void TheWlCommandForcesEveryLeafDormantOrLeafy()
+        public void WlForcesEveryLeafDormantOrLeafyForTheRestOfTheProcess()
         {
             var host = Program.Host;
             var pos = new BlockPos(430, 60, 430);
             try
             {
-                Weather(15);
                 Assert.Equal("Forcing DORMANT — retessellating.", host.RunCommand("/wl dormant"));
                 Assert.True(Dormant(Block("leaves-grown-oak"), pos));
                 Assert.False(Dormant(Block("leaves-grown-pine"), pos));
@@ -101,7 +131,7 @@ namespace Parts.Tests
                 Assert.Equal("Forcing LEAFY — retessellating.", host.RunCommand(".wl leafy"));
                 Assert.False(Dormant(Block("leaves-grown-oak"), pos));
             }
-            finally { Weather(15); }
+            finally { Thaw(); }
         }
 
         [Fact]
@@ -121,7 +151,7 @@ namespace Parts.Tests
                 Assert.Equal("snowlayer-1", Ba.GetBlock(stone.UpCopy()).Code.Path);
                 Assert.False(Harmony.GetPatchInfo(AccessTools.Method(typeof(Block), "PerformSnowLevelUpdate")) == null);
             }
-            finally { Weather(15); }
+            finally { Thaw(); }
         }
 
         [Fact]
@@ -143,11 +173,11 @@ namespace Parts.Tests
                     for (int s = 0; s < 12; s++) host.Advance(1);
                     Assert.Equal(0, Ba.GetBlock(leaf.UpCopy()).Id);
                     Assert.Equal("snowlayer-1", Ba.GetBlock(stone.UpCopy()).Code.Path);
-                    Weather(15);
+                    Thaw();
                     for (int s = 0; s < 5; s++) host.Advance(1);
                 }
             }
-            finally { Weather(15); }
+            finally { Thaw(); }
         }
 
         [Fact]

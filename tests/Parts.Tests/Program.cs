@@ -4,11 +4,19 @@ using Vintagestory.API.Common;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Parts.Tests
 {
+    /// <summary>Runs a class's tests in the order of their names.</summary>
+    public class ByName : ITestCaseOrderer
+    {
+        public IEnumerable<T> OrderTestCases<T>(IEnumerable<T> testCases) where T : ITestCase => testCases.OrderBy(t => t.TestMethod.Method.Name);
+    }
+
     /// <summary>The program booted once, as host/ boots it: every part in mods/, one player joined.</summary>
     public static class Program
     {

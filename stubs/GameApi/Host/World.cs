@@ -200,10 +200,14 @@ namespace GameApi.Host
         /// <summary>The height of the highest block in the column, 0 where there is none.</summary>
         public int GetRainMapHeightAt(int posX, int posZ) => columns.TryGetValue((posX, posZ), out var ys) && ys.Count > 0 ? ys.Max : 0;
 
+        /// <summary>The positions the client has re-tessellated, in order, as its renderer would redraw them.</summary>
+        public List<BlockPos> Retesselated { get; } = new();
+
         /// <summary>The client re-tessellates the block; the server passes the mark on to the client.</summary>
         public void MarkBlockDirty(BlockPos pos, IPlayer skipPlayer = null)
         {
             if (world.Side == EnumAppSide.Server) { world.Api.Host.Client?.World.BlockAccessor.MarkBlockDirty(pos); return; }
+            Retesselated.Add(pos.Copy());
             MeshData mesh = new(24);
             int[] light = new int[4];
             GetBlock(pos).OnJsonTesselation(ref mesh, ref light, pos, null, 0);
