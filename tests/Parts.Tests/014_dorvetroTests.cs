@@ -126,8 +126,25 @@ namespace Parts.Tests
             var pos = new BlockPos(1140, 11, 1100);
             Plant(pos, "treeseed-oak");
             Ba.BreakBlock(pos, Program.Host.Player);
-            Assert.Contains("game:treeseed-oak", Program.DropsAt(pos));
-            Assert.Contains("game:soil-medium-normal", Program.DropsAt(pos));
+            Assert.Equal(new[] { "game:soil-medium-normal", "game:treeseed-oak" }, Program.DropsAt(pos).Order());
+        }
+
+        [Fact]
+        public void ADueSaplingBesideAnUnloadedColumnWaitsUntilTheColumnLoads()
+        {
+            var host = Program.Host;
+            Program.Place("log-grown-oak-ud", new BlockPos(0, 220, 0), EnumBlockMaterial.Wood);
+            Program.Place("leaves-grown-oak", new BlockPos(0, 221, 0), EnumBlockMaterial.Leaves);
+            var pos = new BlockPos(1150, 11, 1100);
+            Plant(pos, "treeseed-oak");
+            host.Advance(1);
+            host.Server.WorldManager.UnloadChunkColumn(1150 / 32 + 1, 1100 / 32);
+            host.StartHours += 24 * 8;
+            host.Advance(2);
+            Assert.Equal("oaksaplingsacked", Ba.GetBlock(pos).Code.Path);
+            host.Server.WorldManager.LoadChunkColumnPriority(1150 / 32 + 1, 1100 / 32);
+            host.Advance(2);
+            Assert.Equal("log-grown-oak-ud", Ba.GetBlock(pos).Code.Path);
         }
     }
 }

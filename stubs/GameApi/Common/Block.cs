@@ -159,9 +159,13 @@ namespace Vintagestory.API.Common
 
         public virtual WorldInteraction[] GetPlacedBlockInteractionHelp(IWorldAccessor world, BlockSelection selection, IPlayer forPlayer) => Array.Empty<WorldInteraction>();
 
-        /// <summary>What breaking drops: the block itself, as many as the multiplier rounds to.</summary>
+        /// <summary>The drops the block's JSON names; null where it names none.</summary>
+        public JsonItemStack[] Drops;
+
+        /// <summary>What breaking drops: the JSON's drops, else the block itself, as many as the multiplier rounds to.</summary>
         public virtual ItemStack[] GetDrops(IWorldAccessor world, BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1)
         {
+            if (Drops != null) return Drops.Where(drop => drop.Resolve(world)).Select(drop => drop.ResolvedItemStack).ToArray();
             int quantity = (int)Math.Floor(dropQuantityMultiplier + 0.5f);
             return quantity > 0 && BlockMaterial != EnumBlockMaterial.Air ? new[] { new ItemStack(this, quantity) } : Array.Empty<ItemStack>();
         }

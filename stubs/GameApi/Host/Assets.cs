@@ -136,6 +136,11 @@ namespace GameApi.Host
                     if (json["blockmaterial"] != null) block.BlockMaterial = Enum.Parse<EnumBlockMaterial>((string)json["blockmaterial"], true);
                     if (json["resistance"] != null) block.Resistance = (float)json["resistance"];
                     if (json["replaceable"] != null) block.Replaceable = (int)json["replaceable"];
+                    block.Drops = json["drops"]?.Select(drop => new JsonItemStack
+                    {
+                        Type = Enum.Parse<EnumItemClass>((string)drop["type"] ?? "block", true),
+                        Code = new AssetLocation((string)drop["code"])
+                    }).ToArray();
                     block.BlockEntityBehaviors = json["entityBehaviors"]?.Select(b => new JsonObject(b)).ToArray();
                     block.BlockBehaviors = (json["behaviors"] ?? new JArray()).Where(b => registry.BlockBehaviors.ContainsKey((string)b["name"])).Select(b =>
                     {

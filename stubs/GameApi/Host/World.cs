@@ -220,9 +220,10 @@ namespace GameApi.Host
         public Block GetBlock(BlockPos pos, int layer) => GetBlock(pos);
         public Block GetBlock(AssetLocation code) => world.GetBlock(code);
 
-        /// <summary>A view of the chunk: the loaded entities standing in it.</summary>
+        /// <summary>A view of the chunk: the loaded entities standing in it; null while its column is not loaded.</summary>
         public IWorldChunk GetChunk(int chunkX, int chunkY, int chunkZ)
         {
+            if (unloadedColumns.Contains((chunkX, chunkZ))) return null;
             Entity[] inChunk = world.LoadedEntities.Values.Where(e => (int)Math.Floor(e.Pos.X / ChunkSize) == chunkX
                 && (int)Math.Floor(e.Pos.Y / ChunkSize) == chunkY && (int)Math.Floor(e.Pos.Z / ChunkSize) == chunkZ).ToArray();
             return new Chunk { Entities = inChunk, EntitiesCount = inChunk.Length };
@@ -315,7 +316,7 @@ namespace GameApi.Host
         private readonly Dictionary<BlockPos, TreeAttribute> unloadedBlockEntities = new();
 
         public IWorldChunk GetChunkAtBlockPos(BlockPos pos) =>
-            unloadedColumns.Contains(ColumnOf(pos)) ? null : GetChunk((int)Math.Floor(pos.X / 32.0), (int)Math.Floor(pos.Y / 32.0), (int)Math.Floor(pos.Z / 32.0));
+            GetChunk((int)Math.Floor(pos.X / 32.0), (int)Math.Floor(pos.Y / 32.0), (int)Math.Floor(pos.Z / 32.0));
 
         private static (int, int) ColumnOf(BlockPos pos) => ((int)Math.Floor(pos.X / 32.0), (int)Math.Floor(pos.Z / 32.0));
 
