@@ -45,7 +45,7 @@ namespace quatebex.src
             }
 
             
-            if (blockAccessor.GetBlock(baseLocationPos).Id != 0)
+            if (!baseLocationPos.Equals(blockSel.Position) && blockAccessor.GetBlock(baseLocationPos).Id != 0)
             {
                 
                 return;

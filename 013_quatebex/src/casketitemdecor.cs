@@ -61,7 +61,7 @@ public class casketitemdecor : Item
         }
 
         Block block = blockAccessor.GetBlock(pos);
-        if (block.Id != 0)
+        if (!pos.Equals(blockSel.Position) && block.Id != 0)
         {
             return;
         }

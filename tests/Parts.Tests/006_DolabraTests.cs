@@ -41,8 +41,7 @@ namespace Parts.Tests
             Assert.Equal(new[] { "game:dolabra-axe", "game:dolabra-pick" }, serverItem.GetToolModes(slot, null, null).Select(m => m.Code.ToString()));
             Assert.Equal("toolmodeselect", serverItem.GetHeldInteractionHelp(slot).Single().HotKeyCodes.Single());
 
-            var clientItem = new ItemDolabra { Code = new AssetLocation("dolabra:dolabra-axe") };
-            clientItem.OnLoaded(host.Client);
+            var clientItem = host.Client.World.GetItem(new AssetLocation("dolabra:dolabra-axe"));
             var modes = clientItem.GetToolModes(slot, null, null);
             Assert.All(modes, m => Assert.False(m.Texture.Disposed));
             clientItem.OnUnloaded(host.Client);
@@ -66,11 +65,11 @@ namespace Parts.Tests
             Assert.Equal(1, slot.Itemstack.Collectible.GetToolMode(slot, host.Player, null));
             Assert.Contains(host.Server.World.SoundsPlayed, s => s.Sound.Path == "sounds/player/build");
 
-            var orphan = host.Server.World.Register(new ItemDolabra { Code = new AssetLocation("dolabra:bronzedolabra-axe") });
-            slot.Itemstack = new ItemStack(orphan);
+            // A dolabra of another domain with no pick twin: the host's content names the part's item class.
+            var orphan = Program.Hold("bronzedolabra-axe").Itemstack.Collectible;
             orphan.SetToolMode(slot, host.Player, null, 1);
             Assert.Same(orphan, slot.Itemstack.Collectible);
-            Assert.Contains(Logger.Entries, e => e.Contains("Could not find item 'dolabra:bronzedolabra-pick'"));
+            Assert.Contains(Logger.Entries, e => e.Contains("Could not find item 'game:bronzedolabra-pick'"));
         }
 
         [Fact]

@@ -22,10 +22,10 @@ namespace Parts.Tests
         }
 
         /// <summary>The player, facing south, uses a casket item on the ground block below pos.</summary>
-        private static EnumHandHandling UseCasket(string itemCode, BlockPos ground)
+        private static EnumHandHandling UseCasket(string itemCode, BlockPos ground, string groundCode = "rock-granite")
         {
             var host = Program.Host;
-            Program.Place("rock-granite", ground);
+            Program.Place(groundCode, ground);
             var slot = Program.Hold(itemCode);
             slot.Itemstack.StackSize = 2;
             host.Player.Entity.Pos.Yaw = 0;
@@ -144,6 +144,18 @@ namespace Parts.Tests
             UseCasket("quatebex:stonecasketsrevive-granite", stoneGround);
             Assert.Equal("stonecasketheadrevive-granite-south", Ba.GetBlock(stoneGround.AddCopy(0, 1, 1)).Code.Path);
             Assert.Contains(new BlockPos(-900, 5, -900), casketblock.AllCasketBases);
+        }
+
+        [Fact]
+        public void ACasketUsedOnGrassStandsWhereTheGrassWas()
+        {
+            var grass = new BlockPos(765, 10, 740);
+            UseCasket("quatebex:casketsrevive-oak", grass, "tallgrass");
+            Assert.Equal("casketbaserevive-oak-south", Ba.GetBlock(grass).Code.Path);
+            Assert.Contains(grass, casketblock.AllCasketBases);
+            var decorGrass = new BlockPos(770, 10, 740);
+            UseCasket("quatebex:casketsdecor-oak", decorGrass, "grass");
+            Assert.Equal("casketbasedecor-oak-south", Ba.GetBlock(decorGrass).Code.Path);
         }
 
         [Fact]
