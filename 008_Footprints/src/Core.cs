@@ -70,8 +70,9 @@ public class Core : ModSystem
 
     public override void Dispose()
     {
-        if (renderer == null) return;
-        tracker?.Dispose();
+        // Only the client's instance created the renderer, tracker and tick, so only it disposes them.
+        if (tracker == null) return;
+        tracker.Dispose();
         renderer.Dispose();
         FootprintTickManager.Stop();
         renderer = null;

@@ -481,6 +481,9 @@ public class FootprintRenderer : IRenderer, IDisposable
 
     public void Dispose()
     {
+        // The block index is static and outlives this renderer, so it is emptied even during
+        // shutdown; a later world in the same process is then not refused prints.
+        footprintsByBlock.Clear();
         // During shutdown the engine tears down GL resources and events itself, so nothing is
         // queued.
         if (capi.IsShuttingDown) return;

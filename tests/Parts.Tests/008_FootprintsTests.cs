@@ -129,6 +129,9 @@ namespace Parts.Tests
             try { Walk("drifter-normal", 944.5); }
             finally { Core.ConfigClient.ToggleLoreMonster = false; }
             Assert.True(Prints > before);
+            // The drifter's prints find their texture and its coordinates when drawn.
+            Assert.Contains(Renderer.footprints.Values, f => f.Texture == Footprints.src.utils.EPrintTexture.drifter && f.TextureCoords != null);
+            Assert.DoesNotContain(Logger.Entries, e => e.Contains("Texture for [drifter] not found"));
 
             before = Prints;
             Core.ConfigClient.ToggleAnimalsWhitelist = true;
@@ -182,10 +185,18 @@ namespace Parts.Tests
             Assert.True(((ShaderProgram)first).Disposed);
             host.Client.Event.FireReloadTextures();
 
+            // The server side is disposed first: the client's renderer stays until its own side goes.
+            Ground(980, 980);
+            host.Server.ModLoader.GetModSystem<Core>().Dispose();
+            Assert.Same(renderer, Renderer);
             var core = host.Client.ModLoader.GetModSystem<Core>();
             core.Dispose();
             host.Advance(1);
             Assert.DoesNotContain(host.Client.Event.Renderers, r => r.Renderer == renderer);
+            Assert.Empty(renderer.footprints);
+            Assert.Empty(FootprintRenderer.footprintsByBlock);
+            Player.Pos.SetPos(980.5, 11, 980.5);
+            Player.FootStep();
             Assert.Empty(renderer.footprints);
             core.StartClientSide(host.Client);
         }
