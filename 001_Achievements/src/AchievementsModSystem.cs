@@ -444,13 +444,13 @@ public class AchievementsModSystem : ModSystem
 		}
 
 		this.achievementsJournal = new AchievementsJournal(this.capi);
-		this.achievementsJournal.TryOpen();
 		// Clearing the field on close keeps the toggle right when the dialog is closed some other
-		// way.
+		// way, including by itself inside TryOpen.
 		this.achievementsJournal.OnClosed += () =>
 		{
 			this.achievementsJournal = null;
 		};
+		this.achievementsJournal.TryOpen();
 
 		return true;
 	}

@@ -29,7 +29,8 @@ namespace Parts.Tests
         public void BuiltInAndJsonAchievementsLoadAndTheConfigIsWritten()
         {
             var ids = Achievements.Achievements.GetAllAchievements().Select(a => a.GetAchievementID()).ToList();
-            Assert.Equal(22 + 6, ids.Count);
+            // 22 in code, 3 in the part's own domain and 8 lore ones from its data, 5 of the host's.
+            Assert.Equal(22 + 3 + 8 + 5, ids.Count);
             Assert.Contains("placeanvil", ids);
             Assert.DoesNotContain("unfinished", ids);
             Assert.Single(ids, "placeanvil");
@@ -49,7 +50,6 @@ namespace Parts.Tests
             Assert.True(host.PlaceBlock(anvil, new BlockPos(600, 10, 600)));
             Assert.True(Got("placeanvil"));
             Assert.Equal("gear-rusty 2", host.Player.InventoryManager.Inventories["hotbar"].Where(s => !s.Empty).Select(s => s.Itemstack.Collectible.Code.Path + " " + s.StackSize).Single());
-            Assert.Contains("You unlocked the achievement game:achievement-placeanvil!", host.Client.ChatMessages.Last());
 
             Program.Place("log-grown-oak-ud", new BlockPos(601, 10, 600), EnumBlockMaterial.Wood);
             host.Player.InventoryManager.ActiveHotbarSlot.Itemstack = null;
@@ -71,7 +71,7 @@ namespace Parts.Tests
             // A client's unlock request reaches the server as an entity packet.
             host.Client.Network.SendEntityPacket(Player.EntityId, 10101010, System.Text.Encoding.UTF8.GetBytes("findingguidance"));
             Assert.True(Got("findingguidance"));
-            Assert.Equal("Reset 23 achievements for your player.", host.RunCommand("/ach reset"));
+            Assert.Equal("Reset 26 achievements for your player.", host.RunCommand("/ach reset"));
             Assert.False(Got("firstflint"));
             Assert.Equal("Online player 'nobody' was not found.", host.RunCommand("/achievements reset nobody"));
         }
@@ -85,13 +85,26 @@ namespace Parts.Tests
             Assert.True(host.Client.Input.PressHotKey("ach-journal"));
             var journal = host.Client.Gui.OpenedGuis.OfType<Vintagestory.API.Client.GuiDialogGeneric>().Single();
             var composer = journal.Composers["achList"];
-            Assert.Equal("Achievements (1/28)", composer.Title);
+            Assert.Equal("Achievements (1/38)", composer.Title);
             var tabs = composer.Elements.Values.Where(e => e.GetType().Name == "GuiElementJournalTab").ToArray();
-            Assert.Equal(3, tabs.Length);
+            Assert.Equal(4, tabs.Length);
             tabs[1].OnMouseDownOnElement(host.Client, null);
-            Assert.Equal(22, journal.Composers["achList"].Elements.Values.Count(e => e.GetType().Name == "GuiElementAchievementIcon"));
+            Assert.Equal(25, journal.Composers["achList"].Elements.Values.Count(e => e.GetType().Name == "GuiElementAchievementIcon"));
+            // Each row shows the achievement's description from the lang file.
+            var texts = journal.Composers["achList"].Elements.Values.Select(e => e.Text ?? "").ToList();
+            Assert.Contains("Knap your first flint tool.", texts);
+            Assert.DoesNotContain(texts, t => t.Contains("achievement-") || t.Contains("donateat"));
             Assert.True(host.Client.Input.PressHotKey("ach-journal"));
             Assert.Empty(host.Client.Gui.OpenedGuis.OfType<Vintagestory.API.Client.GuiDialogGeneric>());
+
+            // A player without the behavior: the journal closes itself, and the next press opens it anew.
+            var behavior = Player.GetBehavior<EntityBehaviorAchievements>();
+            Player.SidedBehaviors.Remove(behavior);
+            try { Assert.True(host.Client.Input.PressHotKey("ach-journal")); }
+            finally { Player.SidedBehaviors.Add(behavior); }
+            Assert.Empty(host.Client.Gui.OpenedGuis.OfType<Vintagestory.API.Client.GuiDialogGeneric>());
+            Assert.True(host.Client.Input.PressHotKey("ach-journal"));
+            Assert.Single(host.Client.Gui.OpenedGuis.OfType<Vintagestory.API.Client.GuiDialogGeneric>()).TryClose();
         }
 
         [Fact]
@@ -195,9 +208,34 @@ namespace Parts.Tests
             Assert.True(axe.OnBlockBrokenWith(host.Server.World, Player, new ItemSlot(), new BlockSelection { Position = tree }));
             Assert.Equal(1, Player.WatchedAttributes.GetTreeAttribute("achievements").GetInt("woodcutterTreesFelled"));
 
+        }
+
+        [Fact]
+        public void ADialogueGivingTheTreasureMapUnlocksTheLoreAchievementWithItsReward()
+        {
+            var host = Program.Host;
+            Fresh();
+            foreach (var gem in new[] { "emerald", "diamond", "olivine_peridot" }) Program.Item($"gem-{gem}-rough");
             var dialogue = new DialogueController(Player);
             dialogue.Trigger(Player, "giveitemstack", new JsonObject(Newtonsoft.Json.Linq.JToken.Parse("{ \"code\": \"locatormap-treasurehunter\" }")));
             Assert.True(Got("findingguidance"));
+            Assert.Equal("lore", Achievements.Achievements.GetAchievementFromID("findingguidance").GetModID());
+            Assert.Matches("^gem-.*-rough$", host.Player.InventoryManager.Inventories["hotbar"].Single(s => !s.Empty).Itemstack.Collectible.Code.Path);
+            Assert.Contains("You unlocked the achievement Finding Guidance!", host.Client.ChatMessages.Last());
+        }
+
+        [Fact]
+        public void APlayersDeathByAFallUnlocksLongFall()
+        {
+            Fresh();
+            Program.Item("feather");
+            Player.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Fall });
+            try
+            {
+                Assert.True(Got("longfall"));
+                Assert.Contains(Program.Host.Player.InventoryManager.Inventories["hotbar"], s => s.Itemstack?.Collectible.Code.Path == "feather");
+            }
+            finally { Program.Host.RespawnPlayer(); }
         }
 
         [Fact]
