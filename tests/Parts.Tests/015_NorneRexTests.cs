@@ -107,12 +107,13 @@ namespace Parts.Tests
             var pos = new BlockPos(720, 10, 700);
             var hive = Hive(pos, 12345);
             hive.Inventory[0].Itemstack = new ItemStack(Get("nornerex:beehiveframe-filled"));
+            hive.Inventory[1].Itemstack = new ItemStack(Get("nornerex:beehiveframe-empty"));
             Ba.BreakBlock(pos, host.Player);
             var drop = host.Server.World.ItemEntities.Last(e => e.Pos.AsBlockPos.Equals(pos)).Itemstack;
             Assert.Equal("beehive-north", drop.Collectible.Code.Path);
             var info = new StringBuilder();
             drop.Collectible.GetHeldItemInfo(new ItemSlot { Itemstack = drop }, info, host.Server.World, false);
-            Assert.NotEqual("", info.ToString());
+            Assert.Contains("  Frames: 2 (1 filled)", info.ToString());
 
             string failure = null;
             Assert.True(((Block)drop.Collectible).TryPlaceBlock(host.Server.World, host.Player, drop, new BlockSelection { Position = pos }, ref failure));

@@ -104,6 +104,73 @@ namespace Parts.Tests
             Ba.SetBlock(0, pos);
         }
 
+        [Fact]
+        public void AFormingSwarmGetsTravellingBeesAndThenScouts()
+        {
+            var host = Program.Host;
+            var pos = new BlockPos(840, 10, 760);
+            NorneRex.Config.Instance.BeehiveRadius = 4;
+            host.Server.ModLoader.GetModSystem<BeltaBex.Common.PlantPositionRegistryModSystem2>().BlocksPerTick = 1000;
+            for (int i = 0; i < 12; i++) Ba.SetBlock(Get("flower-lupine").Id, pos.AddCopy(i % 4 - 2, 0, i / 4 + 1));
+            Program.Place("log-grown-oak-ud", pos.AddCopy(0, 0, -4), EnumBlockMaterial.Wood);
+            Program.Place("log-grown-oak-ud", pos.AddCopy(0, 1, -4), EnumBlockMaterial.Wood);
+            Program.Place("leaves-grown-oak", pos.AddCopy(0, 2, -4), EnumBlockMaterial.Leaves);
+            foreach (var (hive, population) in new[] { (pos.AddCopy(3, 0, -1), 0), (pos, 40000) })
+            {
+                Ba.SetBlock(Get("nornerex:beehive-north").Id, hive);
+                host.Player.CurrentBlockSelection = new BlockSelection { Position = hive };
+                host.RunCommand($"/beehives setPopulation {population}");
+            }
+            host.Advance(6);
+            host.StartHours += 24 * 3 + (33 - host.Server.World.Calendar.HourOfDay) % 24;
+            BlockEntityBehaviorBeeSwarm swarm = null;
+            for (int i = 0; i < 60 && swarm == null; i++)
+            {
+                host.Advance(1);
+                swarm = Enumerable.Range(-10, 21).SelectMany(x => Enumerable.Range(-5, 11).SelectMany(y => Enumerable.Range(-10, 21).Select(z => pos.AddCopy(x, y, z))))
+                    .Select(p => Ba.GetBlockEntity(p)?.GetBehavior<BlockEntityBehaviorBeeSwarm>()).FirstOrDefault(b => b != null);
+            }
+            Assert.NotNull(swarm);
+            for (int i = 0; i < 10; i++) host.Advance(1);
+            Assert.Equal(BeltaBex.Common.SwarmState.BuildingSwarm, swarm.SwarmState);
+            Assert.True(swarm.ActiveTravelingCount > 0);
+
+            // Built after its 3 hours, the swarm hangs out and sends scouts to the empty hive.
+            host.StartHours += 3.5;
+            for (int i = 0; i < 30 && swarm.ActiveScoutingCount == 0; i++) host.Advance(1);
+            Assert.Equal(BeltaBex.Common.SwarmState.HangingOut, swarm.SwarmState);
+            Assert.True(swarm.ActiveScoutingCount > 0);
+        }
+
+        [Fact]
+        public void APopulatedGameSkepGetsRoamingBeesOnlyWhileTheSettingIsOn()
+        {
+            var host = Program.Host;
+            NorneRex.Config.Instance.BeehiveRadius = 4;
+            host.Server.ModLoader.GetModSystem<BeltaBex.Common.PlantPositionRegistryModSystem2>().BlocksPerTick = 1000;
+            host.Rainfall = 0;
+            try
+            {
+                foreach (bool enabled in new[] { true, false })
+                {
+                    var pos = new BlockPos(enabled ? 860 : 880, 10, 780);
+                    host.RunCommand("/roamingbees EnableOnVanillaSkeps " + (enabled ? "true" : "false"));
+                    for (int i = 0; i < 4; i++) Ba.SetBlock(Get("flower-lupine").Id, pos.AddCopy(2, 0, i - 2));
+                    Ba.SetBlock(Get("skep-reed-populated-east").Id, pos);
+                    var bees = Ba.GetBlockEntity(pos).GetBehavior<BlockEntityBehaviorRoamingBees>();
+                    Noon();
+                    host.Advance(40);
+                    Assert.Equal(enabled, bees.ActiveBeesCount > 0);
+                    Ba.SetBlock(0, pos);
+                }
+            }
+            finally
+            {
+                host.RunCommand("/roamingbees EnableOnVanillaSkeps true");
+                host.Rainfall = 0.5f;
+            }
+        }
+
         private static int RoamingBeesModSystemBees() => Program.Host.Server.ModLoader.GetModSystem<RoamingBeesModSystem>().GlobalActiveBees;
     }
 }

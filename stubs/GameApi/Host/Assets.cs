@@ -4,6 +4,7 @@ using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
 
 namespace GameApi.Host
 {
@@ -136,6 +137,7 @@ namespace GameApi.Host
                     if (json["blockmaterial"] != null) block.BlockMaterial = Enum.Parse<EnumBlockMaterial>((string)json["blockmaterial"], true);
                     if (json["resistance"] != null) block.Resistance = (float)json["resistance"];
                     if (json["replaceable"] != null) block.Replaceable = (int)json["replaceable"];
+                    if (json.ContainsKey("collisionbox")) block.CollisionBoxes = json["collisionbox"].Type == JTokenType.Null ? null : new[] { json["collisionbox"].ToObject<Cuboidf>() };
                     block.Drops = json["drops"]?.Select(drop => new JsonItemStack
                     {
                         Type = Enum.Parse<EnumItemClass>((string)drop["type"] ?? "block", true),

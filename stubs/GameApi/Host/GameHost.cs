@@ -58,6 +58,8 @@ namespace GameApi.Host
             Classes.BlockEntities["Farmland"] = typeof(BlockEntityFarmland);
             Classes.Blocks["BlockFarmland"] = typeof(BlockFarmland);
             Classes.Blocks["BlockCrop"] = typeof(BlockCrop);
+            Classes.Blocks["BlockPlant"] = typeof(BlockPlant);
+            Classes.Blocks["BlockSkep"] = typeof(BlockSkep);
             Classes.Items["ItemProspectingPick"] = typeof(ItemProspectingPick);
         }
 

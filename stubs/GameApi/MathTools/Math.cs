@@ -53,6 +53,10 @@ namespace Vintagestory.API.MathTools
              where x != 0 || y != 0 || z != 0 select new Vec3i(x, y, z)).ToArray();
 
         public bool Equals(int x, int y, int z) => X == x && Y == y && Z == z;
+        public override bool Equals(object obj) => obj is Vec3i other && Equals(other.X, other.Y, other.Z);
+        public override int GetHashCode() => HashCode.Combine(X, Y, Z);
+        public static bool operator ==(Vec3i a, Vec3i b) => a is null ? b is null : a.Equals(b);
+        public static bool operator !=(Vec3i a, Vec3i b) => !(a == b);
     }
 
     public class Vec4i

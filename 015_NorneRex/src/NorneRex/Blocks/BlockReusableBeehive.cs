@@ -222,16 +222,16 @@ namespace NorneRex.Blocks
             if (population > 0) dsc.AppendLine($"  Bee Population: {population:F0}");
             if (honey > 0) dsc.AppendLine($"  Honey Progress: {honey * 100:F1}%");
 
-            if (tree["inventory"] is not ITreeAttribute invTree) return;
+            // The tree is the one Inventory.ToTreeAttributes wrote in OnBlockBroken: a "slots" tree of stacks.
+            if (tree["inventory"] is not ITreeAttribute invTree || invTree["slots"] is not ITreeAttribute slots) return;
             int frames = 0, filled = 0;
             for (int i = 0; i < 8; i++)
             {
-                if (!invTree.HasAttribute($"slot{i}")) continue;
-                if (invTree[$"slot{i}"] is not ITreeAttribute slot) continue;
-                if (!slot.HasAttribute("itemstack")) continue;
+                ItemStack frame = slots.GetItemstack(i.ToString());
+                if (frame == null || !frame.ResolveBlockOrItem(world)) continue;
                 frames++;
                 // Matching "filled" counts both the filled and filled-feed frames.
-                if (slot.GetString("itemstack")?.Contains("filled") == true) filled++;
+                if (frame.Collectible.Code.Path.Contains("filled")) filled++;
             }
             if (frames > 0) dsc.AppendLine($"  Frames: {frames} ({filled} filled)");
         }
