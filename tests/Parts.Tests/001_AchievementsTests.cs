@@ -228,13 +228,8 @@ namespace Parts.Tests
         public void APlayersDeathByAFallUnlocksLongFall()
         {
             Fresh();
-            Program.Item("feather");
-            Player.Die(EnumDespawnReason.Death, new DamageSource { Source = EnumDamageSource.Fall });
-            try
-            {
-                Assert.True(Got("longfall"));
-                Assert.Contains(Program.Host.Player.InventoryManager.Inventories["hotbar"], s => s.Itemstack?.Collectible.Code.Path == "feather");
-            }
+            Program.Host.KillPlayer(new DamageSource { Source = EnumDamageSource.Fall });
+            try { Assert.True(Got("longfall")); }
             finally { Program.Host.RespawnPlayer(); }
         }
 

@@ -109,7 +109,8 @@ namespace Parts.Tests
         {
             var host = Program.Host;
             var pos = new BlockPos(840, 10, 760);
-            NorneRex.Config.Instance.BeehiveRadius = 4;
+            // The empty hive is a candidate wherever near the wood the swarm settles.
+            host.RunCommand("/beehives BeehiveRadius 8");
             host.Server.ModLoader.GetModSystem<BeltaBex.Common.PlantPositionRegistryModSystem2>().BlocksPerTick = 1000;
             for (int i = 0; i < 12; i++) Ba.SetBlock(Get("flower-lupine").Id, pos.AddCopy(i % 4 - 2, 0, i / 4 + 1));
             Program.Place("log-grown-oak-ud", pos.AddCopy(0, 0, -4), EnumBlockMaterial.Wood);
@@ -159,7 +160,7 @@ namespace Parts.Tests
                     Ba.SetBlock(Get("skep-reed-populated-east").Id, pos);
                     var bees = Ba.GetBlockEntity(pos).GetBehavior<BlockEntityBehaviorRoamingBees>();
                     Noon();
-                    host.Advance(40);
+                    for (int i = 0; i < 20 && bees.ActiveBeesCount == 0; i++) host.Advance(5);
                     Assert.Equal(enabled, bees.ActiveBeesCount > 0);
                     Ba.SetBlock(0, pos);
                 }

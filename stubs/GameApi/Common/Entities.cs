@@ -75,13 +75,16 @@ namespace Vintagestory.API.Common.Entities
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public virtual bool ReceiveDamage(DamageSource damageSource, float damage) => Alive && damage > 0;
 
-        /// <summary>The entity dies: it is removed from its world, and the server tells who listens to deaths.</summary>
+        /// <summary>
+        /// The entity dies: it is removed from its world, and the server tells who listens to deaths.
+        /// A player stays in its world until it respawns.
+        /// </summary>
         public virtual void Die(EnumDespawnReason reason = EnumDespawnReason.Death, DamageSource damageSourceForDeath = null)
         {
             Alive = reason != EnumDespawnReason.Death && Alive;
-            State = EnumEntityState.Despawned;
+            if (this is not EntityPlayer) State = EnumEntityState.Despawned;
             if (reason == EnumDespawnReason.Death) foreach (EntityBehavior behavior in SidedBehaviors.ToArray()) behavior.OnEntityDeath(damageSourceForDeath);
-            (World as GameApi.Host.World)?.Despawn(this, reason, damageSourceForDeath);
+            if (this is not EntityPlayer) (World as GameApi.Host.World)?.Despawn(this, reason, damageSourceForDeath);
         }
 
         /// <summary>The entity leaves its world: each behavior hears why.</summary>

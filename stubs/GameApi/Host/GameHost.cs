@@ -133,8 +133,9 @@ namespace GameApi.Host
         public void KillPlayer(DamageSource damageSource = null)
         {
             EntityPlayer entity = Player.Entity;
-            entity.Alive = false;
-            Server.Event.FirePlayerDeath(Player, damageSource ?? new DamageSource { Source = EnumDamageSource.Fall });
+            damageSource ??= new DamageSource { Source = EnumDamageSource.Fall };
+            entity.Die(EnumDespawnReason.Death, damageSource);
+            Server.Event.FirePlayerDeath(Player, damageSource);
             if (entity.Properties.Server.Attributes?.GetBool("keepContents") == true) return;
             foreach (ItemSlot slot in Player.InventoryManager.Inventories.Values.SelectMany(inv => inv).Where(slot => !slot.Empty))
             {
