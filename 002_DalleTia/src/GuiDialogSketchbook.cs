@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Cairo;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 
@@ -75,6 +76,7 @@ namespace DalleTia
                 .AddDialogTitleBar(slot.Itemstack.GetName(), () => TryClose())
                 .BeginChildElements(bgBounds)
                 .AddStaticText(PageLabel(), CairoFont.WhiteSmallText(), ElementBounds.Fixed(0, 10, 200, 25), "pagelabel")
+                .AddDynamicCustomDraw(canvasBounds, DrawCanvas, "canvas")
                 .AddSmallButton("<", () => TurnPage(-1), ElementBounds.Fixed(0, buttonsY, 40, 30), EnumButtonStyle.Normal, "prev")
                 .AddSmallButton(">", () => TurnPage(1), ElementBounds.Fixed(50, buttonsY, 40, 30), EnumButtonStyle.Normal, "next")
                 .AddSmallButton("Save", () => { SavePage(); return true; }, ElementBounds.Fixed(100, buttonsY, 80, 30), EnumButtonStyle.Normal, "save")
@@ -87,11 +89,33 @@ namespace DalleTia
 
         private string PageLabel() => $"Page {CurrentPage + 1}/{maxPages}";
 
+        /// <summary>
+        /// Paints each pixel of the page that is not fully transparent as a square of Scale screen pixels.
+        /// </summary>
+        private void DrawCanvas(Context ctx, ImageSurface surface, ElementBounds currentBounds)
+        {
+            for (int i = 0; i < PageSize * PageSize; i++)
+            {
+                int offset = i * BytesPerPixel;
+                if (Pixels[offset + 3] == 0) continue;
+                ctx.SetSourceRGBA(Pixels[offset] / 255.0, Pixels[offset + 1] / 255.0, Pixels[offset + 2] / 255.0, Pixels[offset + 3] / 255.0);
+                ctx.Rectangle(i % PageSize * Scale, i / PageSize * Scale, Scale, Scale);
+                ctx.Fill();
+            }
+        }
+
+        private void RedrawCanvas() => SingleComposer?.GetCustomDraw("canvas")?.Redraw();
+
         // Drawing
 
         public override void OnMouseDown(MouseEvent args)
         {
-            if (!canvasBounds.PointInside(args.X, args.Y)) return;
+            // Anything but a stroke on the canvas goes to the dialog's elements, such as its buttons.
+            if (!canvasBounds.PointInside(args.X, args.Y))
+            {
+                base.OnMouseDown(args);
+                return;
+            }
             drawing = true;
             Paint(args.X, args.Y);
             args.Handled = true;
@@ -100,10 +124,12 @@ namespace DalleTia
         public override void OnMouseMove(MouseEvent args)
         {
             if (drawing && canvasBounds.PointInside(args.X, args.Y)) Paint(args.X, args.Y);
+            else base.OnMouseMove(args);
         }
 
         public override void OnMouseUp(MouseEvent args)
         {
+            if (!drawing) base.OnMouseUp(args);
             drawing = false;
         }
 
@@ -113,6 +139,7 @@ namespace DalleTia
             int y = (int)((mouseY - canvasBounds.absY) / Scale);
             Array.Copy(BrushColor, 0, Pixels, (y * PageSize + x) * BytesPerPixel, BytesPerPixel);
             changed = true;
+            RedrawCanvas();
         }
 
         // Pages
@@ -123,6 +150,7 @@ namespace DalleTia
             Pixels = new byte[PageBytes];
             changed = false;
             if (SingleComposer?.GetElement("pagelabel") is GuiElement label) label.Text = PageLabel();
+            RedrawCanvas();
             network.RequestJournalData(journalId, page);
         }
 
@@ -153,6 +181,7 @@ namespace DalleTia
             if (journalId != this.journalId || pageNumber != CurrentPage) return;
             Pixels = pixelData.Length == PageBytes ? (byte[])pixelData.Clone() : new byte[PageBytes];
             changed = false;
+            RedrawCanvas();
         }
 
         // Export and import
@@ -224,6 +253,8 @@ namespace DalleTia
             {
                 slot.Itemstack?.Attributes.SetString("title", text);
                 slot.MarkDirty();
+                // The server's stack takes the title too, or its next sync of the slot would wipe it.
+                network.SendJournalIdSync(slot.Inventory.InventoryID, slot.Inventory.GetSlotId(slot), journalId, text);
                 SingleComposer.Title = slot.Itemstack?.GetName();
             }, null, null, capi).TryOpen();
             return true;

@@ -210,8 +210,9 @@ namespace DalleTia
                         itemSlot.Itemstack.Attributes = new Vintagestory.API.Datastructures.TreeAttribute();
                     }
 
-                    // Set the real journal ID on the server item
+                    // Set the real journal ID on the server item, and the title it was renamed to
                     itemSlot.Itemstack.Attributes.SetString("journalId", packet.JournalId);
+                    if (!string.IsNullOrEmpty(packet.Title)) itemSlot.Itemstack.Attributes.SetString("title", packet.Title);
                     itemSlot.MarkDirty();
 
                     // Mark slot dirty to ensure sync back to client
@@ -403,9 +404,9 @@ namespace DalleTia
         }
 
         /// <summary>
-        /// Client: Sends an ID sync packet to the server.
+        /// Client: Sends an ID sync packet to the server, with the journal's new title after a rename.
         /// </summary>
-        public void SendJournalIdSync(string inventoryId, int slotId, string journalId)
+        public void SendJournalIdSync(string inventoryId, int slotId, string journalId, string title = "")
         {
             if (api.Side != EnumAppSide.Client)
                 return;
@@ -414,7 +415,8 @@ namespace DalleTia
             {
                 InventoryId = inventoryId,
                 SlotId = slotId,
-                JournalId = journalId
+                JournalId = journalId,
+                Title = title
             };
 
             ICoreClientAPI capi = api as ICoreClientAPI;
@@ -472,6 +474,9 @@ namespace DalleTia
 
         [ProtoMember(3)]
         public string JournalId { get; set; } = "";
+
+        [ProtoMember(4)]
+        public string Title { get; set; } = "";
     }
 
     [ProtoContract]

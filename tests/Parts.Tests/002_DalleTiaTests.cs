@@ -73,7 +73,7 @@ namespace Parts.Tests
             journal.OnCreatedByCrafting(Array.Empty<ItemSlot>(), output, new GridRecipe());
             Assert.NotEqual(first, output.Itemstack.Attributes.GetString("journalId"));
 
-            Assert.Equal("dalletia:item-journal", output.Itemstack.GetName());
+            Assert.Equal("Journal", output.Itemstack.GetName());
             output.Itemstack.Attributes.SetString("title", "Birds of the marsh");
             Assert.Equal("Birds of the marsh", output.Itemstack.GetName());
             var info = new StringBuilder();
@@ -123,6 +123,45 @@ namespace Parts.Tests
             network.SendJournalData("", 0, new byte[] { 1 });
             Assert.Null(saveGame.GetData("journal__page_0"));
             book.TryClose();
+        }
+
+        [Fact]
+        public void TheCanvasShowsTheStrokesAndTheLoadedPage()
+        {
+            var (_, book) = OpenJournal();
+            var canvas = book.SingleComposer.GetCustomDraw("canvas");
+            book.BrushColor = new byte[] { 200, 10, 20, 255 };
+            Draw(book, 5, 7);
+            Assert.Equal((20.0, 28.0, 4.0, 4.0, 200 / 255.0, 10 / 255.0, 20 / 255.0, 1.0), canvas.Surface.Filled.Single());
+            Click(book, ">");
+            Assert.Empty(canvas.Surface.Filled);
+            Click(book, "<");
+            Assert.Equal((20.0, 28.0), (canvas.Surface.Filled.Single().X, canvas.Surface.Filled.Single().Y));
+            book.TryClose();
+        }
+
+        [Fact]
+        public void AClickOnAButtonsPositionRunsIt()
+        {
+            var (_, book) = OpenJournal();
+            var next = book.SingleComposer.GetElement("next").Bounds;
+            var click = new MouseEvent((int)next.absX + 5, (int)next.absY + 5);
+            book.OnMouseDown(click);
+            book.OnMouseUp(click);
+            Assert.Equal(1, book.CurrentPage);
+            book.TryClose();
+        }
+
+        [Fact]
+        public void TheGridRecipeCraftsAJournalWithAnId()
+        {
+            var host = Program.Host;
+            var recipe = host.Server.World.GridRecipes.Single(r => r.Output.Code.ToString() == "dalletia:journal");
+            var grid = recipe.Ingredients.Values.Select(i => new ItemSlot { Itemstack = new ItemStack(Program.Item(i.Code.Path), i.Quantity) }).ToArray();
+            Assert.True(recipe.ConsumeInput(host.Player, grid, 1));
+            var output = new DummySlot(recipe.Output.ResolvedItemStack.Clone());
+            output.Itemstack.Collectible.OnCreatedByCrafting(grid, output, recipe);
+            Assert.True(Guid.TryParse(output.Itemstack.Attributes.GetString("journalId"), out _));
         }
 
         [Fact]
@@ -186,8 +225,12 @@ namespace Parts.Tests
             Click(book, "Rename");
             var prompt = Opened.OfType<DalleTia.GuiDialogGeneric>().Single();
             prompt.SingleComposer.GetTextInput("textinput").SetValue("Herbarium");
+            int synced = Logger.Entries.Count(e => e.Contains("Server: Synced journal ID for tester"));
             Click(prompt, "OK");
             Assert.Equal("Herbarium", slot.Itemstack.GetName());
+            // The title reaches the server's handler, which sets it on the server's stack.
+            Assert.Equal(synced + 1, Logger.Entries.Count(e => e.Contains("Server: Synced journal ID for tester")));
+            Assert.Equal("Herbarium", Program.Host.Player.InventoryManager.GetOwnInventory(slot.Inventory.InventoryID)[slot.Inventory.GetSlotId(slot)].Itemstack.GetName());
             book.TryClose();
         }
     }

@@ -133,6 +133,22 @@ namespace Vintagestory.API.Client
         public string Name;
     }
 
+    public delegate void DrawDelegateWithBounds(Cairo.Context ctx, Cairo.ImageSurface surface, ElementBounds currentBounds);
+
+    /// <summary>An element its owner draws; each redraw draws onto a fresh surface of its size, which stays to be read.</summary>
+    public class GuiElementCustomDraw : GuiElement
+    {
+        public DrawDelegateWithBounds OnDraw;
+        public Cairo.ImageSurface Surface;
+
+        public void Redraw()
+        {
+            Surface = new Cairo.ImageSurface(Cairo.Format.Argb32, (int)Bounds.InnerWidth, (int)Bounds.InnerHeight);
+            using var ctx = new Cairo.Context(Surface);
+            OnDraw(ctx, Surface, Bounds);
+        }
+    }
+
     public class GuiElementDynamicText : GuiElement
     {
         public void SetNewText(string text, bool autoHeight = false, bool forceRedraw = false) => Text = text;
@@ -226,6 +242,9 @@ namespace Vintagestory.API.Client
             composer.AddElement(key, new GuiElement { Text = text, Bounds = bounds, OnClick = onClick });
         public static GuiComposer AddStaticText(this GuiComposer composer, string text, CairoFont font, ElementBounds bounds, string key = null) =>
             composer.AddElement(key, new GuiElement { Text = text, Bounds = bounds });
+        public static GuiComposer AddDynamicCustomDraw(this GuiComposer composer, ElementBounds bounds, DrawDelegateWithBounds onDraw, string key = null) =>
+            composer.AddElement(key, new GuiElementCustomDraw { Bounds = bounds, OnDraw = onDraw });
+        public static GuiElementCustomDraw GetCustomDraw(this GuiComposer composer, string key) => composer.GetElement(key) as GuiElementCustomDraw;
         public static GuiComposer AddDynamicText(this GuiComposer composer, string text, CairoFont font, ElementBounds bounds, string key = null) =>
             composer.AddElement(key, new GuiElementDynamicText { Text = text, Bounds = bounds });
         public static GuiComposer AddItemSlotGrid(this GuiComposer composer, IInventory inventory, Action<object> sendPacket, int columns, ElementBounds bounds, string key = null) =>
@@ -246,9 +265,25 @@ namespace Vintagestory.API.Client
         public virtual string ToggleKeyCombinationCode => null;
         public virtual bool PrefersUngrabbedMouse => false;
         public virtual void OnRenderGUI(float deltaTime) { }
-        public virtual void OnMouseDown(MouseEvent args) { }
+
+        /// <summary>The element under the mouse is pressed; a button is clicked when the press is released on it.</summary>
+        public virtual void OnMouseDown(MouseEvent args)
+        {
+            pressed = ElementAt(args);
+            args.Handled |= pressed != null;
+        }
+
         public virtual void OnMouseMove(MouseEvent args) { }
-        public virtual void OnMouseUp(MouseEvent args) { }
+
+        public virtual void OnMouseUp(MouseEvent args)
+        {
+            GuiElement released = ElementAt(args);
+            if (released != null && released == pressed && released.OnClick != null) args.Handled = released.OnClick();
+            pressed = null;
+        }
+
+        private GuiElement pressed;
+        private GuiElement ElementAt(MouseEvent args) => SingleComposer?.Elements.Values.LastOrDefault(e => e.Bounds?.PointInside(args.X, args.Y) == true);
 
         public virtual bool TryOpen()
         {

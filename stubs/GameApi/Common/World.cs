@@ -72,6 +72,7 @@ namespace Vintagestory.API.Common
 
     public class CraftingRecipeIngredient
     {
+        public EnumItemClass Type;
         public AssetLocation Code;
         public int Quantity = 1;
         public ItemStack ResolvedItemStack;
@@ -82,6 +83,7 @@ namespace Vintagestory.API.Common
         public bool Enabled = true;
         public bool ShowInCreatedBy = true;
         public string IngredientPattern;
+        public Dictionary<string, CraftingRecipeIngredient> Ingredients = new();
         public CraftingRecipeIngredient Output;
 
         /// <summary>Crafting takes one of each filled input slot.</summary>

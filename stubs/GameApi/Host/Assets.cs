@@ -62,6 +62,29 @@ namespace GameApi.Host
             foreach (var (loc, json) in JsonIn("itemtypes")) Build<Item>(world, loc.Domain, json, classes.Items, classes);
         }
 
+        /// <summary>Puts the mods' grid recipes into the world's, each output resolved to a stack of the world's item or block.</summary>
+        public void LoadGridRecipes(World world)
+        {
+            static CraftingRecipeIngredient Ingredient(JToken json) => new()
+            {
+                Type = Enum.Parse<EnumItemClass>((string)json["type"] ?? "block", true),
+                Code = new AssetLocation((string)json["code"]),
+                Quantity = (int?)json["quantity"] ?? 1
+            };
+            foreach (var (_, json) in JsonIn("recipes/grid"))
+            {
+                CraftingRecipeIngredient output = Ingredient(json["output"]);
+                CollectibleObject collectible = output.Type == EnumItemClass.Block ? world.GetBlock(output.Code) : world.GetItem(output.Code);
+                output.ResolvedItemStack = collectible == null ? null : new ItemStack(collectible, output.Quantity);
+                world.GridRecipes.Add(new GridRecipe
+                {
+                    IngredientPattern = (string)json["ingredientPattern"],
+                    Ingredients = ((JObject)json["ingredients"]).Properties().ToDictionary(p => p.Name, p => Ingredient(p.Value)),
+                    Output = output
+                });
+            }
+        }
+
         /// <summary>The mods' "add" patches, read once.</summary>
         private List<JToken> patchOps;
 

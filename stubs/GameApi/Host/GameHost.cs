@@ -78,6 +78,7 @@ namespace GameApi.Host
                 api.ModLoader.StartAll(() =>
                 {
                     Assets.LoadCollectibles(api.World, Classes);
+                    Assets.LoadGridRecipes(api.World);
                     Assets.LoadEntityTypes(api.World);
                     AssetsLoading?.Invoke(api);
                 });
