@@ -212,7 +212,7 @@ namespace DalleTia
 
                     // Set the real journal ID on the server item, and the title it was renamed to
                     itemSlot.Itemstack.Attributes.SetString("journalId", packet.JournalId);
-                    if (!string.IsNullOrEmpty(packet.Title)) itemSlot.Itemstack.Attributes.SetString("title", packet.Title);
+                    if (packet.Title != null) itemSlot.Itemstack.Attributes.SetString("title", packet.Title);
                     itemSlot.MarkDirty();
 
                     // Mark slot dirty to ensure sync back to client
@@ -406,7 +406,7 @@ namespace DalleTia
         /// <summary>
         /// Client: Sends an ID sync packet to the server, with the journal's new title after a rename.
         /// </summary>
-        public void SendJournalIdSync(string inventoryId, int slotId, string journalId, string title = "")
+        public void SendJournalIdSync(string inventoryId, int slotId, string journalId, string title = null)
         {
             if (api.Side != EnumAppSide.Client)
                 return;
@@ -476,7 +476,7 @@ namespace DalleTia
         public string JournalId { get; set; } = "";
 
         [ProtoMember(4)]
-        public string Title { get; set; } = "";
+        public string Title { get; set; }
     }
 
     [ProtoContract]

@@ -230,7 +230,17 @@ namespace Parts.Tests
             Assert.Equal("Herbarium", slot.Itemstack.GetName());
             // The title reaches the server's handler, which sets it on the server's stack.
             Assert.Equal(synced + 1, Logger.Entries.Count(e => e.Contains("Server: Synced journal ID for tester")));
-            Assert.Equal("Herbarium", Program.Host.Player.InventoryManager.GetOwnInventory(slot.Inventory.InventoryID)[slot.Inventory.GetSlotId(slot)].Itemstack.GetName());
+            var serverStack = Program.Host.Player.InventoryManager.GetOwnInventory(slot.Inventory.InventoryID)[slot.Inventory.GetSlotId(slot)].Itemstack;
+            Assert.Equal("Herbarium", serverStack.GetName());
+
+            // An id sync without a title, as at first use, leaves the title; one with an empty title, from an empty rename, clears it.
+            var channel = Program.Host.Client.Network.GetChannel("dalletia");
+            var sync = new JournalIdSyncPacket { InventoryId = slot.Inventory.InventoryID, SlotId = slot.Inventory.GetSlotId(slot), JournalId = serverStack.Attributes.GetString("journalId") };
+            channel.SendPacket(sync);
+            Assert.Equal("Herbarium", serverStack.GetName());
+            sync.Title = "";
+            channel.SendPacket(sync);
+            Assert.NotEqual("Herbarium", serverStack.GetName());
             book.TryClose();
         }
     }
