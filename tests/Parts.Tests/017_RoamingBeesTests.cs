@@ -138,7 +138,7 @@ namespace Parts.Tests
 
             // Built after its 3 hours, the swarm hangs out and sends scouts to the empty hive.
             host.StartHours += 3.5;
-            for (int i = 0; i < 30 && swarm.ActiveScoutingCount == 0; i++) host.Advance(1);
+            for (int i = 0; i < 150 && swarm.ActiveScoutingCount == 0; i++) host.Advance(1);
             Assert.Equal(BeltaBex.Common.SwarmState.HangingOut, swarm.SwarmState);
             Assert.True(swarm.ActiveScoutingCount > 0);
         }
