@@ -58,8 +58,8 @@ namespace DalleTia
 
                 string json = JsonConvert.SerializeObject(exportData, Formatting.Indented);
 
-                // The timestamp in the name makes names sort by time, and repeat exports of one
-                // journal do not overwrite each other unless made in the same second.
+                // With the timestamp in the name, repeat exports of one journal do not overwrite
+                // each other unless made in the same second.
                 string timestamp = DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss");
                 // journalId must have at least 8 characters or Substring throws, which surfaces as
                 // "Export failed".
@@ -123,15 +123,13 @@ namespace DalleTia
                 string folder = GetExportFolder();
                 var files = new List<string>();
 
-                foreach (var file in Directory.GetFiles(folder, "*.json"))
+                // Newest written first, whatever journal each file is of, so the ten-row picker
+                // shows the latest exports.
+                foreach (var file in Directory.GetFiles(folder, "*.json").OrderByDescending(f => File.GetLastWriteTimeUtc(f)))
                 {
                     files.Add(Path.GetFileName(file));
                 }
 
-                // Descending name order puts the newest timestamp first, so the ten-row picker
-                // shows the latest exports.
-                files.Sort();
-                files.Reverse();
                 return files;
             }
             catch

@@ -95,6 +95,15 @@ namespace DalleTia
                 return;
             }
 
+            // Only a journal the player holds may be written to.
+            if (!fromPlayer.InventoryManager.OpenedInventories.Any(inv => inv.Any(slot => slot.Itemstack?.Attributes?.GetString("journalId") == packet.JournalId)))
+            {
+                api.Logger.Error(
+                    "Server: Received save packet from {0} for a journal they do not hold, aborting.",
+                    fromPlayer.PlayerName);
+                return;
+            }
+
             ICoreServerAPI sapi = api as ICoreServerAPI;
             // Pixels arrive already gzipped by the client - store directly.
             string key = "journal_" + packet.JournalId + "_page_" + packet.PageNumber.ToString();

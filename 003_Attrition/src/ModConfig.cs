@@ -165,8 +165,7 @@ namespace Attrition
             // These clamps repeat the Range attributes, because values read from the file are not
             // checked against them.
             float decayFloor = Math.Clamp(DecayFloorFraction, 0.01f, 0.5f);
-            // Only the calibration sees the clamped exponent. The raw DecayExponent is still
-            // passed on to HeatMapConfig below.
+            // The calibration and HeatMapConfig below both get the clamped exponent.
             float exp = Math.Max(0f, DecayExponent);
             // Whole ticks are needed because decay runs once per tick. With the defaults, 600 s at
             // 5000 ms gives 120 ticks, and 3600 s gives 720 ticks. The floor of 1 keeps a tick
@@ -186,7 +185,7 @@ namespace Attrition
                 KernelOuterWeight = KernelOuterWeight,
                 DecayDelayTicks = delayTicks,
                 DecayBaseRatePerTick = baseRate,
-                DecayExponent = DecayExponent,
+                DecayExponent = exp,
                 DecayFloorFraction = decayFloor,
                 DissipationMinOverflow = 0.01f,
                 TickIntervalMs = TickIntervalMs,
@@ -291,9 +290,11 @@ namespace Attrition
             {
                 api.Logger.Warning("[Attrition] Failed to load config, using defaults: " + ex.Message);
                 Instance = new ModConfig();
+                // The user's file is left as it is, so a syntax error does not cost their settings.
+                return;
             }
-            // The file is always written back. This creates it on first run and adds any new
-            // settings with their defaults.
+            // The file is written back. This creates it on first run and adds any new settings
+            // with their defaults.
             api.StoreModConfig(Instance, "attrition.json");
         }
     }

@@ -474,9 +474,9 @@ namespace DecidousLeaves
                 }
             }
 
-            // Skipped without SetPositions, or when the count matches the last push. A set that
-            // changes but keeps its size is not pushed.
-            if (setPositionsMethod != null && snapshot != null && snapshot.Count != lastPushCount)
+            // Skipped without SetPositions, or when an empty set was already pushed. A set that
+            // changes but keeps its size is pushed too.
+            if (setPositionsMethod != null && snapshot != null && (snapshot.Count > 0 || lastPushCount != 0))
             {
                 try { setPositionsMethod.Invoke(null, new object[] { snapshot }); lastPushCount = snapshot.Count; }
                 catch (Exception e) { Warn("SetPositions: " + e.Message); }

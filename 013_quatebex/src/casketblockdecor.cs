@@ -36,7 +36,7 @@ public class casketblockdecor : Block
         var headBlock = world.BlockAccessor.GetBlock(new AssetLocation(headCode));
         if (headBlock == null)
         {
-            api.World.Logger.Notification($"Caskets: {headBlock} cannot be found?");
+            api.World.Logger.Notification($"Caskets: {headCode} cannot be found?");
             return;
         }
    

@@ -73,6 +73,9 @@ public class SortingContainersButtonMod : ModSystem
         if (!IsStorageContainer(be)) return;
 
         if (be is not IBlockEntityContainer container) return;
+        // Only a container the player has open is sorted; the game opens none in land the player
+        // may not use.
+        if (!container.Inventory.HasOpened(fromPlayer)) return;
         SortInventory(container.Inventory, sapi.World);
     }
 

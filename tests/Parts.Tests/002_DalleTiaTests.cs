@@ -122,6 +122,10 @@ namespace Parts.Tests
             var network = Program.Host.Client.ModLoader.GetModSystem<DalleTiaModSystem>().GetNetworkHandler();
             network.SendJournalData("", 0, new byte[] { 1 });
             Assert.Null(saveGame.GetData("journal__page_0"));
+            // Pages of a journal the player does not hold are not written.
+            string foreign = Guid.NewGuid().ToString();
+            network.SendJournalData(foreign, 0, new byte[] { 1 });
+            Assert.Null(saveGame.GetData($"journal_{foreign}_page_0"));
             book.TryClose();
         }
 
@@ -169,10 +173,15 @@ namespace Parts.Tests
         {
             var (_, book) = OpenJournal();
             Draw(book, 1, 1);
+            // An earlier export of another journal, whose id sorts last.
+            string older = Path.Combine(Directory.CreateDirectory(ExportFolder).FullName, "journal_ffffffff_2020-01-01_00-00-00.json");
+            File.WriteAllText(older, "{\"Version\":1,\"Pages\":{}}");
+            File.SetLastWriteTimeUtc(older, DateTime.UtcNow.AddHours(-1));
             Click(book, "Export");
             string message = Program.Host.Client.ChatMessages.Last();
             Assert.StartsWith("Journal exported to journal_", message);
             string file = message["Journal exported to ".Length..];
+            Assert.Equal(file, JournalExportImport.GetExportFiles()[0]);
             Assert.Contains("\"Version\": 1", File.ReadAllText(Path.Combine(ExportFolder, file)));
 
             var (_, other) = OpenJournal();

@@ -47,6 +47,22 @@ namespace Parts.Tests
         }
 
         [Fact]
+        public void AConfigFileThatFailsToLoadGivesDefaultsAndIsLeftAsItIs()
+        {
+            string file = Path.Combine(Program.DataPath, "ModConfig", "attrition.json");
+            _ = Program.Host;
+            string saved = File.ReadAllText(file);
+            try
+            {
+                File.WriteAllText(file, "{ \"KillsToSuppress\": 5,");
+                ModConfig.LoadConfig(Program.Host.Server);
+                Assert.Equal(20, ModConfig.Instance.KillsToSuppress);
+                Assert.Equal("{ \"KillsToSuppress\": 5,", File.ReadAllText(file));
+            }
+            finally { File.WriteAllText(file, saved); }
+        }
+
+        [Fact]
         public void KillsHeatTheChunkAndItsRingsAndTheHeatDecaysAfterTheQuietPeriod()
         {
             Configure(c => { c.DecayDelaySeconds = 120; c.TimeToNormalSeconds = 180; });

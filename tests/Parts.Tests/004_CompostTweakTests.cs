@@ -198,7 +198,9 @@ namespace Parts.Tests
             var saved = new TreeAttribute();
             tumbler.ToTreeAttributes(saved);
             Assert.Null(saved.GetItemstack("pendingOutputStack"));
-            Assert.Equal("compost", saved.GetItemstack("pendingOutputStack0").Collectible.Code.Path);
+            var moved = saved.GetItemstack("pendingOutputStack0");
+            Assert.True(moved.ResolveBlockOrItem(host.Server.World));
+            Assert.Equal("compost", moved.Collectible.Code.Path);
 
             saved.SetItemstack("pendingInputStack0", rot);
             saved.SetBool("sealedBatch", true);

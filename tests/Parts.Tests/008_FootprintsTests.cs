@@ -175,6 +175,25 @@ namespace Parts.Tests
         }
 
         [Fact]
+        public void APlayerBackInRangeAsANewEntityLeavesPrintsAgain()
+        {
+            var host = Program.Host;
+            Ground(960, 960);
+            host.Client.Event.FireEntityDespawn(Player, new EntityDespawnData { Reason = EnumDespawnReason.OutOfRange });
+            var returned = new EntityPlayer { Api = host.Client, World = host.Client.World, EntityId = 1, Code = Player.Code, Properties = Player.Properties, Player = host.Player };
+            returned.Pos.SetPos(960.5, 11, 960.5);
+            host.Client.Event.FireEntitySpawn(returned);
+            int before = Prints;
+            returned.FootStep();
+            Assert.Equal(before + 1, Prints);
+            before = Prints;
+            Player.Pos.SetPos(961.5, 11, 961.5);
+            Player.FootStep();
+            Assert.Equal(before, Prints);
+            host.Client.Event.FireEntitySpawn(Player);
+        }
+
+        [Fact]
         public void ShadersAndTexturesReloadAndDisposeCleansUp()
         {
             var host = Program.Host;
@@ -187,6 +206,9 @@ namespace Parts.Tests
 
             // The server side is disposed first: the client's renderer stays until its own side goes.
             Ground(980, 980);
+            Player.Pos.SetPos(980.5, 11, 980.5);
+            Player.FootStep();
+            Assert.NotEmpty(FootprintRenderer.footprintsByBlock);
             host.Server.ModLoader.GetModSystem<Core>().Dispose();
             Assert.Same(renderer, Renderer);
             var core = host.Client.ModLoader.GetModSystem<Core>();

@@ -61,6 +61,18 @@ namespace Parts.Tests
             Program.Host.MineBlock(marble);
             Assert.Equal(new[] { "game:rock-whitemarble" }, Program.DropsAt(marble));
 
+            // Another player chipping at soil meanwhile does not change what this rock gives.
+            var rock = new BlockPos(203, 5, 200);
+            var soil = new BlockPos(204, 5, 200);
+            Program.Place("rock-granite", rock);
+            Program.Place("soil-medium", soil, EnumBlockMaterial.Soil);
+            var pick = slot.Itemstack.Collectible;
+            var world = Program.Host.Server.World;
+            pick.OnBlockBreaking(Program.Host.Player, new BlockSelection { Position = rock }, slot, 1, 0.1f, 0);
+            pick.OnBlockBreaking(Program.Host.Player, new BlockSelection { Position = soil }, slot, 1, 0.1f, 0);
+            pick.OnBlockBrokenWith(world, Program.Host.Player.Entity, slot, new BlockSelection { Position = rock });
+            Assert.Equal(Enumerable.Repeat("game:stonebrick-granite", 9), Program.DropsAt(rock));
+
             var basalt = new BlockPos(202, 5, 200);
             Program.Place("rock-basalt", basalt);
             Program.Host.MineBlock(basalt);

@@ -119,6 +119,9 @@ namespace Parts.Tests
             copy.FromTreeAttributes(tree, world);
             Assert.Equal(new[] { "stick 3", "flint 1" }, copy.Items.Select(s => s.Collectible.Code.Path + " " + s.StackSize));
 
+            // The chunk is saved and loaded again before the grave is opened.
+            host.Server.WorldManager.UnloadChunkColumn(first.X / 32, first.Z / 32);
+            host.Server.WorldManager.LoadChunkColumnPriority(first.X / 32, first.Z / 32);
             Assert.True(tombstone.OnBlockInteractStart(world, host.Player, new BlockSelection { Position = first }));
             Assert.Equal(new[] { "game:flint", "game:stick" }, Program.DropsAt(first).OrderBy(c => c));
             Assert.Equal(0, Ba.GetBlock(first).Id);

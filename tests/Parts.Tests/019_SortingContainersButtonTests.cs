@@ -21,16 +21,17 @@ namespace Parts.Tests
             return chest;
         }
 
-        /// <summary>The player opens the chest's dialog on the client and clicks its Sort button, if it has one.</summary>
+        /// <summary>The player opens the chest, as the game does on both sides, and clicks its dialog's Sort button, if it has one.</summary>
         private static bool ClickSort(BlockPos pos)
         {
             var host = Program.Host;
             host.Player.Entity.Pos.SetPos(0, 0, 0);
+            foreach (var api in host.Sides) api.World.BlockAccessor.GetBlock(pos).OnBlockInteractStart(api.World, host.Player, new BlockSelection { Position = pos });
             var clientChest = host.Client.World.BlockAccessor.GetBlockEntity<BlockEntityGenericTypedContainer>(pos);
-            clientChest.OnPlayerRightClick(host.Player, new BlockSelection { Position = pos });
             var button = clientChest.Dialog.SingleComposer.GetElement(SortingContainersButtonMod.SortButtonKey);
+            bool clicked = button != null && button.Text == "Sort" && button.OnClick();
             clientChest.Dialog.TryClose();
-            return button != null && button.Text == "Sort" && button.OnClick();
+            return clicked;
         }
 
         private static string[] Contents(BlockEntityGenericTypedContainer chest) =>
@@ -56,6 +57,12 @@ namespace Parts.Tests
             var chest = Chest(pos, ("stick", 1), ("flint", 1));
             Assert.True(ClickSort(pos));
             Assert.Equal("stick 1", Contents(chest)[0]);
+
+            // A chest the player never opened is left as it is.
+            var unopened = new BlockPos(2, 0, 3);
+            var other = Chest(unopened, ("stick", 1), ("flint", 1));
+            Program.Host.Client.Network.GetChannel("sortingcontainersbutton").SendPacket(new SortRequestPacket { X = 2, Y = 0, Z = 3 });
+            Assert.Equal("stick 1", Contents(other)[0]);
 
             var bed = new BlockPos(1, 0, 0);
             Program.Place("bed", bed);

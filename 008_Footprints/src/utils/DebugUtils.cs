@@ -86,7 +86,7 @@ internal static class DebugUtils
                 renderer.AddFootprint(
                     entity: capi.World.Player.Entity,
                     pos: spawnPos,
-                    yawDeg: playerYawRad,
+                    yawDeg: playerYawRad * GameMath.RAD2DEG,
                     isForPlayer: false,
                     leftFoot: false,
                     intensity: 1.0f,

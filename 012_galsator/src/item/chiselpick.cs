@@ -151,8 +151,12 @@ namespace galsator.src.item
             IPlayer player = world.PlayerByUid((byEntity as EntityPlayer)?.PlayerUID);
             int toolMode = GetToolMode(itemslot, player, blockSel);
 
-            // Relies on isRock and RockType from the last OnBlockBreaking call, so the breaking
-            // pass must run before this one.
+            // The block is classified here again, as in OnBlockBreaking: the fields are shared by
+            // every player holding the tool.
+            Block block = world.BlockAccessor.GetBlock(blockSel.Position);
+            bool isRock = block.FirstCodePart(0) == "rock";
+            bool isCracked = block.FirstCodePart(0) == "crackedrock";
+            string RockType = block.LastCodePart(0);
             if (isRock && toolMode == 0)
             {
                 // Special case: skip ashlar drops for marble rocks

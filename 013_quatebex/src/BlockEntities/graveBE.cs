@@ -53,7 +53,7 @@ public class graveBE : BlockEntity
         foreach (var k in itemsTree)
         {
             var stack = itemsTree.GetItemstack(k.Key, null);
-            if (stack != null) Items.Add(stack);
+            if (stack != null && stack.ResolveBlockOrItem(worldForResolving)) Items.Add(stack);
         }
     }
 }

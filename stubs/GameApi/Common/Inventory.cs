@@ -37,6 +37,7 @@ namespace Vintagestory.API.Common
         int Count { get; }
         ItemSlot this[int slotId] { get; set; }
         void MarkSlotDirty(int slotId);
+        bool HasOpened(IPlayer player);
     }
 
     /// <summary>Takes the inventory packets a client sends about slots; the stand-in's slots are moved directly, so it has nothing to do.</summary>
@@ -61,10 +62,12 @@ namespace Vintagestory.API.Common
             Api = api;
         }
 
+        /// <summary>Takes its id and api; stacks read before then are resolved now.</summary>
         public virtual void LateInitialize(string inventoryID, ICoreAPI api)
         {
             InventoryID = inventoryID;
             Api = api;
+            foreach (ItemSlot slot in this) slot.Itemstack?.ResolveBlockOrItem(api.World);
         }
 
         public int GetSlotId(ItemSlot slot)
@@ -88,10 +91,12 @@ namespace Vintagestory.API.Common
             for (int i = 0; i < Count; i++) if (!this[i].Empty) slots.SetItemstack(i.ToString(), this[i].Itemstack);
         }
 
+        /// <summary>The saved stacks, resolved in the world once the inventory has an api.</summary>
         public virtual void FromTreeAttributes(ITreeAttribute tree)
         {
             ITreeAttribute slots = tree.GetTreeAttribute("slots");
             for (int i = 0; i < Count; i++) this[i].Itemstack = slots?.GetItemstack(i.ToString());
+            if (Api != null) foreach (ItemSlot slot in this) slot.Itemstack?.ResolveBlockOrItem(Api.World);
         }
 
         public IEnumerator<ItemSlot> GetEnumerator()

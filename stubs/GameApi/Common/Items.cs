@@ -154,14 +154,20 @@ namespace Vintagestory.API.Common
             StackSize = stacksize;
         }
 
-        public EnumItemClass Class => Collectible.ItemClass;
+        private AssetLocation savedCode;
+        private EnumItemClass savedClass;
+        public EnumItemClass Class => Collectible?.ItemClass ?? savedClass;
         public string GetName() => Collectible.GetHeldItemName(this);
-        public ItemStack Clone() => new(Collectible, StackSize) { Attributes = Attributes.Clone() };
+        public ItemStack Clone() => new(Collectible, StackSize) { Attributes = Attributes.Clone(), savedCode = savedCode, savedClass = savedClass };
+
+        /// <summary>The stack as saved data gives it back: as in the engine, it knows its collectible only by code until resolved.</summary>
+        internal ItemStack Unresolved() => new(null, StackSize) { Attributes = Attributes.Clone(), savedCode = Collectible?.Code ?? savedCode, savedClass = Class };
 
         /// <summary>Finds the collectible again in the given world, by code; false when it has none of that code.</summary>
         public bool ResolveBlockOrItem(IWorldAccessor resolver)
         {
-            CollectibleObject found = Collectible is Block ? resolver.GetBlock(Collectible.Code) : resolver.GetItem(Collectible.Code);
+            AssetLocation code = Collectible?.Code ?? savedCode;
+            CollectibleObject found = Class == EnumItemClass.Block ? resolver.GetBlock(code) : resolver.GetItem(code);
             if (found != null) Collectible = found;
             return found != null;
         }

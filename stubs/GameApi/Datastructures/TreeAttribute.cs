@@ -36,7 +36,7 @@ namespace Vintagestory.API.Datastructures
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 
         /// <summary>Stacks are kept as copies, so the tree does not change with the stack it was given.</summary>
-        public Common.ItemStack GetItemstack(string key, Common.ItemStack defaultValue = null) => Get<Common.ItemStack>(key, null)?.Clone() ?? defaultValue;
+        public Common.ItemStack GetItemstack(string key, Common.ItemStack defaultValue = null) => Get<Common.ItemStack>(key, null)?.Unresolved() ?? defaultValue;
         public void SetItemstack(string key, Common.ItemStack itemstack) => values[key] = itemstack?.Clone();
         public void SetAttribute(string key, IAttribute value) => this[key] = value;
         public void Clear() => values.Clear();

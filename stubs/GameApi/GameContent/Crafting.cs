@@ -213,7 +213,13 @@ namespace Vintagestory.GameContent
     /// <summary>A bucket, bowl or pot: its contents are a stack kept in its own stack's attributes.</summary>
     public class BlockLiquidContainerBase : Block
     {
-        public ItemStack GetContent(ItemStack containerStack) => containerStack?.Attributes.GetItemstack("contents");
+        /// <summary>The contents, resolved in this block's world.</summary>
+        public ItemStack GetContent(ItemStack containerStack)
+        {
+            ItemStack content = containerStack?.Attributes.GetItemstack("contents");
+            content?.ResolveBlockOrItem(api.World);
+            return content;
+        }
     }
 
     /// <summary>A talk with a trader or a lore character; actions it triggers go through Trigger.</summary>

@@ -145,7 +145,7 @@ public class EntityFootprintsBehavior : EntityBehavior, IDisposable
     /// </summary>
     public void GlobalStepTick(float dt)
     {
-        if (!ConfigClient.ToggleAnimals || entity is null || !entity.Alive)
+        if (!ConfigClient.FootprintEffect || !ConfigClient.ToggleAnimals || entity is null || !entity.Alive)
             return;
 
         // If rust creature, skip, unless toggled

@@ -34,6 +34,7 @@ namespace Footprints.src.behaviors.client
         /// One alternation flag is shared across all tracked players.
         /// </summary>
         private bool leftNext;
+        private long statsListenerId = -1;
         private const float StepOffset = 0.15f;
         public bool AffectPlayer = true;
 
@@ -60,7 +61,7 @@ namespace Footprints.src.behaviors.client
                     lodManager.StartFootprintProcessing(cep, renderer);
                     
                     // Register stats logging to run periodically
-                    capi.Event.RegisterGameTickListener((dt) => {
+                    statsListenerId = capi.Event.RegisterGameTickListener((dt) => {
                         lodManager.statsLogger.TryLog();
                     }, 1010);
                 }, 2000);
@@ -79,8 +80,8 @@ namespace Footprints.src.behaviors.client
 
         private void OnEntityDespawn(Entity entity, EntityDespawnData reasonData)
         {
-            // Only disconnects detach; other despawn reasons keep handlers and the UID entry, so
-            // the player is not reattached on return.
+            // Only disconnects detach; other despawn reasons keep handlers and the UID entry until
+            // the player returns as a new entity, which then takes them over.
             if (reasonData.Reason == EnumDespawnReason.Disconnect)
             {
                 if (entity is EntityPlayer ep)
@@ -93,6 +94,7 @@ namespace Footprints.src.behaviors.client
         private void TryAttachToPlayer(EntityPlayer? ep)
         {
             if (ep == null) return;
+            if (playerHandlers.TryGetValue(ep.PlayerUID, out var old) && old.player != ep) TryDetachFromPlayer(old.player);
             if (!attachedPlayers.Add(ep.PlayerUID)) return;
 
             System.Action onStep = () => OnFootStep(ep);
@@ -116,6 +118,10 @@ namespace Footprints.src.behaviors.client
 
         public void Dispose()
         {
+            capi.Event.OnEntitySpawn -= OnEntitySpawn;
+            capi.Event.OnEntityLoaded -= OnEntityLoaded;
+            capi.Event.OnEntityDespawn -= OnEntityDespawn;
+            if (statsListenerId >= 0) capi.Event.UnregisterGameTickListener(statsListenerId);
             foreach (var handlers in playerHandlers.Values)
             {
                 handlers.player.OnFootStep -= handlers.onStep;
@@ -145,9 +151,8 @@ namespace Footprints.src.behaviors.client
             else if (velocity > 0.111)
             {
                 var motion = player.Pos.Motion;
-                // Both X and Z must be positive for the single print; any other direction gives
-                // two prints.
-                if (motion.X > 0.0002 && motion.Z > 0.0002)
+                // Moving in any direction gives the single print; landing in place gives two.
+                if (Math.Abs(motion.X) > 0.0002 || Math.Abs(motion.Z) > 0.0002)
                 {
                     OnFootStep(player); // 1 print
                 }
@@ -200,7 +205,7 @@ namespace Footprints.src.behaviors.client
                     {
                         // If the prints are too close, flip the side of the second print
                         leftNext = !leftNext;
-                        lastStepPos = Footprint.GetGroundedPos(ppos, playerAngle, StepOffset, this.leftNext, textureType, initTextureIndex);
+                        lastStepPos = Footprint.GetGroundedPos(ppos, playerAngle, StepOffset, leftNext, textureType, initTextureIndex);
                     }
                     footprint = renderer.AddFootprint(player, lastStepPos, playerAngleDeg, true, leftNext, 1, textureType, initTextureIndex);
                 }
