@@ -72,6 +72,9 @@ namespace Parts.Tests
             var server = Config.Instance;
             host.Server.Network.GetChannel("nornerex-config").SendPacket(sent, host.Player);
             Assert.Equal((777, 4), (Config.Instance.MaxBeePopulation, Config.Instance.InformationVerbosity));
+            // A setting changed in the client's config menu keeps what the server sent.
+            host.Client.ModLoader.GetModSystem<ConfigLibModSystem>().ChangeSetting("nornerex", "InformationVerbosity", 3);
+            Assert.Equal((777, 3), (Config.Instance.MaxBeePopulation, Config.Instance.InformationVerbosity));
             host.Server.Network.GetChannel("nornerex-config").SendPacket(server, host.Player);
             host.RunCommand(".beehives tester");
             Assert.True((bool)JObject.Parse(File.ReadAllText(Path.Combine(Program.DataPath, "ModConfig", "NorneRexMeta.json")))["IsTester"]);
@@ -97,6 +100,24 @@ namespace Parts.Tests
 
             var info = Get("farmland-moist").GetPlacedBlockInfo(host.Server.World, pos.AddCopy(-2, -1, 0), host.Player);
             Assert.Contains("In range of 1 beehive(s)", info);
+            Ba.SetBlock(0, pos);
+        }
+
+        [Fact]
+        public void SoilUnderSoilIsCountedOnceSoTheFirstScanEndsAtItsLastPosition()
+        {
+            var host = Program.Host;
+            var pos = new BlockPos(720, 10, 760);
+            Program.Place("soil-medium", pos.DownCopy(1), EnumBlockMaterial.Soil);
+            Program.Place("soil-medium", pos.DownCopy(2), EnumBlockMaterial.Soil);
+            Hive(pos, 100);
+            var registry = host.Server.ModLoader.GetModSystem<PlantPositionRegistryModSystem2>();
+            // One scanner tick of 256 blocks: one short of the 257 positions within radius 4.
+            registry.BlocksPerTick = 256;
+            host.Advance(0.02f);
+            Assert.True(registry.GetPlantCountsNearPosition(pos, 4).Incremental < 1f);
+            host.Advance(1);
+            Assert.Equal(1f, registry.GetPlantCountsNearPosition(pos, 4).Incremental);
             Ba.SetBlock(0, pos);
         }
 
@@ -162,6 +183,19 @@ namespace Parts.Tests
             Assert.Equal(0, hive.Inventory.Count(s => !s.Empty));
             Assert.True(Click(0.5, 0.1));
             Assert.False(hive.IsOpen);
+
+            // On a hive facing east, a click inside the box the player sees for slot 0 puts the frame in slot 0.
+            var east = pos.AddCopy(0, 0, 2);
+            Ba.SetBlock(Get("nornerex:beehive-east").Id, east);
+            var eastHive = Ba.GetBlockEntity<BlockEntityReusableBeehive>(east);
+            var eastBlock = Ba.GetBlock(east);
+            bool ClickEast(Vec3d at) => eastBlock.OnBlockInteractStart(world, host.Player, new BlockSelection { Position = east, HitPosition = at });
+            Assert.True(ClickEast(new Vec3d(0.5, 0.1, 0.5)));
+            var slotBox = eastBlock.GetSelectionBoxes(Ba, east)[^8];
+            hand.Itemstack = new ItemStack(Get("nornerex:beehiveframe-empty"));
+            Assert.True(ClickEast(new Vec3d((slotBox.X1 + slotBox.X2) / 2, (slotBox.Y1 + slotBox.Y2) / 2, (slotBox.Z1 + slotBox.Z2) / 2)));
+            Assert.False(eastHive.Inventory[0].Empty);
+            Ba.SetBlock(0, east);
 
             // Ctrl with a populated skep peoples an empty hive; Ctrl+Shift fills every slot from the
             // player's inventories, and Ctrl takes them all out again.

@@ -257,7 +257,8 @@ public class NorneRexModSystem : ModSystem
         }
         try
         {
-            if (api != null)
+            // Only the server reloads its file; a client keeps the settings the server sent it.
+            if (api?.Side == EnumAppSide.Server)
             {
                 Config.Instance = api.LoadModConfig<Config>(config_filename) ?? Config.Instance;
             }
@@ -297,7 +298,6 @@ public class NorneRexModSystem : ModSystem
                 // Reload ConfigLib so it reads the updated file
                 ReloadConfigForConfigLib(api);
             }
-            api.Event.PlayerJoin += OnPlayerJoin;
         }
         catch (Exception e)
         {
@@ -305,6 +305,8 @@ public class NorneRexModSystem : ModSystem
             Mod.Logger.Error(e);
             Config.Instance = new Config();
         }
+        // Joining clients get the server's settings, the defaults included.
+        api.Event.PlayerJoin += OnPlayerJoin;
     }
 
     private void InitializeClientConfig(ICoreClientAPI api)

@@ -59,6 +59,7 @@ namespace GameApi.Host
             Classes.Blocks["BlockFarmland"] = typeof(BlockFarmland);
             Classes.Blocks["BlockCrop"] = typeof(BlockCrop);
             Classes.Blocks["BlockPlant"] = typeof(BlockPlant);
+            Classes.Blocks["BlockSoil"] = typeof(BlockSoil);
             Classes.Blocks["BlockSkep"] = typeof(BlockSkep);
             Classes.Items["ItemProspectingPick"] = typeof(ItemProspectingPick);
         }

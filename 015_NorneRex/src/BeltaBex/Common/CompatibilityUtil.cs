@@ -16,8 +16,8 @@ public static class CompatibilityUtil {
     private const int flowering_growth_state_value = 2;
 
     /// <summary>
-    /// Built once from the first matching type and then reused for every later behavior. This
-    /// assumes all matching behaviors share that one type layout.
+    /// Built once against the fruiting bush behavior type itself and then reused for every later
+    /// behavior, its subclasses included.
     /// </summary>
     private static Func<BlockEntityBehavior, bool>? is_fruiting_bush_flowering_check;
 
@@ -50,6 +50,7 @@ public static class CompatibilityUtil {
     }
 
     private static Func<BlockEntityBehavior, bool> BuildIsFruitingBushFloweringCheck(Type behaviorType) {
+        while (behaviorType.Name != fruiting_bush_behavior_name) behaviorType = behaviorType.BaseType!;
         var behaviorInstance = Expression.Parameter(typeof(BlockEntityBehavior), "behavior"); // BlockEntityBehavior behavior;
         // Both lookups use the null-forgiving operator, so if the field or property is missing, a
         // null reference exception is thrown when the expression is built.

@@ -487,6 +487,10 @@ public class PlantPositionRegistryModSystem2 : ModSystem, IPlantPositionRegistry
     /// </summary>
     private class BeehiveScanCursor(BlockPos hivePos, int radius) {
         private int currentIndex = 0;
+        /// <summary>
+        /// Positions below a soil floor that were counted before the cursor reached them.
+        /// </summary>
+        private readonly HashSet<int> countedAhead = [];
         public int BlocksCheckedCount { get; private set; } = 0;
 
         public BlockPos HivePos { get; } = hivePos;
@@ -506,6 +510,8 @@ public class PlantPositionRegistryModSystem2 : ModSystem, IPlantPositionRegistry
         /// </summary>
         public void Advance() {
             var offsetTable = PlantPositionRegistryModSystem2.offsetTables[Radius];
+            // A position counted ahead when a soil floor was found above it is not counted again.
+            var countedBefore = countedAhead.Remove(currentIndex);
             currentIndex++;
             if (currentIndex >= offsetTable.Count) {
                 // Wrapping keeps the cursor rescanning forever, so changes in the world are picked
@@ -513,7 +519,7 @@ public class PlantPositionRegistryModSystem2 : ModSystem, IPlantPositionRegistry
                 currentIndex = 0; // Loop back to start
             }
 
-            if (BlocksCheckedCount < offsetTable.Count) {
+            if (!countedBefore && BlocksCheckedCount < offsetTable.Count) {
                 BlocksCheckedCount++;
             }
         }
@@ -540,7 +546,7 @@ public class PlantPositionRegistryModSystem2 : ModSystem, IPlantPositionRegistry
                 var worldZ = HivePos.Z + dz;
                 var worldY = HivePos.Y + dy;
 
-                if (worldX == xz.X && worldZ == xz.Z && worldY < floorY) {
+                if (worldX == xz.X && worldZ == xz.Z && worldY < floorY && countedAhead.Add(i)) {
                     // The count is capped at the table size, so it can reach 1 early but never go
                     // above it.
                     if (BlocksCheckedCount < currentTable.Count) {

@@ -263,9 +263,15 @@ public class BlockEntityReusableBeehive : BlockEntityContainer, IModEntity
         if (scanning == 1f)
         {
             wasFullyScanned = true;
-            Api.GetPlantPositionRegistry().CropEvent -= OnCropEvent;
-            Api.GetPlantPositionRegistry().FlowerEvent -= OnFlowerEvent;
+            UnsubscribePlantEvents();
         }
+    }
+
+    private void UnsubscribePlantEvents()
+    {
+        if (Api.GetPlantPositionRegistry() is not { } registry) return;
+        registry.CropEvent -= OnCropEvent;
+        registry.FlowerEvent -= OnFlowerEvent;
     }
 
     private void UpdateBeePopulationAndHoney()
@@ -753,7 +759,8 @@ public class BlockEntityReusableBeehive : BlockEntityContainer, IModEntity
     /// </summary>
     private bool TryFindSwarmSpawnPosition(out BlockPos swarmPos, out string attachmentSide)
     {
-        stopwatch.Restart();
+        // A stopwatch of its own, so the tick's timing around this call is kept.
+        var stopwatch = Stopwatch.StartNew();
         swarmPos = Pos.Copy();
         attachmentSide = "down";
 
@@ -1429,6 +1436,7 @@ public class BlockEntityReusableBeehive : BlockEntityContainer, IModEntity
     public override void OnBlockRemoved()
     {
         base.OnBlockRemoved();
+        UnsubscribePlantEvents();
         Api.GetPlantPositionRegistry()?.UnregisterBeehive(Pos);
         Api.GetNorneRex()?.BeehiveRegistry.Unregister(Pos);
     }
@@ -1436,6 +1444,7 @@ public class BlockEntityReusableBeehive : BlockEntityContainer, IModEntity
     public override void OnBlockUnloaded()
     {
         base.OnBlockUnloaded();
+        UnsubscribePlantEvents();
         Api.GetPlantPositionRegistry()?.UnregisterBeehive(Pos);
         Api.GetNorneRex()?.BeehiveRegistry.Unregister(Pos);
     }

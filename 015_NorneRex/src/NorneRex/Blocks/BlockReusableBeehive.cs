@@ -614,9 +614,9 @@ namespace NorneRex.Blocks
 
             for (var i = 0; i < 8; i++)
             {
-                // The hit position is block-local. Each slot box is rotated by -rotY, the same
-                // rotation applied to the hive meshes in OnLoaded, before testing containment.
-                if (RotateBox(slotBoxes[i], -rotY).Contains(localHit.X, localHit.Y, localHit.Z))
+                // The hit position is block-local. Each slot box is rotated by rotY, as for the
+                // selection boxes, before testing containment.
+                if (RotateBox(slotBoxes[i], rotY).Contains(localHit.X, localHit.Y, localHit.Z))
                 {
                     return i;
                 }
