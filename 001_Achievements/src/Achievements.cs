@@ -103,9 +103,10 @@ namespace Achievements
                 }
 
                 // Keys compare without regard to case, so "Mod:Id" and "mod:id" count as the same
-                // entry and only the first is kept.
+                // entry and only the first is kept; an id already registered, by any mod, is
+                // skipped too.
                 string key = item.GetModDomain() + ":" + item.id;
-                if (!registeredKeys.Add(key))
+                if (!registeredKeys.Add(key) || GetAchievementFromID(item.id) != null)
                 {
                     continue;
                 }
@@ -115,8 +116,6 @@ namespace Achievements
                     jsonAchievements[item.criteriaType] = new List<AchievementJson>();
                 }
                 jsonAchievements[item.criteriaType].Add(item);
-                // Even when the key is new here, RegisterAchievement can still return an existing
-                // achievement with the same id; its sort order is then overwritten.
                 RegisterAchievement(item.GetModDomain(), item.id, GetGraphicCodeForAchievement(item)).WithSortOrder(item.orderInList);
             }
             // Sorting again places the new entries among the built-in ones by mod id and then by

@@ -256,7 +256,8 @@ namespace Achievements {
                 {
                     stack = right;
                 }
-                if (stack?.Item != null)
+                // Only a hardened ingot can be taken.
+                if (stack?.Item != null && (stack == left ? __instance.IsHardenedLeft : __instance.IsHardenedRight))
                 {
                     ResolveItemForCopperOrBronze(stack.Item, byPlayer);
                 }
@@ -375,10 +376,10 @@ namespace Achievements {
         {
             try
             {
-                // Slots are scanned from the highest index downward, and the first non-empty slot
-                // decides the outcome. Because of the breaks, at most one stack is examined,
-                // whatever it holds.
-                for (int i = __instance.bakeableCapacity - 1; i >= 0; i--)
+                // Slots are scanned from the fuel slot downward, as TryTake takes them, and the
+                // first non-empty slot decides the outcome. Because of the breaks, at most one
+                // stack is examined, whatever it holds.
+                for (int i = __instance.bakeableCapacity; i >= 0; i--)
                 {
                     if (i == __instance.bakeableCapacity && !__instance.FuelSlot.Empty && __instance.FuelSlot.Itemstack.Collectible.Attributes?.IsTrue("isClayOvenFuel") == true)
                     {

@@ -70,8 +70,9 @@ public class BlockCompostTumbler : Block
         {
             handTransformLastWrite = lastWrite;
             // A file that yields null falls back to the defaults instead of leaving a null
-            // transform.
-            handTransform = CreateHandTransform(capi.LoadModConfig<HandTransformConfig>(HandTransformConfigName) ?? DefaultHandTransformConfig());
+            // transform; one that fails to parse keeps the transform in use, or the defaults.
+            try { handTransform = CreateHandTransform(capi.LoadModConfig<HandTransformConfig>(HandTransformConfigName) ?? DefaultHandTransformConfig()); }
+            catch (Exception) { handTransform ??= CreateHandTransform(DefaultHandTransformConfig()); }
         }
 
         return handTransform;

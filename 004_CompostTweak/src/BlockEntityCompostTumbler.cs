@@ -293,12 +293,14 @@ public partial class BlockEntityCompostTumbler : BlockEntityContainer
 
     public override void OnBlockRemoved()
     {
+        inventoryDialog?.TryClose();
         DisposeMovingRenderer();
         base.OnBlockRemoved();
     }
 
     public override void OnBlockUnloaded()
     {
+        inventoryDialog?.TryClose();
         DisposeMovingRenderer();
         base.OnBlockUnloaded();
     }

@@ -294,8 +294,9 @@ public class ItemMineralFertilizer : Item
         SetFertilizerOverlay(farmland);
         itemslot.TakeOut(1);
         itemslot.MarkDirty();
-        world.PlaySoundAt(new AssetLocation("sounds/block/dirt"), farmlandPos, 0.25, player);
-        world.SpawnCubeParticles(farmlandPos, farmlandPos.ToVec3d().Add(0.5, 1, 0.5), 0.35f, 12, 0.7f, player);
+        // The client plays nothing itself, so the acting player hears and sees it from the server too.
+        world.PlaySoundAt(new AssetLocation("sounds/block/dirt"), farmlandPos, 0.25, null);
+        world.SpawnCubeParticles(farmlandPos, farmlandPos.ToVec3d().Add(0.5, 1, 0.5), 0.35f, 12, 0.7f, null);
         farmland.MarkDirty(true);
         world.BlockAccessor.MarkBlockDirty(farmlandPos);
     }

@@ -27,6 +27,8 @@ namespace wenvironmentalstabilitypatch
             // Removes only the patches registered under this ID, so patches from other mods stay
             // in place.
             harmony?.UnpatchAll(HarmonyID);
+            // The next world reads its own height.
+            PatchTemporalStability.worldHeight = -1;
         }
     }
 
@@ -48,8 +50,8 @@ namespace wenvironmentalstabilitypatch
             AccessTools.FieldRefAccess<SystemTemporalStability, float>("modGlitchStrength");
 
         // Stays -1 until a block accessor is available. It is static, so it is shared by every
-        // SystemTemporalStability instance and is read only once per process.
-        private static int worldHeight = -1;   // Cache the world height
+        // SystemTemporalStability instance and is read once per world.
+        internal static int worldHeight = -1;   // Cache the world height
 
         /// <summary>
         /// Prefix that replaces the original method entirely.

@@ -226,6 +226,12 @@ namespace Parts.Tests
             block.OnBeforeRender(capi, new ItemStack(block), EnumItemRenderTarget.HandTpOff, ref info);
             Assert.Equal(0.9f, info.Transform.Scale);
             Assert.Equal(1f, info.Transform.Translation.X);
+
+            // A save with a syntax error keeps the transform in use.
+            File.WriteAllText(path, "{ \"Scale\": ");
+            File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddMinutes(2));
+            block.OnBeforeRender(capi, new ItemStack(block), EnumItemRenderTarget.HandTp, ref info);
+            Assert.Equal(0.9f, info.Transform.Scale);
         }
     }
 }

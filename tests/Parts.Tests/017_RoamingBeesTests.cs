@@ -92,6 +92,21 @@ namespace Parts.Tests
         }
 
         [Fact]
+        public void AFlightVisitsEachListedPlantOnce()
+        {
+            var pos = new BlockPos(880, 10, 700);
+            Ba.SetBlock(Get("flower-lupine").Id, pos.AddCopy(2, 0, 2));
+            var plants = new List<System.Numerics.Vector3> { new(2.5f, 0.5f, 2.5f) };
+            for (int flight = 0; flight < 20; flight++)
+            {
+                var path = RoamingBees.Particles.BeePathGeneration.GeneratePath(Ba, pos, new(0.5f, 0.5f, 0.5f), new(0, 0, -1), plants);
+                // One visit is 3 to 9 points at the plant.
+                Assert.InRange(path.Count(p => Math.Floor(p.Position.X) == 2 && Math.Floor(p.Position.Z) == 2), 3, 9);
+            }
+            Ba.SetBlock(0, pos.AddCopy(2, 0, 2));
+        }
+
+        [Fact]
         public void ASwarmHasBeesHoveringAtItsFace()
         {
             var host = Program.Host;

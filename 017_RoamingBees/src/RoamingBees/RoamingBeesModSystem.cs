@@ -154,9 +154,9 @@ public class RoamingBeesModSystem : ModSystem
         if (domain != lang_domain) return;
         try
         {
-            // Reloads from disk first so the changed setting is applied on top of the stored
-            // values, not a stale instance.
-            if (api != null)
+            // The server reloads from disk first so the changed setting is applied on top of the
+            // stored values, not a stale instance; a client keeps the settings the server sent.
+            if (api?.Side == EnumAppSide.Server)
                 Config.Instance = api.LoadModConfig<Config>(config_filename) ?? Config.Instance;
 
             setting.AssignSettingValue(Config.Instance);

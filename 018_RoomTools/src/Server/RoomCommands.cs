@@ -347,8 +347,9 @@ internal class RoomCommands
         // Rebuild the highlight shortly after clearing
         _sapi.World.RegisterCallback(_ =>
         {
-            // The callback runs later, so the state is fetched again here; the player may have
-            // disconnected and had their entry removed.
+            // The callback runs later, so the state is fetched again here; a player who has
+            // disconnected meanwhile gets no highlight and no new entry.
+            if (!_sapi.World.AllOnlinePlayers.Contains(player)) return;
             var state = _playerStates.GetOrAdd(player.PlayerUID, _ => new PerPlayerRoomState());
 
             // Always clear cache so highlights reflect current block state.

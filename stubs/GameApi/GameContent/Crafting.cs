@@ -71,13 +71,15 @@ namespace Vintagestory.GameContent
     {
         public ItemStack ContentsLeft, ContentsRight;
         public int QuantityMolds = 1;
+        /// <summary>Whether each half's metal has set; liquid metal is not taken.</summary>
+        public bool IsHardenedLeft = true, IsHardenedRight = true;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool TryTakeIngot(IPlayer byPlayer, Vec3d hitPosition)
         {
             bool left = ContentsLeft != null && (hitPosition.X < 0.5 || QuantityMolds == 1);
             ItemStack stack = left ? ContentsLeft : ContentsRight;
-            if (stack == null || !byPlayer.InventoryManager.TryGiveItemstack(stack, true)) return false;
+            if (stack == null || !(left ? IsHardenedLeft : IsHardenedRight) || !byPlayer.InventoryManager.TryGiveItemstack(stack, true)) return false;
             if (left) ContentsLeft = null; else ContentsRight = null;
             return true;
         }
@@ -118,8 +120,9 @@ namespace Vintagestory.GameContent
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool TryTake(IPlayer byPlayer)
         {
-            for (int i = bakeableCapacity - 1; i >= 0; i--)
+            for (int i = bakeableCapacity; i >= 0; i--)
             {
+                if (i == bakeableCapacity && FuelSlot.Itemstack?.Collectible.Attributes?.IsTrue("isClayOvenFuel") == true) continue;
                 if (ovenInv[i].Empty) continue;
                 byPlayer.InventoryManager.TryGiveItemstack(ovenInv[i].TakeOutWhole(), true);
                 return true;

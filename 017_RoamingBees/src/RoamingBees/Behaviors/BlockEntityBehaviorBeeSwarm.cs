@@ -168,14 +168,14 @@ public class BlockEntityBehaviorBeeSwarm : BlockEntityBehavior, IBeeSpawnHandler
                     break;
                 case "up":
                     x = minV.X + (float)random.NextDouble() * (maxV.X - minV.X);
-                    y = maxV.Y;
+                    y = minV.Y;
                     z = minV.Z + (float)random.NextDouble() * (maxV.Z - minV.Z);
                     break;
-                // Any side other than the five named ones, including "down", samples the bottom
+                // Any side other than the five named ones, including "down", samples the top
                 // face.
                 default:
                     x = minV.X + (float)random.NextDouble() * (maxV.X - minV.X);
-                    y = minV.Y;
+                    y = maxV.Y;
                     z = minV.Z + (float)random.NextDouble() * (maxV.Z - minV.Z);
                     break;
             }
@@ -497,8 +497,8 @@ public class BlockEntityBehaviorBeeSwarm : BlockEntityBehavior, IBeeSpawnHandler
                 case "south": swarmNormal = new Vector3(0, 0, -1); break;
                 case "east": swarmNormal = new Vector3(-1, 0, 0); break;
                 case "west": swarmNormal = new Vector3(1, 0, 0); break;
-                case "up": swarmNormal = new Vector3(0, 1, 0); break;
-                case "down": swarmNormal = new Vector3(0, -1, 0); break;
+                case "up": swarmNormal = new Vector3(0, -1, 0); break;
+                case "down": swarmNormal = new Vector3(0, 1, 0); break;
             }
 
             foreach (var cuboid in shapeElements)
@@ -800,8 +800,8 @@ public class BlockEntityBehaviorBeeSwarm : BlockEntityBehavior, IBeeSpawnHandler
             "east" => new Vector3(-1, 0, 0),
             "south" => new Vector3(0, 0, -1),
             "west" => new Vector3(1, 0, 0),
-            "down" => new Vector3(0, -1, 0),
-            "up" => new Vector3(0, 1, 0),
+            "down" => new Vector3(0, 1, 0),
+            "up" => new Vector3(0, -1, 0),
             _ => new Vector3(0, 0, 1)
         };
     }

@@ -25,7 +25,7 @@ public class BlockEntityBehaviorRoamingBees : BlockEntityBehavior, IBeeSpawnHand
 {
     private const float spawn_cooldown_seconds = 1.5f;
 
-    private static readonly Random random = new Random();
+    private static readonly Random random = Random.Shared;
 
     private readonly List<InternalBeeParticle> activeBees = [];
 
@@ -293,9 +293,10 @@ public class BlockEntityBehaviorRoamingBees : BlockEntityBehavior, IBeeSpawnHand
         var bee = new InternalBeeParticle(entrancePosition, GetFrontDirection(facing),
             packet.Path.Select(x => x.ToPoint()).ToArray(), BeeRole.Forager, entrancePosition, packet);
 
-        // Client-side bees are not added to GlobalActiveBees here, while despawns in Update
+        // Client-side bees count in the client's GlobalActiveBees too, as despawns in Update
         // decrement it on both sides.
         activeBees.Add(bee);
+        if (modSystem != null) modSystem.GlobalActiveBees++;
 
         if (catchup)
         {

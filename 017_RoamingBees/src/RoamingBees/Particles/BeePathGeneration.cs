@@ -214,6 +214,8 @@ public static class BeePathGeneration
                 // No plant left to pick; this bee is stuck! Quit.
                 return;
             }
+            // The listed position, which is what marks the plant used.
+            Vector3 listedPosition = blockCenter_1;
 
             var (plantOffset, plantSize) = GetPlantOffsetAndSize(blockAccessor, blockCenter_1, hiveWorldPos);
             if (plantSize.HasValue && plantOffset.HasValue)
@@ -230,7 +232,7 @@ public static class BeePathGeneration
             {
                 // The plant is marked used only after a route to it is found, so a failed plant
                 // can be picked again on a later visit.
-                used_plants.Add(blockCenter_1);
+                used_plants.Add(listedPosition);
 
                 if (waypoint != null)
                 {

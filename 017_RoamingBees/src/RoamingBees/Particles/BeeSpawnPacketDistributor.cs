@@ -148,7 +148,7 @@ internal class BeeSpawnPacketDistributor
 
     public void Clear()
     {
-        // Only the spawn handlers are cleared here; catch-up handlers stay registered.
         spawnHandlers.Clear();
+        catchupHandlers.Clear();
     }
 }

@@ -99,8 +99,8 @@ namespace RoamingBees.Util
                 "south" => new Vector3(0, 0, -1),
                 "east" => new Vector3(-1, 0, 0),
                 "west" => new Vector3(1, 0, 0),
-                "up" => new Vector3(0, 1, 0),
-                "down" => new Vector3(0, -1, 0),
+                "up" => new Vector3(0, -1, 0),
+                "down" => new Vector3(0, 1, 0),
                 _ => new Vector3(0, 0, 1)
             };
             var inwardDir = inward;
