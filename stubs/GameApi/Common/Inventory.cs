@@ -67,7 +67,7 @@ namespace Vintagestory.API.Common
         {
             InventoryID = inventoryID;
             Api = api;
-            foreach (ItemSlot slot in this) slot.Itemstack?.ResolveBlockOrItem(api.World);
+            if (api != null) foreach (ItemSlot slot in this) slot.Itemstack?.ResolveBlockOrItem(api.World);
         }
 
         public int GetSlotId(ItemSlot slot)
