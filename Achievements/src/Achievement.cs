@@ -34,7 +34,7 @@ public class Achievement {
     internal void SetAchievementGot(Entity entity, bool got) {
         // Reuses the stored "achievements" tree when present so other goals' flags survive; a
         // fresh tree is only made for the first unlock on this entity.
-        TreeAttribute achievements = (TreeAttribute)(entity.WatchedAttributes.GetTreeAttribute("achievements") as TreeAttribute ?? new TreeAttribute());
+        TreeAttribute achievements = entity.WatchedAttributes.GetTreeAttribute("achievements") as TreeAttribute ?? new TreeAttribute();
         achievements.SetBool(achievementID, got);
         // Writing the tree back and marking the path dirty is what gets the change synced to
         // clients; setting the bool alone would not be sent.

@@ -50,7 +50,7 @@ namespace Achievements
 
             List<Achievement> allAchievements = Achievements.GetAllAchievements();
             // The unlocked count in the title covers all achievements, whatever tab is selected.
-            int realAchievementCount = allAchievements.Count((Achievement achievement) => achievement.IsAchievementGot(PlayerEntity));
+            int unlockedAchievementCount = allAchievements.Count((Achievement achievement) => achievement.IsAchievementGot(PlayerEntity));
             List<string> orderedModCategories = new List<string>(Achievements.GetModCategories());
             // Built-in achievements come first, then lore, then every other mod sorted by name
             // without regard to case.
@@ -67,7 +67,7 @@ namespace Achievements
             currentTabIndex = currentCategoryIndex;
             GuiTab[] tabs = new GuiTab[orderedModCategories.Count];
             double widestTab = 0;
-            double myGuiScaledNumber = GuiElement.scaled(6);
+            double tabPadding = GuiElement.scaled(6);
             for (int i = 0; i < orderedModCategories.Count; i++)
             {
                 string category = orderedModCategories[i];
@@ -81,7 +81,7 @@ namespace Achievements
                     };
                     // Tab width comes from the text width at size 18, plus 18 px and twice a
                     // scaled 6 px of padding.
-                    widestTab = Math.Max(CairoFont.WhiteDetailText().WithFontSize(18).GetTextExtents(tabs[i].Name).Width + 18 + (myGuiScaledNumber * 2), widestTab);
+                    widestTab = Math.Max(CairoFont.WhiteDetailText().WithFontSize(18).GetTextExtents(tabs[i].Name).Width + 18 + (tabPadding * 2), widestTab);
                 }
             }
 
@@ -131,12 +131,11 @@ namespace Achievements
             }
 
             composer = composer.AddInset(achievementsBounds, 3, 0.75f);
-            composer.AddDialogTitleBar(Lang.Get("achievements:achievementsjournal", realAchievementCount, allAchievements.Count), new Action(CloseIconPressed));
+            composer.AddDialogTitleBar(Lang.Get("achievements:achievementsjournal", unlockedAchievementCount, allAchievements.Count), new Action(CloseIconPressed));
             // Stored before the clipped rows are added so that later lookups by name find this
             // composer.
             Composers["achList"] = composer;
-            GuiComposer myComposer = Composers["achList"];
-            myComposer.BeginClip(insetBounds);
+            composer.BeginClip(insetBounds);
             ElementBounds row = ElementBounds.Fixed(0, 0, insetBounds.fixedWidth, RowHeight).WithParent(topChild);
             int currentIndex = 0;
             string selectedCategory = orderedModCategories[currentCategoryIndex];
@@ -156,9 +155,9 @@ namespace Achievements
                 ElementBounds iconBounds = row.FlatCopy().WithFixedOffset(6, 8).WithFixedSize(IconSize, IconSize);
                 ElementBounds titleBounds = row.FlatCopy().WithFixedOffset(textLeft, 8).WithFixedSize(textWidth, 24);
                 ElementBounds descBounds = row.FlatCopy().WithFixedOffset(textLeft, 34).WithFixedSize(textWidth, 26);
-                myComposer.AddInteractiveElement(
+                composer.AddInteractiveElement(
                             new GuiElementDynamicInset(
-                                myComposer.Api,
+                                composer.Api,
                                 row.FlatCopy(),
                                 4,
                                 isUnlocked ? 0.75f : 0.5f
@@ -166,7 +165,7 @@ namespace Achievements
                         );
                 // Locked entries get an empty slot, so their item icon is hidden.
                 DummySlot icon = isUnlocked ? achievement.GetDummySlot(capi) : new DummySlot();
-                myComposer.AddInteractiveElement(new GuiElementAchievementIcon(
+                composer.AddInteractiveElement(new GuiElementAchievementIcon(
                     capi,
                     iconBounds,
                     icon,
@@ -174,30 +173,30 @@ namespace Achievements
                     GetIconScaleOverride(achievement)
                 ));
 
-                myComposer.AddDynamicText(achievement.GetReadableName(),
+                composer.AddDynamicText(achievement.GetReadableName(),
                     font: CairoFont.WhiteSmallishText(),
                     bounds: titleBounds);
-                myComposer.AddDynamicText(achievement.GetDescription(isUnlocked), CairoFont.WhiteSmallText(), descBounds);
+                composer.AddDynamicText(achievement.GetDescription(isUnlocked), CairoFont.WhiteSmallText(), descBounds);
 
                 string hoverText = $"<strong>{achievement.GetReadableName()}</strong><br>{achievement.GetDetailedDescription(isUnlocked, capi.World)}";
 
-                myComposer.AddInteractiveElement(new GuiElementHoverText(capi, hoverText, CairoFont.WhiteSmallText(), 480, row.FlatCopy()));
+                composer.AddInteractiveElement(new GuiElementHoverText(capi, hoverText, CairoFont.WhiteSmallText(), 480, row.FlatCopy()));
 
                 row = row.BelowCopy(0, RowSpacing);
             }
-            myComposer.EndClip();
-            myComposer.AddVerticalScrollbar(OnNewScrollbarvalue, scrollbarBounds, "scrollbar");
+            composer.EndClip();
+            composer.AddVerticalScrollbar(OnNewScrollbarvalue, scrollbarBounds, "scrollbar");
             // Content height is row pitch times visible rows; for example, 10 rows give (68 + 6) ×
             // 10 = 740.
-            myComposer.GetScrollbar("scrollbar").SetHeights((float) insetBounds.fixedHeight, (float)((RowHeight + RowSpacing) * currentIndex));
-            myComposer.GetScrollbar("scrollbar").SetScrollbarPosition(0);
-            myComposer.AddRichtext(Lang.Get("achievements:donateat"), CairoFont.WhiteSmallText(), footerBounds);
+            composer.GetScrollbar("scrollbar").SetHeights((float) insetBounds.fixedHeight, (float)((RowHeight + RowSpacing) * currentIndex));
+            composer.GetScrollbar("scrollbar").SetScrollbarPosition(0);
+            composer.AddRichtext(Lang.Get("achievements:donateat"), CairoFont.WhiteSmallText(), footerBounds);
 
 
             Composers["achList"].Compose(true);
             // The heights are set again after Compose, so the scrollbar reflects the final content
             // height.
-            myComposer.GetScrollbar("scrollbar").SetHeights((float) insetBounds.fixedHeight, (float)((RowHeight + RowSpacing) * currentIndex));
+            composer.GetScrollbar("scrollbar").SetHeights((float) insetBounds.fixedHeight, (float)((RowHeight + RowSpacing) * currentIndex));
 
 
         }

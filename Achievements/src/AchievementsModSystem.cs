@@ -334,22 +334,22 @@ public class AchievementsModSystem : ModSystem
 	public void LoadJsonAchievements(ICoreAPI api)
 	{
 		//Load json achievements
-		var bytes = api.Assets.GetMany<JToken>(api.Logger, achievements.Code);
+		var files = api.Assets.GetMany<JToken>(api.Logger, achievements.Code);
 		int loaded = 0;
 
 		var loadedAchievements = new List<AchievementJson>();
 
-		foreach (var one in bytes)
+		foreach (var file in files)
 		{
-			if (one.Value is JObject)
+			if (file.Value is JObject)
 			{
 				try
 				{
 					// The asset's domain is passed in so that unprefixed codes resolve to the
 					// file's own mod. A null result is turned into an exception so it is logged
 					// like any other parse failure.
-					var achievement = one.Value.ToObject<AchievementJson>(one.Key.Domain) ?? throw new InvalidOperationException("Achievement json resolved to null."); ;
-					achievement.SetModDomain(one.Key.Domain);
+					var achievement = file.Value.ToObject<AchievementJson>(file.Key.Domain) ?? throw new InvalidOperationException("Achievement json resolved to null.");
+					achievement.SetModDomain(file.Key.Domain);
 					// Achievements whose required mod is not enabled are skipped without any error
 					// and are not counted.
 					if (!ShouldLoadAchievement(api, achievement))
@@ -362,23 +362,23 @@ public class AchievementsModSystem : ModSystem
 				}
 				catch
 				{
-					api.World.Logger.Error("Failed to load an achievement inside " + one.Key + "!");
+					api.World.Logger.Error("Failed to load an achievement inside " + file.Key + "!");
 				}
 				// An object file holds a single achievement. The continue keeps it out of the
 				// array branch below.
 				continue;
 			}
 
-			if (one.Value is JArray)
+			if (file.Value is JArray)
 			{
 				// In an array file each element is parsed alone, so one bad entry is logged and
 				// the rest still load.
-				foreach (var mtype in (one.Value as JArray))
+				foreach (var entry in file.Value)
 				{
 					try
 					{
-						var achievement = mtype.ToObject<AchievementJson>(one.Key.Domain) ?? throw new InvalidOperationException("Achievement json resolved to null.");
-						achievement.SetModDomain(one.Key.Domain);
+						var achievement = entry.ToObject<AchievementJson>(file.Key.Domain) ?? throw new InvalidOperationException("Achievement json resolved to null.");
+						achievement.SetModDomain(file.Key.Domain);
 						if (!ShouldLoadAchievement(api, achievement))
 						{
 							continue;
@@ -389,7 +389,7 @@ public class AchievementsModSystem : ModSystem
 					}
 					catch
 					{
-						api.World.Logger.Error("Failed to load an achievement inside " + one.Key + "!");
+						api.World.Logger.Error("Failed to load an achievement inside " + file.Key + "!");
 					}
 				}
 			}
@@ -397,9 +397,9 @@ public class AchievementsModSystem : ModSystem
 
 		Achievements.SetupLoadedJsonAchievements(api, loadedAchievements);
 
-		// "loaded" counts achievements and bytes.Count counts files. For example, two files
+		// "loaded" counts achievements and files.Count counts files. For example, two files
 		// holding 1 and 4 valid entries log "5 achievements loaded from 2 files".
-		api.World.Logger.Event("{0} achievements loaded from {1} files", loaded, bytes.Count);
+		api.World.Logger.Event("{0} achievements loaded from {1} files", loaded, files.Count);
 		api.World.Logger.StoryEvent(Lang.Get("Great tasks..."));
 	}
 

@@ -335,16 +335,16 @@ namespace Achievements {
             }
         }
 
-        public static void ResolveItemForCopperOrBronze (Item i, IPlayer player)
+        public static void ResolveItemForCopperOrBronze (Item item, IPlayer player)
         {
             // The "material" variant takes priority and "metal" is only consulted when material is
             // absent or blank. Items with neither variant give no achievement.
             string? materialType = null;
-            if (i.Variant != null && i.Variant.TryGetValue("material", out var material))
+            if (item.Variant != null && item.Variant.TryGetValue("material", out var material))
             {
                 materialType = material;
             }
-            if (string.IsNullOrWhiteSpace(materialType) && i.Variant != null && i.Variant.TryGetValue("metal", out var metal))
+            if (string.IsNullOrWhiteSpace(materialType) && item.Variant != null && item.Variant.TryGetValue("metal", out var metal))
             {
                 materialType = metal;
             }
@@ -486,7 +486,7 @@ namespace Achievements {
                 CheckForLongFallAchievement(__instance, damageSourceForDeath);
                 CheckForPackLeaderAch(__instance, reason, damageSourceForDeath);
                 CheckForGoliathAch(__instance, reason, damageSourceForDeath);
-                DoEntityKilledJSONAchievment(__instance, reason, damageSourceForDeath);
+                DoEntityKilledJSONAchievement(__instance, reason, damageSourceForDeath);
             }
             catch {
             }
@@ -536,7 +536,7 @@ namespace Achievements {
             }
         }
 
-        private static void DoEntityKilledJSONAchievment(EntityAgent __instance, EnumDespawnReason reason, DamageSource damageSourceForDeath)
+        private static void DoEntityKilledJSONAchievement(EntityAgent __instance, EnumDespawnReason reason, DamageSource damageSourceForDeath)
         {
             if (__instance == null || __instance.Code == null) {
                 return;
@@ -807,27 +807,27 @@ namespace Achievements {
         {
             // client player inventory manager is always going to be called before server manager, so only do checks for server manager
             if (__instance is Vintagestory.Client.NoObf.ClientPlayerInventoryManager || target == null || target.Collectible == null || target.Collectible.Code.FirstCodePart() != "mushroom") return;
-            List<string> flowerPlantCodes = new List<string>();
+            List<string> mushroomCodes = new List<string>();
             foreach (InventoryBase? inventory in __instance.Inventories.Values)
             {
                 if (inventory is InventoryBasePlayer && inventory is not Vintagestory.Common.InventoryPlayerCreative)
                 {
                     foreach (var slot in inventory)
                     {
-                        if (slot.Itemstack != null && slot.Itemstack.Collectible != null && slot.Itemstack.Collectible.Code.FirstCodePart() == "mushroom" && !flowerPlantCodes.Contains(slot.Itemstack.Collectible.Code.Path))
+                        if (slot.Itemstack != null && slot.Itemstack.Collectible != null && slot.Itemstack.Collectible.Code.FirstCodePart() == "mushroom" && !mushroomCodes.Contains(slot.Itemstack.Collectible.Code.Path))
                         {
-                            flowerPlantCodes.Add(slot.Itemstack.Collectible.Code.Path);
+                            mushroomCodes.Add(slot.Itemstack.Collectible.Code.Path);
                         }
                     }
                 }
             }
             // Both tiers are evaluated on every call, so reaching 15 distinct mushrooms in one
             // step unlocks both achievements.
-            if (flowerPlantCodes.Count >= 8)
+            if (mushroomCodes.Count >= 8)
             {
                 __instance.player.Entity.GetBehavior<EntityBehaviorAchievements>()?.UnlockAchievement(Achievements.mushroomPicker);
             }
-            if (flowerPlantCodes.Count >= 15)
+            if (mushroomCodes.Count >= 15)
             {
                 __instance.player.Entity.GetBehavior<EntityBehaviorAchievements>()?.UnlockAchievement(Achievements.mushroomParadise);
             }
@@ -1276,9 +1276,9 @@ namespace Achievements {
                             if (inventory is InventoryBasePlayer && inventory is not Vintagestory.Common.InventoryPlayerCreative) {
                                 foreach (var slot in inventory) {
                                     if (slot.Itemstack != null && slot.Itemstack.Collectible != null) {
-                                        foreach (string requirement2 in json.criteriaData) {
-                                            if (slot.Itemstack.Collectible.WildCardMatch(new AssetLocation(requirement2))) {
-                                                hasMatchingRequirements[requirement2] = true;
+                                        foreach (string criterion in json.criteriaData) {
+                                            if (slot.Itemstack.Collectible.WildCardMatch(new AssetLocation(criterion))) {
+                                                hasMatchingRequirements[criterion] = true;
                                             }
                                         }
                                     }

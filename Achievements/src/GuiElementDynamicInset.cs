@@ -21,22 +21,22 @@ namespace Achievements
         public override void ComposeElements(Context ctx, ImageSurface surface)
         {
             Bounds.CalcWorldBounds();
-            ImageSurface surface2 = new ImageSurface(Format.Argb32, (int)Bounds.InnerWidth + depth * 4, (int)Bounds.InnerHeight + depth * 4);
-            Context ctx2 = genContext(surface2);
-            ctx2.Save();
-            ctx2.Translate(-Bounds.drawX + depth * 2, -Bounds.drawY + depth * 2);
+            ImageSurface insetSurface = new ImageSurface(Format.Argb32, (int)Bounds.InnerWidth + depth * 4, (int)Bounds.InnerHeight + depth * 4);
+            Context insetCtx = genContext(insetSurface);
+            insetCtx.Save();
+            insetCtx.Translate(-Bounds.drawX + depth * 2, -Bounds.drawY + depth * 2);
 			if (brightness < 1f)
 			{
-				ctx2.SetSourceRGBA(0.0, 0.0, 0.0, 1f - brightness);
-				GuiElement.Rectangle(ctx2, Bounds);
-				ctx2.Fill();
+				insetCtx.SetSourceRGBA(0.0, 0.0, 0.0, 1f - brightness);
+				GuiElement.Rectangle(insetCtx, Bounds);
+				insetCtx.Fill();
 			}
-			base.EmbossRoundRectangleElement(ctx2, Bounds, true, depth);
-			ctx2.Restore();
-			surface2.Finish();
-			base.generateTexture(surface2, ref insetTexture);
-			ctx2.Dispose();
-			surface2.Dispose();
+			base.EmbossRoundRectangleElement(insetCtx, Bounds, true, depth);
+			insetCtx.Restore();
+			insetSurface.Finish();
+			base.generateTexture(insetSurface, ref insetTexture);
+			insetCtx.Dispose();
+			insetSurface.Dispose();
 		}
 
 		public override void RenderInteractiveElements(float deltaTime)

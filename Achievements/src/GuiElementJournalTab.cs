@@ -28,16 +28,16 @@ internal class GuiElementJournalTab : GuiElement
         Bounds.CalcWorldBounds();
         int textureWidth = Math.Max(1, (int)Bounds.InnerWidth);
         int textureHeight = Math.Max(1, (int)Bounds.InnerHeight);
-        ImageSurface surface2 = new ImageSurface(Format.Argb32, textureWidth, textureHeight);
-        Context ctx2 = genContext(surface2);
-        ctx2.Save();
-        DrawBackground(ctx2, textureWidth, textureHeight);
-        DrawText(ctx2, textureHeight);
-        ctx2.Restore();
-        surface2.Finish();
-        generateTexture(surface2, ref texture, true);
-        ctx2.Dispose();
-        surface2.Dispose();
+        ImageSurface tabSurface = new ImageSurface(Format.Argb32, textureWidth, textureHeight);
+        Context tabCtx = genContext(tabSurface);
+        tabCtx.Save();
+        DrawBackground(tabCtx, textureWidth, textureHeight);
+        DrawText(tabCtx, textureHeight);
+        tabCtx.Restore();
+        tabSurface.Finish();
+        generateTexture(tabSurface, ref texture, true);
+        tabCtx.Dispose();
+        tabSurface.Dispose();
     }
 
     // Used to draw the tab.
@@ -60,8 +60,8 @@ internal class GuiElementJournalTab : GuiElement
     // Draws the texture inside the tab.
     private void DrawBackground(Context ctx, int width, int height)
     {
-        double red = active ? 0.45D : 0.18D;
-        ctx.SetSourceRGBA(0.06, 0.045, 0.03, red);
+        double alpha = active ? 0.45D : 0.18D;
+        ctx.SetSourceRGBA(0.06, 0.045, 0.03, alpha);
         ctx.Rectangle(0.5, 0.5, width - 1, height - 1);
         ctx.FillPreserve();
         if (active)
