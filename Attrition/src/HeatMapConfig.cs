@@ -7,15 +7,14 @@ namespace Attrition;
 public record HeatMapConfig
 {
     // ── Accumulation ──────────────────────────────────────────────────
-    /// <summary>Confirmed kills in a neighbourhood (weighted 80/20) where the failure attractor
-    /// <c>(2 · (1 − pOpp) · (1 − pTool))</c> reaches saturation. Lower values make the landscape
-    /// flag a tool as high-leverage sooner.</summary>
+    /// <summary>Weighted kills in a neighbourhood (the chunk itself, then its inner and outer
+    /// rings) at which the chunk's heat reaches 1. Lower values make heat build sooner.</summary>
     public float KillsToSuppress { get; init; } = 30f;
-    public float BuildExponent { get; init; } = 3f;   // exponent on the slice-local score in the build model
+    public float BuildExponent { get; init; } = 3f;   // heat = (kills / KillsToSuppress)^BuildExponent
     public float KernelInnerWeight { get; init; } = 0.8f;
     public float KernelOuterWeight { get; init; } = 0.6f;
 
-    // ── Decay (Temperature-half) ──────────────────────────────────────
+    // ── Decay ───────────────────────────────────────────────────────
     public int DecayDelayTicks { get; init; } = 120;
     /// <summary>
     /// Decay starts only after DecayDelayTicks have elapsed.

@@ -233,12 +233,12 @@ namespace Attrition
             {
                 // The clamp stops Pow from being applied to a negative base once heat has
                 // overshot.
-                float torundness = Math.Max(0f, 1f - heat);
+                float lost = Math.Max(0f, 1f - heat);
                 // Decay per tick grows with the heat already lost. At full heat the multiplier is
                 // only floorFrac, so with the defaults the first step is 0.025 × baseRate. The
                 // floor keeps that first step from being zero when the exponent is high.
-                float d = floorFrac + (1f - floorFrac) * MathF.Pow(torundness, exp);
-                heat -= baseRate * d;
+                float decayFactor = floorFrac + (1f - floorFrac) * MathF.Pow(lost, exp);
+                heat -= baseRate * decayFactor;
                 if (heat <= 0f)
                 {
                     return k;
