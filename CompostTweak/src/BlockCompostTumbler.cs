@@ -82,9 +82,9 @@ public class BlockCompostTumbler : Block
     {
         return new ModelTransform
         {
-            Translation = new Vintagestory.API.MathTools.Vec3f(config.X, config.Y, config.Z),
-            Rotation = new Vintagestory.API.MathTools.Vec3f(config.RotX, config.RotY, config.RotZ),
-            Origin = new Vintagestory.API.MathTools.Vec3f(0.5f, 0.5f, 0.5f),
+            Translation = new Vec3f(config.X, config.Y, config.Z),
+            Rotation = new Vec3f(config.RotX, config.RotY, config.RotZ),
+            Origin = new Vec3f(0.5f, 0.5f, 0.5f),
             Scale = config.Scale
         };
     }

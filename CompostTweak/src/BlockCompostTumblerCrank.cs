@@ -11,21 +11,21 @@ public class BlockCompostTumblerCrank : Block
         BlockEntityCompostTumbler? tumbler = GetTumbler(world, blockSel?.Position);
         if (tumbler == null) return false;
 
-        // -1 tells the tumbler the interaction came through the crank rather than a selection box
-        // of its own.
-        tumbler.OnPlayerInteract(byPlayer, -1);
+        // The crank's index tells the tumbler the interaction came through the crank rather than a
+        // selection box of its own.
+        tumbler.OnPlayerInteract(byPlayer, BlockEntityCompostTumbler.CrankProxySelectionBoxIndex);
         return true;
     }
 
     public override bool OnBlockInteractStep(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
     {
         BlockEntityCompostTumbler? tumbler = GetTumbler(world, blockSel?.Position);
-        return tumbler != null && tumbler.OnPlayerInteractStep(secondsUsed, byPlayer, -1);
+        return tumbler != null && tumbler.OnPlayerInteractStep(secondsUsed, byPlayer, BlockEntityCompostTumbler.CrankProxySelectionBoxIndex);
     }
 
     public override void OnBlockInteractStop(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
     {
-        GetTumbler(world, blockSel?.Position)?.OnPlayerInteractStop(secondsUsed, byPlayer, -1);
+        GetTumbler(world, blockSel?.Position)?.OnPlayerInteractStop(secondsUsed, byPlayer, BlockEntityCompostTumbler.CrankProxySelectionBoxIndex);
     }
 
     public override bool OnBlockInteractCancel(float secondsUsed, IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, EnumItemUseCancelReason cancelReason)
@@ -33,7 +33,7 @@ public class BlockCompostTumblerCrank : Block
         BlockEntityCompostTumbler? tumbler = GetTumbler(world, blockSel?.Position);
         if (tumbler == null) return false;
 
-        tumbler.OnPlayerInteractCancel(secondsUsed, byPlayer, -1);
+        tumbler.OnPlayerInteractCancel(secondsUsed, byPlayer, BlockEntityCompostTumbler.CrankProxySelectionBoxIndex);
         return true;
     }
 

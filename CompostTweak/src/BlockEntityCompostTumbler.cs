@@ -55,7 +55,7 @@ public partial class BlockEntityCompostTumbler : BlockEntityContainer
     /// </summary>
     private float crankInteractionStartProgress;
     private CompostTumblerMovingRenderer? movingRenderer;
-    private static readonly AssetLocation MovingShapeLocation = new("ralnerel", "shapes/block/wood/composttumbler.json");
+    private static readonly AssetLocation MovingShapeLocation = new(CompostTweakModSystem.ModId, "shapes/block/wood/composttumbler.json");
 
     public override InventoryBase Inventory => inventory!;
     public override string InventoryClassName => TumblerInventoryClassName;
@@ -326,7 +326,7 @@ public partial class BlockEntityCompostTumbler : BlockEntityContainer
         }
 
         int loadedSlots = CountFilledSlots();
-        dsc.AppendLine(loadedSlots == 0 ? "Empty" : $"Loaded slots: {loadedSlots}/4");
+        dsc.AppendLine(loadedSlots == 0 ? "Empty" : $"Loaded slots: {loadedSlots}/{InventorySlotCount}");
     }
 
     public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldAccessForResolve)
@@ -594,10 +594,10 @@ public partial class BlockEntityCompostTumbler : BlockEntityContainer
                 return false;
             }
 
-            var unitOutput = ((JsonItemStack)recipe.Output!).ResolvedItemStack;
+            var unitOutput = recipe.Output!.ResolvedItemStack;
             // Example: 24 items with 8 per batch and 2 output per batch gives 3 batches and 6
             // compost, which must fit in one stack.
-            int outputPerBatch = Math.Max(1, ((JsonItemStack)recipe.Output!).StackSize);
+            int outputPerBatch = Math.Max(1, recipe.Output!.StackSize);
             int slotBatches = slot.StackSize / quantityPerBatch;
             int slotOutput = slotBatches * outputPerBatch;
             int maxOutput = unitOutput.Collectible.MaxStackSize;
@@ -854,14 +854,14 @@ public partial class BlockEntityCompostTumbler : BlockEntityContainer
     /// Keeps elements whose name matches and, for the rest, only those that still have matching
     /// children. The clone from Shape.Clone is changed in place.
     /// </summary>
-    private static ShapeElement[] FilterShapeElements(ShapeElement[]? elements, System.Func<string, bool> include)
+    private static ShapeElement[] FilterShapeElements(ShapeElement[]? elements, Func<string, bool> include)
     {
         if (elements == null)
         {
             return [];
         }
 
-        var filtered = new System.Collections.Generic.List<ShapeElement>();
+        var filtered = new List<ShapeElement>();
         foreach (var element in elements)
         {
             if (include(element.Name))
@@ -870,11 +870,10 @@ public partial class BlockEntityCompostTumbler : BlockEntityContainer
                 continue;
             }
 
-            var childElement = element;
-            childElement.Children = FilterShapeElements(childElement.Children, include);
-            if (childElement.Children.Length > 0)
+            element.Children = FilterShapeElements(element.Children, include);
+            if (element.Children.Length > 0)
             {
-                filtered.Add(childElement);
+                filtered.Add(element);
             }
         }
 
@@ -939,17 +938,17 @@ public partial class BlockEntityCompostTumbler : BlockEntityContainer
 
     private static bool IsBarrelElement(string? name)
     {
-        if (name == null || name.Contains("crossbeam", System.StringComparison.Ordinal))
+        if (name == null || name.Contains("crossbeam", StringComparison.Ordinal))
         {
             return false;
         }
 
         return name == "Barrel"
-               || name.StartsWith("barrel-", System.StringComparison.Ordinal)
-               || name.StartsWith("left-band-", System.StringComparison.Ordinal)
-               || name.StartsWith("right-band-", System.StringComparison.Ordinal)
-               || name.StartsWith("left-end-", System.StringComparison.Ordinal)
-               || name.StartsWith("right-end-", System.StringComparison.Ordinal)
+               || name.StartsWith("barrel-", StringComparison.Ordinal)
+               || name.StartsWith("left-band-", StringComparison.Ordinal)
+               || name.StartsWith("right-band-", StringComparison.Ordinal)
+               || name.StartsWith("left-end-", StringComparison.Ordinal)
+               || name.StartsWith("right-end-", StringComparison.Ordinal)
                || name == "spit-axle";
     }
 
@@ -1055,7 +1054,7 @@ public partial class BlockEntityCompostTumbler : BlockEntityContainer
 
     private int CurrentDay()
     {
-        return (int)System.Math.Floor(Api.World.Calendar.TotalDays);
+        return (int)Math.Floor(Api.World.Calendar.TotalDays);
     }
 
     private void GiveOrDrop(IPlayer player, ItemStack stack)

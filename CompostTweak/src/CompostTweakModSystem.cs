@@ -57,8 +57,7 @@ public class CompostTweakModSystem : ModSystem
         bool changed = false;
         for (int i = 0; i < lines.Length; i++)
         {
-            string line = MigrateMineralFertilizerLine(lines[i], ref changed);
-            lines[i] = line;
+            lines[i] = MigrateMineralFertilizerLine(lines[i], ref changed);
         }
 
         if (!changed)
@@ -177,15 +176,15 @@ public class GuiDialogCompostTumbler : GuiDialogBlockEntityInventory
     {
         base.OnGuiOpened();
         UpdatePreviewText();
-        // Custom packet ids go to the block entity. 1000 is sent when the window opens and 1001
-        // when it closes.
-        capi.Network.SendBlockEntityPacket(BlockEntityPosition, 1000);
+        // The open and close packets go to the block entity, which opens and closes its inventory
+        // for this player.
+        capi.Network.SendBlockEntityPacket(BlockEntityPosition, (int)EnumBlockEntityPacketId.Open);
     }
 
     public override void OnGuiClosed()
     {
         base.OnGuiClosed();
-        capi.Network.SendBlockEntityPacket(BlockEntityPosition, 1001);
+        capi.Network.SendBlockEntityPacket(BlockEntityPosition, (int)EnumBlockEntityPacketId.Close);
     }
 
     /// <summary>
@@ -211,8 +210,8 @@ public class GuiDialogCompostTumbler : GuiDialogBlockEntityInventory
 
     private bool OnSealClick()
     {
-        // The seal request is sent as packet id 1000000, and the window closes right after.
-        capi.Network.SendBlockEntityPacket(BlockEntityPosition, 1000000);
+        // The seal request is sent, and the window closes right after.
+        capi.Network.SendBlockEntityPacket(BlockEntityPosition, BlockEntityCompostTumbler.SealPacketId);
         TryClose();
         return true;
     }
@@ -314,8 +313,8 @@ public class ItemMineralFertilizer : Item
     {
         // A per-item attribute gives the fallback level for each nutrient. Missing attributes fall
         // back to 25, and every level is clamped to the range 0 to 100.
-        float? scanned = Attributes?["mineralNutrientProps"]?[code].AsFloat(DefaultNutrientLevel);
-        return GameMath.Clamp(scanned ?? DefaultNutrientLevel, 0, 100);
+        float? attributeLevel = Attributes?["mineralNutrientProps"]?[code].AsFloat(DefaultNutrientLevel);
+        return GameMath.Clamp(attributeLevel ?? DefaultNutrientLevel, 0, 100);
     }
 
     /// <summary>
@@ -398,11 +397,10 @@ public class ItemMineralFertilizer : Item
 
     private static bool SetLiveNutrients(BlockEntityFarmland farmland, FertilizerLevels levels)
     {
-        object farmlandObject = farmland;
         // Reads the nonpublic "nutrients" field by reflection and writes into that array in place.
         // If the field is missing, it uses the public Nutrients array instead. Indices 0, 1 and 2
         // hold N, P and K.
-        float[]? nutrients = FindInstanceMember<FieldInfo>(farmlandObject.GetType(), "nutrients")?.GetValue(farmlandObject) as float[];
+        float[]? nutrients = FindInstanceMember<FieldInfo>(farmland.GetType(), "nutrients")?.GetValue(farmland) as float[];
         nutrients ??= farmland.Nutrients;
         if (nutrients.Length <= 2)
         {
