@@ -376,22 +376,22 @@ namespace DecidousLeaves
                 var player = capi?.World?.Player?.Entity;
                 if (player == null) return;
                 var pos = player.Pos.AsBlockPos;
-                float t = capi.World.BlockAccessor
+                float temperature = capi.World.BlockAccessor
                     .GetClimateAt(pos, EnumGetClimateMode.NowValues, 0).Temperature;
                 // Hysteresis. Between the two thresholds the last state is kept. Before any state
                 // exists this gives -1, so nothing happens until the temperature leaves the band.
-                int s = t < WinterLeavesModSystem.EnterDormancyTemp ? 1
-                      : t > WinterLeavesModSystem.LeaveDormancyTemp ? 0
+                int season = temperature < WinterLeavesModSystem.EnterDormancyTemp ? 1
+                      : temperature > WinterLeavesModSystem.LeaveDormancyTemp ? 0
                       : lastSeasonState;
                 // Only a real flip goes further, so a steady season costs one climate lookup per
                 // tick.
-                if (s == lastSeasonState || s == -1) return;
-                lastSeasonState = s;
+                if (season == lastSeasonState || season == -1) return;
+                lastSeasonState = season;
                 // Drop the caches so stale decisions can't mask the change.
                 lock (climateCache) climateCache.Clear();
                 ClearVineCache();
 
-                if (s == 0 /* leafing — bare -> dense */)
+                if (season == 0 /* leafing — bare -> dense */)
                 {
                     // Going bare does not fill the set. The set fills again as retessellation runs
                     // RecordAndCheck on each leaf.
@@ -438,10 +438,9 @@ namespace DecidousLeaves
                                 // bottom collapse onto the lowest chunk.
                                 int by = Math.Max(1, p.Y + dy * cs);
                                 int bz = p.Z + dz * cs;
-                                var bp = new BlockPos(bx, by, bz, 0);
                                 // Integer division truncates toward zero, so negative X or Z fold
                                 // onto the same chunk index as the first positive chunk.
-                                dirtyChunks.Add(PackChunk(bp.X / cs, bp.Y / cs, bp.Z / cs));
+                                dirtyChunks.Add(PackChunk(bx / cs, by / cs, bz / cs));
                             }
                 }
             }
