@@ -54,14 +54,14 @@ namespace Dolabra
             {
                 try
                 {
-                    toolModes[0].WithIcon(capi, capi.Gui.LoadSvgWithPadding(
+                    toolModes[MODE_AXE].WithIcon(capi, capi.Gui.LoadSvgWithPadding(
                         new AssetLocation("dolabra:textures/icons/axe.svg"), 48, 48, 5, -1));
                     
-                    toolModes[1].WithIcon(capi, capi.Gui.LoadSvgWithPadding(
+                    toolModes[MODE_PICK].WithIcon(capi, capi.Gui.LoadSvgWithPadding(
                         new AssetLocation("dolabra:textures/icons/pick.svg"), 48, 48, 5, -1));
 
-                    toolModes[0].TexturePremultipliedAlpha = false;
-                    toolModes[1].TexturePremultipliedAlpha = false;
+                    toolModes[MODE_AXE].TexturePremultipliedAlpha = false;
+                    toolModes[MODE_PICK].TexturePremultipliedAlpha = false;
                 }
                 catch (Exception e)
                 {
@@ -114,9 +114,7 @@ namespace Dolabra
                 // the else branch, which only records the attribute.
                 if (!string.IsNullOrEmpty(newCode) && currentCode != newCode)
                 {
-                    CollectibleObject newItem = null;
-                    
-                    newItem = api.World.GetItem(new AssetLocation(newCode));
+                    CollectibleObject newItem = api.World.GetItem(new AssetLocation(newCode));
                     
                     // Fallback lookups with an explicit domain prefix, in case the plain code
                     // doesn't resolve.
@@ -212,7 +210,7 @@ namespace Dolabra
         public override string GetHeldTpHitAnimation(ItemSlot slot, Entity byEntity)
         {
             int mode = GetToolMode(slot, (byEntity as EntityPlayer)?.Player, null);
-            bool imEnabled = api.ModLoader.IsModEnabled("immersivemining");
+            bool immersiveMiningEnabled = api.ModLoader.IsModEnabled("immersivemining");
 
             // Hitting an entity always uses the plain hit animations; the immersivemining codes
             // apply only when no entity is targeted.
@@ -221,7 +219,7 @@ namespace Dolabra
                 return mode == MODE_AXE ? "axehit" : "pickaxe";
             }
 
-            if (imEnabled)
+            if (immersiveMiningEnabled)
             {
                 return mode == MODE_AXE ? "axechopnew" : "pickaxenew";
             }
@@ -293,7 +291,7 @@ namespace Dolabra
 
                 // Wear is charged per wood block, and only if this item takes damage from block
                 // breaking.
-                bool resetDamage = DamagedBy != null && DamagedBy.Contains(EnumItemDamageSource.BlockBreaking);
+                bool wearsOnBreaking = DamagedBy != null && DamagedBy.Contains(EnumItemDamageSource.BlockBreaking);
 
                 var leafScaleBase = 1.0f;
                 var branchyScaleBase = 0.8f;
@@ -321,7 +319,7 @@ namespace Dolabra
                     // branchy.
                     world.BlockAccessor.BreakBlock(pos, byPlayer, isLeaves ? leafScaleBase : (branchy ? branchyScaleBase: 1));
 
-                    if (resetDamage & isWood)
+                    if (wearsOnBreaking & isWood)
                     {
                         DamageItem(world, byEntity, itemslot, 1, true);
                         if (itemslot.Itemstack == null)
@@ -399,8 +397,6 @@ namespace Dolabra
                         break;
                     }
 
-                    centerblock = world.BlockAccessor.GetBlockRaw(pos.X, pos.Y, pos.Z, BlockLayersAccess.Solid);
-
                     OnTreeBlock(pos, world.BlockAccessor, checkedPositions, startPos, false, treeFellingGroupCode, queue, leafqueue, adjacentLeaves);
                 }
 
@@ -463,7 +459,7 @@ namespace Dolabra
                     // Air, Id 0, is skipped.
                     if (block.Code == null || block.Id == 0) continue;
 
-                    Queue<Vec4i> toque;
+                    Queue<Vec4i> targetQueue;
 
                     string neighGroupCode = block.Attributes?["treeFellingGroupCode"].AsString();
 
@@ -474,7 +470,7 @@ namespace Dolabra
                         // Oh look, leaves~
                         if (block.BlockMaterial == EnumBlockMaterial.Leaves && neighGroupCode.Length == treeFellingGroupCode.Length + 1 && neighGroupCode.EndsWithOrdinal(treeFellingGroupCode))
                         {
-                            toque = leafqueue;
+                            targetQueue = leafqueue;
                             // The leaf digit comes from the first character, clamped to
                             // 1..LeafGroups.
                             int index = GameMath.Clamp(neighGroupCode[0] - '0', 1, LeafGroups);
@@ -484,7 +480,7 @@ namespace Dolabra
                     }
                     else
                     {
-                        toque = queue;
+                        targetQueue = queue;
                     }
 
                     int neighBaseTreeFellingGroupSpreadIndex = block.Attributes?["treeFellingGroupSpreadIndex"].AsInt(0) ?? 0;
@@ -499,7 +495,7 @@ namespace Dolabra
 
                     if (chopSpreadVertical && !faceVec.Equals(0, 1, 0) && neighBaseTreeFellingGroupSpreadIndex > 0) continue;
 
-                    toque.Enqueue(new Vec4i(neighPos, neighBaseTreeFellingGroupSpreadIndex));
+                    targetQueue.Enqueue(new Vec4i(neighPos, neighBaseTreeFellingGroupSpreadIndex));
                 }
             }
 
