@@ -106,8 +106,8 @@ public class FootprintRenderer : IRenderer, IDisposable
 
         // Squared distance, so it is compared against RenderDistance squared rather than taking a
         // square root; the result fixes whether the print starts out visible.
-        var calcDistance = capi.World.Player.Entity.Pos.XYZ.SquareDistanceTo(pos.X, pos.Y, pos.Z);
-        Footprint fp = new Footprint(pos, yawDeg, isForPlayer, leftFoot, intensity, texture, calcDistance <= Core.ConfigClient.RenderDistance * Core.ConfigClient.RenderDistance, textureIndex);
+        var distanceSq = capi.World.Player.Entity.Pos.XYZ.SquareDistanceTo(pos.X, pos.Y, pos.Z);
+        Footprint fp = new Footprint(pos, yawDeg, isForPlayer, leftFoot, intensity, texture, distanceSq <= Core.ConfigClient.RenderDistance * Core.ConfigClient.RenderDistance, textureIndex);
         footprints[fp.Id] = fp;
 
         if (entity is EntityPlayer player)
@@ -322,8 +322,8 @@ public class FootprintRenderer : IRenderer, IDisposable
                 // UVs are normalised once and cached on the print; later frames skip the lookup.
                 if (fp.TextureCoords == null)
                 {
-                    var cords = UVCoordStorage.GetCoords(fp, lowRes);
-                    if (cords == null)
+                    var coords = UVCoordStorage.GetCoords(fp, lowRes);
+                    if (coords == null)
                     {
                         continue;
                     }
@@ -343,7 +343,7 @@ public class FootprintRenderer : IRenderer, IDisposable
                     {
                         var w = dim.Value.X;
                         var h = dim.Value.Y;
-                        fp.TextureCoords = UVCoordStorage.NormalizeUV(cords.Value, w, h);
+                        fp.TextureCoords = UVCoordStorage.NormalizeUV(coords.Value, w, h);
                     }
                 }
 
@@ -494,7 +494,7 @@ public class FootprintRenderer : IRenderer, IDisposable
         // shaders must be freed on the render thread.
         capi.Event.EnqueueMainThreadTask(() =>
         {
-            capi.Event.UnregisterRenderer(this, EnumRenderStage.AfterOIT);
+            capi.Event.UnregisterRenderer(this, _RenderStage);
             shader?.Dispose();
             capi.Render.DeleteMesh(quadRef_small);
             capi.Render.DeleteMesh(quadRef_small_rect);

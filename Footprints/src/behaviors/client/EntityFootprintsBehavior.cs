@@ -122,7 +122,7 @@ public class EntityFootprintsBehavior : EntityBehavior, IDisposable
     private bool SpawnFootprint(float speed)
     {
         // Normalize speed within your MinSpeed -> MaxSpeed range
-        float spd = GameMath.Clamp((speed - MinSpeed) / (MaxSpeed - MinSpeed), 0f, 1f);
+        float normalizedSpeed = GameMath.Clamp((speed - MinSpeed) / (MaxSpeed - MinSpeed), 0f, 1f);
 
         Vec3d basePos = entity.Pos.XYZ.Clone();
         float yaw = entity.Pos.Yaw;
@@ -133,7 +133,7 @@ public class EntityFootprintsBehavior : EntityBehavior, IDisposable
         Vec3f grounded = Footprint.GetGroundedPos(basePos, yaw, StepOffset, leftNext, texture, initTextureIndex);
 
         // A null return from AddFootprint means no print was placed.
-        bool added = null != renderer.AddFootprint(entity, grounded, yawDeg, false, leftNext, spd, texture, initTextureIndex);
+        bool added = null != renderer.AddFootprint(entity, grounded, yawDeg, false, leftNext, normalizedSpeed, texture, initTextureIndex);
         if (added) leftNext = !leftNext;
 
         return added;
