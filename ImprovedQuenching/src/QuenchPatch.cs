@@ -14,7 +14,7 @@ public static class QuenchPatch
     /// </summary>
     public static bool Prefix(CollectibleBehaviorQuenchable __instance, IWorldAccessor world, ItemStack itemstack)
     {
-        // 1. Validation: Check if already quenched or tempered
+        // Check if already quenched or tempered
         int quenchIter = itemstack.Attributes.GetInt("quenchIteration", 0);
         int temperIter = itemstack.Attributes.GetInt("temperIteration", 0);
         
@@ -24,7 +24,6 @@ public static class QuenchPatch
             return false; // Skip vanilla logic
         }
 
-        // 2. Temperature Logic
         float peakTemp = itemstack.Attributes.GetFloat("improvedquenching:peakQuenchTemp", 0f);
         float multiplier;
 
@@ -51,7 +50,7 @@ public static class QuenchPatch
         // Store multiplier for Postfix to apply after vanilla logic
         itemstack.Attributes.SetFloat("improvedquenching:bonusMultiplier", multiplier);
 
-        // 3. Clay bonus
+        // Clay bonus
         if (itemstack.Attributes.GetBool("clayCovered"))
         {
             float clayBonus = 0.05f;
