@@ -20,11 +20,11 @@ public class galsatorModSystem : ModSystem
 
     public override void StartPre(ICoreAPI api)
     {
-        string modId = "GalsaTor";
+        string modName = "GalsaTor";
         string configFileName = "galsator.json";
 
         // Get the ModConfig folder path
-        string configFolderPath = Path.Combine(api.GetOrCreateDataPath("ModConfig"), modId);
+        string configFolderPath = Path.Combine(api.GetOrCreateDataPath("ModConfig"), modName);
 
         // Ensure the mod's config folder exists
         if (!Directory.Exists(configFolderPath))
@@ -33,7 +33,7 @@ public class galsatorModSystem : ModSystem
         }
 
         // Full relative path for LoadModConfig and StoreModConfig: "ModConfig/GalsaTor/galsator.json"
-        string configRelativePath = Path.Combine(modId, configFileName);
+        string configRelativePath = Path.Combine(modName, configFileName);
 
         // Load or create the config
         Config = api.LoadModConfig<ChiselPickConfig>(configRelativePath);

@@ -12,7 +12,7 @@ namespace galsator.src.item
     /// Pick with two modes: mode 0 turns rock into stone bricks, mode 1 picks up rock or cracked
     /// rock as a whole block.
     /// </summary>
-    internal class chiselpick : Vintagestory.API.Common.Item
+    internal class chiselpick : Item
 
     {
         /// <summary>
@@ -211,7 +211,7 @@ namespace galsator.src.item
 
                 if (api is ICoreClientAPI) // Client side
                 {
-                    world.SpawnCubeParticles(blockSel.Position, new Vec3d(blockSel.Position.X + 0.5, blockSel.Position.Y + 0.5, blockSel.Position.Z + 0.5), 1, 32, 1);
+                    world.SpawnCubeParticles(blockSel.Position, dropPos, 1, 32, 1);
                 }
 
                 itemslot.Itemstack.Collectible.DamageItem(world, byEntity, itemslot, 1, withDurabilityChangePacket: true);
@@ -229,7 +229,7 @@ namespace galsator.src.item
 
                 if (api is ICoreClientAPI) // Client side
                 {
-                    world.SpawnCubeParticles(blockSel.Position, new Vec3d(blockSel.Position.X + 0.5, blockSel.Position.Y + 0.5, blockSel.Position.Z + 0.5), 1, 32, 1);
+                    world.SpawnCubeParticles(blockSel.Position, dropPos, 1, 32, 1);
                 }
 
                 itemslot.Itemstack.Collectible.DamageItem(world, byEntity, itemslot, 1, withDurabilityChangePacket: true);
