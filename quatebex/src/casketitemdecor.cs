@@ -31,31 +31,31 @@ public class casketitemdecor : Item
 
         IBlockAccessor blockAccessor = byEntity.World.BlockAccessor;
 
-        string Facing = GetFacingFromYaw(byEntity.Pos.Yaw);
+        string facing = GetFacingFromYaw(byEntity.Pos.Yaw);
         string plank =
             slot.Itemstack.Collectible.Variant["plank"]
             ?? slot.Itemstack.Collectible.Variant["stone"];
-        string blocktype = this.Code.Path.Split("casket")[0];
+        string prefix = this.Code.Path.Split("casket")[0];
 
-        Block testblock = blockAccessor.GetBlock(blockSel.Position);
+        Block blockUnderCursor = blockAccessor.GetBlock(blockSel.Position);
 
         // Grass is replaced in place; any other clicked block gets the casket placed on top of it.
         BlockPos pos =
-            testblock.Code.Path == "tallgrass" || testblock.Code.Path == "grass"
+            blockUnderCursor.Code.Path == "tallgrass" || blockUnderCursor.Code.Path == "grass"
                 ? blockSel.Position.Copy()
                 : blockSel.Position.UpCopy();
 
-        BlockFacing BF = BlockFacing.FromCode(Facing);
+        BlockFacing baseFacing = BlockFacing.FromCode(facing);
 
         // The casket spans two cells, so the cell ahead in the facing direction must also be
         // empty.
-        BlockPos posfirm = pos.AddCopy(BF);
+        BlockPos headLocationPos = pos.AddCopy(baseFacing);
 
-        string name = $"quatebex:{blocktype}casketbasedecor-{plank}-{Facing}";
+        string baseBlockCode = $"quatebex:{prefix}casketbasedecor-{plank}-{facing}";
 
-        Block targetblock = blockAccessor.GetBlock(new AssetLocation(name));
+        Block baseBlock = blockAccessor.GetBlock(new AssetLocation(baseBlockCode));
 
-        if (targetblock == null)
+        if (baseBlock == null)
         {
             return;
         }
@@ -65,12 +65,12 @@ public class casketitemdecor : Item
         {
             return;
         }
-        Block blockfirm = blockAccessor.GetBlock(posfirm);
-        if (blockfirm.Id != 0)
+        Block headBlock = blockAccessor.GetBlock(headLocationPos);
+        if (headBlock.Id != 0)
         {
             return;
         }
-        blockAccessor.SetBlock(targetblock.BlockId, pos);
+        blockAccessor.SetBlock(baseBlock.BlockId, pos);
 
         // The item is only consumed after the block is actually set.
         slot.TakeOut(1);
@@ -81,7 +81,7 @@ public class casketitemdecor : Item
 
     private string GetFacingFromYaw(float yawRad)
     {
-        float yawDeg = yawRad * (180f / MathF.PI);
+        float yawDeg = yawRad * GameMath.RAD2DEG;
         // Wraps any yaw, including negative or multi-turn values, into 0..360; e.g. -90 degrees
         // becomes 270 and maps to west.
         yawDeg = (yawDeg % 360f + 360f) % 360f;

@@ -39,7 +39,7 @@ namespace quatebex
             api.RegisterBlockClass(Mod.Info.ModID + ".casketblockdecor", typeof(casketblockdecor));
             api.RegisterItemClass(Mod.Info.ModID + ".casketitemdecor", typeof(casketitemdecor));
 
-            api.RegisterBlockClass(Mod.Info.ModID + ".casketblock", typeof(src.casketblock));
+            api.RegisterBlockClass(Mod.Info.ModID + ".casketblock", typeof(casketblock));
             api.RegisterItemClass(Mod.Info.ModID + ".casketitem", typeof(casketitem));
 
             api.RegisterBlockEntityClass(Mod.Info.ModID + ".graveBE", typeof(BlockEntities.graveBE));
@@ -62,12 +62,12 @@ namespace quatebex
             string path = CasketFilePath(sapi);
             if (File.Exists(path))
             {
-                src.casketblock.AllCasketBases =
+                casketblock.AllCasketBases =
                     JsonConvert.DeserializeObject<List<BlockPos>>(File.ReadAllText(path));
             }
             else
             {
-                src.casketblock.AllCasketBases = new List<BlockPos>();
+                casketblock.AllCasketBases = new List<BlockPos>();
             }
 
             sapi.Event.PlayerRespawn += OnPlayerRespawn;
@@ -91,7 +91,7 @@ namespace quatebex
         {
             string path = CasketFilePath(sapi);
             string json = JsonConvert.SerializeObject(
-                src.casketblock.AllCasketBases, // your List<BlockPos>
+                casketblock.AllCasketBases, // your List<BlockPos>
                 Formatting.Indented             // optional: makes it readable
             );
             File.WriteAllText(path, json);
@@ -146,11 +146,11 @@ namespace quatebex
                 inv.GetOwnInventory("mouse")
             };
 
-            foreach (var iv in inventories)
+            foreach (var inventory in inventories)
             {
-                if (iv == null) continue;
+                if (inventory == null) continue;
 
-                foreach (var slot in iv)
+                foreach (var slot in inventory)
                 {
                     if (!slot.Empty)
                     {
@@ -238,15 +238,15 @@ namespace quatebex
 
            
             BlockPos closestCasket = null;
-            double maxDistance = double.MaxValue;
+            double closestDistance = double.MaxValue;
 
-            foreach (var casketBase in src.casketblock.AllCasketBases)
+            foreach (var casketBase in casketblock.AllCasketBases)
             {
                 double dist = casketBase.DistanceTo(deathPos);
 
-                if (dist <= 10000 && dist < maxDistance)
+                if (dist <= 10000 && dist < closestDistance)
                 {
-                    maxDistance = dist;
+                    closestDistance = dist;
                     closestCasket = casketBase;
                 }
             }
