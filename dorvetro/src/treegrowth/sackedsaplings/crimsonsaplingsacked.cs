@@ -233,16 +233,15 @@ namespace dorvetro.src.treegrowth.sackedsaplings
                 // cell. Removing it also removes this block entity and ends its ticking.
                 sapi.World.BlockAccessor.SetBlock(0, Pos);
 
-                BlockPos firepos = Pos.Copy();
-                firepos.Y = firepos.Y;
+                BlockPos schematicPos = Pos.Copy();
                 // These offsets move the schematic's origin so its trunk sits on the sapling cell.
                 // Each schematic has its own values.
-                firepos.X = firepos.X + -13;
-                firepos.Z = firepos.Z + -12;
+                schematicPos.X = schematicPos.X + -13;
+                schematicPos.Z = schematicPos.Z + -12;
 
                 // ReplaceOnlyAir keeps any existing blocks, so a tree placed among obstacles is
                 // only partly built.
-                tree.Place(sapi.World.BlockAccessor, sapi.World, firepos, EnumReplaceMode.ReplaceOnlyAir, true);
+                tree.Place(sapi.World.BlockAccessor, sapi.World, schematicPos, EnumReplaceMode.ReplaceOnlyAir, true);
             }
             if (number == 2)
             {
@@ -270,12 +269,11 @@ namespace dorvetro.src.treegrowth.sackedsaplings
                 }
                 sapi.World.BlockAccessor.SetBlock(0, Pos);
 
-                BlockPos firepos = Pos.Copy();
-                firepos.Y = firepos.Y;
-                firepos.X = firepos.X + -11;
-                firepos.Z = firepos.Z + -13;
+                BlockPos schematicPos = Pos.Copy();
+                schematicPos.X = schematicPos.X + -11;
+                schematicPos.Z = schematicPos.Z + -13;
 
-                tree.Place(sapi.World.BlockAccessor, sapi.World, firepos, EnumReplaceMode.ReplaceOnlyAir, true);
+                tree.Place(sapi.World.BlockAccessor, sapi.World, schematicPos, EnumReplaceMode.ReplaceOnlyAir, true);
             }
             if (number == 3)
             {
@@ -303,12 +301,11 @@ namespace dorvetro.src.treegrowth.sackedsaplings
                 }
                 sapi.World.BlockAccessor.SetBlock(0, Pos);
 
-                BlockPos firepos = Pos.Copy();
-                firepos.Y = firepos.Y;
-                firepos.X = firepos.X + -11;
-                firepos.Z = firepos.Z + -13;
+                BlockPos schematicPos = Pos.Copy();
+                schematicPos.X = schematicPos.X + -11;
+                schematicPos.Z = schematicPos.Z + -13;
 
-                tree.Place(sapi.World.BlockAccessor, sapi.World, firepos, EnumReplaceMode.ReplaceOnlyAir, true);
+                tree.Place(sapi.World.BlockAccessor, sapi.World, schematicPos, EnumReplaceMode.ReplaceOnlyAir, true);
             }
         }
 

@@ -234,16 +234,15 @@ namespace dorvetro.src.treegrowth.sackedsaplings
                 // there. This also removes this block entity, so growth runs only once.
                 sapi.World.BlockAccessor.SetBlock(0, Pos);
 
-                BlockPos firepos = Pos.Copy();
-                firepos.Y = firepos.Y;
+                BlockPos schematicPos = Pos.Copy();
                 // Shifts the schematic origin so its trunk lines up with the sapling. Offsets
                 // depend on each schematic's size and trunk position.
-                firepos.X = firepos.X + -12;
-                firepos.Z = firepos.Z + -12;
+                schematicPos.X = schematicPos.X + -12;
+                schematicPos.Z = schematicPos.Z + -12;
 
                 // Existing non-air blocks are left untouched, so a crowded site yields a partial
                 // tree.
-                tree.Place(sapi.World.BlockAccessor, sapi.World, firepos, EnumReplaceMode.ReplaceOnlyAir, true);
+                tree.Place(sapi.World.BlockAccessor, sapi.World, schematicPos, EnumReplaceMode.ReplaceOnlyAir, true);
             }
             if (number == 2)
             {
@@ -271,12 +270,11 @@ namespace dorvetro.src.treegrowth.sackedsaplings
                 }
                 sapi.World.BlockAccessor.SetBlock(0, Pos);
 
-                BlockPos firepos = Pos.Copy();
-                firepos.Y = firepos.Y;
-                firepos.X = firepos.X + -12;
-                firepos.Z = firepos.Z + -12;
+                BlockPos schematicPos = Pos.Copy();
+                schematicPos.X = schematicPos.X + -12;
+                schematicPos.Z = schematicPos.Z + -12;
 
-                tree.Place(sapi.World.BlockAccessor, sapi.World, firepos, EnumReplaceMode.ReplaceOnlyAir, true);
+                tree.Place(sapi.World.BlockAccessor, sapi.World, schematicPos, EnumReplaceMode.ReplaceOnlyAir, true);
             }
             if (number == 3)
             {
@@ -304,12 +302,11 @@ namespace dorvetro.src.treegrowth.sackedsaplings
                 }
                 sapi.World.BlockAccessor.SetBlock(0, Pos);
 
-                BlockPos firepos = Pos.Copy();
-                firepos.Y = firepos.Y;
-                firepos.X = firepos.X + -12;
-                firepos.Z = firepos.Z + -12;
+                BlockPos schematicPos = Pos.Copy();
+                schematicPos.X = schematicPos.X + -12;
+                schematicPos.Z = schematicPos.Z + -12;
 
-                tree.Place(sapi.World.BlockAccessor, sapi.World, firepos, EnumReplaceMode.ReplaceOnlyAir, true);
+                tree.Place(sapi.World.BlockAccessor, sapi.World, schematicPos, EnumReplaceMode.ReplaceOnlyAir, true);
             }
             if (number == 4)
             {
@@ -337,12 +334,11 @@ namespace dorvetro.src.treegrowth.sackedsaplings
                 }
                 sapi.World.BlockAccessor.SetBlock(0, Pos);
 
-                BlockPos firepos = Pos.Copy();
-                firepos.Y = firepos.Y;
-                firepos.X = firepos.X + -12;
-                firepos.Z = firepos.Z + -12;
+                BlockPos schematicPos = Pos.Copy();
+                schematicPos.X = schematicPos.X + -12;
+                schematicPos.Z = schematicPos.Z + -12;
 
-                tree.Place(sapi.World.BlockAccessor, sapi.World, firepos, EnumReplaceMode.ReplaceOnlyAir, true);
+                tree.Place(sapi.World.BlockAccessor, sapi.World, schematicPos, EnumReplaceMode.ReplaceOnlyAir, true);
             }
             if (number == 5)
             {
@@ -370,13 +366,12 @@ namespace dorvetro.src.treegrowth.sackedsaplings
                 }
                 sapi.World.BlockAccessor.SetBlock(0, Pos);
 
-                BlockPos firepos = Pos.Copy();
-                firepos.Y = firepos.Y;
-                firepos.X = firepos.X + -12;
+                BlockPos schematicPos = Pos.Copy();
+                schematicPos.X = schematicPos.X + -12;
                 // This layout uses a different Z offset from the other four ebony layouts.
-                firepos.Z = firepos.Z + -11;
+                schematicPos.Z = schematicPos.Z + -11;
 
-                tree.Place(sapi.World.BlockAccessor, sapi.World, firepos, EnumReplaceMode.ReplaceOnlyAir, true);
+                tree.Place(sapi.World.BlockAccessor, sapi.World, schematicPos, EnumReplaceMode.ReplaceOnlyAir, true);
             }
         }
 

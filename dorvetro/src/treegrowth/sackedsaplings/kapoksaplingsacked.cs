@@ -253,7 +253,6 @@ namespace dorvetro.src.treegrowth.sackedsaplings
                 api.World.BlockAccessor.SetBlock(0, Pos); // remove current sapling;
 
                 BlockPos tmppos = Pos.Copy();
-                tmppos.Y += 0;
                 // The offset moves the schematic origin so that the trunk lands on the sapling.
                 // For example, a sapling at X=100 places the origin at X=89.
                 tmppos.X += -11;
@@ -289,7 +288,6 @@ namespace dorvetro.src.treegrowth.sackedsaplings
                 api.World.BlockAccessor.SetBlock(0, Pos); // remove current sapling;
 
                 BlockPos tmppos = Pos.Copy();
-                tmppos.Y += 0;
                 tmppos.X += -11;
                 tmppos.Z += -11;
 
@@ -322,7 +320,6 @@ namespace dorvetro.src.treegrowth.sackedsaplings
                 api.World.BlockAccessor.SetBlock(0, Pos); // remove current sapling;
 
                 BlockPos tmppos = Pos.Copy();
-                tmppos.Y += 0;
                 // The old kapok schematics are larger, so they use a bigger offset than the first
                 // two variants.
                 tmppos.X += -18;
@@ -357,7 +354,6 @@ namespace dorvetro.src.treegrowth.sackedsaplings
                 api.World.BlockAccessor.SetBlock(0, Pos); // remove current sapling;
 
                 BlockPos tmppos = Pos.Copy();
-                tmppos.Y += 0;
                 tmppos.X += -19;
                 tmppos.Z += -19;
 

@@ -226,7 +226,6 @@ namespace dorvetro.src.treegrowth.sackedsaplings
                 api.World.BlockAccessor.SetBlock(0, Pos); // remove current sapling;
 
                 BlockPos tmppos = Pos.Copy();
-                tmppos.Y += 0;
                 tmppos.X += -11;
                 tmppos.Z += -11;
 
@@ -258,7 +257,6 @@ namespace dorvetro.src.treegrowth.sackedsaplings
                 api.World.BlockAccessor.SetBlock(0, Pos); // remove current sapling;
 
                 BlockPos tmppos = Pos.Copy();
-                tmppos.Y += 0;
                 // Each larch schematic has its own offset, so that its trunk sits on the sapling's
                 // position.
                 tmppos.X += -9;
@@ -292,7 +290,6 @@ namespace dorvetro.src.treegrowth.sackedsaplings
                 api.World.BlockAccessor.SetBlock(0, Pos); // remove current sapling;
 
                 BlockPos tmppos = Pos.Copy();
-                tmppos.Y += 0;
                 // This variant's X and Z offsets differ, so the footprint is not centred evenly on
                 // both axes.
                 tmppos.X += -8;

@@ -202,7 +202,7 @@ namespace dorvetro.src.treegrowth.sackedsaplings
             // The upper bound is exclusive, so this yields 1 to 5, one value per schematic branch
             // below.
             int index  = random.Next(1, 6);
-            string c_index = "";
+            string schematicName = "";
 
             AssetLocation loc;
             IAsset? asset;
@@ -210,8 +210,8 @@ namespace dorvetro.src.treegrowth.sackedsaplings
 
             if (index == 1)
             {
-                c_index = "seltetia-maple1";
-                loc = new AssetLocation($"dorvetro:worldgen/schematics/{c_index}.json");
+                schematicName = "seltetia-maple1";
+                loc = new AssetLocation($"dorvetro:worldgen/schematics/{schematicName}.json");
                 asset = null;
                 if (sapi.Side == EnumAppSide.Server)
                     asset = sapi.Assets.Get(loc);
@@ -224,7 +224,7 @@ namespace dorvetro.src.treegrowth.sackedsaplings
                 schem = asset.ToObject<BlockSchematicPartial>();
                 if (schem == null)
                 {
-                    sapi.World.Logger.Warning("SELTETIA-ExpandedGrowth: Could not load schematic {0}", c_index);
+                    sapi.World.Logger.Warning("SELTETIA-ExpandedGrowth: Could not load schematic {0}", schematicName);
                     return;
                 }
                 // The sapling is cleared before placing the schematic because ReplaceOnlyAir would
@@ -232,7 +232,6 @@ namespace dorvetro.src.treegrowth.sackedsaplings
                 // stops further ticks.
                 sapi.World.BlockAccessor.SetBlock(0, Pos);
                 BlockPos pos1 = Pos.Copy();
-                pos1.Y += 0;
                 // Each offset shifts the schematic origin so the trunk lands on the sapling cell.
                 // The offsets belong to each schematic's size, e.g. X-9/Z-8 here, so they must
                 // change whenever the schematic file changes.
@@ -243,8 +242,8 @@ namespace dorvetro.src.treegrowth.sackedsaplings
             }
             else if (index == 2)
             {
-                c_index = "seltetia-maple2";
-                loc = new AssetLocation($"dorvetro:worldgen/schematics/{c_index}.json");
+                schematicName = "seltetia-maple2";
+                loc = new AssetLocation($"dorvetro:worldgen/schematics/{schematicName}.json");
                 asset = null;
                 if (sapi.Side == EnumAppSide.Server)
                     asset = sapi.Assets.Get(loc);
@@ -255,20 +254,19 @@ namespace dorvetro.src.treegrowth.sackedsaplings
                 schem = asset.ToObject<BlockSchematicPartial>();
                 if (schem == null)
                 {
-                    sapi.World.Logger.Warning("SELTETIA-ExpandedGrowth: Could not load schematic {0}", c_index);
+                    sapi.World.Logger.Warning("SELTETIA-ExpandedGrowth: Could not load schematic {0}", schematicName);
                     return;
                 }
                 sapi.World.BlockAccessor.SetBlock(0, Pos);
                 BlockPos pos1 = Pos.Copy();
-                pos1.Y += 0;
                 pos1.X += -9;
                 pos1.Z += -8;
                 schem.Place(sapi.World.BlockAccessor, sapi.World, pos1, EnumReplaceMode.ReplaceOnlyAir, true);
             }
             else if (index == 3)
             {
-                c_index = "seltetia-maple3";
-                loc = new AssetLocation($"dorvetro:worldgen/schematics/{c_index}.json");
+                schematicName = "seltetia-maple3";
+                loc = new AssetLocation($"dorvetro:worldgen/schematics/{schematicName}.json");
                 asset = null;
                 if (sapi.Side == EnumAppSide.Server)
                     asset = sapi.Assets.Get(loc);
@@ -279,12 +277,11 @@ namespace dorvetro.src.treegrowth.sackedsaplings
                 schem = asset.ToObject<BlockSchematicPartial>();
                 if (schem == null)
                 {
-                    sapi.World.Logger.Warning("SELTETIA-ExpandedGrowth: Could not load schematic {0}", c_index);
+                    sapi.World.Logger.Warning("SELTETIA-ExpandedGrowth: Could not load schematic {0}", schematicName);
                     return;
                 }
                 sapi.World.BlockAccessor.SetBlock(0, Pos);
                 BlockPos pos1 = Pos.Copy();
-                pos1.Y += 0;
                 pos1.X += -9;
                 // This schematic uses Z-10 rather than the Z-8 of the first two.
                 pos1.Z += -10;
@@ -292,8 +289,8 @@ namespace dorvetro.src.treegrowth.sackedsaplings
             }
             else if (index == 4)
             {
-                c_index = "seltetia-maple4";
-                loc = new AssetLocation($"dorvetro:worldgen/schematics/{c_index}.json");
+                schematicName = "seltetia-maple4";
+                loc = new AssetLocation($"dorvetro:worldgen/schematics/{schematicName}.json");
                 asset = null;
                 if (sapi.Side == EnumAppSide.Server)
                     asset = sapi.Assets.Get(loc);
@@ -304,20 +301,19 @@ namespace dorvetro.src.treegrowth.sackedsaplings
                 schem = asset.ToObject<BlockSchematicPartial>();
                 if (schem == null)
                 {
-                    sapi.World.Logger.Warning("SELTETIA-ExpandedGrowth: Could not load schematic {0}", c_index);
+                    sapi.World.Logger.Warning("SELTETIA-ExpandedGrowth: Could not load schematic {0}", schematicName);
                     return;
                 }
                 sapi.World.BlockAccessor.SetBlock(0, Pos);
                 BlockPos pos1 = Pos.Copy();
-                pos1.Y += 0;
                 pos1.X += -9;
                 pos1.Z += -10;
                 schem.Place(sapi.World.BlockAccessor, sapi.World, pos1, EnumReplaceMode.ReplaceOnlyAir, true);
             }
             else if (index == 5)
             {
-                c_index = "seltetia-maple5";
-                loc = new AssetLocation($"dorvetro:worldgen/schematics/{c_index}.json");
+                schematicName = "seltetia-maple5";
+                loc = new AssetLocation($"dorvetro:worldgen/schematics/{schematicName}.json");
                 asset = null;
                 if (sapi.Side == EnumAppSide.Server)
                     asset = sapi.Assets.Get(loc);
@@ -328,12 +324,11 @@ namespace dorvetro.src.treegrowth.sackedsaplings
                 schem = asset.ToObject<BlockSchematicPartial>();
                 if (schem == null)
                 {
-                    sapi.World.Logger.Warning("SELTETIA-ExpandedGrowth: Could not load schematic {0}", c_index);
+                    sapi.World.Logger.Warning("SELTETIA-ExpandedGrowth: Could not load schematic {0}", schematicName);
                     return;
                 }
                 sapi.World.BlockAccessor.SetBlock(0, Pos);
                 BlockPos pos1 = Pos.Copy();
-                pos1.Y += 0;
                 // X and Z are swapped relative to the other maple shapes.
                 pos1.X += -10;
                 pos1.Z += -9;

@@ -190,7 +190,7 @@ namespace dorvetro.src.treegrowth.sackedsaplings
 
             // Yields 1 to 5, matching the five branches.
             int index  = random.Next(1, 6);
-            string c_index = "";
+            string schematicName = "";
 
             AssetLocation loc;
             IAsset? asset;
@@ -198,8 +198,8 @@ namespace dorvetro.src.treegrowth.sackedsaplings
 
             if (index == 1)
             {
-                c_index = "seltetia-oak1";
-                loc = new AssetLocation($"dorvetro:worldgen/schematics/{c_index}.json");
+                schematicName = "seltetia-oak1";
+                loc = new AssetLocation($"dorvetro:worldgen/schematics/{schematicName}.json");
                 asset = null;
                 if (sapi.Side == EnumAppSide.Server)
                     asset = sapi.Assets.Get(loc);
@@ -210,14 +210,13 @@ namespace dorvetro.src.treegrowth.sackedsaplings
                 schem = asset.ToObject<BlockSchematicPartial>();
                 if (schem == null)
                 {
-                    sapi.World.Logger.Warning("SELTETIA-ExpandedGrowth: Could not load schematic {0}", c_index);
+                    sapi.World.Logger.Warning("SELTETIA-ExpandedGrowth: Could not load schematic {0}", schematicName);
                     return;
                 }
                 // The sapling cell is cleared first so that ReplaceOnlyAir places the trunk there.
                 // This also ends this entity's ticking.
                 sapi.World.BlockAccessor.SetBlock(0, Pos);
                 BlockPos pos1 = Pos.Copy();
-                pos1.Y += 0;
                 // The origin offset aligns this schematic's trunk with the sapling. It must be
                 // kept in step with the schematic's dimensions.
                 pos1.X += -7;
@@ -227,8 +226,8 @@ namespace dorvetro.src.treegrowth.sackedsaplings
             }
             else if (index == 2)
             {
-                c_index = "seltetia-oak2";
-                loc = new AssetLocation($"dorvetro:worldgen/schematics/{c_index}.json");
+                schematicName = "seltetia-oak2";
+                loc = new AssetLocation($"dorvetro:worldgen/schematics/{schematicName}.json");
                 asset = null;
                 if (sapi.Side == EnumAppSide.Server)
                     asset = sapi.Assets.Get(loc);
@@ -239,20 +238,19 @@ namespace dorvetro.src.treegrowth.sackedsaplings
                 schem = asset.ToObject<BlockSchematicPartial>();
                 if (schem == null)
                 {
-                    sapi.World.Logger.Warning("SELTETIA-ExpandedGrowth: Could not load schematic {0}", c_index);
+                    sapi.World.Logger.Warning("SELTETIA-ExpandedGrowth: Could not load schematic {0}", schematicName);
                     return;
                 }
                 sapi.World.BlockAccessor.SetBlock(0, Pos);
                 BlockPos pos1 = Pos.Copy();
-                pos1.Y += 0;
                 pos1.X += -7;
                 pos1.Z += -7;
                 schem.Place(sapi.World.BlockAccessor, sapi.World, pos1, EnumReplaceMode.ReplaceOnlyAir, true);
             }
             else if (index == 3)
             {
-                c_index = "seltetia-oak3";
-                loc = new AssetLocation($"dorvetro:worldgen/schematics/{c_index}.json");
+                schematicName = "seltetia-oak3";
+                loc = new AssetLocation($"dorvetro:worldgen/schematics/{schematicName}.json");
                 asset = null;
                 if (sapi.Side == EnumAppSide.Server)
                     asset = sapi.Assets.Get(loc);
@@ -263,12 +261,11 @@ namespace dorvetro.src.treegrowth.sackedsaplings
                 schem = asset.ToObject<BlockSchematicPartial>();
                 if (schem == null)
                 {
-                    sapi.World.Logger.Warning("SELTETIA-ExpandedGrowth: Could not load schematic {0}", c_index);
+                    sapi.World.Logger.Warning("SELTETIA-ExpandedGrowth: Could not load schematic {0}", schematicName);
                     return;
                 }
                 sapi.World.BlockAccessor.SetBlock(0, Pos);
                 BlockPos pos1 = Pos.Copy();
-                pos1.Y += 0;
                 // This smaller shape uses a -6/-6 offset.
                 pos1.X += -6;
                 pos1.Z += -6;
@@ -276,8 +273,8 @@ namespace dorvetro.src.treegrowth.sackedsaplings
             }
             else if (index == 4)
             {
-                c_index = "seltetia-oak2x2-1";
-                loc = new AssetLocation($"dorvetro:worldgen/schematics/{c_index}.json");
+                schematicName = "seltetia-oak2x2-1";
+                loc = new AssetLocation($"dorvetro:worldgen/schematics/{schematicName}.json");
                 asset = null;
                 if (sapi.Side == EnumAppSide.Server)
                     asset = sapi.Assets.Get(loc);
@@ -288,12 +285,11 @@ namespace dorvetro.src.treegrowth.sackedsaplings
                 schem = asset.ToObject<BlockSchematicPartial>();
                 if (schem == null)
                 {
-                    sapi.World.Logger.Warning("SELTETIA-ExpandedGrowth: Could not load schematic {0}", c_index);
+                    sapi.World.Logger.Warning("SELTETIA-ExpandedGrowth: Could not load schematic {0}", schematicName);
                     return;
                 }
                 sapi.World.BlockAccessor.SetBlock(0, Pos);
                 BlockPos pos1 = Pos.Copy();
-                pos1.Y += 0;
                 // This shape has a 2x2 trunk. The offset -10/-12 positions its footprint relative
                 // to the sapling.
                 pos1.X += -10;
@@ -302,8 +298,8 @@ namespace dorvetro.src.treegrowth.sackedsaplings
             }
             else if (index == 5)
             {
-                c_index = "seltetia-oak2x2-2";
-                loc = new AssetLocation($"dorvetro:worldgen/schematics/{c_index}.json");
+                schematicName = "seltetia-oak2x2-2";
+                loc = new AssetLocation($"dorvetro:worldgen/schematics/{schematicName}.json");
                 asset = null;
                 if (sapi.Side == EnumAppSide.Server)
                     asset = sapi.Assets.Get(loc);
@@ -314,12 +310,11 @@ namespace dorvetro.src.treegrowth.sackedsaplings
                 schem = asset.ToObject<BlockSchematicPartial>();
                 if (schem == null)
                 {
-                    sapi.World.Logger.Warning("SELTETIA-ExpandedGrowth: Could not load schematic {0}", c_index);
+                    sapi.World.Logger.Warning("SELTETIA-ExpandedGrowth: Could not load schematic {0}", schematicName);
                     return;
                 }
                 sapi.World.BlockAccessor.SetBlock(0, Pos);
                 BlockPos pos1 = Pos.Copy();
-                pos1.Y += 0;
                 // Uses a larger X shift of -15 than the other shapes.
                 pos1.X += -15;
                 pos1.Z += -9;

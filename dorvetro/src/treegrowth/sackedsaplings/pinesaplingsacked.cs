@@ -231,7 +231,6 @@ namespace dorvetro.src.treegrowth.sackedsaplings
 
                 
                 var newPos = Pos.Copy();
-                newPos.Y = newPos.Y;
                 // These per-layout offsets move the layout's corner so that its trunk lands on the
                 // sapling's column. Changing a layout file means changing its offset too.
                 newPos.X += -14;
@@ -265,7 +264,6 @@ namespace dorvetro.src.treegrowth.sackedsaplings
 
                 
                 var newPos = Pos.Copy();
-                newPos.Y = newPos.Y;
                 newPos.X += -10;
                 newPos.Z += -11;
                 schematic.Place(sapi.World.BlockAccessor, sapi.World, newPos, EnumReplaceMode.ReplaceAllNoAir, true);
@@ -299,7 +297,6 @@ namespace dorvetro.src.treegrowth.sackedsaplings
 
               
                 var newPos = Pos.Copy();
-                newPos.Y = newPos.Y;
                 newPos.X += -13;
                 newPos.Z += -11;
                 schematic.Place(sapi.World.BlockAccessor, sapi.World, newPos, EnumReplaceMode.ReplaceAllNoAir, true);
@@ -317,10 +314,10 @@ namespace dorvetro.src.treegrowth.sackedsaplings
 
             if (Api.Side == EnumAppSide.Server)
             {
-                var k = Api.World.BlockAccessor.GetBlockEntity(Pos) as pinesaplingsacked;
-                if (k != null)
+                var sapling = Api.World.BlockAccessor.GetBlockEntity(Pos) as pinesaplingsacked;
+                if (sapling != null)
                 {
-                    soilTypeLocal = k.soilType;
+                    soilTypeLocal = sapling.soilType;
                 }
             }
 

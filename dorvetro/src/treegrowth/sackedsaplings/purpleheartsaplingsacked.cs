@@ -226,7 +226,6 @@ namespace dorvetro.src.treegrowth.sackedsaplings
 
                 
                 var newPos = Pos.Copy();
-                newPos.Y = newPos.Y;
                 // The offset centres this layout's trunk on the sapling; layouts 1, 4 and 5 share
                 // the -16/-17 shift.
                 newPos.X += -16;
@@ -260,7 +259,6 @@ namespace dorvetro.src.treegrowth.sackedsaplings
 
                
                 var newPos = Pos.Copy();
-                newPos.Y = newPos.Y;
                 newPos.X += -16;
                 newPos.Z += -13;
                 schematic.Place(sapi.World.BlockAccessor, sapi.World, newPos, EnumReplaceMode.ReplaceAllNoAir, true);
@@ -291,7 +289,6 @@ namespace dorvetro.src.treegrowth.sackedsaplings
                 sapi.World.BlockAccessor.SetBlock(0, Pos);
 
                 var newPos = Pos.Copy();
-                newPos.Y = newPos.Y;
                 newPos.X += -14;
                 newPos.Z += -14;
                 schematic.Place(sapi.World.BlockAccessor, sapi.World, newPos, EnumReplaceMode.ReplaceAllNoAir, true);
@@ -322,7 +319,6 @@ namespace dorvetro.src.treegrowth.sackedsaplings
                 sapi.World.BlockAccessor.SetBlock(0, Pos);
 
                 var newPos = Pos.Copy();
-                newPos.Y = newPos.Y;
                 newPos.X += -16;
                 newPos.Z += -17;
                 schematic.Place(sapi.World.BlockAccessor, sapi.World, newPos, EnumReplaceMode.ReplaceAllNoAir, true);
@@ -354,7 +350,6 @@ namespace dorvetro.src.treegrowth.sackedsaplings
 
                 
                 var newPos = Pos.Copy();
-                newPos.Y = newPos.Y;
                 newPos.X += -16;
                 newPos.Z += -17;
                 schematic.Place(sapi.World.BlockAccessor, sapi.World, newPos, EnumReplaceMode.ReplaceAllNoAir, true);
@@ -372,10 +367,10 @@ namespace dorvetro.src.treegrowth.sackedsaplings
 
             if (Api.Side == EnumAppSide.Server)
             {
-                var k = Api.World.BlockAccessor.GetBlockEntity(Pos) as purpleheartsaplingsacked;
-                if (k != null)
+                var sapling = Api.World.BlockAccessor.GetBlockEntity(Pos) as purpleheartsaplingsacked;
+                if (sapling != null)
                 {
-                    soilTypeLocal = k.soilType;
+                    soilTypeLocal = sapling.soilType;
                 }
             }
 
