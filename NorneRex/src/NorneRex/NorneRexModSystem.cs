@@ -94,8 +94,8 @@ public class NorneRexModSystem : ModSystem
         {
             return;
         }
-        var fullMescape = $"[Beehives CatchUp] {message}";
-        serverApi.BroadcastMessageToAllGroups(fullMescape, EnumChatType.Notification);
+        var fullMessage = $"[Beehives CatchUp] {message}";
+        serverApi.BroadcastMessageToAllGroups(fullMessage, EnumChatType.Notification);
     }
 
     private void SaveClientConfig(bool onClosed)
@@ -116,15 +116,15 @@ public class NorneRexModSystem : ModSystem
 
     private TextCommandResult HandlePlantRegBlockPerTickCommand(TextCommandCallingArgs args)
     {
-        var plantRegBlockBreak = api?.ModLoader.GetModSystem<PlantPositionRegistryModSystem2>(true);
-        if (plantRegBlockBreak == null)
+        var plantRegistry = api?.ModLoader.GetModSystem<PlantPositionRegistryModSystem2>(true);
+        if (plantRegistry == null)
         {
             return TextCommandResult.Error(Lang.Get("nornerex:plantreg-unavailable"));
         }
 
         if (args.Parsers[0].IsMissing)
         {
-            return TextCommandResult.Success($"PlantReg BlocksPerTick={plantRegBlockBreak.BlocksPerTick}");
+            return TextCommandResult.Success($"PlantReg BlocksPerTick={plantRegistry.BlocksPerTick}");
         }
 
         int value;
@@ -138,8 +138,8 @@ public class NorneRexModSystem : ModSystem
             return TextCommandResult.Error(Lang.Get("nornerex:plantreg-blockpertick-parse-error"));
         }
 
-        plantRegBlockBreak.BlocksPerTick = value;
-        return TextCommandResult.Success($"PlantReg BlocksPerTick={plantRegBlockBreak.BlocksPerTick}");
+        plantRegistry.BlocksPerTick = value;
+        return TextCommandResult.Success($"PlantReg BlocksPerTick={plantRegistry.BlocksPerTick}");
     }
 
     private TextCommandResult HandleSetPopulationCommand(TextCommandCallingArgs args)

@@ -357,10 +357,9 @@ public class PlantPositionRegistryModSystem2 : ModSystem, IPlantPositionRegistry
 
             // Check for soil floor - only cache if soil has soil below it
             if (block is BlockSoil) {
-                // The block at Y-1 is below, not above. A floor is recorded only where soil sits
-                // on soil.
-                var blockAbove = blockAccessor.GetBlockRaw(blockPos.X, blockPos.Y - 1, blockPos.Z, BlockLayersAccess.Default);
-                if (blockAbove is BlockSoil) {
+                // A floor is recorded only where soil sits on soil.
+                var blockBelow = blockAccessor.GetBlockRaw(blockPos.X, blockPos.Y - 1, blockPos.Z, BlockLayersAccess.Default);
+                if (blockBelow is BlockSoil) {
                     var updateCache = false;
 
                     // Update soil floor cache - only if this is lower than existing entry for this X,Z column

@@ -61,8 +61,8 @@ public static class PlantRecognitionUtilities {
         // Berry bushes
 
         if (block is BlockBerryBush) {
-            if (accessor.GetBlockEntity(pos) is BlockEntityBerryBush beryBush) {
-                return beryBush.IsFlowering;
+            if (accessor.GetBlockEntity(pos) is BlockEntityBerryBush berryBush) {
+                return berryBush.IsFlowering;
             }
         }
 

@@ -36,8 +36,8 @@ public class BlockBehaviorBeehiveAffected : BlockBehavior {
 		}
 
 		var cfg = Config.Instance;
-		var oWBModSystem = world.Api.GetNorneRex();
-		var beehiveRegistry = oWBModSystem?.BeehiveRegistry;
+		var modSystem = world.Api.GetNorneRex();
+		var beehiveRegistry = modSystem?.BeehiveRegistry;
 		if (beehiveRegistry == null) {
 			return "";
 		}

@@ -83,13 +83,13 @@ public class BlockEntityBehaviorBeehiveYieldMultiplier : BlockEntityBehavior {
 			stagesWithBeehivePresent.Clear();
 		}
 
-		var oWB = Api.GetNorneRex();
-		if (oWB?.BeehiveRegistry == null) {
+		var modSystem = Api.GetNorneRex();
+		if (modSystem?.BeehiveRegistry == null) {
 			return;
 		}
 
 		float beehiveBoostEffectiveness =
-			BlockBehaviorBeehiveAffected.GetBeehiveBoostEffectiveness(Api, oWB.BeehiveRegistry.BeehivePositions,_onServerTickBlockPos);
+			BlockBehaviorBeehiveAffected.GetBeehiveBoostEffectiveness(Api, modSystem.BeehiveRegistry.BeehivePositions,_onServerTickBlockPos);
 		if (beehiveBoostEffectiveness <= 0f) {
 			return;
 		}

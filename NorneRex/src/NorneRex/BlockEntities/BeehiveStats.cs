@@ -82,10 +82,10 @@ public readonly record struct BeehiveStats {
         // 2. Frame logic (includes both empty frame penalty and filled frame bonus)
         int filledFramesCount = beehive.CountFilledFrames();
         int emptyFramesCount = beehive.CountEmptyFrames();
-        double empFrame = GetEmptyFrameMultiplier(emptyFramesCount);
+        double emptyFrameMultiplier = GetEmptyFrameMultiplier(emptyFramesCount);
         // Any empty frame halves the filled-frame bonus, and the cast truncates toward zero. For
         // example, 3 filled frames × 2 bonus × 0.5 = 3, and a product of 0.9 gives 0.
-        int dailyFilledFrameBonus = (int)(filledFramesCount * config.BonusGrowthPerFilledFrame * empFrame);
+        int dailyFilledFrameBonus = (int)(filledFramesCount * config.BonusGrowthPerFilledFrame * emptyFrameMultiplier);
 
         // 3. Base growth from natural reproduction
         int percentageDailyGrowth = (int)(beehive.BeePopulation * growthRatePerDay);

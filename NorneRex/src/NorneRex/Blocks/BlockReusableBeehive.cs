@@ -609,14 +609,13 @@ namespace NorneRex.Blocks
                 return -1;
             }
 
-            var localHit = hitPosition;
             var rotY = GetRotationY();
 
             for (var i = 0; i < 8; i++)
             {
                 // The hit position is block-local. Each slot box is rotated by rotY, as for the
                 // selection boxes, before testing containment.
-                if (RotateBox(slotBoxes[i], rotY).Contains(localHit.X, localHit.Y, localHit.Z))
+                if (RotateBox(slotBoxes[i], rotY).Contains(hitPosition.X, hitPosition.Y, hitPosition.Z))
                 {
                     return i;
                 }

@@ -13,13 +13,13 @@ public static class BEFarmland_GetGrowthRate_Patch
     [HarmonyPostfix]
     public static void Postfix(BlockEntityFarmland __instance, ref float __result)
     {
-        GetGrowthRateCommon.CommonMethod(__instance, ref __result);
+        GetGrowthRateCommon.ApplySpeedBoost(__instance, ref __result);
     }
 }
 
 public static class GetGrowthRateCommon
 {
-    public static void CommonMethod(BlockEntity __instance, ref float __result)
+    public static void ApplySpeedBoost(BlockEntity __instance, ref float __result)
     {
         // The crop stands one block above the farmland, so the hive search centres there.
         var checkPos = __instance?.Pos?.UpCopy();

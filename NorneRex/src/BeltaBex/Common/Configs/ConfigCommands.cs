@@ -43,7 +43,7 @@ public static class ConfigCommands
             builder = builder.RequiresPrivilege(Privilege.controlserver);
         }
 
-        var p = chatApi.Parsers;
+        var parsers = chatApi.Parsers;
 
         // Properties of any type other than int, float, bool or string are skipped without error.
         foreach (var prop in typeof(T).GetProperties())
@@ -59,7 +59,7 @@ public static class ConfigCommands
             {
                 // Min and Max are stored as doubles and cast here, so fractional bounds are
                 // truncated; for example, Min 0.9 allows values from 0 up.
-                arg = p.OptionalIntRange("value", (int)attr.Min, (int)attr.Max);
+                arg = parsers.OptionalIntRange("value", (int)attr.Min, (int)attr.Max);
                 handler = args => HandleOptional(args, name, descKey,
                     () => $"{prop.GetValue(getInstance())}",
                     () =>
@@ -85,7 +85,7 @@ public static class ConfigCommands
             }
             else if (prop.PropertyType == typeof(bool))
             {
-                arg = p.OptionalBool("value");
+                arg = parsers.OptionalBool("value");
                 handler = args => HandleOptional(args, name, descKey,
                     () => $"{prop.GetValue(getInstance())}",
                     () =>
@@ -98,7 +98,7 @@ public static class ConfigCommands
             else if (prop.PropertyType == typeof(string))
             {
                 // An empty AllowedValues array is handed straight to the parser.
-                arg = p.OptionalWordRange("value", attr.AllowedValues);
+                arg = parsers.OptionalWordRange("value", attr.AllowedValues);
                 handler = args => HandleOptional(args, name, descKey,
                     () => $"{prop.GetValue(getInstance())}",
                     () =>
