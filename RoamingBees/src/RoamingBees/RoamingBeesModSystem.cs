@@ -82,7 +82,7 @@ public class RoamingBeesModSystem : ModSystem
         return TextCommandResult.Success($"debugpaths={(DebugPathsEnabled ? 1 : 0)}");
     }
 
-    void SaveClientConfig(bool b)
+    void SaveClientConfig(bool onClosed)
     {
         // Only ReceiveParticles is written back over the file, so server-sent values in
         // Config.Instance don't replace the client's stored settings.
@@ -91,7 +91,7 @@ public class RoamingBeesModSystem : ModSystem
         api?.StoreModConfig<Config>(cfg, config_filename);
     }
 
-    void SaveServerConfig(bool b)
+    void SaveServerConfig(bool onClosed)
     {
         // After saving, the full config is broadcast so every connected client sees the change at
         // once.

@@ -133,10 +133,10 @@ public class BlockEntityBehaviorBeeSwarm : BlockEntityBehavior, IBeeSpawnHandler
         Vector3 maxV = new(float.MinValue);
         foreach (var element in shapeElements)
         {
-            var s = element.Start.ToVector3();
-            var e = element.End.ToVector3();
-            minV = Vector3.Min(minV, s);
-            maxV = Vector3.Max(maxV, e);
+            var start = element.Start.ToVector3();
+            var end = element.End.ToVector3();
+            minV = Vector3.Min(minV, start);
+            maxV = Vector3.Max(maxV, end);
         }
 
         var map = new List<Vec3f>();
@@ -287,16 +287,16 @@ public class BlockEntityBehaviorBeeSwarm : BlockEntityBehavior, IBeeSpawnHandler
         // Yaw is Y, pitch X, roll Z; degrees converted to radians.
         Matrix4x4 m = Matrix4x4.CreateFromYawPitchRoll(rotYDeg * MathF.PI / 180f, rotXDeg * MathF.PI / 180f, rotZDeg * MathF.PI / 180f);
 
-        Vector3 mn = new Vector3(float.MaxValue);
-        Vector3 mx = new Vector3(float.MinValue);
-        foreach (var c in corners)
+        Vector3 rotatedMin = new Vector3(float.MaxValue);
+        Vector3 rotatedMax = new Vector3(float.MinValue);
+        foreach (var corner in corners)
         {
-            var r = Vector3.Transform(c - pivot, m) + pivot;
-            mn = Vector3.Min(mn, r);
-            mx = Vector3.Max(mx, r);
+            var rotated = Vector3.Transform(corner - pivot, m) + pivot;
+            rotatedMin = Vector3.Min(rotatedMin, rotated);
+            rotatedMax = Vector3.Max(rotatedMax, rotated);
         }
-        minX = mn.X; minY = mn.Y; minZ = mn.Z;
-        maxX = mx.X; maxY = mx.Y; maxZ = mx.Z;
+        minX = rotatedMin.X; minY = rotatedMin.Y; minZ = rotatedMin.Z;
+        maxX = rotatedMax.X; maxY = rotatedMax.Y; maxZ = rotatedMax.Z;
     }
 
     public override void OnBlockRemoved()

@@ -188,24 +188,24 @@ public class BlockEntityBehaviorRoamingBees : BlockEntityBehavior, IBeeSpawnHand
     private int GetRadiusFromBlockEntity()
     {
         // Read from block entity 
-        var v = properties[RADIUS_ATTRIBUTE].AsInt(10);
+        var radius = properties[RADIUS_ATTRIBUTE].AsInt(10);
         // A scratch tree is reused to avoid allocating on every call.
         _tempTreeAttribute.Clear();
         Blockentity.ToTreeAttributes(_tempTreeAttribute);
-        v = _tempTreeAttribute.GetAsInt(RADIUS_ATTRIBUTE, v);
+        radius = _tempTreeAttribute.GetAsInt(RADIUS_ATTRIBUTE, radius);
 
-        return v;
+        return radius;
     }
 
     private int GetTargetBeeParticleCountFromBlockEntity()
     {
         // Read from block entity 
-        var v = properties[TARGET_BEE_PARTICLE_COUNT_ATTRIBUTE].AsInt(10);
+        var count = properties[TARGET_BEE_PARTICLE_COUNT_ATTRIBUTE].AsInt(10);
         // Reads the snapshot taken in OnParticleTick, so it is only as fresh as the last particle
         // tick.
-        v = entityAttributeSnapshot.GetInt(TARGET_BEE_PARTICLE_COUNT_ATTRIBUTE, v);
+        count = entityAttributeSnapshot.GetInt(TARGET_BEE_PARTICLE_COUNT_ATTRIBUTE, count);
 
-        return v;
+        return count;
     }
 
     public override void OnBlockRemoved()
@@ -433,9 +433,9 @@ public class BlockEntityBehaviorRoamingBees : BlockEntityBehavior, IBeeSpawnHand
         entityAttributeSnapshot.Clear();
         Blockentity.ToTreeAttributes(entityAttributeSnapshot);
 
-        var v = GetTargetBeeParticleCountFromBlockEntity();
+        var targetCount = GetTargetBeeParticleCountFromBlockEntity();
 
-        TargetParticleCount = Math.Max(0, v);
+        TargetParticleCount = Math.Max(0, targetCount);
 
         // A zero or negative target turns the hive off entirely, even where config would override
         // the count below.

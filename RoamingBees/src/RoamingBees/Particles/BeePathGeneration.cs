@@ -209,25 +209,25 @@ public static class BeePathGeneration
         for (int attempt = 0; attempt < 2; attempt++)
         {
             bool nearbyOnly = attempt == 1;
-            if (!TryPickPlantPosition(lastPosition, nearbyOnly, out Vector3 blockCenter_1))
+            if (!TryPickPlantPosition(lastPosition, nearbyOnly, out Vector3 plantCenter))
             {
                 // No plant left to pick; this bee is stuck! Quit.
                 return;
             }
             // The listed position, which is what marks the plant used.
-            Vector3 listedPosition = blockCenter_1;
+            Vector3 listedPosition = plantCenter;
 
-            var (plantOffset, plantSize) = GetPlantOffsetAndSize(blockAccessor, blockCenter_1, hiveWorldPos);
+            var (plantOffset, plantSize) = GetPlantOffsetAndSize(blockAccessor, plantCenter, hiveWorldPos);
             if (plantSize.HasValue && plantOffset.HasValue)
             {
-                blockCenter_1 = AdjustCenter(blockCenter_1, plantOffset.Value, plantSize.Value);
+                plantCenter = AdjustCenter(plantCenter, plantOffset.Value, plantSize.Value);
             }
 
             // When no plant is found in that block, a full 1x1x1 cube around the listed position
             // is used instead.
-            Vector3 plantSize_1 = plantSize ?? new Vector3(1, 1, 1);
+            Vector3 targetSize = plantSize ?? new Vector3(1, 1, 1);
 
-            bool success = TryPickPlantTarget(blockAccessor, hiveWorldPos, lastPosition, blockCenter_1, plantSize_1, out Vector3 plantTarget_1, out var waypoint, biasUpwards: true);
+            bool success = TryPickPlantTarget(blockAccessor, hiveWorldPos, lastPosition, plantCenter, targetSize, out Vector3 plantTarget, out var waypoint, biasUpwards: true);
             if (success)
             {
                 // The plant is marked used only after a route to it is found, so a failed plant
@@ -240,7 +240,7 @@ public static class BeePathGeneration
                     // obstacle first.
                     temp_list.Add(new BeePlannedPathPoint(waypoint.Value, true));
                 }
-                GetPlantTargets(blockCenter_1, plantSize_1, plantTarget_1);
+                GetPlantTargets(plantCenter, targetSize, plantTarget);
                 return;
             }
         }

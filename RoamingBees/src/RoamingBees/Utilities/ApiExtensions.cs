@@ -14,10 +14,7 @@ internal static class ApiExtensions
         return api.ModLoader.GetModSystem<PlantPositionRegistryModSystem2>(true);
     }
 
-    /// <summary>
-    /// Despite the name, it returns RoamingBeesModSystem.
-    /// </summary>
-    public static RoamingBeesModSystem GetFlyingBeesModSystem(this ICoreAPI api)
+    public static RoamingBeesModSystem GetRoamingBeesModSystem(this ICoreAPI api)
     {
         return api.ModLoader.GetModSystem<RoamingBeesModSystem>(true);
     }
