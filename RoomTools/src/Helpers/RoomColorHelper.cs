@@ -1,6 +1,5 @@
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
-using VintagestoryLib = Vintagestory.API;
 
 namespace RoomTools.Helpers;
 
@@ -10,15 +9,15 @@ namespace RoomTools.Helpers;
 internal static class RoomColorHelper
 {
     // Cellar colors
-    internal static readonly int CellarBlue   = VintagestoryLib.MathTools.ColorUtil.ColorFromRgba(  0, 180, 255, 120);
+    internal static readonly int CellarBlue   = ColorUtil.ColorFromRgba(  0, 180, 255, 120);
     /// <summary>
     /// All overlay colours share alpha 120 except the exit colour, which uses 180 so exits stand
     /// out.
     /// </summary>
-    internal static readonly int RoomYellow   = VintagestoryLib.MathTools.ColorUtil.ColorFromRgba(255, 200,   0, 120);
-    internal static readonly int GreenhouseGreen = VintagestoryLib.MathTools.ColorUtil.ColorFromRgba( 50, 255, 100, 120);
-    internal static readonly int GlassOrange  = VintagestoryLib.MathTools.ColorUtil.ColorFromRgba(255, 180,   0, 120);
-    internal static readonly int ExitMagenta  = VintagestoryLib.MathTools.ColorUtil.ColorFromRgba(255,  50, 220, 180);
+    internal static readonly int RoomYellow   = ColorUtil.ColorFromRgba(255, 200,   0, 120);
+    internal static readonly int GreenhouseGreen = ColorUtil.ColorFromRgba( 50, 255, 100, 120);
+    internal static readonly int GlassOrange  = ColorUtil.ColorFromRgba(255, 180,   0, 120);
+    internal static readonly int ExitMagenta  = ColorUtil.ColorFromRgba(255,  50, 220, 180);
 
     /// <summary>Bright magenta for exit anchor crystals — contrasts against both warm and cool dots.</summary>
     internal static int ExitColor() => ExitMagenta;

@@ -97,10 +97,10 @@ internal class RoomCommands
         // The room is resolved from the player's block position at call time, not from the
         // position stored in the per-player state.
         var pos = player.Entity.Pos.AsBlockPos;
-        var playerRegistry = _sapi.ModLoader.GetModSystem<RoomRegistry>();
+        var registry = _sapi.ModLoader.GetModSystem<RoomRegistry>();
         // The chunk's room list is only used for explicit indices; the negative-index path looks
         // the room up by position instead.
-        var rooms = RoomInspector.GetChunkRooms(playerRegistry, pos, _sapi);
+        var rooms = RoomInspector.GetChunkRooms(registry, pos, _sapi);
 
         Room? room;
         // A negative index means use the room around the player; HandleShow passes -1 when no
@@ -112,16 +112,16 @@ internal class RoomCommands
             if (silent)
             {
                 // Auto-refresh: use cached rooms only
-                room = RoomInspector.TryFindContainingRoom(playerRegistry, pos, _sapi);
+                room = RoomInspector.TryFindContainingRoom(registry, pos, _sapi);
             }
             else
             {
                 // Prefer fresh BFS at the player position (avoids stale cached room at chunk corners)
-                room = RoomInspector.FreshRoomAtPosition(playerRegistry, pos, _sapi);
+                room = RoomInspector.FreshRoomAtPosition(registry, pos, _sapi);
                 if (room == null || !RoomInspector.IsRoomValid(room))
                 {
                     // Fallback: scan cached rooms for one that fully contains the player
-                    room = RoomInspector.TryFindContainingRoom(playerRegistry, pos, _sapi);
+                    room = RoomInspector.TryFindContainingRoom(registry, pos, _sapi);
                 }
             }
             if (room == null)

@@ -119,12 +119,12 @@ internal static class RoomHighlighter
 
                         if (needsHighlight)
                         {
-                            int exitColor = RoomColorHelper.GlassOrange;  // orange for skylight issues
-                            if (!cache.TryGetValue(pos, out int cached2) || cached2 != exitColor)
+                            int leakColor = RoomColorHelper.GlassOrange;  // orange for skylight issues
+                            if (!cache.TryGetValue(pos, out int cached2) || cached2 != leakColor)
                             {
-                                cache[pos] = exitColor;
+                                cache[pos] = leakColor;
                                 poses.Add(pos);
-                                colors.Add(exitColor);
+                                colors.Add(leakColor);
                                 // The return value counts only leaking cells that were newly
                                 // added, not every leaking cell in the room.
                                 problemsHighlighted++;
@@ -284,12 +284,12 @@ internal static class RoomHighlighter
         bool isEnclosed = room.ExitCount == 0;
         bool isGreenhouse = room.SkylightCount > room.NonSkylightCount && room.SkylightCount > 0;
 
-        string rt;
+        string roomType;
         // Cellar is checked before greenhouse here, the reverse of DescribeRoom, so a small skylit
         // room is listed as Cellar.
-        if (room.IsSmallRoom) rt = "Cellar";
-        else if (isGreenhouse) rt = "Greenhouse";
-        else rt = "Room";
+        if (room.IsSmallRoom) roomType = "Cellar";
+        else if (isGreenhouse) roomType = "Greenhouse";
+        else roomType = "Room";
 
         string status = isEnclosed ? "enclosed OK" : $"open ({room.ExitCount} exits) X";
 
@@ -297,6 +297,6 @@ internal static class RoomHighlighter
             ? $"  (skylight {room.SkylightCount}, non-skylight {room.NonSkylightCount})"
             : "";
 
-        return $"[{index}] {sizex}x{sizey}x{sizez} {rt}, {status}{countInfo}";
+        return $"[{index}] {sizex}x{sizey}x{sizez} {roomType}, {status}{countInfo}";
     }
 }

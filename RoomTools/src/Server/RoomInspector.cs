@@ -104,11 +104,11 @@ internal static class RoomInspector
     {
         // An empty ChunkRooms stands in when the chunk has no cached entry, so the search still
         // runs without prior room data.
-        var cr = GetChunkRooms(registry, pos, sapi) ?? new ChunkRooms();
+        var chunkRooms = GetChunkRooms(registry, pos, sapi) ?? new ChunkRooms();
         if (s_findRoomForPosition == null) return null;
         // Reflection wraps failures in TargetInvocationException; any failure is treated as no
         // room.
-        try { return s_findRoomForPosition.Invoke(registry, new object?[] { pos, cr }) as Room; }
+        try { return s_findRoomForPosition.Invoke(registry, new object?[] { pos, chunkRooms }) as Room; }
         catch { return null; }
     }
 
@@ -155,15 +155,15 @@ internal static class RoomInspector
         {
             for (int i = 0; i < chunk.Rooms.Count; i++)
             {
-                var vr = chunk.Rooms[i];
+                var chunkRoom = chunk.Rooms[i];
                 // Null entries and rooms without bounds are skipped.
-                if (vr?.Location == null) continue;
+                if (chunkRoom?.Location == null) continue;
                 // Accept if room contains origin or origin+UpY*1 (floor level + farmland)
-                if (vr.Location.Contains(origin) ||
-                    vr.Location.Contains(origin.UpCopy(1)))
+                if (chunkRoom.Location.Contains(origin) ||
+                    chunkRoom.Location.Contains(origin.UpCopy(1)))
                 {
-                    if (IsRoomValid(vr) && IsBetterRoom(vr, best))
-                        best = vr;
+                    if (IsRoomValid(chunkRoom) && IsBetterRoom(chunkRoom, best))
+                        best = chunkRoom;
                 }
             }
         }
@@ -190,10 +190,10 @@ internal static class RoomInspector
         // An enclosed room outranks any room with exits, whatever their sizes.
         if (candidate.ExitCount == 0 && current.ExitCount > 0) return true;
         if (candidate.ExitCount > 0 && current.ExitCount == 0) return false;
-        int cv = GetVolume(candidate);
-        int cur = GetVolume(current);
+        int candidateVolume = GetVolume(candidate);
+        int currentVolume = GetVolume(current);
         // Strictly greater, so an equal-volume candidate does not replace the current room.
-        return cv > cur;
+        return candidateVolume > currentVolume;
     }
 
     /// <summary>
