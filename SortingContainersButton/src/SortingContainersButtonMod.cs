@@ -58,11 +58,11 @@ public class SortingContainersButtonMod : ModSystem
 
         // The request's position comes from the client, so the server measures from the player to
         // the block centre before touching anything.
-        EntityPos eyes = fromPlayer.Entity?.Pos;
-        if (eyes == null) return;
-        double dx = eyes.X - (pos.X + 0.5);
-        double dy = eyes.Y - (pos.Y + 0.5);
-        double dz = eyes.Z - (pos.Z + 0.5);
+        EntityPos playerPos = fromPlayer.Entity?.Pos;
+        if (playerPos == null) return;
+        double dx = playerPos.X - (pos.X + 0.5);
+        double dy = playerPos.Y - (pos.Y + 0.5);
+        double dz = playerPos.Z - (pos.Z + 0.5);
         // Compares squared distances to avoid a square root; with the limit 6.0 the threshold is
         // 36.
         if (dx * dx + dy * dy + dz * dz > MaxSortDistance * MaxSortDistance) return;
@@ -105,10 +105,10 @@ public class SortingContainersButtonMod : ModSystem
                 int maxmove = to.Itemstack.Collectible.GetMergableQuantity(to.Itemstack, from.Itemstack, EnumMergePriority.AutoMerge);
                 if (maxmove > 0)
                 {
-                    var mop = new ItemStackMergeOperation(world, EnumMouseButton.Left, 0, EnumMergePriority.AutoMerge, Math.Min(maxmove, from.Itemstack.StackSize));
-                    mop.SourceSlot = from;
-                    mop.SinkSlot = to;
-                    to.Itemstack.Collectible.TryMergeStacks(mop);
+                    var mergeOperation = new ItemStackMergeOperation(world, EnumMouseButton.Left, 0, EnumMergePriority.AutoMerge, Math.Min(maxmove, from.Itemstack.StackSize));
+                    mergeOperation.SourceSlot = from;
+                    mergeOperation.SinkSlot = to;
+                    to.Itemstack.Collectible.TryMergeStacks(mergeOperation);
                 }
             }
 
@@ -122,8 +122,8 @@ public class SortingContainersButtonMod : ModSystem
         {
             // Orders by item kind first (block before item by enum name, case-insensitive), then
             // by display name, so identical items end up adjacent.
-            int cls = string.Compare(a.Itemstack.Class.ToString(), b.Itemstack.Class.ToString(), StringComparison.OrdinalIgnoreCase);
-            if (cls != 0) return cls;
+            int classOrder = string.Compare(a.Itemstack.Class.ToString(), b.Itemstack.Class.ToString(), StringComparison.OrdinalIgnoreCase);
+            if (classOrder != 0) return classOrder;
             return string.Compare(a.Itemstack.GetName(), b.Itemstack.GetName(), StringComparison.OrdinalIgnoreCase);
         });
 
