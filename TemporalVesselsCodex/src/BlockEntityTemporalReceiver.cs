@@ -84,7 +84,7 @@ namespace TemporalVesselsCodex
             if (Api == null || Api.Side != EnumAppSide.Server) return false;
             if (hasGear)
             {
-                TemporalVesselsUtil.Notify(byPlayer, "temporalvessels:receiver-already-active");
+                TemporalVesselsUtil.Notify(byPlayer, TemporalVesselsUtil.LangReceiverAlreadyActive);
                 return false;
             }
 
@@ -97,7 +97,7 @@ namespace TemporalVesselsCodex
 
             SetHasGear(true);
             Api.World.PlaySoundAt(TemporalVesselsUtil.LatchSound, Pos.X + 0.5, Pos.Y + 0.5, Pos.Z + 0.5, null, false, 16f, 1f);
-            TemporalVesselsUtil.Notify(byPlayer, "temporalvessels:receiver-activated");
+            TemporalVesselsUtil.Notify(byPlayer, TemporalVesselsUtil.LangReceiverActivated);
             return true;
         }
 
@@ -112,18 +112,18 @@ namespace TemporalVesselsCodex
             if (string.IsNullOrEmpty(ownerUid))
             {
                 SetOwner(playerUid, playerName);
-                TemporalVesselsUtil.Notify(byPlayer, "temporalvessels:receiver-bound");
+                TemporalVesselsUtil.Notify(byPlayer, TemporalVesselsUtil.LangReceiverBound);
                 return true;
             }
 
             if (ownerUid == playerUid)
             {
                 SetOwner(null, null);
-                TemporalVesselsUtil.Notify(byPlayer, "temporalvessels:receiver-unbound");
+                TemporalVesselsUtil.Notify(byPlayer, TemporalVesselsUtil.LangReceiverUnbound);
                 return true;
             }
 
-            TemporalVesselsUtil.Notify(byPlayer, "temporalvessels:receiver-owned-by-other", GetOwnerDisplayName());
+            TemporalVesselsUtil.Notify(byPlayer, TemporalVesselsUtil.LangReceiverOwnedByOther, GetOwnerDisplayName());
             return false;
         }
 
@@ -165,8 +165,8 @@ namespace TemporalVesselsCodex
 
         private string GetOwnerInfoLine()
         {
-            if (!string.IsNullOrEmpty(ownerUid)) return Lang.Get("temporalvessels:receiver-owner-bound", GetOwnerDisplayName());
-            return Lang.Get("temporalvessels:receiver-owner-unbound");
+            if (!string.IsNullOrEmpty(ownerUid)) return Lang.Get(TemporalVesselsUtil.LangReceiverOwnerBound, GetOwnerDisplayName());
+            return Lang.Get(TemporalVesselsUtil.LangReceiverOwnerUnbound);
         }
 
         private string GetOwnerDisplayName()
@@ -181,7 +181,7 @@ namespace TemporalVesselsCodex
             if (Api?.World == null) return;
 
             Block currentBlock = Api.World.BlockAccessor.GetBlock(Pos);
-            string desiredBase = hasGear ? "temporalvesselreceivercharged" : "temporalvesselreceiver";
+            string desiredBase = hasGear ? TemporalVesselsUtil.ActiveReceiverCodePath : TemporalVesselsUtil.InactiveReceiverCodePath;
             // The orientation of the current block is carried over, so charging or emptying never
             // rotates the block.
             AssetLocation desiredCode = TemporalVesselsUtil.CodeWithSameOrientation(currentBlock, desiredBase);
@@ -196,7 +196,7 @@ namespace TemporalVesselsCodex
 
         private static bool HasGearBlockCode(Block block)
         {
-            return TemporalVesselsUtil.HasCodePrefix(block, "temporalvesselreceivercharged");
+            return TemporalVesselsUtil.HasCodePrefix(block, TemporalVesselsUtil.ActiveReceiverCodePath);
         }
 
         private static string NormalizeOptionalValue(string value)

@@ -133,7 +133,7 @@ public sealed class BlockEntityTemporalVessel : BlockEntityGenericTypedContainer
 
         if (TeleportInProgress)
         {
-            TemporalVesselsUtil.Notify(byPlayer, "temporalvessels:teleport-in-progress");
+            TemporalVesselsUtil.Notify(byPlayer, TemporalVesselsUtil.LangTeleportInProgress);
             return false;
         }
 
@@ -148,7 +148,7 @@ public sealed class BlockEntityTemporalVessel : BlockEntityGenericTypedContainer
         List<BlockPos> receivers = TemporalReceiverRegistry.GetReceiversForPlayerByPriority(Pos, byPlayer.PlayerUID);
         if (receivers.Count == 0)
         {
-            TemporalVesselsUtil.Notify(byPlayer, "temporalvessels:teleport-no-available-receiver");
+            TemporalVesselsUtil.Notify(byPlayer, TemporalVesselsUtil.LangNoAvailableReceiver);
             return false;
         }
 
@@ -254,7 +254,7 @@ public sealed class BlockEntityTemporalVessel : BlockEntityGenericTypedContainer
         }
 
         // Reached only after every candidate fails. The gear is dropped, not refunded.
-        AbortTeleport(player, "temporalvessels:teleport-no-available-receiver");
+        AbortTeleport(player, TemporalVesselsUtil.LangNoAvailableReceiver);
     }
 
     private void RequestReceiverChunkLoad(
@@ -313,7 +313,7 @@ public sealed class BlockEntityTemporalVessel : BlockEntityGenericTypedContainer
         Block vesselBlock = Api.World.BlockAccessor.GetBlock(Pos);
         // The idle variant is placed with the same orientation, so a charged vessel never appears
         // at the destination.
-        Block targetBlock = Api.World.GetBlock(TemporalVesselsUtil.CodeWithSameOrientation(vesselBlock, "temporalvessel")) ?? vesselBlock;
+        Block targetBlock = Api.World.GetBlock(TemporalVesselsUtil.CodeWithSameOrientation(vesselBlock, TemporalVesselsUtil.InactiveVesselCodePath)) ?? vesselBlock;
         TemporalVesselsUtil.SpawnTeleportParticles(Api.World, Pos);
         Api.World.PlaySoundAt(TemporalVesselsUtil.TeleportSound, Pos.X + 0.5, Pos.Y + 0.5, Pos.Z + 0.5, null, false, 24f);
         // Place first: if placement fails, keep the source and try the next receiver.
@@ -380,7 +380,7 @@ public sealed class BlockEntityTemporalVessel : BlockEntityGenericTypedContainer
         }
 
         // The block code is a fallback for when no receiver entity is present.
-        bool hasGear = TemporalVesselsUtil.HasCodePrefix(receiverBlock, "temporalvesselreceivercharged");
+        bool hasGear = TemporalVesselsUtil.HasCodePrefix(receiverBlock, TemporalVesselsUtil.ActiveReceiverCodePath);
         if (Api.World.BlockAccessor.GetBlockEntity(receiverPos) is BlockEntityTemporalReceiver receiver)
         {
             // Trust resolved BE state over the block code.
@@ -484,7 +484,7 @@ public sealed class BlockEntityTemporalVessel : BlockEntityGenericTypedContainer
             return;
         }
 
-        string baseCode = charging ? "temporalvesselcharged" : "temporalvessel";
+        string baseCode = charging ? TemporalVesselsUtil.ActiveVesselCodePath : TemporalVesselsUtil.InactiveVesselCodePath;
         Block? replacementBlock = Api.World.GetBlock(TemporalVesselsUtil.CodeWithSameOrientation(currentBlock, baseCode));
         // If the replacement is already this block, no swap is needed.
         if (replacementBlock is null || replacementBlock.Id == Block.Id)
@@ -626,7 +626,7 @@ public sealed class BlockEntityTemporalVessel : BlockEntityGenericTypedContainer
     {
         // The charged block code alone can start the sound. The animation needs both the flag and
         // the code.
-        bool wantsEffects = syncedCharging || TemporalVesselsUtil.HasCodePrefix(Block, "temporalvesselcharged");
+        bool wantsEffects = syncedCharging || TemporalVesselsUtil.HasCodePrefix(Block, TemporalVesselsUtil.ActiveVesselCodePath);
         if (wantsEffects)
         {
             if (!clientChargeEffectsActive)
@@ -635,7 +635,7 @@ public sealed class BlockEntityTemporalVessel : BlockEntityGenericTypedContainer
                 StartClientChargeSound(capi);
             }
 
-            if (syncedCharging && TemporalVesselsUtil.HasCodePrefix(Block, "temporalvesselcharged"))
+            if (syncedCharging && TemporalVesselsUtil.HasCodePrefix(Block, TemporalVesselsUtil.ActiveVesselCodePath))
             {
                 EnsureClientChargeAnimation();
             }
@@ -669,7 +669,7 @@ public sealed class BlockEntityTemporalVessel : BlockEntityGenericTypedContainer
             }
 
             BlockEntityTemporalVessel currentVessel = GetCurrentVesselEntity();
-            if (!TemporalVesselsUtil.HasCodePrefix(currentVessel.Block, "temporalvesselcharged"))
+            if (!TemporalVesselsUtil.HasCodePrefix(currentVessel.Block, TemporalVesselsUtil.ActiveVesselCodePath))
             {
                 return;
             }

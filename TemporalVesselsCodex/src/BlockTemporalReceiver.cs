@@ -47,7 +47,7 @@ public sealed class BlockTemporalReceiver : Block
 
     public override ItemStack OnPickBlock(IWorldAccessor world, BlockPos pos)
     {
-        return new ItemStack(world.GetBlock(TemporalVesselsUtil.CodeWithSameOrientation(this, "temporalvesselreceiver")) ?? this);
+        return new ItemStack(world.GetBlock(TemporalVesselsUtil.CodeWithSameOrientation(this, TemporalVesselsUtil.InactiveReceiverCodePath)) ?? this);
     }
 
     public override ItemStack[] GetDrops(IWorldAccessor world, BlockPos pos, IPlayer? byPlayer, float dropQuantityMultiplier = 1)

@@ -52,21 +52,21 @@ public sealed class BlockTemporalVessel : BlockGenericTypedContainer
     public override ItemStack OnPickBlock(IWorldAccessor world, BlockPos pos)
     {
         Block block = world.BlockAccessor.GetBlock(pos);
-        return new ItemStack(world.GetBlock(TemporalVesselsUtil.CodeWithSameOrientation(block, "temporalvessel")) ?? block);
+        return new ItemStack(world.GetBlock(TemporalVesselsUtil.CodeWithSameOrientation(block, TemporalVesselsUtil.InactiveVesselCodePath)) ?? block);
     }
 
     public override ItemStack[] GetDrops(IWorldAccessor world, BlockPos pos, IPlayer? byPlayer, float dropQuantityMultiplier = 1)
     {
         ItemStack[] drops = base.GetDrops(world, pos, byPlayer, dropQuantityMultiplier);
         Block block = world.BlockAccessor.GetBlock(pos);
-        Block directionPreservingIdleBlock = world.GetBlock(TemporalVesselsUtil.CodeWithSameOrientation(block, "temporalvessel")) ?? block;
+        Block directionPreservingIdleBlock = world.GetBlock(TemporalVesselsUtil.CodeWithSameOrientation(block, TemporalVesselsUtil.InactiveVesselCodePath)) ?? block;
 
         // The charged and idle variants always drop as the idle block with the same orientation,
         // keeping the stack size.
         for (int index = 0; index < drops.Length; index++)
         {
             Block dropBlock = drops[index].Block;
-            if (TemporalVesselsUtil.HasCodePrefix(dropBlock, "temporalvesselcharged") || TemporalVesselsUtil.HasCodePrefix(dropBlock, "temporalvessel"))
+            if (TemporalVesselsUtil.HasCodePrefix(dropBlock, TemporalVesselsUtil.ActiveVesselCodePath) || TemporalVesselsUtil.HasCodePrefix(dropBlock, TemporalVesselsUtil.InactiveVesselCodePath))
             {
                 drops[index] = new ItemStack(directionPreservingIdleBlock, drops[index].StackSize);
             }

@@ -145,7 +145,7 @@ internal static class TemporalReceiverRegistry
             return;
         }
 
-        var hasGear = TemporalVesselsUtil.HasCodePrefix(block, "temporalvesselreceivercharged");
+        var hasGear = TemporalVesselsUtil.HasCodePrefix(block, TemporalVesselsUtil.ActiveReceiverCodePath);
         // Without a block entity the owner is kept from the existing registry entry, so it
         // survives a refresh.
         var ownerUid = TryGetOwnerUid(pos);
