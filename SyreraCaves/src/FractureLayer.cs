@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.CommandAbbr;
+using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
@@ -82,8 +83,8 @@ namespace SyreraCaves
 
         public void Generate(int chunkX, int chunkZ, IWorldGenBlockAccessor accessor, bool hasSkipCluster)
         {
-            var startX = chunkX * 32;
-            var startZ = chunkZ * 32;
+            var startX = chunkX * GlobalConstants.ChunkSize;
+            var startZ = chunkZ * GlobalConstants.ChunkSize;
             // Uses the same seed formula as each cluster's neighborRng, so shell erosion rolls are
             // reproducible per chunk.
             var rng = new Random(worldSeed + chunkX * 92821 + chunkZ * 68921);
@@ -126,8 +127,8 @@ namespace SyreraCaves
                         }
                     }
 
-                    int chunkStartX = neighborChunkX * 32;
-                    int chunkStartZ = neighborChunkZ * 32;
+                    int chunkStartX = neighborChunkX * GlobalConstants.ChunkSize;
+                    int chunkStartZ = neighborChunkZ * GlobalConstants.ChunkSize;
                     for (int i = 0; i < neighborSkipClusters; i++)
                     {
                         int radius = neighborRng.Next(GLOBAL_SKIP_RADIUS_MIN, GLOBAL_SKIP_RADIUS_MAX + 1);
@@ -153,13 +154,13 @@ namespace SyreraCaves
             var terrainHeightMap = mapChunk?.WorldGenTerrainHeightMap;
             var localFloorMap = new Dictionary<(int, int), int>();
 
-            for (int dx = 0; dx < 32; dx++)
+            for (int dx = 0; dx < GlobalConstants.ChunkSize; dx++)
             {
                 int worldX = startX + dx;
-                for (int dz = 0; dz < 32; dz++)
+                for (int dz = 0; dz < GlobalConstants.ChunkSize; dz++)
                 {
                     int worldZ = startZ + dz;
-                    int idx = dz * 32 + dx;
+                    int idx = dz * GlobalConstants.ChunkSize + dx;
 
                     double surfaceHeight = terrainHeightMap != null ? terrainHeightMap[idx] : seaLevel;
                     // Ceiling spacing is scaled down near oceans: a surface at minOcean gives 0,
@@ -179,8 +180,8 @@ namespace SyreraCaves
 
                         // The offset of up to ±0.25 roughens cluster edges; it depends only on
                         // position, so it is the same for every cluster.
-                        double surfaceNoise_Value = surfaceNoise.Noise(worldX * 0.08, worldZ * 0.08) * 0.25;
-                        double effectiveDist = distance + surfaceNoise_Value;
+                        double edgeOffset = surfaceNoise.Noise(worldX * 0.08, worldZ * 0.08) * 0.25;
+                        double effectiveDist = distance + edgeOffset;
 
                         if (effectiveDist <= 1.0)
                         {
@@ -268,8 +269,8 @@ namespace SyreraCaves
 
             // Persist this layer's floor heights. If another layer already wrote this chunk's map,
             // merge by keeping the lowest floor per (wx, wz).
-            var existing2 = mapChunk.GetModdata<Dictionary<(int, int), int>>(FractureFloorMapKey);
-            if (existing2 == null)
+            var storedFloorMap = mapChunk.GetModdata<Dictionary<(int, int), int>>(FractureFloorMapKey);
+            if (storedFloorMap == null)
             {
                 mapChunk.SetModdata(FractureFloorMapKey, localFloorMap);
             }
@@ -277,10 +278,10 @@ namespace SyreraCaves
             {
                 foreach (var kvp in localFloorMap)
                 {
-                    if (!existing2.TryGetValue(kvp.Key, out int prev) || kvp.Value < prev)
-                        existing2[kvp.Key] = kvp.Value;
+                    if (!storedFloorMap.TryGetValue(kvp.Key, out int prev) || kvp.Value < prev)
+                        storedFloorMap[kvp.Key] = kvp.Value;
                 }
-                mapChunk.SetModdata(FractureFloorMapKey, existing2);
+                mapChunk.SetModdata(FractureFloorMapKey, storedFloorMap);
             }
         }
 
