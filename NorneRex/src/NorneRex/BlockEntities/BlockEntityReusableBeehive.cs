@@ -183,10 +183,7 @@ public class BlockEntityReusableBeehive : BlockEntityContainer, IModEntity
     {
         // Matching the registered radius returns early; any config change resets counts and scan
         // progress so the registry rescans with the new radius.
-        switch (registeredRadius)
-        {
-            case var x when x == Config.Instance.BeehiveRadius: return;
-        }
+        if (registeredRadius == Config.Instance.BeehiveRadius) return;
 
         scanningProgress = 0;
         rescanningProgress = 0;
@@ -252,7 +249,7 @@ public class BlockEntityReusableBeehive : BlockEntityContainer, IModEntity
         }
 
         // Once fully scanned, only update the counts while the scan is complete.
-        if (!wasFullyScanned || !wasFullyScanned || !(scanning < 1f))
+        if (!wasFullyScanned || !(scanning < 1f))
         {
             FlowersAround = flowersAround;
             CropsAround = cropsAround;

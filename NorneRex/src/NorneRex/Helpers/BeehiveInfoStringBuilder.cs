@@ -152,16 +152,16 @@ public static class BeehiveInfoStringBuilder
         {
             // This is the hive's share of the maximum population, and the bands below sort it into
             // word levels. A value of 0 or less reads as none.
-            double inversePopulationPart = beehive.BeePopulation / cfg.MaxBeePopulation;
+            double populationShare = beehive.BeePopulation / cfg.MaxBeePopulation;
             
             string key;
-            if (inversePopulationPart <= 0)
+            if (populationShare <= 0)
                 key = "nornerex:beehive-info-population-none";
-            else if (inversePopulationPart <= 0.25)
+            else if (populationShare <= 0.25)
                 key = "nornerex:beehive-info-population-low";
-            else if (inversePopulationPart <= 0.6)
+            else if (populationShare <= 0.6)
                 key = "nornerex:beehive-info-population-medium";
-            else if (inversePopulationPart <= 0.8)
+            else if (populationShare <= 0.8)
                 key = "nornerex:beehive-info-population-high";
             else
                 key = "nornerex:beehive-info-population-veryhigh";
@@ -426,15 +426,15 @@ public static class BeehiveInfoStringBuilder
         if (verbosity >= 3)
             return;
         Config cfg = Config.Instance;
-        double inversePopulationPart = beehive.BeePopulation / cfg.MaxBeePopulation;
+        double populationShare = beehive.BeePopulation / cfg.MaxBeePopulation;
         int filledFrames = stats.Components.FilledFramesCount;
         int emptyFrames = stats.Components.EmptyFrames;
         // The population bands here match the ones in AppendPopulationInfo. Filled frames are
         // reported as boosting up to 0.8, and empty frames as sacrificing up to 0.6.
-        if (filledFrames > 0 && inversePopulationPart > 0 && inversePopulationPart <= 0.8)
+        if (filledFrames > 0 && populationShare > 0 && populationShare <= 0.8)
             builder.AppendLine(Lang.Get("nornerex:beehive-info-frames-boosting"));
 
-        if (emptyFrames > 0 && inversePopulationPart > 0 && inversePopulationPart <= 0.6)
+        if (emptyFrames > 0 && populationShare > 0 && populationShare <= 0.6)
             builder.AppendLine(Lang.Get("nornerex:beehive-info-frames-sacrificing"));
     }
 
