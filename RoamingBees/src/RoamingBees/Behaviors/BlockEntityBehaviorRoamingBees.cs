@@ -548,10 +548,8 @@ public class BlockEntityBehaviorRoamingBees : BlockEntityBehavior, IBeeSpawnHand
 
     private void TrySpawnNewBee(int targetParticleCount)
     {
-        int theoreticalBeeAmount = targetParticleCount;
-
         // Check against target amount
-        if (activeBees.Count >= theoreticalBeeAmount)
+        if (activeBees.Count >= targetParticleCount)
         {
             return;
         }
@@ -655,12 +653,12 @@ public class BlockEntityBehaviorRoamingBees : BlockEntityBehavior, IBeeSpawnHand
 
     private bool HasRequiredLangstrothBase()
     {
-        if (Blockentity is not BlockEntityDisplay e)
+        if (Blockentity is not BlockEntityDisplay display)
         {
             return false;
         }
 
-        return e.Inventory.Any(x => x.Itemstack?.Block?.Code?.Path?.Contains("langstrothbase", StringComparison.OrdinalIgnoreCase) ?? false);
+        return display.Inventory.Any(x => x.Itemstack?.Block?.Code?.Path?.Contains("langstrothbase", StringComparison.OrdinalIgnoreCase) ?? false);
     }
 
     public Vector3 GetEntrancePosition() => GetEntrancePosition(GetFacing());
@@ -719,14 +717,11 @@ public class BlockEntityBehaviorRoamingBees : BlockEntityBehavior, IBeeSpawnHand
             return;
         }
 
-        var info = registry.GetPlantsNearPosition(
+        var (initialPercent, rePercent) = registry.GetPlantsNearPosition(
             Blockentity.Pos,
             radius,
             flowerPositions,
             cropPositions);
-
-        var (initialPercent, rePercent) =
-            info;
 
         FlowerCount = flowerPositions.Count;
         CropCount = cropPositions.Count;

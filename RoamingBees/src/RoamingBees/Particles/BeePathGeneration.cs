@@ -476,19 +476,18 @@ public static class BeePathGeneration
     private static void GetReturnPath(IBlockAccessor blockAccessor, BlockPos hiveWorldPos, Vector3 lastPosition, Vector3 beehiveEntrancePosition, Vector3 frontDirection)
     {
         Vector3 returnPathStart = GetFrontOfEntrance(beehiveEntrancePosition, frontDirection);
-        Vector3 returnPathEnd = returnPathStart;
         // If line of sight back to the hive front exists, return directly instead of generating more waypoints.
 
-        if (HasLineOfSight(blockAccessor, hiveWorldPos, lastPosition, returnPathEnd))
+        if (HasLineOfSight(blockAccessor, hiveWorldPos, lastPosition, returnPathStart))
         {
-            temp_list.Add(new BeePlannedPathPoint(returnPathEnd, true));
+            temp_list.Add(new BeePlannedPathPoint(returnPathStart, true));
             return;
         }
 
-        if (TryFindWaypoint(blockAccessor, hiveWorldPos, lastPosition, returnPathEnd, out var waypoint))
+        if (TryFindWaypoint(blockAccessor, hiveWorldPos, lastPosition, returnPathStart, out var waypoint))
         {
             temp_list.Add(new BeePlannedPathPoint(waypoint, true));
-            temp_list.Add(new BeePlannedPathPoint(returnPathEnd, true));
+            temp_list.Add(new BeePlannedPathPoint(returnPathStart, true));
         }
         else
         {

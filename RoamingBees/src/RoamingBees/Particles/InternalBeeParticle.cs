@@ -179,9 +179,9 @@ namespace RoamingBees.Particles
         /// </summary>
         public bool GetWingPhase()
         {
-            var speedPhase1 = 8f;
-            var phase1 = (int)(totalDt * speedPhase1 * 2f) % 2 == 0;
-            return phase1;
+            var wingSpeed = 8f;
+            var phase = (int)(totalDt * wingSpeed * 2f) % 2 == 0;
+            return phase;
         }
         void HandleEndOfJourney()
         {
@@ -269,8 +269,8 @@ namespace RoamingBees.Particles
             }
 
             Vector3 dir = Target.Value.Position - Position;
-            float normalMagnitude = dir.Length();
-            if (normalMagnitude > 0.01f)
+            float distance = dir.Length();
+            if (distance > 0.01f)
             {
                 dir = Vector3.Normalize(dir);
                 AccelerationDirection = dir;

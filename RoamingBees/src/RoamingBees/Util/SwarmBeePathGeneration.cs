@@ -103,12 +103,11 @@ namespace RoamingBees.Util
                 "down" => new Vector3(0, 1, 0),
                 _ => new Vector3(0, 0, 1)
             };
-            var inwardDir = inward;
             // Chooses a reference axis not parallel to inward so the cross product is never zero.
-            var worldRef = Math.Abs(inwardDir.Y) < 0.99f
+            var worldRef = Math.Abs(inward.Y) < 0.99f
                 ? Vector3.UnitY
                 : Vector3.UnitX;
-            var perp = Vector3.Normalize(Vector3.Cross(inwardDir, worldRef));
+            var perp = Vector3.Normalize(Vector3.Cross(inward, worldRef));
 
             if (random.NextDouble() < 0.5)
             {
@@ -116,8 +115,8 @@ namespace RoamingBees.Util
                 var numPoints = Math.Min(10, hoverSurfaceMap.Length);
                 for (int j = 0; j < numPoints; j++)
                 {
-                    var s = hoverSurfaceMap[random.Next(hoverSurfaceMap.Length)];
-                    temp_list.Add(new BeePlannedPathPoint(new Vector3(s.X, s.Y, s.Z)));
+                    var surfacePoint = hoverSurfaceMap[random.Next(hoverSurfaceMap.Length)];
+                    temp_list.Add(new BeePlannedPathPoint(new Vector3(surfacePoint.X, surfacePoint.Y, surfacePoint.Z)));
                 }
             }
             else
@@ -132,8 +131,8 @@ namespace RoamingBees.Util
                 {
                     var outward = (float)random.NextDouble() * 0.4f + 0.1f;
                     var lateral = (float)random.NextDouble() * 0.27f - 0.13f;
-                    var updown = Math.Abs(inwardDir.Y) < 0.99f ? (float)random.NextDouble() * 0.2f - 0.1f : 0f;
-                    var candidate = current + inwardDir * outward + perp * lateral + Vector3.UnitY * updown;
+                    var updown = Math.Abs(inward.Y) < 0.99f ? (float)random.NextDouble() * 0.2f - 0.1f : 0f;
+                    var candidate = current + inward * outward + perp * lateral + Vector3.UnitY * updown;
                     var nudged = NudgeOutOfSolid(blockAccessor, swarmPos, candidate);
                     candidate = nudged ?? current;
                     temp_list.Add(new BeePlannedPathPoint(candidate));
